@@ -249,6 +249,8 @@ namespace VelsaFen
             Result = preferences.Clone();
 
             ActionButton diagnostics = ButtonAt("Диагностика", 364, 47, 168, true);
+            // The title label spans this row; on top of it the button gets its own clicks.
+            diagnostics.BringToFront();
             // If no handler is attached, the event is null and the click does nothing.
             diagnostics.Click += delegate {
                 if (SupportRequested != null)

@@ -79,7 +79,7 @@ internal class SettingsDialog : Form
     }
 
     protected Label Caption(string text, int x, int y, int w, int h,
-        float size, Color color, bool bold)
+        float size, Color color, bool bold = false)
     {
         Label label = new Label { Text = text, Location = new Point(x, y),
             Size = new Size(w, h), Font = new Font("Segoe UI", size, bold ? FontStyle.Bold : 0),
@@ -88,7 +88,7 @@ internal class SettingsDialog : Form
         return label;
     }
 
-    protected ActionButton ButtonAt(string text, int x, int y, int width, bool secondary)
+    protected ActionButton ButtonAt(string text, int x, int y, int width, bool secondary = false)
     {
         ActionButton button = new ActionButton { Text = text,
             Location = new Point(x, y), Size = new Size(width, 40), Secondary = secondary };
