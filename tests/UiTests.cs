@@ -80,4 +80,29 @@ namespace VelsaFen.Tests
             Assert.DoesNotContain("pw@host", File.ReadAllText(AppLog.LogPath));
         }
     }
+
+    public class WindowsIntegrationTests
+    {
+        [Fact]
+        public void StartupEntryStartsWithTheStartupSwitchAndIsRemovedWhenOff()
+        {
+            string config = Path.Combine(Path.GetTempPath(), "velsafen-xdg-" + Guid.NewGuid().ToString("N"));
+            string previous = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+            try
+            {
+                string entry = Path.Combine(config, "autostart", "velsafen.desktop");
+                WindowsIntegration.ConfigureStartup(true, "/opt/velsafen/VELSAFEN.exe");
+                Assert.Contains("Exec=mono \"/opt/velsafen/VELSAFEN.exe\" --startup", File.ReadAllText(entry));
+                WindowsIntegration.ConfigureStartup(false, "/opt/velsafen/VELSAFEN.exe", false);
+                Assert.False(File.Exists(entry));
+                Assert.False(WindowsIntegration.ExclusiveFullscreen());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", previous);
+                if (Directory.Exists(config)) Directory.Delete(config, true);
+            }
+        }
+    }
 }
