@@ -29,6 +29,13 @@ namespace VelsaFen
             return new JavaScriptSerializer { MaxJsonLength = 8 * 1024 * 1024 }
                 .Deserialize<Dictionary<string, object>>(value);
         }
+        /// <summary>
+        /// Read into a typed object, with the same serializer and limit as Read.
+        /// </summary>
+        public static T Deserialize<T>(string value)
+        {
+            return new JavaScriptSerializer { MaxJsonLength = 8 * 1024 * 1024 }.Deserialize<T>(value);
+        }
     }
 
     public sealed class Node

@@ -83,7 +83,7 @@ namespace VelsaFen {
     }
     internal sealed class StartupSplash : Control {
         [DllImport("user32.dll", EntryPoint = "SystemParametersInfo")]
-        private static extern bool SystemParametersInfo(uint action, uint parameter, out bool value, uint flags);
+        internal static extern bool SystemParametersInfo(uint action, uint parameter, out bool value, uint flags);
         /// <summary>
         /// A tick every 33 ms only invalidates the control, which gives about 30 frames per second.
         /// The drawing itself happens in OnPaint.
@@ -107,10 +107,9 @@ namespace VelsaFen {
             BackColor = Theme.Background;
             AccessibleName = "Запуск VELSAFEN";
             AccessibleRole = AccessibleRole.StaticText;
-            bool enabled;
             // Motion is on only if the call succeeds and also reports true, so a failed call
-            // leaves the splash static.
-            MotionEnabled = SystemParametersInfo(0x1042, 0, out enabled, 0) && enabled;
+            // leaves the splash static; off Windows it is on.
+            MotionEnabled = ConnectionVisual.SystemMotionEnabled();
             timer.Tick += delegate { if (!IsDisposed) Invalidate(); };
         }
         internal void SetStatus(string text, bool error = false) {
