@@ -60,7 +60,8 @@ namespace VelsaFen
         internal void RefreshEmpty()
         {
             Empty.Visible = ItemsList.Items.Count == 0;
-            if (Empty.Visible) Empty.BringToFront();
+            // Visible reads false while the form is not yet shown, so the count decides.
+            if (ItemsList.Items.Count == 0) Empty.BringToFront();
             Invalidate();
         }
 

@@ -296,6 +296,9 @@ namespace VelsaFen
         public static readonly string Folder = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "VELSAFEN");
 
+        [DllImport("libc", SetLastError = true)]
+        private static extern int chmod(string path, uint mode);
+
         /// <summary>
         /// Creates the folder if needed, then replaces its ACL. Inheritance from the parent is
         /// switched off and inherited rules are discarded, leaving full control, inherited by
@@ -304,6 +307,12 @@ namespace VelsaFen
         public static void Prepare()
         {
             Directory.CreateDirectory(Folder);
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+            {
+                // No Windows ACLs here: the owner alone keeps access, as with chmod 700.
+                if (chmod(Folder, 0x1C0) != 0) throw new IOException("Не удалось закрыть доступ к папке " + Folder + ".");
+                return;
+            }
             DirectorySecurity security = new DirectorySecurity();
             security.SetAccessRuleProtection(true, false);
             SecurityIdentifier[] owners = { WindowsIdentity.GetCurrent().User,
@@ -427,6 +436,14 @@ namespace VelsaFen
         /// </summary>
         public ChildJob(Process process)
         {
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+            {
+                // No job objects here: the process is kept and killed on Dispose or when this
+                // program exits, as closing the job would do.
+                child = process;
+                AppDomain.CurrentDomain.ProcessExit += KillChild;
+                return;
+            }
             handle = CreateJobObject(IntPtr.Zero, null);
             ExtendedLimits limits = new ExtendedLimits();
             limits.Basic.Flags = (uint)0x2000; // JOB_OBJECT_KILL_ON_JOB_CLOSE
@@ -449,6 +466,24 @@ namespace VelsaFen
                 CloseHandle(handle);
                 handle = IntPtr.Zero;
             }
+            if (child != null)
+            {
+                AppDomain.CurrentDomain.ProcessExit -= KillChild;
+                KillChild(null, EventArgs.Empty);
+                child = null;
+            }
+        }
+
+        /// <summary>
+        /// Off Windows only: the process this instance stands for; null once disposed.
+        /// </summary>
+        private Process child;
+
+        private void KillChild(object sender, EventArgs e)
+        {
+            try { if (!child.HasExited) child.Kill(); }
+            catch (InvalidOperationException) { }
+            catch (System.ComponentModel.Win32Exception) { }
         }
     }
 

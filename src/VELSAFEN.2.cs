@@ -164,10 +164,10 @@ public sealed class Preferences {
         settings.BoostReserveMiB = Math.Min(1024, Math.Max(1, settings.BoostReserveMiB));
         settings.SubscriptionSource = settings.SubscriptionSource ?? "meltenor";
         settings.DirectDnsMode = settings.DirectDnsMode ?? "auto"; settings.VpnDnsMode = settings.VpnDnsMode ?? "auto";
-        SubscriptionSources.Get(settings.SubscriptionSource);
         // Only the meltenor source is kept; switching away from any other source also clears the
         // preferred server, since that server belonged to the old source.
         if (settings.SubscriptionSource != "meltenor") { settings.SubscriptionSource = "meltenor"; settings.PreferredServer = ""; settings.PreferredServerName = ""; }
+        SubscriptionSources.Get(settings.SubscriptionSource);
         DnsOptions.Validate(settings.DirectDnsMode, true); DnsOptions.Validate(settings.VpnDnsMode, false);
         settings.ConnectionMode = settings.ConnectionMode ?? "vpn";
         settings.BoostRoute = settings.BoostRoute ?? "";

@@ -105,4 +105,19 @@ namespace VelsaFen.Tests
             }
         }
     }
+
+    public class UiKitTests
+    {
+        [Fact]
+        public void EmptyListShowsItsPlaceholderBeforeTheFormIsShown()
+        {
+            using (var form = new System.Windows.Forms.Form())
+            {
+                var list = new ApplicationList("Список пока пуст", "Добавьте сайт");
+                form.Controls.Add(list);
+                list.RefreshEmpty();
+                Assert.Equal(1, list.Controls.GetChildIndex(list.ItemsList));
+            }
+        }
+    }
 }
