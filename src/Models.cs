@@ -1,6 +1,6 @@
 /*
  * JSON helpers over JavaScriptSerializer with an 8 MiB length limit, plus a Node record holding a
- * name, tag and outbound dictionary.
+ * name, tag and outbound dictionary, whose server address and port it reads back.
  */
 using System.Collections.Generic;
 using System.Web.Script.Serialization;
@@ -36,5 +36,8 @@ namespace VelsaFen
         public string Name;
         public string Tag;
         public Dictionary<string, object> Outbound;
+        internal string Server { get { return Outbound != null && Outbound.ContainsKey("server") ? System.Convert.ToString(Outbound["server"]) : ""; } }
+        internal int Port { get { return Outbound != null && Outbound.ContainsKey("server_port") ? System.Convert.ToInt32(Outbound["server_port"]) : 0; } }
+        internal string Host { get { return Server; } }
     }
 }
