@@ -94,6 +94,7 @@ sealed class BotAccess {
   /// <summary>
   /// Falls back to the issued time when profile_saved cannot be parsed.
   /// </summary>
+  internal DateTime ProfileSaved { get { long saved; return Allowed && HasProfile && long.TryParse(Text("profile_saved"), out saved) && saved>0 && saved<=Now ? new DateTime(1970,1,1,0,0,0,DateTimeKind.Utc).AddSeconds(saved) : DateTime.MinValue; } }
   internal string ProfileDate { get { if (!Allowed || !HasProfile) return ""; long saved; if (!long.TryParse(Text("profile_saved"), out saved) && !long.TryParse(Text("issued"), out saved)) return ""; if (saved<=0 || saved>Now) return ""; var utc=new DateTime(1970,1,1,0,0,0,DateTimeKind.Utc).AddSeconds(saved); return utc.ToLocalTime().ToString("dd.MM.yyyy HH:mm"); } }
   internal bool LoginRequired { get { return !Offline && !Checking && !Allowed && !Linked && statusChecked; } }
   internal bool Linked { get { return cached!=null && cached.ContainsKey("linked") && (bool)cached["linked"]; } }
@@ -143,7 +144,7 @@ sealed class BotAccess {
     // The encrypted copy goes to a uniquely named temporary file first and then replaces the
     // cache, so a failed write never leaves a half-written cache; the finally removes the
     // temporary file if it is still there.
-    try { File.WriteAllBytes(temporary,encrypted); if(File.Exists(cacheFile)) File.Replace(temporary,cacheFile,null); else File.Move(temporary,cacheFile); }
+    try { Directory.CreateDirectory(Path.GetDirectoryName(cacheFile)); File.WriteAllBytes(temporary,encrypted); if(File.Exists(cacheFile)) File.Replace(temporary,cacheFile,null); else File.Move(temporary,cacheFile); }
     finally { if(File.Exists(temporary)) File.Delete(temporary); }
   }
   internal void Forget() { cached=null; Offline=false; if(File.Exists(cacheFile)) File.Delete(cacheFile); }
@@ -236,7 +237,7 @@ sealed class BotAccess {
       if(data.ContainsKey("reserve") && ValidLease(data,Now) && cached!=null && cached.ContainsKey("boost") && data.ContainsKey("binding") && Text("binding")==Convert.ToString(data["binding"])) data["boost"]=cached["boost"];
       // A lease-only reply for the same binding inherits the cached payload, its save time and
       // Boost data, so checking access does not discard the profile.
-      if(ValidLease(data,Now) && cached!=null && HasProfile && data.ContainsKey("binding") && Text("binding")==(string)data["binding"] && !data.ContainsKey("payload"))
+      if(ValidLease(data,Now) && cached!=null && HasProfile && data.ContainsKey("binding") && Text("binding")==Convert.ToString(data["binding"]) && !data.ContainsKey("payload"))
         {
           data["payload"]=cached["payload"];
           if(cached.ContainsKey("profile_saved")) data["profile_saved"]=cached["profile_saved"];

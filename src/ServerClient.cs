@@ -154,6 +154,7 @@ namespace VelsaFen {
    // interrupted write leaves the previous identity file intact; the finally removes the temporary
    // file if the swap did not consume it.
    string temporary = identityFile + "." + Guid.NewGuid().ToString("N") + ".tmp";
+   Directory.CreateDirectory(Path.GetDirectoryName(identityFile));
    File.WriteAllBytes(temporary, encrypted);
    try {
     if (File.Exists(identityFile)) File.Replace(temporary, identityFile, null);
@@ -494,12 +495,12 @@ namespace VelsaFen {
    return BotAccess.Shared.Profile(token, force, false);
   }
   /// <summary>
-  /// Reports the state and the fixed client version 2.5.13; Send re-enrols once if the server no
+  /// Reports the state and the client version, AppVersion.Current; Send re-enrols once if the server no
   /// longer knows the token.
   /// </summary>
   public async Task Heartbeat(string state, CancellationToken token) {
    await EnsureIdentity(token);
-   await Send("/api/v1/heartbeat", Json.Obj("state", state, "version", "2.5.13"), token);
+   await Send("/api/v1/heartbeat", Json.Obj("state", state, "version", AppVersion.Current), token);
   }
   /// <summary>
   /// Checks the shape before the signature: a parsable version, a 64-character lowercase hex hash,
@@ -565,7 +566,7 @@ namespace VelsaFen {
       if (!ValidateRelease(release)) throw new CryptographicException();
       release.History = ReadReleaseHistory(data);
       // Only a signed release newer than this build is offered.
-      return new Version(release.Version) > new Version("2.5.13") ? release : null;
+      return new Version(release.Version) > new Version(AppVersion.Current) ? release : null;
      } catch (Exception error) {
       // Parsing and validation errors become HttpRequestException so the caller moves on to the
       // next source; other exception types propagate unchanged.
