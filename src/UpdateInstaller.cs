@@ -50,18 +50,18 @@ namespace VelsaFen
         }
 
         /// <summary>
-        /// With download set, a missing package is fetched into the cache first; without it only
-        /// the cached package is used. The installer is the one .exe at the top of the zip; it is
-        /// unpacked next to the cache, under the release hash, and its path returned.
+        /// Takes the package from the update cache, where ServerClient.CacheRelease put it; unless
+        /// the caller has just verified it, its hash is checked again. The installer is the one
+        /// .exe at the top of the zip; it is unpacked next to the cache, under the release hash,
+        /// and its path returned.
         /// </summary>
-        internal static async Task<string> Prepare(ReleaseInfo release, bool download, Action<int> progress, CancellationToken token)
+        internal static Task<string> Prepare(ReleaseInfo release, bool verified, Action<int> progress, CancellationToken token)
         {
-            string zip = download ? await ServerClient.Shared.CacheRelease(release, progress, token)
-                : Path.Combine(Storage.Folder, "updates", "downloads", release.Hash + ".zip");
-            return await Task.Run(() =>
+            string zip = Path.Combine(Storage.Folder, "updates", "downloads", release.Hash + ".zip");
+            return Task.Run(() =>
             {
                 NoReparsePoints(zip);
-                if (!File.Exists(zip) || Hash(zip) != release.Hash) throw new CryptographicException("Обновление повреждено. Скачайте его заново.");
+                if (!File.Exists(zip) || (!verified && Hash(zip) != release.Hash)) throw new CryptographicException("Обновление повреждено. Скачайте его заново.");
                 using (var archive = new ZipArchive(File.OpenRead(zip), ZipArchiveMode.Read))
                 {
                     var entries = archive.Entries.Where(e => e.FullName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)).ToArray();
