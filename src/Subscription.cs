@@ -13,7 +13,7 @@ using System.Text.RegularExpressions;
 
 namespace VelsaFen
 {
-    internal sealed class Subscription
+    public sealed class Subscription
     {
         public List<Node> Nodes = new List<Node>();
         /// <summary>Rejected vless entries; SubscriptionSources adds the lines of other schemes.</summary>
