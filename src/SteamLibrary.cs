@@ -100,7 +100,7 @@ internal static class SteamLibrary
         foreach(string root in libraries.ToArray())
             try
             {
-                string folders=Path.Combine(root,"steamapps\\libraryfolders.vdf");
+                string folders=Path.Combine(root,"steamapps","libraryfolders.vdf");
                 if(!File.Exists(folders)||new FileInfo(folders).Length>=1048576L)continue;
                 // Captures the quoted value after "path", allowing backslash-escaped characters;
                 // the next line turns doubled backslashes into single ones, so D:\\Games in the
@@ -197,7 +197,7 @@ internal static class SteamLibrary
     {
         try
         {
-            string cache=Path.Combine(root,"appcache\\librarycache");
+            string cache=Path.Combine(root,"appcache","librarycache");
             string[] known={Path.Combine(cache,id,"library_600x900.jpg"),Path.Combine(cache,id+"_library_600x900.jpg")};
             string folder=Path.Combine(cache,id);
             // Order of preference: the two known cover names, up to twenty JPEGs in the id folder,
