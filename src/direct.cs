@@ -87,15 +87,16 @@ internal static class DirectLatency{
  /// </summary>
  internal static bool HardwareBus(string pnp){return new[]{@"PCI\",@"USB\",@"PCMCIA\",@"ACPI\",@"VMBUS\",@"BTH\"}.Any(prefix=>(pnp??"").StartsWith(prefix,StringComparison.OrdinalIgnoreCase));}
  internal static Adapter[] Adapters(){
-  HashSet<int> Physical=new HashSet<int>();
-  using(ManagementObjectSearcher Search=new ManagementObjectSearcher("SELECT InterfaceIndex,PNPDeviceID FROM Win32_NetworkAdapter WHERE PhysicalAdapter=True AND NetEnabled=True"))using(ManagementObjectCollection Found=Search.Get())foreach(ManagementObject Item in Found) using(Item){
+  HashSet<int> Physical=new HashSet<int>();bool Windows=Environment.OSVersion.Platform==PlatformID.Win32NT;
+  // WMI exists only on Windows; elsewhere every up IPv4 adapter with a gateway counts.
+  if(Windows)using(ManagementObjectSearcher Search=new ManagementObjectSearcher("SELECT InterfaceIndex,PNPDeviceID FROM Win32_NetworkAdapter WHERE PhysicalAdapter=True AND NetEnabled=True"))using(ManagementObjectCollection Found=Search.Get())foreach(ManagementObject Item in Found) using(Item){
    if(Item["InterfaceIndex"]!=null&&HardwareBus(Convert.ToString(Item["PNPDeviceID"])))Physical.Add(Convert.ToInt32(Item["InterfaceIndex"]));
   }
   List<Adapter> Result=new List<Adapter>();
   foreach(NetworkInterface Interface in NetworkInterface.GetAllNetworkInterfaces()){
    // Skips interfaces that are down, have no IPv4, or are named VELSAFEN.
    if(Interface.OperationalStatus!=OperationalStatus.Up||!Interface.Supports(NetworkInterfaceComponent.IPv4)||Interface.Name.Equals("VELSAFEN",StringComparison.OrdinalIgnoreCase))continue;
-   IPInterfaceProperties Properties=Interface.GetIPProperties();IPv4InterfaceProperties V4=Properties.GetIPv4Properties();if(V4==null||!Physical.Contains(V4.Index))continue;
+   IPInterfaceProperties Properties=Interface.GetIPProperties();IPv4InterfaceProperties V4=Properties.GetIPv4Properties();if(V4==null||Windows&&!Physical.Contains(V4.Index))continue;
    if(!Properties.GatewayAddresses.Any(g=>g.Address.AddressFamily==AddressFamily.InterNetwork&&!g.Address.Equals(IPAddress.Any)))continue;
    IPAddress Address=Properties.UnicastAddresses.Select(x=>x.Address).FirstOrDefault(a=>a.AddressFamily==AddressFamily.InterNetwork&&!a.ToString().StartsWith("169.254."));
    // Keeps at most two IPv4 resolvers, excluding loopback. An empty list makes Resolve fail for
@@ -105,9 +106,9 @@ internal static class DirectLatency{
   return Result.ToArray();
  }
  internal static Socket Bound(Adapter a,SocketType type,ProtocolType protocol){Socket Result=new Socket(AddressFamily.InterNetwork,type,protocol);
-  // The option value is the adapter index in network byte order, and binding to the adapter
-  // address pins the source. On failure the socket is disposed before the exception propagates.
-  try{Result.SetSocketOption(SocketOptionLevel.IP,(SocketOptionName)31,IPAddress.HostToNetworkOrder(a.Index));Result.Bind(new IPEndPoint(a.Address,0));return Result;}catch{Result.Dispose();throw;}}
+  // On Windows the option value is the adapter index in network byte order; binding to the
+  // adapter address pins the source. On failure the socket is disposed before the exception propagates.
+  try{if(Environment.OSVersion.Platform==PlatformID.Win32NT)Result.SetSocketOption(SocketOptionLevel.IP,(SocketOptionName)31,IPAddress.HostToNetworkOrder(a.Index));Result.Bind(new IPEndPoint(a.Address,0));return Result;}catch{Result.Dispose();throw;}}
  /// <summary>
  /// Accepts IPv4 only, rejecting loopback, first octet 0, first octet 224 or higher, and 198.18.x.x
  /// or 198.19.x.x.
