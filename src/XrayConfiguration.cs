@@ -270,6 +270,7 @@ namespace VelsaFen
         internal const string Installer = "https://downloads.example/download";
     }
 
+#if REPEAT
     /// <summary>
     /// Unconfirmed is the default value, so an unassigned cause reads as Unconfirmed.
     /// </summary>
@@ -282,4 +283,5 @@ namespace VelsaFen
         Dns,
         Server
     }
+#endif
 }

@@ -105,7 +105,7 @@ public sealed class Core : IDisposable {
         // overwrite LastError. The start loops then throw it if the process dies.
         if (xrayMode && e.Data.IndexOf("failed", StringComparison.OrdinalIgnoreCase) >= 0 || xrayMode && e.Data.IndexOf("fatal", StringComparison.OrdinalIgnoreCase) >= 0) LastError = "Ядро Xray не смогло установить соединение с выбранным сервером."; else if (!xrayMode && e.Data.IndexOf("fatal", StringComparison.OrdinalIgnoreCase) >= 0) LastError = "Ядро VPN не смогло запуститься. Проверьте права администратора и другие VPN.";
     }
-    public static void FlushDns() { DnsFlushResolverCache(); }
+    public static void FlushDns() { if (Environment.OSVersion.Platform == PlatformID.Win32NT) DnsFlushResolverCache(); }
     /// <summary>
     /// Binds loopback port 0 so the OS assigns a free port, reads it, and releases it for the
     /// engine to claim.
@@ -337,7 +337,7 @@ public sealed class Core : IDisposable {
     }
     public async Task<List<Measurement>> MeasureAll(Subscription sub,CancellationToken token)
     { return await MeasureAll(sub,token,null,null).ConfigureAwait(false); }
-    internal async Task<List<Measurement>> MeasureAll(Subscription sub,CancellationToken token,NodeHistory history,string current)
+    internal async Task<List<Measurement>> MeasureAll(Subscription sub,CancellationToken token,NodeHistory history,string current=null)
     {
         // Telemetry is refreshed first, so the NodePenalty values read below come after the
         // refresh.

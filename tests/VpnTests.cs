@@ -1,6 +1,7 @@
 // Rules of the VPN engine: DNS choices, resolver chains and the worker's egress.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using Xunit;
@@ -52,6 +53,30 @@ namespace VelsaFen.Tests
             var config = Json.Obj("outbounds", new[] { Json.Obj("protocol", "vless", "streamSettings", Json.Obj("network", "tcp")) });
             TransportEgress.Configure(node, config, CancellationToken.None);
             Assert.False(config.ContainsKey("dns"));
+        }
+        [Fact]
+        public void DiscordRepairFindsTheNewestInstalledVersionOfTheChannel()
+        {
+            string home = Path.Combine(Path.GetTempPath(), "velsafen-discord-" + Guid.NewGuid().ToString("N"));
+            string previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            try
+            {
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
+                foreach (string version in new[] { "1.0.9", "1.0.10", "1.0.11" })
+                    Directory.CreateDirectory(Path.Combine(home, "DiscordPTB", "app-" + version));
+                foreach (string version in new[] { "1.0.9", "1.0.10" })
+                    File.WriteAllText(Path.Combine(home, "DiscordPTB", "app-" + version, "DiscordPTB.exe"), "");
+                var plan = DiscordRecovery.Discover("ptb");
+                Assert.Equal("Discord PTB", plan.Title);
+                Assert.Equal(Path.Combine(home, "DiscordPTB", "app-1.0.10", "DiscordPTB.exe"), plan.Executable);
+                Assert.Null(DiscordRecovery.Discover("stable").Executable);
+                Assert.Throws<InvalidOperationException>(() => DiscordRecovery.Discover("beta"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", previous);
+                if (Directory.Exists(home)) Directory.Delete(home, true);
+            }
         }
     }
 }
