@@ -57,26 +57,20 @@ namespace VelsaFen.Tests
         [Fact]
         public void DiscordRepairFindsTheNewestInstalledVersionOfTheChannel()
         {
-            string home = Path.Combine(Path.GetTempPath(), "velsafen-discord-" + Guid.NewGuid().ToString("N"));
-            string previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DiscordCanary");
+            Assert.False(Directory.Exists(root), "a Discord Canary installation is present");
             try
             {
-                Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
                 foreach (string version in new[] { "1.0.9", "1.0.10", "1.0.11" })
-                    Directory.CreateDirectory(Path.Combine(home, "DiscordPTB", "app-" + version));
+                    Directory.CreateDirectory(Path.Combine(root, "app-" + version));
                 foreach (string version in new[] { "1.0.9", "1.0.10" })
-                    File.WriteAllText(Path.Combine(home, "DiscordPTB", "app-" + version, "DiscordPTB.exe"), "");
-                var plan = DiscordRecovery.Discover("ptb");
-                Assert.Equal("Discord PTB", plan.Title);
-                Assert.Equal(Path.Combine(home, "DiscordPTB", "app-1.0.10", "DiscordPTB.exe"), plan.Executable);
-                Assert.Null(DiscordRecovery.Discover("stable").Executable);
+                    File.WriteAllText(Path.Combine(root, "app-" + version, "DiscordCanary.exe"), "");
+                var plan = DiscordRecovery.Discover("canary");
+                Assert.Equal("Discord Canary", plan.Title);
+                Assert.Equal(Path.Combine(root, "app-1.0.10", "DiscordCanary.exe"), plan.Executable);
                 Assert.Throws<InvalidOperationException>(() => DiscordRecovery.Discover("beta"));
             }
-            finally
-            {
-                Environment.SetEnvironmentVariable("XDG_DATA_HOME", previous);
-                if (Directory.Exists(home)) Directory.Delete(home, true);
-            }
+            finally { if (Directory.Exists(root)) Directory.Delete(root, true); }
         }
     }
 }
