@@ -72,5 +72,33 @@ namespace VelsaFen.Tests
             }
             finally { if (Directory.Exists(root)) Directory.Delete(root, true); }
         }
+        [Fact]
+        public void DirectLookupTakesTheFirstRealAddressAndSyntheticOnlyWhenAllowed()
+        {
+            byte[] query = Query("example.com");
+            byte[] reply = Reply(query, 0, new byte[] { 198, 18, 0, 5 }, new byte[] { 10, 0, 0, 1 });
+            Assert.Equal("10.0.0.1", DirectLatency.ParseDns(reply, query).ToString());
+            Assert.Equal("198.18.0.5", DirectLatency.ParseDns(reply, query, true).ToString());
+            Assert.Throws<FormatException>(() => DirectLatency.ParseDns(Reply(query, 0, new byte[] { 127, 0, 0, 1 }), query));
+            Assert.Throws<FormatException>(() => DirectLatency.ParseDns(reply, Query("example.org")));
+        }
+
+        internal static byte[] Query(string name, byte type = 1)
+        {
+            var bytes = new List<byte> { 0x12, 0x34, 1, 0, 0, 1, 0, 0, 0, 0, 0, 0 };
+            foreach (string label in name.Split('.')) { bytes.Add((byte)label.Length); bytes.AddRange(System.Text.Encoding.ASCII.GetBytes(label)); }
+            bytes.AddRange(new byte[] { 0, 0, type, 0, 1 });
+            return bytes.ToArray();
+        }
+
+        /// <summary>A reply to query with the given rcode and one A or AAAA record per address.</summary>
+        internal static byte[] Reply(byte[] query, byte rcode, params byte[][] addresses)
+        {
+            var bytes = new List<byte>(query);
+            bytes[2] = 0x81; bytes[3] = (byte)(0x80 | rcode); bytes[7] = (byte)addresses.Length;
+            foreach (byte[] address in addresses)
+                bytes.AddRange(new byte[] { 0xc0, 12, 0, (byte)(address.Length == 4 ? 1 : 28), 0, 1, 0, 0, 0, 60, 0, (byte)address.Length }.Concat(address));
+            return bytes.ToArray();
+        }
     }
 }
