@@ -149,7 +149,7 @@ namespace VelsaFen {
   /// A SOCKS5 UDP ASSOCIATE client; the TCP control connection must stay open for as long as the
   /// association is used.
   /// </summary>
-  sealed class SocksUdp:IDisposable {
+  internal class SocksUdp:IDisposable {
    private readonly TcpClient control=new TcpClient(AddressFamily.InterNetwork);
    private readonly Socket udp=new Socket(AddressFamily.InterNetwork,SocketType.Dgram,ProtocolType.Udp);
    private readonly CancellationToken token;
@@ -207,6 +207,18 @@ namespace VelsaFen {
    /// closed.
    /// </summary>
    public void Dispose() { cancellation.Dispose(); control.Close(); udp.Dispose(); }
+   /// <summary>
+   /// Raw use of a long-lived association (MultipathChannel): Send may run on another thread while
+   /// Receive waits up to 200 ms. Receive returns the body after the header, or null on timeout or
+   /// a datagram from another address; other socket errors throw.
+   /// </summary>
+   internal void Send(Byte[] payload) { udp.Send(header.Concat(payload).ToArray()); }
+   internal Byte[] Receive() {
+    udp.ReceiveTimeout=200; var buf=new Byte[65536]; Int32 size;
+    try { size=udp.Receive(buf); } catch(SocketException e) when(e.SocketErrorCode==SocketError.TimedOut||e.SocketErrorCode==SocketError.WouldBlock) { return null; }
+    if(size<header.Length||!buf.Take(header.Length).SequenceEqual(header)) return null;
+    return buf.Skip(header.Length).Take(size-header.Length).ToArray();
+   }
    /// <summary>
    /// Sends all sizes back to back, each with its own Guid at offset 4, then collects the echoes.
    /// Each matched echo gives a pair of size and round trip in ms; unanswered sizes are simply
@@ -293,9 +305,9 @@ namespace VelsaFen {
    return new BoostConnectivity{tcp=https.Result.HasValue,udp=udp.Result,delay=https.Result,route=e.Name};
   }
   async Task<Int32?> Https(BoostEndpoint e,CancellationToken token) {
-    var delay=await Core.ProxyDelay(ports[e.Id],password,"https://www.gstatic.com/generate_204",token);
+    var delay=await Core.ProxyDelay(ports[e.Id],password,"https://www.gstatic.com/generate_204",token,5000);
    // The second URL is tried only when the first returned no delay.
-   return delay??await Core.ProxyDelay(ports[e.Id],password,"https://www.cloudflare.com/cdn-cgi/trace",token);
+   return delay??await Core.ProxyDelay(ports[e.Id],password,"https://www.cloudflare.com/cdn-cgi/trace",token,5000);
   }
   /// <summary>
   /// The lifetime token is cancelled first, so a Start still in flight fails instead of installing
