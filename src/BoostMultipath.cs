@@ -133,9 +133,10 @@ namespace VelsaFen {
                 BoostEndpoint[] candidates=config.Endpoints.Where(e=>e.Ready&&e.MultipathReady&&AutoRoutePicker.Exit(e)==AutoRoutePicker.Exit(primary)&&e.MultipathKey==primary.MultipathKey).ToArray();
                 options=options??new Preferences();
                 result.protection=options.BoostProtection;
-                // The report label is the first Steam game, else the first application's file name
-                // without extension, else an empty string.
-                result.gameLabel=options.BoostSteamGames.FirstOrDefault()??System.IO.Path.GetFileNameWithoutExtension(options.BoostApplications.FirstOrDefault()??"");
+                // The report label is the first Steam game's title (its id if the library lacks it),
+                // as BeginGame sets it, else the first application's file name without extension,
+                // else an empty string.
+                result.gameLabel=options.BoostSteamGames.Select(id=>SteamLibrary.Read().Where(g=>g.Id==id).Select(g=>g.Title).FirstOrDefault()??id).FirstOrDefault()??System.IO.Path.GetFileNameWithoutExtension(options.BoostApplications.FirstOrDefault()??"");
                 if(!string.IsNullOrEmpty(options.BoostReserveAdapter)){
                     DirectLatency.Adapter[]adapters=await Task.Run(()=>DirectLatency.Adapters(),token);
                     // usable is any adapter other than the reserve one. It becomes the primary

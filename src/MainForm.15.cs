@@ -118,11 +118,12 @@ namespace VelsaFen
                 }
                 else
                 {
-                    // Only direct endpoints, those whose EntryId is "", are opened as probes.
-                    var selected = configuration.Endpoints.Where(e => e.EntryId == "");
+                    // Probes are opened for the candidates: the requested route, or every route to the
+                    // requested exit (all routes without one); OpenSelection adds their entries.
+                    var selected = configuration.Endpoints.Where(e => automatic ? requestedExit.Length == 0 || AutoRoutePicker.Eligible(e, requestedExit) : e.Id == requestedRoute);
                     // An automatic run that names an exit is rejected before any probing if no
                     // endpoint offers that exit.
-                    if (automatic && requestedExit.Length > 0 && !configuration.Endpoints.Any(e => e.ExitId == requestedExit))
+                    if (automatic && requestedExit.Length > 0 && !configuration.Endpoints.Any(e => AutoRoutePicker.IsExit(e, requestedExit)))
                         throw new InvalidOperationException("Выбранный выход недоступен. Обновите серверы.");
                     // The reserve adapter is passed only for multipath runs. The using block
                     // disposes the probes whether Run returns or throws.
@@ -132,8 +133,8 @@ namespace VelsaFen
                             requestedExit, multipath, probes.Measure, probes.Connectivity, progress, cycle.Token);
                 }
                 cycle.Token.ThrowIfCancellationRequested();
-                // The route is verified against the endpoint whose Id equals the chosen EntryId.
-                verifiedBoostRoute = new VerifiedBoostRoute(entryPreference, configuration.Endpoints.First(n => n.Id == result.Choice.EntryId));
+                // The verified route is the chosen endpoint, whose Id the page sends back.
+                verifiedBoostRoute = new VerifiedBoostRoute(entryPreference, result.Choice.Endpoint);
                 return result.PublicView();
             }
             finally
