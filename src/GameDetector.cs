@@ -36,7 +36,12 @@ namespace VelsaFen {
         /// Win32 imports used by Detect to map a window to its process, image path, client area,
         /// title and class.
         /// </summary>
-        [DllImport("user32.dll")] internal static extern IntPtr GetForegroundWindow();
+        [DllImport("user32.dll", EntryPoint = "GetForegroundWindow")] static extern IntPtr ForegroundWindow();
+        /// <summary>
+        /// Off Windows no desktop reader exists (Xvfb has no window manager), so no window is in the
+        /// foreground and Detect finds none.
+        /// </summary>
+        internal static IntPtr GetForegroundWindow() { return Environment.OSVersion.Platform == PlatformID.Win32NT ? ForegroundWindow() : IntPtr.Zero; }
         [DllImport("user32.dll")] static extern uint GetWindowThreadProcessId(IntPtr window, out uint pid);
         [DllImport("user32.dll")] static extern bool IsIconic(IntPtr window);
         [DllImport("user32.dll")] static extern bool GetClientRect(IntPtr window, out Rect rect);

@@ -324,6 +324,11 @@ namespace VelsaFen
         /// hook still calls it.
         /// </summary>
         private readonly WinEventCallback foregroundChanged;
+        /// <summary>
+        /// The message-only window, the foreground hook and the hotkey are Windows desktop
+        /// facilities; elsewhere the overlay keeps a plain hidden handle and its poll.
+        /// </summary>
+        private static readonly bool windows = Environment.OSVersion.Platform == PlatformID.Win32NT;
         public bool HotkeyAvailable { get { return hotkey; } }
 
         private delegate void WinEventCallback(IntPtr hook, uint eventType, IntPtr window, int objectId, int childId, uint thread, uint time);
@@ -344,14 +349,14 @@ namespace VelsaFen
             settings = preferences; status = snapshot;
             // The HWND_MESSAGE parent makes this an invisible message-only window that can still
             // receive hotkeys and posted messages.
-            CreateHandle(new CreateParams { Caption = "VELSAFEN overlay keys", Parent = new IntPtr(HwndMessage) });
+            CreateHandle(new CreateParams { Caption = "VELSAFEN overlay keys", Parent = windows ? new IntPtr(HwndMessage) : IntPtr.Zero });
             foregroundChanged = delegate
             {
                 if (!disposed) PostMessage(Handle, WmForegroundChanged, IntPtr.Zero, IntPtr.Zero);
             };
             // Process and thread 0 watch every process; flags 0 deliver callbacks out of context
             // on this thread through its message loop.
-            foregroundHook = SetWinEventHook(EventSystemForeground, EventSystemForeground, IntPtr.Zero, foregroundChanged, 0, 0, 0);
+            if (windows) foregroundHook = SetWinEventHook(EventSystemForeground, EventSystemForeground, IntPtr.Zero, foregroundChanged, 0, 0, 0);
             poll.Tick += async delegate { await Poll(false); };
             Apply(preferences());
         }
@@ -394,7 +399,7 @@ namespace VelsaFen
             if (want)
             {
                 // RegisterHotKey fails when another program already holds the combination.
-                hotkey = ValidShortcut(newModifiers, newKey) && RegisterHotKey(Handle, OverlayHotKeyId, (uint)(newModifiers | ModifierNoRepeat), (uint)newKey);
+                hotkey = ValidShortcut(newModifiers, newKey) && windows && RegisterHotKey(Handle, OverlayHotKeyId, (uint)(newModifiers | ModifierNoRepeat), (uint)newKey);
                 if (!hotkey)
                 {
                     if (previous) hotkey = RegisterHotKey(Handle, OverlayHotKeyId, (uint)(oldModifiers | ModifierNoRepeat), (uint)oldKey);
