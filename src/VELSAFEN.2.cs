@@ -140,7 +140,7 @@ public sealed class Preferences {
     /// Round-trips through JSON and Parse, so the copy shares no lists with this instance and is
     /// re-normalized; it throws if the current values would fail Parse.
     /// </summary>
-    public Preferences Clone() { return Parse(Serialize()); }
+    public Preferences Clone() { var copy = Parse(Serialize()); copy.Developer = Developer; copy.Boost = Boost; return copy; }
     public string Serialize() {
         return new JavaScriptSerializer().Serialize(this);
     }

@@ -18,7 +18,7 @@ namespace VelsaFen
 {
     public sealed partial class VpnController : IDisposable
     {
-        public async Task ApplyBoostAsync(
+        internal async Task ApplyBoostAsync(
             Preferences settings,
             BoostConfiguration configuration,
             CancellationToken token)
@@ -81,7 +81,7 @@ namespace VelsaFen
             }
         }
 
-        public async Task<DpiCheck[]> CheckDpiAsync(CancellationToken token)
+        internal async Task<DpiCheck[]> CheckDpiAsync(CancellationToken token)
         {
             if (!DpiActive || AppliedPreferences == null || AppliedPreferences.ConnectionMode != "dpi")
                 throw new InvalidOperationException("Сначала включите режим «Обход DPI».");
@@ -102,7 +102,7 @@ namespace VelsaFen
             BotAccess.Shared.RequireLease();
             await WaitForNetwork(token);
             dpi = new DpiEngine();
-            await dpi.Start(settings, LogDpi, token);
+            await dpi.Start(settings, ReportBusy, token);
             // The baseline snapshot is taken after the engine starts, and any later change
             // reported by the tracker stops the loop.
             NetworkChangeTracker tracker = new NetworkChangeTracker(NetworkSnapshot.Read());
@@ -127,7 +127,7 @@ namespace VelsaFen
                 nextReconfigure = DateTime.UtcNow.AddSeconds(45);
                 // One passing round resets the counter to zero. Three failing rounds in a row (1,
                 // 2, 3) throw, which is about 90 s after the first failure.
-                if (results.All(item => item.Available))
+                if (results.All(item => item.Success))
                 {
                     if (degraded > 0)
                         Notify("connected", "Обход DPI активен. HTTPS-проверки снова проходят.");
@@ -141,7 +141,7 @@ namespace VelsaFen
             }
         }
 
-        public async Task<RouteDiagnosticResult> RunRouteDiagnostic(
+        internal async Task<RouteDiagnosticResult> RunRouteDiagnostic(
             string kind,
             string target,
             bool udp,

@@ -195,7 +195,7 @@ namespace VelsaFen
                     BoostReserve.Routes(BotAccess.Shared.CachedBoost, expectedExit)).Nodes;
                 // If the current route has left the refreshed reserve list, the session is
                 // rebuilt.
-                if (!reserves.Any(n => (n.Tag ?? "") == guard.CurrentTag))
+                if (!reserves.Any(n => (n.Tag ?? "") == CurrentServer.Tag))
                     throw new InvalidOperationException("Список резервных маршрутов изменился. Повторяем подключение.");
                 var exit = await ExitAddressProbe.Country(guard.Port, guard.Password, token);
                 if (!BoostReserve.MatchesExit(exit, expectedExit))

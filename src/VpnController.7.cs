@@ -51,7 +51,7 @@ namespace VelsaFen
             {
                 if (!string.IsNullOrEmpty(settings.PreferredServer))
                 {
-                    Node selected = sub.Nodes.FirstOrDefault(node => settings.PreferredServer == node.Key());
+                    Node selected = sub.Nodes.FirstOrDefault(node => settings.PreferredServer == ServerChoice.Key(node));
                     // Falls back to the saved preferred-server name when the preferred key no
                     // longer matches any node in the subscription.
                     expectedExit = ServerChoice.ExitCountry(selected == null ? settings.PreferredServerName : selected.Name);
@@ -157,7 +157,7 @@ namespace VelsaFen
                 // A second pass tries the nodes left out of the candidate list. For example, with
                 // 10 nodes and 3 candidates, the other 7 are verified before giving up.
                 if (best == null && sub.Nodes.Count > candidates.Nodes.Count)
-                    best = await StartVerified(new Subscription{ Nodes = sub.Nodes.Where(n => !candidates.Contains(n.Key())).ToList() }, settings, vlessUdp, localDns, history, token, sub);
+                    best = await StartVerified(new Subscription{ Nodes = sub.Nodes.Where(n => !candidates.Contains(ServerChoice.Key(n))).ToList() }, settings, vlessUdp, localDns, history, token, sub);
                 if (best == null)
                 {
                     // The reserve route is used only when an expected exit country is known and is
@@ -178,7 +178,7 @@ namespace VelsaFen
                 {
                     await measuringCore.Start(candidates, null, false, localDns, token, 0, settings);
                     best = await measuringCore.MeasureStartup(candidates, null, token, history);
-                    if (best == null) best = policy.Choose(await measuringCore.MeasureAll(candidates, token, history), null, DateTime.UtcNow);
+                    if (best == null) best = policy.Choose(await measuringCore.MeasureAll(candidates, token, history, null), null, DateTime.UtcNow);
                 }
             }
             if (best == null)
@@ -335,7 +335,7 @@ namespace VelsaFen
                                         CurrentServer = sub.Nodes.First(n => n.Tag == best.Tag);
                                         CurrentServerName = CurrentServer.Name;
                                     }
-                                    else sub = new Subscription { Nodes = sub.Nodes.Where(n => refreshed.Contains(n.Key())).ToList() };
+                                    else sub = new Subscription { Nodes = sub.Nodes.Where(n => refreshed.Contains(ServerChoice.Key(n))).ToList() };
                                     profileKey = refreshedKey;
                                     AppLog.Write("Подключение", "Список серверов обновлён. Действующее соединение сохранено.");
                                 }
@@ -462,7 +462,7 @@ namespace VelsaFen
                                             }
                                         }
                                     }
-                                    else if (cause == RecoveryCause.Unknown)
+                                    else if (cause == RecoveryCause.Unconfirmed)
                                     {
                                         Notify("degraded", "Проверочные адреса недоступны. Сохраняем маршрут и повторяем проверку…");
                                     }
@@ -487,7 +487,7 @@ namespace VelsaFen
                                 rankedFor = best.Tag;
                                 // VLESS mode ranks through `Rank`; other modes measure through the
                                 // running core, passing the current tag.
-                                ranking = vlessUdp ? Rank(sub, tags, localDns, history, rankingCancellation.Token) : core.MeasureAll(sub, rankingCancellation.Token, history, best.Tag);
+                                ranking = vlessUdp ? MeasureAllAsync(sub, tags, localDns, history, rankingCancellation.Token) : core.MeasureAll(sub, rankingCancellation.Token, history, best.Tag);
                             }
                             else nextRanking = DateTime.UtcNow.Add(ConnectionStability.RankingInterval);
                         }

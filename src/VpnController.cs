@@ -71,11 +71,13 @@ namespace VelsaFen {
         internal async Task ApplyBoostInPlace(Preferences settings, CancellationToken token, BoostConfiguration configuration = null) {
             // A configuration passed in by the caller is used as is. Otherwise it is loaded fresh
             // for this call.
-            var config = configuration ?? BoostConfiguration.Load();
+            var config = configuration ?? BoostConfiguration.LoadForRouting();
             if (!CanApplyBoost(settings, config))
                 throw new InvalidOperationException("Сначала обновите подключение.");
             if (!config.ReadyFor(settings.BoostRoute))
                 throw new InvalidOperationException("Выбранный маршрут недоступен на этот момент.");
+            await ApplyBoostAsync(settings, config, token).ConfigureAwait(false);
+#if REPEAT
             var ready = await guard.ApplyBoostLive(settings.BoostRoute, config.RoutesFor(settings.BoostRoute), settings.CloudflareIps, token, settings).ConfigureAwait(false);
             // The awaited apply can outlast a network change or a later apply. The reference
             // comparison on ready.Key detects that a newer apply replaced this one, and then
@@ -87,6 +89,7 @@ namespace VelsaFen {
             // record of what is applied.
             AppliedPreferences = settings.Clone();
             AppliedPreferences.BoostRoute = ready.Route;
+#endif
         }
         readonly RecoveryBudget repairs = new RecoveryBudget();
         /// <summary>
@@ -178,6 +181,7 @@ namespace VelsaFen {
         internal bool HasBoostWorker { get { return guard != null && guard.HasMultipathWorker; } }
         internal void BeginGameReport(string title) { if (guard != null) guard.BeginGameReport(title); }
         internal void FinishGameReport() { if (guard != null) guard.FinishGameReport(); }
+#if REPEAT
         /// <summary>
         /// Builds the boost connection status. Connections are read from the guard's adapters on
         /// the thread pool and parsed. If more than one route is chosen, the status is multipath.
@@ -207,18 +211,25 @@ namespace VelsaFen {
                 return report;
             } catch { return null; }
         }
+#endif
         internal void AllowBoost() { boostDisabled = false; }
         internal async Task DisableBoost(Preferences settings, CancellationToken token) {
+            await DisableBoostForNetworkFailure(settings, token).ConfigureAwait(false);
+#if REPEAT
             // Set before the router call, so BoostActive and idle recovery are switched off even
             // when the router is not alive or StopBoost fails.
             boostDisabled = true;
             if (RouterAlive)
                 await guard.StopBoost(settings, token).ConfigureAwait(false);
+#endif
         }
         async Task SetCurrentBoostRoute(Preferences settings, CancellationToken token) {
+            await RefreshBoostSelectionForPreferences(settings, token).ConfigureAwait(false);
+#if REPEAT
             // Refuses when boost is not currently active, before any router work is done.
             if (!BoostActive) throw new InvalidOperationException("Сервис сейчас выключен.");
             await ApplyBoostInPlace(settings, token).ConfigureAwait(false);
+#endif
         }
         internal bool IdleBoostRecoveryNeeded { get {
             // Recovery is needed only while no VPN session is active, boost is allowed,
@@ -243,6 +254,8 @@ namespace VelsaFen {
             return idleRecoveryTask = RunIdleBoostRecovery(idleRecovery);
         }
         async Task<bool> RunIdleBoostRecovery(CancellationTokenSource cycle) {
+            return await ReplaceGuardForRoutingAsync(cycle).ConfigureAwait(false);
+#if REPEAT
             var token = cycle.Token;
             var settings = AppliedPreferences ?? preferences();
             if (settings == null || !settings.HasBoostGames) return false;
@@ -268,6 +281,7 @@ namespace VelsaFen {
                 idleRecoveryTask = null;
                 cycle.Dispose();
             }
+#endif
         }
         /// <summary>
         /// Cancels and then awaits the recovery, swallowing its outcome, so the caller continues
@@ -289,17 +303,23 @@ namespace VelsaFen {
                     || guard.BoostRulesKey != BoostConfiguration.RulesKey(settings));
         }
         internal async Task ApplyIdleRoutes(Preferences settings, CancellationToken token) {
+            await ApplyWarmRoutingAsync(settings, token).ConfigureAwait(false);
+#if REPEAT
             // Staleness is measured before ApplyEnabled runs. Boost is applied in place afterwards
             // only when it was stale at that point.
             var needed = BoostNeedsApply(settings, BoostConfiguration.Load());
             await guard.ApplyEnabled(settings, token).ConfigureAwait(false);
             if (needed) await ApplyBoostInPlace(settings, token).ConfigureAwait(false);
+#endif
         }
         internal async Task PrepareBoost(Preferences settings, CancellationToken token) {
+            await WarmInitialRoutingAsync(settings, token).ConfigureAwait(false);
+#if REPEAT
             // Shows the busy notice before the check starts, because ApplyBoostInPlace can take a
             // while.
             ShowBusy("Проверяем выбранный игровой канал…");
             await ApplyBoostInPlace(settings, token).ConfigureAwait(false);
+#endif
         }
         /// <summary>
         /// Snapshot for status reports. Each probe has its own try, so reading this property never
@@ -312,6 +332,7 @@ namespace VelsaFen {
             return report;
         } }
         internal void RefreshProfileSoon() { profileRefreshRequested = true; }
+#if REPEAT
         /// <summary>
         /// Asks the router how it routes the target as if the traffic came from the tunnel address
         /// on the bridge, optionally for UDP. It then takes the device name after "dev" (tun0 or a
@@ -336,6 +357,11 @@ namespace VelsaFen {
             }, token).ConfigureAwait(false);
             return result;
         }
+#endif
+        internal Task<RouteDiagnosticResult> DiagnoseTarget(string kind, string target, bool udp, CancellationToken token) {
+            return RunRouteDiagnostic(kind, target, udp, token);
+        }
+#if REPEAT
         /// <summary>
         /// Both this method and ExitAddress throw instead of returning a value when the router is
         /// absent or down.
@@ -345,10 +371,19 @@ namespace VelsaFen {
             if (guardRef == null || !guardRef.Alive) throw new InvalidOperationException("VPN сейчас выключен.");
             return RouteDiagnostics.PathSafe(await guardRef.ConnectionLeaksToRemote(token).ConfigureAwait(false));
         }
+#endif
+        internal Task<int?> DiagnoseLivePath(CancellationToken token) {
+            return RunExitPathAsync(token);
+        }
+#if REPEAT
         internal async Task<string> ExitAddress(CancellationToken token) {
             var guardRef = guard;
             if (guardRef == null || !guardRef.Alive) throw new InvalidOperationException("VPN сейчас выключен.");
             return await guardRef.ExitAddress(token).ConfigureAwait(false);
+        }
+#endif
+        internal Task<string> ExitAddress(CancellationToken token) {
+            return ExitAddressAsync(token);
         }
         /// <summary>
         /// Each accessor reads the delegate, builds the combined or reduced delegate, and retries
@@ -406,7 +441,7 @@ namespace VelsaFen {
             // When connected, the check is wrapped in a game report that is always finished. Any
             // failure counts as "no ordinary server available".
             if (reportPhase == "connected" && guard != null) guard.BeginGameReport("Ежечасная проверка");
-            try { return await OrdinaryAvailability.Any(AutomaticPool(sub), settings, Server.Dns, token).ConfigureAwait(false); }
+            try { return await RefreshReserveAsync(sub, settings, token).ConfigureAwait(false); }
             catch { return false; }
             finally { if (guard != null) guard.FinishGameReport(); }
         }
@@ -427,14 +462,17 @@ namespace VelsaFen {
             if (cancellation != null) cancellation.Dispose();
             recoveryFailures = 0; recoveryServer = null;
             cancellation = new CancellationTokenSource();
-            worker = Run(cancellation.Token);
+            worker = ConnectLoop(cancellation.Token);
         }
         internal async Task<DpiCheck[]> CheckDpi(CancellationToken token) {
+            return await CheckDpiAsync(token).ConfigureAwait(false);
+#if REPEAT
             // Refuses while a connect or reconnect is still running.
             if (worker != null && !worker.IsCompleted) throw new InvalidOperationException("Дождитесь окончания текущей операции.");
             // A using block with a null resource is legal and disposes nothing, so the report
             // wraps the probe only when connected.
             using (reportPhase == "connected" ? guard.GameReport("Ручная проверка обхода DPI") : null) return await DpiProbe.Check(preferences(), token).ConfigureAwait(false);
+#endif
         }
         public void RequestReconnect() {
             // Does nothing when nothing is connected or running.
@@ -445,7 +483,7 @@ namespace VelsaFen {
             if (worker == null || worker.IsCompleted) {
                 if (cancellation != null) cancellation.Dispose();
                 cancellation = new CancellationTokenSource();
-                worker = Run(cancellation.Token); return;
+                worker = ConnectLoop(cancellation.Token); return;
             }
             // Marks the cancellation as a restart before cancelling the attempt, so Run's handler
             // tears down and restarts without a lost-link report.
@@ -454,6 +492,7 @@ namespace VelsaFen {
             if (attempt != null) attempt.Cancel();
         }
 
+#if REPEAT
         async Task Run(CancellationToken token) {
             bool stopping = false;
             CancellationTokenSource failure = null;
@@ -629,6 +668,7 @@ namespace VelsaFen {
                 if (dpi != null) dpi.Dispose();
             }
         }
+#endif
         /// <summary>
         /// Reports "waiting", polls every 1.5 seconds until a network snapshot exists, then waits
         /// 0.9 seconds more before returning.
@@ -645,6 +685,7 @@ namespace VelsaFen {
             if (core == null || !core.Alive)
                 throw new InvalidOperationException("VPN-процесс остановился.");
         }
+#if REPEAT
         /// <summary>
         /// Refreshes the router, then probes the test URL through the tunnel with a 7-second limit.
         /// The worker is checked before and after each step. A probe cancelled only by its own
@@ -661,7 +702,12 @@ namespace VelsaFen {
             EnsureWorkerAlive();
             return delay;
         }
+#endif
+        Task<int?> RestoreRouter(Preferences settings, CancellationToken token) {
+            return ConnectSessionRepair(settings, token);
+        }
 
+#if REPEAT
         /// <summary>
         /// Starts the chosen node in a separate Core, points the guard at that core's tunnel and
         /// probes it. On success the new core replaces the old one. The result is true when the new
@@ -684,6 +730,11 @@ namespace VelsaFen {
                     && Math.Abs(newDelay - previous.Delay) <= Math.Max(40, (int)(previous.Delay * .2));
             }
         }
+#endif
+        Task<bool> SwitchWorker(Subscription sub, Measurement selected, Measurement previous, Preferences settings,
+                string dns, bool xray, CancellationToken token) {
+            return CoreRestored(sub, selected, previous, settings, dns, xray, token);
+        }
 
         /// <summary>
         /// Makes the node the current server, remembers its key for recovery checks, and saves the
@@ -699,6 +750,7 @@ namespace VelsaFen {
         static Task<string> ConnectionFailure(Preferences settings, CancellationToken token) {
             return BotAccess.Shared.ConnectionFailure(token);
         }
+#if REPEAT
         /// <summary>
         /// Makes one ranking pass, then a second after 2.5 seconds if the first found nothing.
         /// Without a session, a running worker is required from the start.
@@ -712,7 +764,13 @@ namespace VelsaFen {
             await wait(2500, token).ConfigureAwait(false);
             return await TryVerified(candidates, settings, xray, dns, history, token, session ?? candidates).ConfigureAwait(false);
         }
+#endif
+        Task<Measurement> StartVerified(Subscription candidates, Preferences settings, bool xray,
+                string dns, NodeHistory history, CancellationToken token, Subscription session = null) {
+            return Establish(candidates, settings, xray, dns, history, token, session);
+        }
 
+#if REPEAT
         /// <summary>
         /// Ranks the candidates and prefers those outside cooldown. If every alive candidate is in
         /// cooldown, the session is ranked again without node config. At most four are tried. Each
@@ -811,7 +869,14 @@ namespace VelsaFen {
             // and reordered as "historical_proven".
             return BotAccess.Shared.Reorder(Subscription.Ordered(session, history), settings.Encrypted, "historical_proven");
         }
+#endif
+        Task<Measurement> TryVerified(Subscription candidates, Preferences settings, bool xray,
+                string dns, NodeHistory history, CancellationToken token, Subscription session) {
+            return ConnectCheapestVerified(candidates, settings, xray, dns, history, token, session);
+        }
         async Task RunReserve(Preferences settings, string dns, CancellationToken token) {
+            await RestoreReserveRoutes(settings, dns, token).ConfigureAwait(false);
+#if REPEAT
             // When connected, the switch is wrapped in a game report that is always finished.
             if (reportPhase == "connected" && guard != null) guard.BeginGameReport("Переключение на резервный сервер");
             try {
@@ -825,16 +890,18 @@ namespace VelsaFen {
                 if (connectedAt == null) connectedAt = DateTime.UtcNow;
             }
             } finally { if (guard != null) guard.FinishGameReport(); }
+#endif
         }
         /// <summary>
-        /// Wraps RunProfile, timed from this call, in a reconnect game report that is always
+        /// Wraps the session, Connect, in a reconnect game report that is always
         /// finished.
         /// </summary>
         async Task RunConnection(Preferences settings, CancellationToken token) {
             if (guard != null) guard.BeginGameReport("Переподключение");
-            try { await RunProfile(settings, null, Stopwatch.StartNew(), token); } finally { if (guard != null) guard.FinishGameReport(); }
+            try { await Connect(settings, token); } finally { if (guard != null) guard.FinishGameReport(); }
         }
 
+#if REPEAT
         /// <summary>
         /// Cancels the loop, then under the assignment lock stops idle recovery, waits for the
         /// worker, exits the router, disposes the worker and DPI engine, and resets all session
@@ -875,6 +942,15 @@ namespace VelsaFen {
                 assignment.Release();
                 cancellation = new CancellationTokenSource();
             }
+        }
+#endif
+        /// <summary>
+        /// Turns the VPN off through DisconnectAsync, then clears the step and reserve flags and
+        /// leaves a fresh cancellation source for the next start.
+        /// </summary>
+        public async Task Stop(bool releaseRouter = false) {
+            try { await DisconnectAsync(releaseRouter).ConfigureAwait(false); }
+            finally { ConnectionStep = ""; OnReserve = false; cancellation = new CancellationTokenSource(); }
         }
         /// <summary>
         /// Cancels recovery and the loop without awaiting either, then disposes the worker, DPI
