@@ -166,7 +166,7 @@ namespace VelsaFen
             return BoostActive ? await activeGuard.Connections(token) : null;
         }
 
-        public async Task<bool> RefreshReserveAsync(Subscription sub, Preferences settings, CancellationToken token)
+        internal async Task<bool> RefreshReserveAsync(Subscription sub, Preferences settings, CancellationToken token)
         {
             // An empty fingerprint is treated as having no usable network.
             string before = ReserveNetwork();

@@ -24,7 +24,7 @@ namespace VelsaFen
         /// Returns normally only after a reserve run or a loop `break` that set `restarting`; every
         /// other ending throws, including cancellation of `token`.
         /// </summary>
-        public async Task Start(Preferences settings, Subscription sub, Stopwatch clock, CancellationToken token)
+        internal async Task Start(Preferences settings, Subscription sub, Stopwatch clock, CancellationToken token)
         {
             settings.Developer = DeveloperProxy.Load();
             settings.Boost = BotAccess.Shared.CachedBoost;
