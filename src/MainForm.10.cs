@@ -28,7 +28,7 @@ public sealed partial class MainForm : Form {
         DateTime nextRouteCatalog = DateTime.MinValue;
         while (!lifetime.IsCancellationRequested) {
             DeliverDeferredNotices();
-            AutoRefreshSubscription();
+            RefreshSubscriptionSilently();
             // The exit address is refreshed only while connected, when no refresh cycle is running
             // and at least 5 minutes have passed since exitAddressAt.
             if (phase == "connected" && exitAddressCycle == null && DateTime.UtcNow - exitAddressAt >= TimeSpan.FromMinutes(5)) UpdateExitAddress();
@@ -112,12 +112,12 @@ public sealed partial class MainForm : Form {
         try {
             availableRelease = await ServerClient.Shared.CheckRelease(lifetime.Token).ConfigureAwait(true);
             if (availableRelease == null) {
-                if (PortableInstallation) await OfferInstaller().ConfigureAwait(true);
+                if (PortableInstallation) await UpdateClicked().ConfigureAwait(true);
                 else WebNotice("У вас установлена последняя версия.");
             }
             else if (UpdateSessionBusy) QueueUpdate();
             else if (nativeReady) {
-                if (MessageBox.Show(this, "Доступна версия " + availableRelease.Version + "\n\n" + availableRelease.Notes + "\n\nУстановить обновление?", "Обновление VELSAFEN", MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes) await InstallWebUpdate().ConfigureAwait(true);
+                if (MessageBox.Show(this, "Доступна версия " + availableRelease.Version + "\n\n" + availableRelease.Notes + "\n\nУстановить обновление?", "Обновление VELSAFEN", MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes) await DownloadUpdateFromButton().ConfigureAwait(true);
             }
             else WebSend("update", new { version = availableRelease.Version, notes = availableRelease.Notes, history = availableRelease.History });
         } catch (OperationCanceledException) { }
@@ -133,27 +133,27 @@ public sealed partial class MainForm : Form {
         // The release is copied to a local so a later change to availableRelease does not change
         // what gets installed.
         ReleaseInfo release = availableRelease;
-        Action<int> progress = AcceptCacheProgress;
+        Action<int> progress = ReportDownloadProgress;
         try {
             await ServerClient.Shared.CacheRelease(release, progress, lifetime.Token).ConfigureAwait(true);
             // Another path may have started installing while the cache awaited.
             if (downloading) return;
             // Busy is tested before and after the game check because the session can become busy
             // during the await.
-            bool blocked = UpdateSessionBusy || await GameBlocksUpdate().ConfigureAwait(true);
+            bool blocked = UpdateSessionBusy || await ExitOnlyWork().ConfigureAwait(true);
             if (blocked || UpdateSessionBusy) { QueueUpdate(); return; }
         } catch (OperationCanceledException) { return; }
         catch { UpdateDownloadFailed(); return; }
         if (downloading || exiting) return;
         downloading = true;
         try {
-            Action<int> installProgress = SetDownloadProgress;
+            Action<int> installProgress = ReportInstallProgress;
             string installer = await UpdateInstaller.Prepare(release, false, installProgress, lifetime.Token).ConfigureAwait(true);
             if (UpdateSessionBusy) { QueueUpdate(); return; }
-            bool blocked = await GameBlocksUpdate().ConfigureAwait(true);
+            bool blocked = await ExitOnlyWork().ConfigureAwait(true);
             if (blocked || UpdateSessionBusy) { QueueUpdate(); return; }
             await UpdateInstaller.Launch(installer, lifetime.Token).ConfigureAwait(true);
-            await ExitApp(true).ConfigureAwait(true);
+            await Shutdown(true).ConfigureAwait(true);
         } catch (OperationCanceledException) {
         } catch {
             ErrorReports.Record("app_update");
@@ -179,7 +179,7 @@ public sealed partial class MainForm : Form {
                 // Two empty scans give 1 then 2 and trigger the exit; a running game resets the
                 // count to 0.
                 emptyGameScans = running ? 0 : emptyGameScans + 1;
-                if (emptyGameScans >= 2) await ExitApp(true).ConfigureAwait(true);
+                if (emptyGameScans >= 2) await Shutdown(true).ConfigureAwait(true);
             }
         } catch { emptyGameScans = 0; }
         finally { exitChecking = false; }

@@ -121,12 +121,13 @@ public sealed partial class MainForm : Form
  }
 
  /// <summary>
- /// Awaits the abandoned startup only so that a late failure is caught and dropped.
+ /// Awaits the abandoned startup only so that a late failure is caught and logged.
  /// </summary>
  private async void ObserveStartup(Task<bool> start)
  {
  try { await start; }
- catch { }
+ catch (OperationCanceledException) { }
+ catch (Exception ex) { AppLog.WriteException("Запуск", ex); }
  }
 
  private async void BoostClick(object? sender, EventArgs e)
@@ -139,20 +140,20 @@ public sealed partial class MainForm : Form
   using NetworkSettingsForm form = new(preferences);
   if (form.ShowDialog(this) != DialogResult.OK)
    return;
-  // In preview mode the result is kept in memory without SavePreferences.
+  // In preview mode the result is kept in memory without BoostSettingsSaveAsync.
   if (previewMode)
   {
    preferences = form.Result;
    return;
   }
-  await SavePreferences(form.Result, false, false);
+  await BoostSettingsSaveAsync(form.Result, false, false);
  }
 
  private async void BoostSettingsClick(object? sender, EventArgs e)
  {
   try
   {
-  await ShowNativeBoost();
+  await GetSettings();
   }
   catch (InvalidOperationException ex)
   {
@@ -167,7 +168,7 @@ public sealed partial class MainForm : Form
  using LoginForm dialog = new(previewMode);
  return dialog.ShowDialog(this) == DialogResult.OK;
  }
- return await WebLogin();
+ return await WaitLogin();
  }
 
  private sealed class ServerButtonHandler
@@ -185,17 +186,17 @@ public sealed partial class MainForm : Form
     {
      if (owner.vpn.DpiActive || owner.previewMode)
      {
-      var checks = (DpiCheck[])await owner.WebCommand("dpiCheck", null);
+      var checks = (DpiCheck[])await owner.ExecuteWebAction("dpiCheck", null);
       MessageBox.Show(owner, string.Join(Environment.NewLine, checks.Select(c => (c.Success ? "✓ " : "× ") + c.Host + ": " + c.Detail)), "Проверка HTTPS · DPI");
       return;
      }
      using DpiSettingsForm form = new(owner.preferences);
      if (form.ShowDialog(owner) != DialogResult.OK)
       return;
-     await owner.SavePreferences(form.Result, false, false);
+     await owner.BoostSettingsSaveAsync(form.Result, false, false);
      return;
     }
-    await owner.ShowNativeServers();
+    await owner.ChooseServer();
    }
    catch (InvalidOperationException ex)
    {
@@ -252,6 +253,7 @@ public sealed partial class MainForm : Form
  item.SubItems[1].Text = row["ping"]==null ? "Нет ответа" : row["ping"] + " мс";
  }
 
+#if REPEAT
  public async void MeasureClick(object? sender, EventArgs e)
  {
  measure.Enabled=false;
@@ -274,6 +276,7 @@ public sealed partial class MainForm : Form
  measure.Enabled=!owner.UsingVpnReserve;
  }
  }
+#endif
 
  public void ReserveClick(object? sender, EventArgs e)
  {
@@ -290,6 +293,7 @@ public sealed partial class MainForm : Form
  }
  }
 
+#if REPEAT
  public async Task Apply(bool force)
  {
  int index=choices.SelectedIndex;
@@ -352,15 +356,18 @@ public sealed partial class MainForm : Form
  apply.Enabled=true;
  }
  }
+#endif
 
  public async void RefreshClick(object? sender, EventArgs e)
  {
  await load(true);
  }
 
+#if REPEAT
  public async void ApplyClick(object? sender, EventArgs e)
  {
  await Apply(false);
  }
+#endif
  }
 }

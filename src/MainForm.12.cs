@@ -40,10 +40,10 @@ namespace VelsaFen {
                     // The callback may fire off the UI thread, so updates are marshalled with
                     // BeginInvoke.
                     nativeServerMeasurement = value => BeginInvoke(new MethodInvoker(() => {
-                        // Every row gets the same text. A positive double is divided by 100 and
-                        // rounded, so 4260 becomes 43 баллов; -1.0 shows a dash, and any other
-                        // value shows недоступен.
-                        foreach (var it in table.Items.Cast<ListViewItem>().ToArray()) it.SubItems[1].Text = value is double h && h > 0 ? Math.Round(h / 100.0) + " баллов" : value.Equals(-1.0) ? "—" : "недоступен";
+                        // Each result carries the row key as id and the TCP time as ping; only
+                        // the row whose Name is that id changes, and a null ping shows недоступен.
+                        var result = Json.Read(Json.Write(value)); var it = table.IsDisposed ? null : table.Items[Convert.ToString(result["id"])];
+                        if (it != null) it.SubItems[1].Text = result["ping"] == null ? "недоступен" : result["ping"] + " мс";
                         table.Columns[1].TextAlign = HorizontalAlignment.Center;
                     }));
                     Button measure = new Button { Text = "Проверить TCP-пинг", Location = new Point(20, 348), Size = new Size(200, 40) };
@@ -55,7 +55,7 @@ namespace VelsaFen {
                     // Clears the measurement callback before connecting. On success it closes with
                     // OK, so the selection step after ShowDialog still runs. On failure it
                     // restores the button and writes the message only to debug output.
-                    reserve.Click += async (_, __) => { if (!await ConfirmOperation("Если VELSAFEN работает, его нужно полностью остановить. После установки резервного подключения запустится без пробного WireGuard-режима.")) return; reserve.Enabled = false; reserve.Text = "Подключаю резервный сервер…"; try { nativeServerMeasurement = null; await ConnectReserve(); dialog.DialogResult = DialogResult.OK; dialog.Close(); } catch (Exception ex) { reserve.Text = "Резервное подключение"; reserve.Enabled = vpn.CanUseReserve && !vpn.OnReserve; System.Diagnostics.Debug.WriteLine(ex.Message); } };
+                    reserve.Click += async (_, __) => { if (!await ConfirmOperation("Если VELSAFEN работает, его нужно полностью остановить. После установки резервного подключения запустится без пробного WireGuard-режима.")) return; reserve.Enabled = false; reserve.Text = "Подключаю резервный сервер…"; try { nativeServerMeasurement = null; UseVpnReserve(); dialog.DialogResult = DialogResult.OK; dialog.Close(); } catch (Exception ex) { reserve.Text = "Резервное подключение"; reserve.Enabled = vpn.CanUseReserve && !vpn.OnReserve; System.Diagnostics.Debug.WriteLine(ex.Message); } };
                     // Each load takes a new generation number, and a load finishing after a newer
                     // one has started leaves the controls alone.
                     int generation = 0;
@@ -94,7 +94,7 @@ namespace VelsaFen {
                     refresh.Click += async (_, __) => await load(true);
                     // Errors other than cancellation only change the hint, and the button is
                     // re-enabled unless disposed.
-                    measure.Click += async (_, __) => { measure.Enabled = false; try { await PingServers(); } catch (OperationCanceledException) { } catch { if (!dialog.IsDisposed) hint.Text = "Проверка не завершена. Повторите попытку."; } finally { if (!measure.IsDisposed) measure.Enabled = true; } };
+                    measure.Click += async (_, __) => { measure.Enabled = false; try { await KeepServerPingsFresh(); } catch (OperationCanceledException) { } catch { if (!dialog.IsDisposed) hint.Text = "Проверка не завершена. Повторите попытку."; } finally { if (!measure.IsDisposed) measure.Enabled = true; } };
                     // The first load waits until the dialog is shown, and only Refresh forces a
                     // refresh.
                     dialog.Shown += async (_, __) => await load(false);
@@ -111,6 +111,18 @@ namespace VelsaFen {
                     if (selected) await SelectServer(new { id = choices.SelectedIndex <= 0 ? "" : ServerChoice.Key(nodes[choices.SelectedIndex - 1]) });
                 }
             } catch (OperationCanceledException) { } catch (Exception ex) { WebNotice(ex is InvalidOperationException ? ex.Message : "Не удалось загрузить список серверов. Проверьте доступ и повторите попытку."); }
+        }
+        /// <summary>
+        /// The dialog hint: the chosen server, or automatic choice, and whether the reserve is in use.
+        /// </summary>
+        string ServerSummary() {
+            return "Сейчас: " + (string.IsNullOrEmpty(preferences.PreferredServerName) ? "Автоматически" : preferences.PreferredServerName) + (vpn.OnReserve ? " · резервное подключение" : "");
+        }
+        /// <summary>
+        /// Asks a yes/no question over the form; true only for Yes.
+        /// </summary>
+        Task<bool> ConfirmOperation(string question) {
+            return Task.FromResult(MessageBox.Show(this, question, "VELSAFEN", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes);
         }
         async Task<RouteDiagnosticResult> DiagnoseRoute(object? payload) {
             // DPI mode is refused before any state changes.
@@ -187,9 +199,9 @@ namespace VelsaFen {
             // kind.
             other.RemoveAll(v => v.Equals(target, StringComparison.OrdinalIgnoreCase));
             if (app) next.DirectGames.RemoveAll(v => v.Equals(target, StringComparison.OrdinalIgnoreCase));
-            // Preview mode assigns the preferences directly; otherwise SavePreferences is expected
+            // Preview mode assigns the preferences directly; otherwise BoostSettingsSaveAsync is expected
             // to update them.
-            if (previewMode) preferences = next; else await SavePreferences(next, false, false);
+            if (previewMode) preferences = next; else await BoostSettingsSaveAsync(next, false, false);
             // Comparing routing keys detects a save that did not take effect.
             if (preferences.RoutingKey() != next.RoutingKey()) throw new InvalidOperationException("Не удалось сохранить правило.");
             return preferences;

@@ -36,7 +36,16 @@ namespace VelsaFen {
      }
     } finally { homeGameScanning=false; }
    }
-   public async Task<AutoRouteChoice> SelectAutoRouteAsync(string game, BoostConfiguration config,
+   /// <summary>
+   /// Reads the running programs into the home-screen snapshot, then fills in their icons, reusing
+   /// the images already known by path.
+   /// </summary>
+   HomeApplicationSnapshot DetectHomeApplications(Preferences settings,Dictionary<string,string> images) {
+    HomeApplicationSnapshot snapshot=HomeApplicationSnapshot.Capture(RunningApplications.Read(),settings,homeGames);
+    LoadHomeApplicationIcons(snapshot,images);
+    return snapshot;
+   }
+   private async Task<AutoRouteChoice> SelectAutoRouteAsync(string game, BoostConfiguration config,
     string exit, CancellationToken token, bool multipath, Action<object> progress) {
     Action<object> noop=value=>{return;};
     // With a null progress, report discards values, but status still reaches AutoRouteProgress.

@@ -86,7 +86,7 @@ namespace VelsaFen
                 if (map.ContainsKey("entryPreference") && map.ContainsKey("exitPreference"))
                 {
                     var selection = new BoostRoutePreference((string)map["entryPreference"], (string)map["exitPreference"]);
-                    var chosen = await MeasureBoostRoutes(configuration, selection, multipath, false, progress, cycle.Token);
+                    var chosen = await CompareAutoRoutes(configuration, selection, multipath, false, progress, cycle.Token);
                     AutoRouteChoice chosenRoute = chosen[0];
                     if (chosenRoute == null)
                         throw new InvalidOperationException("Доступный маршрут BOOST не найден. Повторите замеры или выберите серверы вручную.");
@@ -197,6 +197,34 @@ namespace VelsaFen
                 next.Save();
             preferences = next;
             return next;
+        }
+
+        /// <summary>
+        /// Runs a script in the page on the UI thread. Without a web view nothing runs, and a
+        /// failed script is ignored.
+        /// </summary>
+        private void JS(string script)
+        {
+            if (IsDisposed || !IsHandleCreated)
+                return;
+            BeginInvoke(new Action(async () =>
+            {
+                try { if (web != null && web.CoreWebView2 != null) await web.CoreWebView2.ExecuteScriptAsync(script); }
+                catch { }
+            }));
+        }
+
+        /// <summary>
+        /// The preview's measurement: after 150 ms, count equal readings of 24 ms for an endpoint
+        /// outside automatic choice, 47 for DE and 65 otherwise, plus 8 through an entry node.
+        /// </summary>
+        private async Task<BoostPathSample> PreviewSample(BoostEndpoint endpoint, int count, CancellationToken token)
+        {
+            await Task.Delay(150, token);
+            double delay = !endpoint.AutomaticEligible ? 24 : endpoint.Country == "DE" ? 47 : 65;
+            if (!string.IsNullOrEmpty(endpoint.EntryId))
+                delay += 8d;
+            return BoostPathSample.From(endpoint.Id, Enumerable.Repeat(delay, count).ToList(), count);
         }
     }
 }

@@ -21,7 +21,7 @@ namespace VelsaFen
     {
         private async Task<object> DiscoverBoostRoute(object payload)
         {
-            MainForm.ma scope = new MainForm.ma();
+            string route;
             // Discovery needs a route that was already verified. It refuses while a game session
             // is reserved or while another launch or discovery cycle is running, so only one boost
             // operation owns the shared fields at a time.
@@ -34,7 +34,7 @@ namespace VelsaFen
             // a string-keyed dictionary. A missing "route" or "id" key throws
             // KeyNotFoundException.
             Dictionary<string, object> values = Json.Read(Json.Write(payload));
-            scope.route = Convert.ToString(values["route"]);
+            route = Convert.ToString(values["route"]);
             if (WebPreview)
             {
                 // In web preview nothing is probed and the caller only gets available = false.
@@ -56,10 +56,10 @@ namespace VelsaFen
                     BoostConfiguration configuration = await BotAccess.Shared.BoostProfile(false, cycle.Token);
                     // The verified route gets this id, route and fresh configuration before any
                     // endpoint is probed.
-                    verifiedBoostRoute.Apply(id, scope.route, configuration, preferences, false);
-                    // First throws when no endpoint satisfies scope.dwh, and discovery ends with
+                    verifiedBoostRoute.Apply(id, route, configuration, preferences, false);
+                    // First throws when no endpoint has the route's id, and discovery ends with
                     // that exception.
-                    BoostEndpoint endpoint = configuration.Endpoints.First(scope.dwh);
+                    BoostEndpoint endpoint = configuration.Endpoints.First(e => e.Id == route);
                     // Only the one chosen endpoint is opened. A reserve adapter is passed only
                     // when multipath is on; otherwise the argument is null.
                     using (AutoRouteProbes probes = await AutoRouteProbes.OpenSelection(configuration, new BoostEndpoint[] { endpoint }, cycle.Token, preferences.BoostMultipath ? preferences.BoostReserveAdapter : null))
@@ -371,7 +371,7 @@ namespace VelsaFen
             Preferences updated = preferences.Clone();
             updated.PreferredServer = id;
             updated.PreferredServerName = node == null ? "" : node.Name;
-            // Preview assigns the preferences directly; otherwise SavePreferences decides whether
+            // Preview assigns the preferences directly; otherwise BoostSettingsSaveAsync decides whether
             // the update is applied.
             if (previewMode)
             {
@@ -379,7 +379,7 @@ namespace VelsaFen
             }
             else
             {
-                await SavePreferences(updated, false, false);
+                await BoostSettingsSaveAsync(updated, false, false);
             }
 
             // Reading preferences again confirms the choice took effect. A null PreferredServer is

@@ -53,7 +53,7 @@ namespace VelsaFen
                             // null, which is still sent.
                             int? ms = previewMode ? 25 + Array.IndexOf(nodes, n) * 17 : default(int?);
                             if (!previewMode)
-                                try { ms = await Task.Run(() => DirectLatency.Measure(n.Server, n.Port, adapters), cycle.Token); }
+                                try { ms = await Task.Run(() => DirectLatency.Measure(n, adapters, cycle.Token), cycle.Token); }
                                 catch { cycle.Token.ThrowIfCancellationRequested(); }
                             // A cancelled cycle posts no late result.
                             cycle.Token.ThrowIfCancellationRequested();
@@ -78,7 +78,7 @@ namespace VelsaFen
         {
             if (!Visible || WindowState == FormWindowState.Minimized)
                 return;
-            await RefreshHomeGame();
+            await ScanHomeApplications();
             // The form may close during the await above.
             if (!IsDisposed)
                 WebSend("state", WebState());
@@ -100,7 +100,7 @@ namespace VelsaFen
                 // the name even when the command fails.
                 if (!webCommands.Add(action)) throw new InvalidOperationException("Действие уже выполняется.");
                 object result;
-                try { result=await WebCommand(action, m.ContainsKey("payload")?m["payload"]:null); }
+                try { result=await ExecuteWebAction(action, m.ContainsKey("payload")?m["payload"]:null); }
                 finally { webCommands.Remove(action); }
                 WebSend("reply", new { id=id, result=result });
             }

@@ -99,7 +99,7 @@ namespace VelsaFen
                     e.Cancel = true;
                     e.Handled = true;
                 };
-                core.ProcessFailed += OnWebProcessFailed;
+                core.ProcessFailed += WebProcessFailed;
                 // Requests to this origin never reach the network. The handler below answers them
                 // from the bundled resources.
                 core.AddWebResourceRequestedFilter("https://app.velsafen.local/*", CoreWebView2WebResourceContext.All);
@@ -123,7 +123,7 @@ namespace VelsaFen
                         "X-Content-Type-Options: nosniff\r\n" +
                         "Content-Security-Policy: default-src 'self'; img-src 'self' data:; object-src 'none'; base-uri 'none'\r\n");
                 };
-                core.WebMessageReceived += OnWebMessage;
+                core.WebMessageReceived += (s, e) => WebCommandReceived(e);
 
                 TaskCompletionSource<bool> ready = new TaskCompletionSource<bool>();
                 core.NavigationCompleted += delegate(object s, CoreWebView2NavigationCompletedEventArgs e) {
@@ -158,7 +158,8 @@ namespace VelsaFen
                 webReady = true;
                 using (MemoryStream icon = new MemoryStream(WebBootstrap.Bytes("app.ico"))) Icon = new Icon(icon);
                 webTimer = new System.Windows.Forms.Timer { Interval = 1000 };
-                webTimer.Tick += delegate { WebSend("state", WebState()); };
+                // Each tick rescans the home applications and pushes the state while the window shows.
+                webTimer.Tick += delegate { PushWebState(); };
                 webTimer.Start();
                 // Sends the state once at once, so the page does not wait for the first tick.
                 WebSend("state", WebState());

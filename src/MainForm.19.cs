@@ -30,17 +30,17 @@ namespace VelsaFen {
         private async Task<object> ExecuteWebAction(string action, object payload)
         {
             if (action == "boostQuality")
-                return await QualitySettings();
+                return await BoostProtectionSettings();
             if (action == "saveBoostQuality")
-                return await SaveQualitySettings(payload);
+                return await SaveBoostProtection(payload);
             if (action == "boostReadiness")
-                return await RouteReadiness(payload);
+                return await DiscoverBoostRoute(payload);
             // Both actions share one handler, and the flag is true only for refreshSteamGames. A
             // plain steamGames call passes false.
             if (action == "steamGames" || action == "refreshSteamGames")
                 return await SteamGames(action == "refreshSteamGames");
             if (action == "launchBoostGame")
-                return await LaunchBoostGame(payload);
+                return await EnterBoostLaunch(payload);
             if (action == "chooseBoostLaunchRegion")
                 return ChooseBoostLaunchRegion(payload);
             if (action == "saveBoostRoutePreference")
@@ -48,9 +48,9 @@ namespace VelsaFen {
             if (action == "stopBoostGame")
                 return await StopBoostGame(payload);
             if (action == "steamFavorite")
-                return await SteamFavorite(payload);
+                return await SetSteamGameFavorite(payload);
             if (action == "steamCovers")
-                return await SteamCovers(payload);
+                return await SteamCoversAsync(payload);
             if (action == "cancelBoostLaunch")
                 return CancelBoostLaunch(payload);
             // Only the listed actions are refused while boostLaunchCycle is non-null or
@@ -65,13 +65,13 @@ namespace VelsaFen {
             // One handler serves all five actions and receives the action name to tell them apart.
             // refreshBoost can only get here when no launch or stop is in progress.
             if (new string[] { "boost", "refreshBoost", "checkBoost", "probeBoostRoute", "saveBoostRoute" }.Contains(action))
-                return await BoostCommand(action, payload);
+                return await BoostRequest(action, payload);
             if (action == "discoverBoostRoute")
-                return await DiscoverBoostRoute(payload);
+                return await HandleWeb(payload);
             if (action == "cancelBoostDiscovery")
                 return CancelBoostDiscovery(payload);
             if (action == "applyBoostDiscovery")
-                return await ApplyBoostDiscovery(payload);
+                return await ApplyVerifiedBoostRoute(payload);
             switch (action)
             {
                 case "news":
@@ -151,7 +151,7 @@ namespace VelsaFen {
                 case "selectServer":
                     return await SelectServer(payload);
                 case "pingServers":
-                    await PingServers();
+                    await KeepServerPingsFresh();
                     return true;
                 case "checkVpnReserve":
                     return await CheckVpnReserve();
@@ -168,12 +168,12 @@ namespace VelsaFen {
                         reserveCheck.Cancel();
                     return true;
                 case "targetDiagnose":
-                    return await DiagnoseTarget(payload);
+                    return await DiagnoseRoute(payload);
                 case "cancelTargetDiagnostics":
                     CancelTargetDiagnostics();
                     return true;
                 case "applyDiagnosticRoute":
-                    return await ApplyDiagnosticRoute(payload);
+                    return await SaveRouteDiagnostic(payload);
                 case "exportTargetDiagnostics":
                     return ExportTargetDiagnostics();
                 case "developer":
@@ -249,7 +249,7 @@ namespace VelsaFen {
                 case "preferences":
                     return preferences;
                 case "toggle":
-                    ToggleFromWeb();
+                    BeginToggle();
                     return WebState();
                 case "save":
                     // The whole payload is parsed as a new Preferences object rather than merged
@@ -266,9 +266,9 @@ namespace VelsaFen {
                     }
                     else
                     {
-                        await SavePreferences(next, true, false);
+                        await BoostSettingsSaveAsync(next, true, false);
                         // The serialized forms are compared so that a save which did not adopt the
-                        // new values is reported as an error, even though SavePreferences returned
+                        // new values is reported as an error, even though BoostSettingsSaveAsync returned
                         // normally.
                         if (preferences.Serialize() != next.Serialize())
                             throw new InvalidOperationException("Настройки не сохранены.");
@@ -320,7 +320,7 @@ namespace VelsaFen {
                         Clipboard.SetText(diagnosticText);
                     return true;
                 case "diagnose":
-                    await WebDiagnose();
+                    await RunDiagnosticsAsync();
                     return true;
                 case "cancelDiagnostics":
                     if (diagnosticCycle != null)
@@ -329,10 +329,10 @@ namespace VelsaFen {
                 case "supportDiagnose":
                     // supportDiagnose and retryDiagnosticReport share one routine and differ only
                     // in the flag.
-                    await WebSupportDiagnose(false);
+                    await RunSupportDiagnosticsAsync(false);
                     return true;
                 case "retryDiagnosticReport":
-                    await WebSupportDiagnose(true);
+                    await RunSupportDiagnosticsAsync(true);
                     return true;
                 case "accountRefresh":
                     // When the refresh returns false, access-dependent work is stopped and the
@@ -356,7 +356,7 @@ namespace VelsaFen {
                     }
                     // Access-dependent work is stopped before a new login is awaited.
                     await StopForAccessChange();
-                    return await WebLogin();
+                    return await WaitLogin();
                 case "loginRenew":
                     if (previewMode)
                     {
@@ -373,7 +373,7 @@ namespace VelsaFen {
                         RunWebLogin();
                         return true;
                     }
-                    return await WebLogin();
+                    return await WaitLogin();
                 case "loginCancel":
                     if (loginCycle != null)
                         loginCycle.Cancel();
@@ -410,7 +410,7 @@ namespace VelsaFen {
                 case "checkUpdate":
                     // Preview shows a notice instead of checking for an update.
                     if (!previewMode)
-                        await UpdateClicked();
+                        await UpdateLoopAsync();
                     else
                         WebNotice("Это предварительный просмотр интерфейса.");
                     return true;
@@ -420,7 +420,7 @@ namespace VelsaFen {
                     return await DownloadInstaller();
                 case "installUpdate":
                     if (!previewMode)
-                        await InstallWebUpdate();
+                        await DownloadUpdateFromButton();
                     return true;
                 default:
                     // Any action not matched above ends here.

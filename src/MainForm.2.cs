@@ -230,10 +230,9 @@ lastMonitorError = DateTime.MinValue;
             // The tray icon starts with the muted status icon and the disconnected tooltip, and it
             // is only shown outside preview.
             tray = new NotifyIcon { Icon = statusIcon, Text = "VELSAFEN · отключено", Visible = !previewMode, ContextMenuStrip = menu };
-            // The autoStart toggle, when set, runs first. After it, startup or resume runs
-            // EnsureRunningAfterStartup and otherwise RunStartupAutomation runs outside preview.
-            // The two never both run, and preview without either flag runs neither.
-            tray.DoubleClick += (_, __) => ShowWindow(); Shown += async (_, __) => { if (autoStart) await ToggleVpn(); if (startup || resume) await EnsureRunningAfterStartup(); else if (!previewMode) RunStartupAutomation(!updatedOff); };
+            // Once the window is shown, a one-shot timer runs StartupTimer_Tick with the start
+            // flags; the tick stops the timer, so the startup routine runs once.
+            tray.DoubleClick += (_, __) => ShowWindow(); Shown += (_, __) => { startupTimer = new Timer { Interval = 1 }; startupTimer.Tick += (s, e) => StartupTimer_Tick(startup, resume, updatedOff); startupTimer.Start(); };
             if (!previewMode) PrepareStartupSplash();
             // SystemEvents.PowerModeChanged is static, so the subscription keeps this form
             // referenced until the handler is removed.

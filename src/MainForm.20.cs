@@ -66,7 +66,7 @@ public sealed partial class MainForm:Form{
   // Only one diagnostic run may be active; this throws before the try, so no diagnosticDone event
   // is sent.
   if(diagnosticCycle!=null)throw new InvalidOperationException("Диагностика уже выполняется.");
-  diagnosticCycle=System.Threading.CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);diagnosticText="";bool canRetry=false;WebSend("diagnosticStart",new{support=true});Action<string> report=akk;
+  diagnosticCycle=System.Threading.CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);diagnosticText="";bool canRetry=false;WebSend("diagnosticStart",new{support=true});Action<string> report=RecordDiagnostic;
   try{
    if(WebPreview){report("✓ DNS отвечает.\n✓ Порты серверов доступны.\n✓ VPN-туннель отвечает.\nДемонстрация: отчёт не отправлялся.");return;}
    if(retry){
@@ -105,7 +105,7 @@ public sealed partial class MainForm:Form{
    if(WebPreview){diagnosticText="✓ Интернет отвечает.\n✓ VPN отвечает: 42 мс.\nДемонстрационные результаты.";WebSend("diagnosticLine",new{text=diagnosticText});return;}
    // A clone is used so settings changed during the run do not affect it.
    Preferences p=preferences.Clone();
-   await Diagnostics.Run(p,akl,diagnosticCycle.Token);
+   await Diagnostics.Run(p,AddDiagnostic,diagnosticCycle.Token);
   }catch(OperationCanceledException){WebSend("diagnosticLine",new{text="Проверка остановлена."});}
   catch(Exception ex){WebSend("diagnosticLine",new{text=(ex is InvalidOperationException ? ex.Message : "Не удалось завершить проверку.")});}
   finally{diagnosticCycle.Dispose();diagnosticCycle=null;WebSend("diagnosticDone",new{});}

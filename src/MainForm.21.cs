@@ -70,7 +70,7 @@ namespace VelsaFen
             WebSend("state", WebState());
             try
             {
-                await ClearBoostPolicy();
+                await ApplyBoostSuggestion();
                 boostGameSession.Clear();
                 return new { stopped = true, preferences };
             }

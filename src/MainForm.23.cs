@@ -88,15 +88,17 @@ namespace VelsaFen {
             activeAutoRoute = null;
             bool dual = false;
             Action<object> report = message => WebSend("gameProgress", message);
-            bool prepared = false;
+            // The launch steps; launch.prepared tells the failure path whether the route was saved.
+            var launch = new LaunchRequest { id = id, request = request, cycle = cycle, report = report, owner = this };
+            var preparation = new LaunchPreparation { launch = launch };
             object launched = null;
             try
             {
                 LaunchStage(report, "preparing", "Проверяем доступ…");
-                if (!WebPreview && !await BotAccess.Shared.EnsureAccess(true, cycle.Token).ConfigureAwait(false))
+                if (!WebPreview && !await BotAccess.Shared.EnsureAccess(true, cycle.Token).ConfigureAwait(true))
                     throw new InvalidOperationException("Войдите в VELSAFEN, чтобы запустить игру с Boost.");
                 BoostConfiguration boost = WebPreview ? previewBoost
-                    : await BotAccess.Shared.BoostProfile(false, cycle.Token).ConfigureAwait(false);
+                    : await BotAccess.Shared.BoostProfile(false, cycle.Token).ConfigureAwait(true);
                 BoostConfiguration boostProfile = boost;
                 // Endpoint may be null here when no manual route was sent; the automatic paths
                 // replace it with the selected endpoint before it is dereferenced.
@@ -108,13 +110,14 @@ namespace VelsaFen {
                 SteamGame selectedGame = null;
                 if (!WebPreview)
                 {
-                    selectedGame = (await Task.Run(() => SteamLibrary.Read(true)).ConfigureAwait(false))
+                    selectedGame = (await Task.Run(() => SteamLibrary.Read(true)).ConfigureAwait(true))
                         .FirstOrDefault(game => game.Id == id);
                     if (selectedGame == null)
                         throw new InvalidOperationException("Игра больше не установлена. Обновите библиотеку Steam.");
                     // A game that is already running is rejected because the route has to be in
                     // place before the game starts.
-                    if (await Task.Run(() => SteamLibrary.IsRunning(id)).ConfigureAwait(false))
+                    preparation.game = selectedGame;
+                    if (await Task.Run(() => preparation.IsGameRunning()).ConfigureAwait(true))
                         throw new InvalidOperationException("Игра уже запущена. Закройте её и нажмите «BOOST».");
                     boostGameSession.Clear();
                     boostGameSession.Begin(id, selectedGame.Title);
@@ -132,19 +135,19 @@ namespace VelsaFen {
                     // selection, constrained to that exit.
                     if (pair.Entry == "@auto" && pair.Exit.Length > 0)
                     {
-                        selection = await ChooseGameRoute(id, boostProfile, pair.Exit, cycle.Token, dual, report)
-                            .ConfigureAwait(false);
+                        selection = await SelectAutoRouteAsync(id, boostProfile, pair.Exit, cycle.Token, dual, report)
+                            .ConfigureAwait(true);
                     }
                     else if (pair.IsAutomatic)
                     {
-                        AutoRouteChoice[] options = await MeasureBoostRoutes(boostProfile, pair, dual,
-                            pair.CompareRegions, report, cycle.Token).ConfigureAwait(false);
+                        AutoRouteChoice[] options = await CompareAutoRoutes(boostProfile, pair, dual,
+                            pair.CompareRegions, report, cycle.Token).ConfigureAwait(true);
                         // Each element of options may be null for a route that could not be
                         // measured; the launch fails only when every one is null.
                         if (options.All(option => option == null))
                             throw new InvalidOperationException("Доступный маршрут BOOST не найден. Повторите замеры или выберите серверы вручную.");
                         selection = pair.CompareRegions
-                            ? await WaitForBoostRegion(options, report, cycle).ConfigureAwait(false) : options[0];
+                            ? await ChooseRegion(options, report, cycle).ConfigureAwait(true) : options[0];
                         cycle.Token.ThrowIfCancellationRequested();
                         // After the user picks a region the deadline is reset to 90 seconds from
                         // now, since the wait for the choice may have used most of the original
@@ -153,15 +156,15 @@ namespace VelsaFen {
                         // Checked again because the user may have started the game while the
                         // region choice was pending.
                         if (selectedGame != null && pair.CompareRegions &&
-                            await Task.Run(() => SteamLibrary.IsRunning(id)).ConfigureAwait(false))
+                            await Task.Run(() => preparation.IsGameStillRunning()).ConfigureAwait(true))
                             throw new InvalidOperationException("Игра уже запущена. Закройте её и нажмите «BOOST».");
                     }
                     else
                     {
                         if (!pair.Matches(endpoint))
                             throw new InvalidOperationException("Выбранный маршрут недоступен. Обновите серверы.");
-                        selection = await CheckManualLaunchRoute(endpoint, boostProfile, report, cycle.Token)
-                            .ConfigureAwait(false);
+                        selection = await ConfirmSuggestion(endpoint, boostProfile, report, cycle.Token)
+                            .ConfigureAwait(true);
                     }
                     if (automatic) activeAutoRoute = selection;
                     // The chosen endpoint replaces the manual route, so the progress report and
@@ -170,13 +173,13 @@ namespace VelsaFen {
                 }
                 else if (automatic)
                 {
-                    selection = await ChooseGameRoute(id, boostProfile, automaticExitPreference, cycle.Token,
-                        dual, report).ConfigureAwait(false);
+                    selection = await SelectAutoRouteAsync(id, boostProfile, automaticExitPreference, cycle.Token,
+                        dual, report).ConfigureAwait(true);
                     activeAutoRoute = selection; endpoint = selection.Endpoint; manualRoute = endpoint.Id;
                 }
                 else
-                    selection = await CheckManualLaunchRoute(endpoint, boostProfile, report, cycle.Token)
-                        .ConfigureAwait(false);
+                    selection = await ConfirmSuggestion(endpoint, boostProfile, report, cycle.Token)
+                        .ConfigureAwait(true);
                 // Wraps the selection so the same public view goes into the progress message and
                 // the final result.
                 var discovery = new BoostDiscoveryResult { Choice = selection };
@@ -190,12 +193,12 @@ namespace VelsaFen {
                 next.BoostRoute = manualRoute ?? ""; next.BoostRouteName = endpoint.Name; next.BoostSteamGames.Add(id);
                 next.BoostAutoSelect = automatic; next.BoostAutoExit = automatic ? automaticExitPreference ?? "" : "";
                 if (pair != null) pair.SaveTo(next);
-                // The new preferences reach StartBoostGame only through this delegate;
-                // PrepareBoostGame and CancelBoostPolicy are passed in for BoostGameLaunch.Run to
-                // call.
-                await BoostGameLaunch.Run(token => StartBoostGame(id, dual, next, selection, discovery, report, token),
-                    inject => PrepareBoostGame(selection, discovery, inject, false), CancelBoostPolicy,
-                    cycle.Token).ConfigureAwait(false);
+                // The new preferences reach PrepareRoute through the preparation; FixRegion and
+                // Launch are passed in for BoostGameLaunch.Run to call.
+                preparation.dual = dual; preparation.next = next;
+                await BoostGameLaunch.Run(preparation.PrepareRoute,
+                    launch.FixRegion, launch.Launch,
+                    cycle.Token).ConfigureAwait(true);
                 boostGameSession.Started(vpn.HasBoostWorker);
                 if (!WebPreview) vpn.BeginGameReport(boostGameSession.Title);
                 StartBoostLearning();
@@ -220,12 +223,12 @@ namespace VelsaFen {
             }
             catch (Exception failure)
             {
-                if (prepared)
+                if (launch.prepared)
                 {
                     bool cleared = false;
                     try
                     {
-                        await ClearBoostPolicy().ConfigureAwait(false);
+                        await ApplyBoostSuggestion().ConfigureAwait(true);
                         cleared = true;
                     }
                     catch {}

@@ -28,6 +28,7 @@ using System.Web;
 
 namespace VelsaFen {
     public sealed partial class MainForm : Form {
+#if REPEAT
         /// <summary>
         /// Polls at most four times, 1.2 s apart, so it gives up after about 4.8 s. It waits for
         /// the web view to be ready and idle, then offers any pending crash reports once. It
@@ -52,6 +53,7 @@ namespace VelsaFen {
                 return;
             }
         }
+#endif
         /// <summary>
         /// The title shows the first matching state in the order Allowed, Checking, Offline,
         /// HasExpired, LoginRequired, then the fallback. An account that is allowed but currently
@@ -101,12 +103,18 @@ namespace VelsaFen {
             if (next == "settings" && settingsPage == null) {
                 settingsPage = new SettingsForm(preferences);
                 settingsPage.SupportRequested += ShowNativeDiagnostics;
+#if REPEAT
                 // After a successful refresh, the balloon says whether access was granted, whether
                 // only the games scope is active, or that nothing changed. A failure gets a
                 // warning balloon that distinguishes an offline service from a failed
                 // confirmation.
                 settingsPage.RefreshSubscriptionRequested += async () => { if (await BotAccess.Shared.RefreshDetailsSafe()) tray.ShowBalloonTip(5000, "Подписка обновлена", BotAccess.Shared.Allowed ? "Серверы получены с сайта VELSAFEN." : BotAccess.Shared.SubscriptionScope == "games" ? "Для обычных серверов нужен активный доступ: Смарт или Сервер." : "Состояние доступа не изменилось.", ToolTipIcon.Info); else tray.ShowBalloonTip(5000, "Обновите подписку", BotAccess.Shared.Offline ? "Сайт подписки сейчас недоступен. Локальные настройки не затронуты." : "Не удалось подтвердить доступ. Локальные настройки не затронуты.", ToolTipIcon.Warning); };
+#else
+                // The refresh reloads the subscription list and reports the result as a notice.
+                settingsPage.RefreshSubscriptionRequested += RefreshSubscriptionFromWeb;
+#endif
                 EmbedPage(settingsPage);
+#if REPEAT
                 // SavePreferences runs with applyStartup true before the page is hidden.
                 // ToggleConnection(false) then stops an active connection or starts a new attempt,
                 // depending on the current state. If anything throws, the error is logged and
@@ -115,6 +123,10 @@ namespace VelsaFen {
                     try { await SavePreferences(settingsPage.SelectedPreferences(), true); settingsPage.Hide(); currentPage = null; SelectSection("connection"); await ToggleConnection(false); }
                     catch (Exception ex) { AppLog.Write("Настройки", "Не удалось применить настройки: " + ex.Message, AppLog.Level.Error); tray.ShowBalloonTip(5000, "Настройки не применены", ex.Message, ToolTipIcon.Error); }
                 };
+#else
+                // The accepted page is saved through SaveSettings, which reports the outcome on the page.
+                settingsPage.PageAccepted += (sender, e) => SaveSettings();
+#endif
                 // The field is cleared before Close and Dispose. The recursive
                 // SelectSection("settings") call then builds a fresh page from the saved
                 // preferences, which throws away unsaved edits.
@@ -276,6 +288,7 @@ namespace VelsaFen {
             // of them, including list order, is refused while a game session is reserved.
             if (boostGameSession.Reserved && next.HasBoostGames && Json.Write(new object[] { next.BoostRoute, next.BoostMultipath, next.BoostAutoSelect, next.BoostAutoExit, next.BoostProtection, next.BoostReserveAdapter, next.BoostReserveMiB, next.BoostApplications, next.BoostSteamGames }) != Json.Write(new object[] { preferences.BoostRoute, preferences.BoostMultipath, preferences.BoostAutoSelect, preferences.BoostAutoExit, preferences.BoostProtection, preferences.BoostReserveAdapter, preferences.BoostReserveMiB, preferences.BoostApplications, preferences.BoostSteamGames })) throw new InvalidOperationException("Сначала отключите BOOST у активной игры.");
         }
+#if REPEAT
         /// <summary>
         /// Keeps the previous preferences in old so failures can roll back. Nothing is changed
         /// before ValidateBoostEdit has passed.
@@ -326,6 +339,7 @@ namespace VelsaFen {
                 } else if (await Commit(next)) { UpdateMenuLabels(); RefreshAccessCard(); RefreshServices(); vpn.SelectedPresetKey = ProtectionPresets.KeyFor(next, null); if (newBackup != null && WindowsPrivileges.IsAdministrator) newBackup(false); } else { RefreshAccessCard(); RefreshServices(); }
             } finally { boostSnapshot?.Dispose(); }
         }
+#endif
 
         /// <summary>
         /// Copies the system's animation setting onto the visual. It runs when the window is shown
@@ -413,12 +427,16 @@ namespace VelsaFen {
         }
 
         /// <summary>
+        /// Redraws the current phase with the detail and delay already shown.
+        /// </summary>
+        public void UpdateState() { UpdateState(phase, description.Text, lastDelay); }
+        /// <summary>
         /// The single place where a connection phase ("off", "busy", "connected", "degraded",
         /// "error") is shown in labels, the visual, the tray and the web view. Off the UI thread it
         /// posts itself with BeginInvoke and returns at once, so callers continue before the UI
         /// changes.
         /// </summary>
-        public void UpdateState(string current, string detail, int? ms) {
+        public void UpdateState(string current, string detail = "", int? ms = null) {
             if (IsDisposed || Disposing) return; if (InvokeRequired) { BeginInvoke(new Action(() => UpdateState(current, detail, ms))); return; }
             // Only a change of phase or detail is logged, which keeps repeated identical updates
             // out of the log.
@@ -561,7 +579,8 @@ namespace VelsaFen {
         /// <summary>
         /// Entry point for user clicks and commands; the interactive flag is passed as true.
         /// </summary>
-        private Task Toggle() { return ToggleConnection(true); }
+        private Task Toggle() { return ConnectionButtonAsync(true); }
+#if REPEAT
         /// <summary>
         /// Has three paths. If an attempt is preparing, it is cancelled. If the connection is
         /// active, everything is stopped. Otherwise a new attempt is started. Only the start path
@@ -892,11 +911,13 @@ namespace VelsaFen {
             catch (Exception ex) { AppLog.Write("Подключение", ex.Message); UpdateState("error", ex.Message, null); }
             finally { if (ReferenceEquals(connectionPreparation, attempt)) connectionPreparation = null; localCancellation.Dispose(); UpdateTrayMenu(); if (updateRequestedAfterStop) { updateRequestedAfterStop = false; _ = UpdateClicked(); } else if (pendingRestoreRequest && restorePreferences != null) try { pendingRestoreRequest = false; await SavePreferences(restorePreferences); } catch (Exception restoreEx) { AppLog.Write("Настройки", "Отложенный запрос восстановления не выполнен: " + restoreEx.Message); } }
         }
+#endif
         /// <summary>
         /// Restoring to Normal first lets ShowConnectionMetrics apply the layout that was deferred
         /// while minimized. Reports and the update offer follow.
         /// </summary>
-        private void ShowWindow() { base.Show(); WindowState = FormWindowState.Normal; ShowConnectionMetrics(metricsRequested); Activate(); ApplyMotionPreference(); UpdateTimers(); AskReports(); OfferStartupUpdate(); }
+        internal void ShowWindow() { base.Show(); WindowState = FormWindowState.Normal; ShowConnectionMetrics(metricsRequested); Activate(); ApplyMotionPreference(); UpdateTimers(); AskErrorReports(); OfferStartupUpdate(); }
+#if REPEAT
         private async Task ControlLoop() {
             // Ends when the channel is completed, or with OperationCanceledException when the
             // lifetime token is cancelled.
@@ -974,6 +995,7 @@ namespace VelsaFen {
             UpdateState("busy", Locale.Text("Updating…"), null);
             await ExitApp(true);
         }
+#endif
         private void CancelDeferredExit() {
             // Bumping the revision makes any CheckDeferredExit still in flight return without
             // acting, and the scan counter starts over.
@@ -983,6 +1005,7 @@ namespace VelsaFen {
             if (cancelExitItem != null) cancelExitItem.Visible = false;
             if (tray != null && !IsDisposed) tray.Text = "VELSAFEN · " + (vpn.Active ? "подключено" : "отключено");
         }
+#if REPEAT
         /// <summary>
         /// Exits only when no game process and no internal BOOST route remain. Any uncertainty
         /// postpones the decision to a later call instead of exiting.
@@ -1055,6 +1078,7 @@ namespace VelsaFen {
             // The helper hold is released even when draining throws.
             try { await DrainForExitAsync(); } finally { helperAcquire?.Dispose(); }
         }
+#endif
         internal void PreparePreview(string current, string detail, int? ms, double elapsed) {
             // The flag is set before UpdateState, so the preview skips logging, balloons and tray
             // changes.
@@ -1073,7 +1097,7 @@ namespace VelsaFen {
             if (disposing) {
                 if (nativeDiagnostic != null) nativeDiagnostic.Dispose();
                 DisposeWeb();
-                foreach (SettingsDialog page in new[] { settingsPage, accountPage, logsPage }) if (page != null && !page.IsDisposed) { page.Close(); page.Dispose(); }
+                foreach (SettingsDialog page in new SettingsDialog[] { settingsPage, accountPage, logsPage }) if (page != null && !page.IsDisposed) { page.Close(); page.Dispose(); }
                 if (overlay != null) overlay.Dispose();
                 if (!previewMode) Microsoft.Win32.SystemEvents.PowerModeChanged -= PowerChanged;
                 lifetime.Cancel();
@@ -1100,11 +1124,13 @@ namespace VelsaFen {
                 // GetHicon creates a native handle the caller must free. The icon is cloned and
                 // the handle destroyed, and the caller (UpdateState) disposes the clone.
                 Icon clone = (Icon)Icon.FromHandle(handle).Clone();
-                DestroyIcon(handle);
+                // user32 exists only on Windows; elsewhere the handle is left to the runtime.
+                if (Environment.OSVersion.Platform == PlatformID.Win32NT) DestroyIcon(handle);
                 return clone;
             }
         }
         internal bool NativeReady { get { return nativeReady; } }
+#if REPEAT
         /// <summary>
         /// Returns true at once once the native UI is ready. Otherwise it detects browsers, starts
         /// the web view, delivers deferred notices and shows the window.
@@ -1144,5 +1170,6 @@ namespace VelsaFen {
                 if (BuildInfo.IsPreview) throw; return false;
             }
         }
+#endif
     }
 }

@@ -31,6 +31,7 @@ namespace VelsaFen
         }
         static string AppPath(KeyValuePair<string, string> app) { return app.Key; }
         static string AppImage(KeyValuePair<string, string> app) { return app.Value; }
+#if REPEAT
         /// <summary>
         /// Cancels any navigation whose target is not exactly WebOrigin or the bundled index page;
         /// because the comparison is exact, a query string or fragment on either address is
@@ -47,12 +48,14 @@ namespace VelsaFen
         { e.State = Microsoft.Web.WebView2.Core.CoreWebView2PermissionState.Deny; }
         static void Download(object sender, Microsoft.Web.WebView2.Core.CoreWebView2DownloadStartingEventArgs e)
         { e.Cancel = true; }
+#endif
         /// <summary>
         /// Posts recovery to the UI thread, and skips it once the form is disposed or has no
         /// handle, because BeginInvoke needs a live handle.
         /// </summary>
         void WebProcessFailed(object s, Microsoft.Web.WebView2.Core.CoreWebView2ProcessFailedEventArgs e)
         { if (!IsDisposed && IsHandleCreated) BeginInvoke(new Action(WebRecovery)); }
+#if REPEAT
         /// <summary>
         /// Nothing awaits this async void handler, so every exception, including one from a
         /// malformed page message, is caught and logged here instead of escaping.
@@ -69,6 +72,7 @@ namespace VelsaFen
                 AppLog.Write("Интерфейс", ex.Message);
             }
         }
+#endif
         /// <summary>
         /// Appends to the in-memory diagnostic text and pushes the line to the page; unlike
         /// RecordDiagnostic, it does not write the application log.
@@ -89,13 +93,13 @@ namespace VelsaFen
                 if (form.ShowDialog(this) == DialogResult.OK)
                 {
                     // In preview mode the dialog result only replaces the in-memory preferences;
-                    // otherwise it is persisted through SavePreferences.
+                    // otherwise it is persisted through BoostSettingsSaveAsync.
                     if (previewMode)
                     {
                         preferences = form.Result;
                         return;
                     }
-                    await SavePreferences(form.Result, false, false);
+                    await BoostSettingsSaveAsync(form.Result, false, false);
                 }
             }
         }
@@ -218,7 +222,7 @@ namespace VelsaFen
             // one awaits, and the finally clears it even if the check throws.
             probingUpdateIdle = true;
             bool gameBusy;
-            try { gameBusy = await GameBlocksUpdate(); }
+            try { gameBusy = await ExitOnlyWork(); }
             finally { probingUpdateIdle = false; }
             // A running game postpones the offer by 12 seconds instead of dropping it;
             // startupUpdatePending stays set, so a later call retries.
@@ -243,7 +247,7 @@ namespace VelsaFen
             }
             if (MessageBox.Show(this, "Установлена версия 2.5.13. Доступна " + availableRelease.Version + ".\n\n" + availableRelease.Notes + "\n\nОбновить и перезапустить VELSAFEN?", "Обновление VELSAFEN", MessageBoxButtons.YesNo, MessageBoxIcon.Asterisk) != DialogResult.Yes)
                 return;
-            await InstallWebUpdate();
+            await DownloadUpdateFromButton();
         }
 
         /// <summary>

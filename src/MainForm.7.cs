@@ -66,9 +66,9 @@ namespace VelsaFen {
             reportsTask = ErrorReports.Run(lifetime.Token);
             // Skipped on a startup launch, where the window is hidden below.
             if (!startup)
-                AskReports();
+                AskErrorReports();
             AppLog.Write("Программа", "Запуск версии 2.5.13.");
-            updateTask = WatchUpdates();
+            updateTask = RefreshUpdates();
             // The lambdas read preferences and status at each call, so the overlay sees current
             // values. Applied falls back to preferences when nothing is applied.
             overlay = new GameOverlay(() => preferences, () => new OverlayStatus { Phase = phase, Delay = lastTcpDelay, Duration = uptime.Elapsed, Applied = vpn.AppliedPreferences ?? preferences, BoostActive = vpn.BoostActive });
@@ -97,12 +97,12 @@ namespace VelsaFen {
             startupAccessSettled = true;
             OfferStartupUpdate();
             RefreshAccessCard();
-            controlTask = ControlLoop();
+            controlTask = RecoveryLoopAsync();
             // An explicit user intent blocks this. Otherwise resume always connects, and
             // AutoConnect connects unless updatedOff. For example, with resume false, AutoConnect
             // true and updatedOff true, nothing connects.
             if (!userConnectionIntent && (resume || (preferences.AutoConnect && !updatedOff)))
-                await ToggleConnection(false);
+                await ConnectionButtonAsync(false);
         }
 
         private void LayoutSidebar(ActionButton newsLink, SurfacePanel accessCard, UiIcon updateIcon, System.Windows.Forms.Label version) {
@@ -144,6 +144,17 @@ namespace VelsaFen {
             }
         }
 
+        /// <summary>
+        /// Creates the boost-game timer once; each tick watches the game session and learns routes.
+        /// </summary>
+        private void StartBoostLearning() {
+            if (boostLearningTimer != null)
+                return;
+            boostLearningTimer = new System.Windows.Forms.Timer { Interval = 5000 };
+            boostLearningTimer.Tick += BoostGameTimer_Tick;
+            boostLearningTimer.Start();
+        }
+
         private async void BoostGameTimer_Tick(object sender, EventArgs e) {
             await MonitorBoostGame();
         }
@@ -156,13 +167,13 @@ namespace VelsaFen {
                 AdoptActiveBoost();
                 if (boostGameSession.Tracking) {
                     // Generation and id are captured before the background read, so
-                    // ObserveBoostExit gets the values that read was based on.
+                    // StopBoostAfterGameExit gets the values that read was based on.
                     long generation = boostGameSession.Generation;
                     string id = boostGameSession.Id;
                     string[] paths = (vpn.AppliedPreferences ?? preferences).BoostApplications.ToArray();
                     // The activity read runs on the thread pool to keep the UI thread free.
                     BoostGameActivity activity = await Task.Run(() => BoostGameSession.ReadActivity(id, paths));
-                    await ObserveBoostExit(generation, activity, DateTime.UtcNow);
+                    await StopBoostAfterGameExit(generation, activity, DateTime.UtcNow);
                 }
                 if (vpn.BoostActive && DateTime.UtcNow >= nextBoostLearning) {
                     // The next slot is set before awaiting, so learning runs at most every 10

@@ -18,22 +18,22 @@ namespace VelsaFen
 
         async void ExitFromMenu()
         {
-            await ExitApp(false);
+            await Shutdown(false);
         }
 
         async void ExitFromMenuForced()
         {
-            await ExitApp(true);
+            await Shutdown(true);
         }
 
         async void RunDeferredExitCheck()
         {
-            await CheckDeferredExit();
+            await ChecksLoopAsync();
         }
 
         protected override async void OnFormClosing(FormClosingEventArgs e)
         {
-            // When exiting is set, the close is not cancelled, so ExitApp can close the form
+            // When exiting is set, the close is not cancelled, so Shutdown can close the form
             // without running this logic again.
             if (exiting) return;
             // The close is left uncancelled on system shutdown or a Task Manager kill; only the
@@ -59,7 +59,7 @@ namespace VelsaFen
                 ShowTrayHint();
                 return;
             }
-            await ExitApp(false);
+            await Shutdown(false);
         }
 
         async void AskErrorReports()
@@ -78,7 +78,7 @@ namespace VelsaFen
                 using (ReportSettingsForm reportSettings = new ReportSettingsForm(preferences, true))
                 {
                     if (reportSettings.ShowDialog(this) == DialogResult.OK)
-                        await SavePreferences(reportSettings.Result, true, false);
+                        await BoostSettingsSaveAsync(reportSettings.Result, true, false);
                 }
             }
             finally
@@ -99,7 +99,7 @@ namespace VelsaFen
             settingsPage.Enabled = false;
             // ShowSaved gets true only when the stored preferences serialize the same as the
             // page's submitted result.
-            try { await SavePreferences(settingsPage.Result, true, false); settingsPage.ShowSaved(preferences.Serialize() == settingsPage.Result.Serialize()); }
+            try { await BoostSettingsSaveAsync(settingsPage.Result, true, false); settingsPage.ShowSaved(preferences.Serialize() == settingsPage.Result.Serialize()); }
             finally { if (settingsPage != null && !settingsPage.IsDisposed) settingsPage.Enabled = true; }
         }
     }

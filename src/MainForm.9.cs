@@ -42,7 +42,7 @@ namespace VelsaFen {
       using(var resolveCancel=CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token)){
        // Route choice is cancelled after 180 seconds or when the form's lifetime ends.
        resolveCancel.CancelAfter(180000);
-       var selectedRoute=await ChooseGameRoute(GameRouteMemory.Key(next),boost,next.BoostAutoExit,resolveCancel.Token,next.BoostMultipath);
+       var selectedRoute=await SelectAutoRouteAsync(GameRouteMemory.Key(next),boost,next.BoostAutoExit,resolveCancel.Token,next.BoostMultipath,null);
        // Auto-select is forced on so the saved preferences match the route just chosen.
        next.BoostRoute=selectedRoute.Endpoint.Id;next.BoostRouteName=selectedRoute.Endpoint.Name;next.BoostAutoSelect=true;
        activeAutoRoute=selectedRoute;
@@ -163,7 +163,7 @@ namespace VelsaFen {
     // Login is offered only on user presses. A declined login returns to off without an error.
     if(!ok&&access.LoginRequired&&interactive){
      UpdateState("busy","Подтвердите вход в Telegram…");
-     ok=await LoginForInterface();
+     ok=await LoginAndStart();
      cancel.Token.ThrowIfCancellationRequested();
      if(!ok){UpdateState("off");return;}
     }

@@ -29,6 +29,10 @@ namespace VelsaFen
     public sealed partial class MainForm : Form
     {
         private const string WebOrigin = "https://app.velsafen.local/";
+        /// <summary>
+        /// The host part of WebOrigin; the web view navigates only to https on this host.
+        /// </summary>
+        private const string WebHost = "app.velsafen.local";
 
 
         // Проверка обновлений запускается отдельно, не мешая основной работе.
@@ -77,6 +81,10 @@ namespace VelsaFen
 
         private GameRouteMemory gameRouteMemory;
         private Timer boostLearningTimer;
+        /// <summary>
+        /// One-shot timer started from Shown; its tick runs StartupTimer_Tick, which stops it first.
+        /// </summary>
+        private Timer startupTimer;
         private bool boostLearning;
         private bool checkingBoostGame;
         private DateTime nextBoostLearning;
@@ -336,7 +344,9 @@ namespace VelsaFen
         private readonly BoostGameSession boostGameSession = new BoostGameSession();
         private bool boostStopping;
         private AutoRouteChoice activeAutoRoute;
+#if REPEAT
         private SteamLibraryState steamState = SteamLibraryState.Empty;
+#endif
         private Dictionary<string, long> steamHistory = new Dictionary<string, long>();
         private DateTime steamHistoryAt;
 
@@ -439,7 +449,7 @@ namespace VelsaFen
             // call or closing the form can cancel it.
             var cycle = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
             exitAddressCycle = cycle;
-            ReadExitAddress(cycle);
+            LoadExitAddress(cycle);
         }
 
         /// <summary>

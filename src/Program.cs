@@ -8,6 +8,7 @@ using System.Collections;
 using System.Drawing.Imaging;
 using System.Linq;
 using System.Linq.Expressions;
+using System.Net;
 using System.Net.Http;
 using System.Net.NetworkInformation;
 using System.Net.Security;
@@ -246,4 +247,92 @@ namespace VelsaFen
         }
     }
 
+}
+
+namespace VelsaFen
+{
+    /// <summary>
+    /// The start: WebBootstrap.Setup before anything resolves WebView2, then the switches, one
+    /// running instance (a loopback port held open; a second start asks the first to show its
+    /// window), the crash hooks and the main window.
+    /// </summary>
+    internal static class Program
+    {
+        private const int InstancePort = 48171;
+
+        [STAThread]
+        private static void Main(string[] args)
+        {
+            WebBootstrap.Setup();
+            Run(args);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void Run(string[] args)
+        {
+            bool preview = args.Contains("--preview"), webPreview = args.Contains("--web-preview");
+            bool startup = args.Contains("--startup"), resume = args.Contains("--resume");
+            bool updatedOff = args.Contains("--updated-off");
+            // WebView2 exists only on Windows; elsewhere the native interface runs at once.
+            bool simpleUi = args.Contains("--simple-ui") || Environment.OSVersion.Platform != PlatformID.Win32NT;
+            TcpListener instance = null;
+            if (!preview)
+            {
+                instance = new TcpListener(IPAddress.Loopback, InstancePort);
+                try { instance.Start(); }
+                catch (SocketException)
+                {
+                    try
+                    {
+                        using (TcpClient first = new TcpClient())
+                        {
+                            first.Connect(IPAddress.Loopback, InstancePort);
+                            first.GetStream().Write(new byte[] { (byte)'s' }, 0, 1);
+                        }
+                    }
+                    catch (SocketException) { }
+                    return;
+                }
+            }
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.ThreadException += (sender, e) => Crashed(e.Exception);
+            AppDomain.CurrentDomain.UnhandledException += (sender, e) => Crashed(e.ExceptionObject as Exception);
+            using (MainForm form = new MainForm(preview, startup, resume, updatedOff, simpleUi) { WebPreview = preview && webPreview })
+            {
+                if (instance != null)
+                    ListenForSecondStart(instance, form);
+                Application.Run(form);
+            }
+            if (instance != null)
+                instance.Stop();
+        }
+
+        /// <summary>
+        /// Each connection from a later start brings the running window forward.
+        /// </summary>
+        private static async void ListenForSecondStart(TcpListener instance, MainForm form)
+        {
+            while (true)
+            {
+                try
+                {
+                    using (TcpClient next = await instance.AcceptTcpClientAsync())
+                        if (!form.IsDisposed && form.IsHandleCreated)
+                            form.BeginInvoke(new Action(form.ShowWindow));
+                }
+                catch (ObjectDisposedException) { return; }
+                catch (SocketException) { return; }
+                catch (InvalidOperationException) { return; }
+            }
+        }
+
+        private static void Crashed(Exception exception)
+        {
+            if (exception == null)
+                return;
+            try { AppLog.WriteException("Программа", exception); } catch { }
+            try { ErrorReports.Record("app_crash"); } catch { }
+        }
+    }
 }
