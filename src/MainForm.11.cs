@@ -98,7 +98,7 @@ public sealed partial class MainForm : Form
  bool ready = false;
   try
   {
-   Task<bool> start = interfaceStartup == null ? StartWeb() : interfaceStartup();
+   Task<bool> start = interfaceStartup == null ? TryShowWebUi() : interfaceStartup();
    // If the timer finishes first, or completes as cancelled because lifetime was cancelled, the
    // startup task is passed to ObserveStartup and the native interface is shown unless the form is
    // closing.

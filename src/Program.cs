@@ -270,7 +270,7 @@ namespace VelsaFen
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static void Run(string[] args)
         {
-            bool preview = args.Contains("--preview"), webPreview = args.Contains("--web-preview");
+            bool preview = args.Contains("--preview");
             bool startup = args.Contains("--startup"), resume = args.Contains("--resume");
             bool updatedOff = args.Contains("--updated-off");
             // WebView2 exists only on Windows; elsewhere the native interface runs at once.
@@ -298,7 +298,7 @@ namespace VelsaFen
             Application.SetCompatibleTextRenderingDefault(false);
             Application.ThreadException += (sender, e) => Crashed(e.Exception);
             AppDomain.CurrentDomain.UnhandledException += (sender, e) => Crashed(e.ExceptionObject as Exception);
-            using (MainForm form = new MainForm(preview, startup, resume, updatedOff, simpleUi) { WebPreview = preview && webPreview })
+            using (MainForm form = new MainForm(preview, startup, resume, updatedOff, simpleUi))
             {
                 if (instance != null)
                     ListenForSecondStart(instance, form);
