@@ -78,7 +78,7 @@ namespace VelsaFen
         {
             if (!Visible || WindowState == FormWindowState.Minimized)
                 return;
-            await ScanHomeApplications();
+            await RefreshHomeGame();
             // The form may close during the await above.
             if (!IsDisposed)
                 WebSend("state", WebState());
