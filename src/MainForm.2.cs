@@ -3,7 +3,7 @@
  * a left sidebar of navigation buttons and a scrolling content host holding the connection page.
  * The VPN controller is created once the labels it updates exist, and its Changed and PingMeasured
  * events feed the page. A tray icon with a context menu offers open, toggle, news and three exit
- * choices, one of which hands off to a two-second timer whose ticks run CheckExitAfterGame. In
+ * choices, one of which hands off to a two-second timer whose ticks run ChecksLoopAsync. In
  * preview mode, default preferences are used and the tray, error-report context, splash, power
  * events and external links are all skipped, so the window can be shown without side effects.
  */
@@ -39,7 +39,7 @@ namespace VelsaFen
             // timer runs.
             exitTimer = new Timer { Interval = 2000 };
             exitGames = new GameDetector();
-            tips = new ToolTip { AutoPopDelay = 8000 };
+            tips.AutoPopDelay = 8000;
             // Ticks once per second to run UpdateUptime, which displays the elapsed time of the
             // uptime stopwatch.
             uptimeTimer = new Timer { Interval = 1000 };
@@ -77,6 +77,7 @@ namespace VelsaFen
 nextBoostLearning = DateTime.MinValue;
 lastMonitorError = DateTime.MinValue;
         previewMode = preview;
+            WebPreview = preview;
             forceNativeUi = simpleUi;
             // Preview never reads stored preferences and always starts from defaults.
             preferences = preview ? new Preferences() : Preferences.Load();
@@ -116,10 +117,12 @@ lastMonitorError = DateTime.MinValue;
             accessExpiry = AddLabel(accessCard, "", 46, 43, 134, 34, 8.5f, Theme.Muted, FontStyle.Regular);
 
             UiIcon updateIcon = new UiIcon("refresh") { Location = new Point(26, 679), Size = new Size(19, 19), BackColor = sidebar.BackColor, AccessibleName = "Обновления" }; sidebar.Controls.Add(updateIcon);
-            updateLink = new LinkLabel { Text = "Проверить обновления", Location = new Point(52, 677), Size = new Size(154, 23), Anchor = AnchorStyles.Bottom | AnchorStyles.Left, TextAlign = ContentAlignment.MiddleLeft, LinkColor = Theme.Mint, ActiveLinkColor = Theme.Text, LinkBehavior = LinkBehavior.HoverUnderline, Font = new Font("Segoe UI", 8.5f), TabIndex = 4 }; sidebar.Controls.Add(updateLink); updateLink.LinkClicked += async (_, __) => await CheckManualUpdate();
+            updateLink = new LinkLabel { Text = "Проверить обновления", Location = new Point(52, 677), Size = new Size(154, 23), Anchor = AnchorStyles.Bottom | AnchorStyles.Left, TextAlign = ContentAlignment.MiddleLeft, LinkColor = Theme.Mint, ActiveLinkColor = Theme.Text, LinkBehavior = LinkBehavior.HoverUnderline, Font = new Font("Segoe UI", 8.5f), TabIndex = 4 }; sidebar.Controls.Add(updateLink); updateLink.LinkClicked += async (_, __) => await (availableRelease == null ? UpdateLoopAsync() : DownloadUpdateFromButton());
             Label version = AddLabel(sidebar, "Версия 2.5.13", 26, 709, 170, 20, 8.5f, Theme.Muted, FontStyle.Regular);
             version.BackColor = sidebar.BackColor; version.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
             accessCard.Anchor = updateLink.Anchor = version.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
+            layoutSidebar = () => LayoutSidebar(newsLink, accessCard, updateIcon, version);
+#if REPEAT
             // Starts at 904, and every ActionButton with Top ≥ 300 and Bottom > 308 that is not on
             // the same surface raises linksBottom to its Bottom + 54. The 198 px block holding
             // version, card and update link is then centred in the space left, with the gap
@@ -139,6 +142,7 @@ lastMonitorError = DateTime.MinValue;
                 updateIcon.Location = new Point(26, linksBottom + 145 + offset); updateIcon.BackColor = sidebar.BackColor;
                 updateLink.Location = new Point(52, linksBottom + 143 + offset);
             };
+#endif
             // BeginInvoke runs the layout after the current resize has finished, not inside it.
             // The guard is needed because BeginInvoke throws before the handle exists or after
             // disposal.
@@ -151,7 +155,7 @@ lastMonitorError = DateTime.MinValue;
             AddLabel(connectionPage, "VPN там, где нужен. Игры — напрямую.", 32, 73, 696, 27, 11f, Theme.Muted, FontStyle.Regular);
 
             // Clicking the hero graphic toggles the VPN.
-            visual = new ConnectionVisual { Location = new Point(304, 106), Size = new Size(152, 152), TabIndex = 0 }; connectionPage.Controls.Add(visual); visual.Click += async (_, __) => await ToggleVpnFromHero();
+            visual = new ConnectionVisual { Location = new Point(304, 106), Size = new Size(152, 152), TabIndex = 0 }; connectionPage.Controls.Add(visual); visual.Click += async (_, __) => await ConnectionButtonAsync(true);
             ApplyMotionPreference();
             state = AddLabel(connectionPage, "VPN выключен", 24, 265, 712, 44, 25f, Theme.Text, FontStyle.Bold); state.TextAlign = ContentAlignment.MiddleCenter;
             description = AddLabel(connectionPage, "Нажмите на значок, чтобы включить VPN", 44, 314, 672, 32, 10f, Theme.Muted, FontStyle.Regular); description.TextAlign = ContentAlignment.TopCenter;
@@ -217,15 +221,15 @@ lastMonitorError = DateTime.MinValue;
 
             ContextMenuStrip menu = new ContextMenuStrip();
             menu.Items.Add("Открыть VELSAFEN", null, (_, __) => ShowWindow());
-            menu.Items.Add("Подключить / отключить", null, async (_, __) => await ToggleFromTray());
+            menu.Items.Add("Подключить / отключить", null, async (_, __) => await ConnectionButtonAsync(true));
             menu.Items.Add("Новости VELSAFEN", null, (_, __) => { if (!previewMode) TelegramLink.Open("https://t.me/velsafen"); });
             menu.Items.Add(new ToolStripSeparator());
-            menu.Items.Add("Выйти после закрытия игры", null, async (_, __) => await ShutdownAfterGame());
+            menu.Items.Add("Выйти после закрытия игры", null, async (_, __) => await Shutdown(false));
             // Starts hidden; cancelling a deferred exit is only offered once one is pending.
             cancelExitItem = new ToolStripMenuItem("Отменить отложенный выход", null, (_, __) => CancelDeferredExit()) { Visible = false };
-            immediateExitItem = new ToolStripMenuItem("Выйти сейчас", null, async (_, __) => await ShutdownApplication());
+            immediateExitItem = new ToolStripMenuItem("Выйти сейчас", null, async (_, __) => await Shutdown(true));
             menu.Items.Add(cancelExitItem); menu.Items.Add(immediateExitItem);
-            exitTimer.Tick += async (_, __) => await CheckExitAfterGame();
+            exitTimer.Tick += async (_, __) => await ChecksLoopAsync();
             statusIcon = MakeIcon(Theme.Muted);
             // The tray icon starts with the muted status icon and the disconnected tooltip, and it
             // is only shown outside preview.
@@ -250,7 +254,9 @@ VisibleChanged += (_, __) => UpdateTimers();
                 // hiding and restoring.
                 UpdateTimers();
             };
+#if REPEAT
             FormClosing += Closing;
+#endif
         }
     }
 }

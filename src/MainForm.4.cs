@@ -6,7 +6,7 @@
  * would. Long probes run inside Task.Run or after ConfigureAwait(false), and any UI work they do
  * goes back through Invoke, BeginInvoke or InvokeOnUi. Shared fields tie the methods together:
  * phase, preferences, lifetime and several *Cycle token sources, each created by one method and
- * cancelled by another. Busy flags such as stopping, downloading and homeRefreshRunning keep runs
+ * cancelled by another. Busy flags such as stopping, downloading and homeGameScanning keep runs
  * from overlapping.
  */
 using System;
@@ -28,6 +28,7 @@ namespace VelsaFen
 {
     public sealed partial class MainForm : Form
     {
+        #if REPEAT
         /// <summary>
         /// Awaits the startup task only to see how it ends. A cancelled start is ignored, and any
         /// other exception is written to the log under "Запуск", so nothing escapes this async void
@@ -47,6 +48,7 @@ namespace VelsaFen
                 AppLog.WriteException("Запуск", exception);
             }
         }
+        #endif
         /// <summary>
         /// Replaces the embedded web view with the native layout and wires up its buttons. Once
         /// nativeReady is set, later calls return at once, and a disposed form is never touched.
@@ -98,13 +100,13 @@ namespace VelsaFen
             // The status control doubles as the connect button. A click stops the connection when
             // phase is "connected" and starts it otherwise. A failure is shown under
             // "Подключение", and UpdateState then redraws the status.
-            state.Click += async (sender, arguments) => { try { await (phase == "connected" ? StopFromUi() : StartFromUi()); } catch (Exception exception) { ShowError("Подключение", exception.Message); UpdateState(); } };
+            state.Click += async (sender, arguments) => { try { await ConnectionButtonAsync(true); } catch (Exception exception) { ShowError("Подключение", exception.Message); UpdateState(phase, description.Text, lastDelay); } };
             // The connect prompt replaces the label only while idle and outside "dpi" mode. Other
             // phases keep the text UpdateState gave them.
             if (phase == "off" && preferences.ConnectionMode != "dpi") state.Text = "Подключиться";
-            // The task can be discarded because ShowNativeServers catches and reports its own
-            // exceptions.
-            server.Click += (sender, arguments) => _ = ShowNativeServers();
+            // The handler reports its own exceptions, and in "dpi" mode it checks DPI instead of
+            // opening the server picker.
+            server.Click += new ServerButtonHandler { server = server, owner = this }.Click;
             connectionPage.Controls.Add(server);
             server.BringToFront();
             var subscription = new ActionButton
@@ -116,7 +118,7 @@ namespace VelsaFen
             };
             // Opens the settings section inside the native layout. A failure there is shown
             // instead of being thrown into the WinForms event loop.
-            subscription.Click += async (sender, arguments) => { try { await Select("settings"); } catch (Exception exception) { ShowError("Подписка и DNS", exception.Message); } };
+            subscription.Click += async (sender, arguments) => { try { SelectSection("settings"); } catch (Exception exception) { ShowError("Подписка и DNS", exception.Message); } };
             connectionPage.Controls.Add(subscription);
             var boost = new ActionButton
             {
@@ -125,7 +127,7 @@ namespace VelsaFen
                 Location = new Point(252, 117),
                 Size = new Size(180, 36)
             };
-            boost.Click += async (sender, arguments) => { try { await Select("boost"); } catch (Exception exception) { ShowError("Boost для игр", exception.Message); } };
+            boost.Click += async (sender, arguments) => { try { await GetSettings(); } catch (Exception exception) { ShowError("Boost для игр", exception.Message); } };
             connectionPage.Controls.Add(boost);
             // Help is visible only if phase was "error" when this layout was built. The field lets
             // later state changes show or hide it.
@@ -153,6 +155,14 @@ namespace VelsaFen
             SelectSection("connection");
             layoutSidebar();
             UpdateTimers();
+        }
+        #if REPEAT
+        /// <summary>
+        /// Shows a failure of the native layout in a message box titled with the action that failed.
+        /// </summary>
+        private void ShowError(string title, string message)
+        {
+            MessageBox.Show(this, message, title, MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
         /// <summary>
         /// Tries the stored key first. If authorization succeeds, it loads the profile and returns
@@ -207,6 +217,7 @@ namespace VelsaFen
                 loginResult = null;
             }
         }
+        #endif
         /// <summary>
         /// Only one diagnostics window exists at a time. A second call brings the open one to the
         /// front.
@@ -218,9 +229,9 @@ namespace VelsaFen
                 nativeDiagnostic.Activate();
                 return;
             }
-            // The first callback runs WebSupportDiagnose with the form's retry flag. The second
+            // The first callback runs RunSupportDiagnosticsAsync with the form's retry flag. The second
             // cancels diagnosticCycle when the user stops from the window.
-            nativeDiagnostic = new NativeDiagnosticForm(retry => WebSupportDiagnose(retry), () =>
+            nativeDiagnostic = new NativeDiagnosticForm(retry => RunSupportDiagnosticsAsync(retry), () =>
             {
                 if (diagnosticCycle != null) diagnosticCycle.Cancel();
             });
@@ -254,6 +265,7 @@ namespace VelsaFen
                 WebNotice(Convert.ToString(Json.Read(Json.Write(value))["message"]));
             }
         }
+        #if REPEAT
         /// <summary>
         /// Opens the server picker over a half-opaque overlay, feeds ping results into it while
         /// SendServerPings runs, and then applies the user's choice. nativeServerMeasurement also
@@ -299,6 +311,8 @@ namespace VelsaFen
                 nativeServerMeasurement = null;
             }
         }
+        #endif
+        #if REPEAT
         /// <summary>
         /// Runs a route diagnosis on a pool thread for the payload's address and id, and forwards
         /// its progress to the target diagnostics window. Only one diagnosis runs at a time,
@@ -330,12 +344,14 @@ namespace VelsaFen
                 });
             });
         }
+        #endif
         private void CancelTargetDiagnostics()
         {
             // Cancels only the token source of the latest diagnosis. A diagnosis that has finished
             // is unaffected.
             if (routeDiagnosticCycle != null) routeDiagnosticCycle.Cancel();
         }
+        #if REPEAT
         /// <summary>
         /// Saves the relay from the payload, and the port when one is given, into the preferences
         /// on a pool thread. An empty or whitespace-only relay throws, so the window can show the
@@ -360,6 +376,7 @@ namespace VelsaFen
                 return true;
             });
         }
+        #endif
         /// <summary>
         /// Exports the last route diagnosis as a text file. It throws if nothing has been checked
         /// yet, and preview mode reports success without a dialog. Returns false when the user
@@ -395,7 +412,7 @@ namespace VelsaFen
                 targetDiagnosticForm.Activate();
                 return;
             }
-            targetDiagnosticForm = new TargetDiagnosticForm(DiagnoseTarget, ApplyDiagnosticRoute, ExportTargetDiagnostics, CancelTargetDiagnostics, previewMode);
+            targetDiagnosticForm = new TargetDiagnosticForm(DiagnoseRoute, SaveRouteDiagnostic, ExportTargetDiagnostics, CancelTargetDiagnostics, previewMode);
             targetDiagnosticForm.Show(this);
         }
         /// <summary>
@@ -414,37 +431,41 @@ namespace VelsaFen
                 }
             }));
         }
+        private CancellationTokenSource homeRefreshCycle;
         /// <summary>
         /// Rescans running applications and updates the home page list. It skips during preview,
-        /// stop, download or an open server picker, and homeRefreshRunning lets only one run go at
+        /// stop, download or an open server picker, and homeGameScanning lets only one run go at
         /// a time. When no application is listed but an enabled chat service is running, it sends a
         /// service tip instead.
         /// </summary>
         [DebuggerStepThrough]
         private async Task RefreshHomeGame()
         {
-            if (previewMode || stopping || downloading || nativeServerMeasurement != null || homeRefreshRunning) return;
-            homeRefreshRunning = true;
+            if (previewMode || stopping || downloading || nativeServerMeasurement != null || homeGameScanning) return;
+            homeGameScanning = true;
             // The linked source stops a scan from starting once the app is closing. Passing it to
             // Task.Run does not interrupt a scan that is already running.
             var cycle = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
             homeRefreshCycle = cycle;
             try
             {
-                var scanned = await Task.Run(() => HomeApplicationScanner.Scan(), cycle.Token).ConfigureAwait(true);
+                var settings = (vpn.AppliedPreferences ?? preferences).Clone();
+                var snapshot = await Task.Run(() => HomeApplicationSnapshot.Capture(RunningApplications.Read(), settings, homeGames), cycle.Token).ConfigureAwait(true);
+                // The list counts as changed when its cards no longer hold the same paths.
+                var scanned = new { Snapshot = snapshot, Changed = !snapshot.Applications.Select(app => string.Join("|", app.Paths)).SequenceEqual(homeApplications.Select(app => string.Join("|", app.Paths)), StringComparer.OrdinalIgnoreCase) };
                 // The results are thrown away if the form closed or the server picker opened while
                 // the scan ran.
                 if (IsDisposed || nativeServerMeasurement != null || scanned == null || scanned.Snapshot == null) return;
                 if (scanned.Changed)
                 {
                     var result = scanned.Snapshot;
-                    // Icons stored by HomeApplicationMemory are reused, keyed by path and compared
-                    // without case, so only executables not seen before go through icon
+                    // Icons already shown on the listed applications are reused, keyed by path and
+                    // compared without case, so only executables not seen before go through icon
                     // extraction.
                     var images = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                    foreach (var item in HomeApplicationMemory.Read())
+                    foreach (var item in homeApplications.SelectMany(app => app.Paths.Select(path => new { Path = path, app.Image })))
                     {
-                        if (!string.IsNullOrEmpty(item.Value.Path) && !string.IsNullOrEmpty(item.Value.Image)) images[item.Value.Path] = item.Value.Image;
+                        if (!string.IsNullOrEmpty(item.Path) && !string.IsNullOrEmpty(item.Image)) images[item.Path] = item.Image;
                     }
                     await Task.Run(() => LoadHomeApplicationIcons(result, images), cycle.Token).ConfigureAwait(true);
                     ApplyHomeApplications(result, null);
@@ -472,13 +493,13 @@ namespace VelsaFen
                         if (!string.IsNullOrEmpty(homeApplications[i].Image) && !serviceImages.ContainsKey(path)) serviceImages[path] = homeApplications[i].Image;
                     }
                 }
-                // The second pass runs over a snapshot that carries the detected service name, or
-                // none. LoadHomeApplicationIcons skips entries marked as services.
-                await Task.Run(() => LoadHomeApplicationIcons(new HomeApplicationSnapshot(homeApplications, service == null ? new string[0] : new[] { service }), serviceImages), cycle.Token).ConfigureAwait(true);
+                // The second pass runs over the listed applications. LoadHomeApplicationIcons
+                // skips entries marked as services.
+                await Task.Run(() => LoadHomeApplicationIcons(new HomeApplicationSnapshot { Applications = homeApplications }, serviceImages), cycle.Token).ConfigureAwait(true);
                 if (IsDisposed || nativeServerMeasurement != null) return;
                 // Either the service tip is sent again now that icons are loaded, or the changed
                 // list is applied once more before the final state push.
-                if (service != null) WebSend("serviceTip", service); else if (scanned.Changed) ApplyHomeApplications(new HomeApplicationSnapshot(homeApplications), null);
+                if (service != null) WebSend("serviceTip", service); else if (scanned.Changed) ApplyHomeApplications(new HomeApplicationSnapshot { Applications = homeApplications }, null);
                 WebSend("state", WebState());
             }
             catch (OperationCanceledException)
@@ -497,7 +518,7 @@ namespace VelsaFen
                     homeRefreshCycle = null;
                 }
                 cycle.Dispose();
-                homeRefreshRunning = false;
+                homeGameScanning = false;
             }
         }
         /// <summary>
@@ -581,6 +602,7 @@ namespace VelsaFen
             boostLaunchMessage = text;
             WebSend("state", WebState());
         }
+        #if REPEAT
         /// <summary>
         /// Picks the best relay toward exit for one game. It measures the first-hop delay of every
         /// probeable server, checks each reachable one with CheckAutoRoute, and selects among those
@@ -680,6 +702,8 @@ namespace VelsaFen
             report(new { phase = token.IsCancellationRequested ? "cancelled" : "result", key = game, id = result.Id, name = result.Name, country = result.Country, port = result.Port, reason = result.Reason, firstMs = result.FirstMs, routeMs = result.RouteMs, secondMs = result.SecondMs, pingMs = result.PingMs, server = results == null ? checking.Count + 1 : servers.Length, servers = servers.Length });
             return result;
         }
+        #endif
+        #if REPEAT
         /// <summary>
         /// Checks one server for a game. Two route probes 500 ms apart must both return a non-zero
         /// time, and then the game's probes must accept the port. Each stage stores its numbers on
@@ -713,6 +737,7 @@ namespace VelsaFen
             choice.PingMs = result.Ping;
             return true;
         }
+        #endif
         /// <summary>
         /// Builds a fixed boost profile for preview mode. It has ten one-hop endpoints, then a
         /// two-hop endpoint for every ordered pair of different entries (10 × 9 = 90), so 100
@@ -743,6 +768,7 @@ namespace VelsaFen
         /// cancelled.
         /// </summary>
         private Task<BoostConfiguration> GetBoost(bool force) { return previewMode ? Task.FromResult(previewBoost) : BotAccess.Shared.BoostProfile(force, lifetime.Token); }
+        #if REPEAT
         /// <summary>
         /// Handles boost actions from the page. "boostGameRoutes" checks the requested pair of
         /// routes and the set of games. It then either finds and saves a route for one game, or
@@ -1088,6 +1114,8 @@ namespace VelsaFen
             // else the payload's executable.
             return SaveBoostAppearance(loadedBoost["game"], Convert.ToString(loadedBoost["appearance"]), !"dual".Equals(Convert.ToString(loadedBoost["status"]), StringComparison.OrdinalIgnoreCase) ? BoostGameAppearance.Status.Off : BoostGameAppearance.Status.Single, "Anda".Equals(Convert.ToString(loadedBoost["appearance"]), StringComparison.OrdinalIgnoreCase) ? null : new GameRouteSettings { Filter = CardBoost.Presets().FirstOrDefault(value => value.Title == title)?.Filter ?? Convert.ToString(loadedBoost["executable"]) });
         }
+        #endif
+        #if REPEAT
         /// <summary>
         /// A payload without "exit" is refused with a notice, and the current state is returned,
         /// while the current boost route is over its hourly limit.
@@ -1112,6 +1140,8 @@ namespace VelsaFen
             }
             return change();
         }
+        #endif
+        #if REPEAT
         /// <summary>
         /// Measures candidate servers toward one exit and sends a report for each stage. Servers
         /// are checked in order of first-hop delay. The two best are then enriched with ping, or in
@@ -1268,6 +1298,8 @@ namespace VelsaFen
             if (!token.IsCancellationRequested) SaveBoostRanking(selection, ordered);
             return results;
         }
+        #endif
+        #if REPEAT
         /// <summary>
         /// Any tunnel other than the Telegram key goes to the game discovery path. For Telegram,
         /// the console boost must say it can apply, or NoRoute is thrown. The tunnel is applied,
@@ -1294,6 +1326,7 @@ namespace VelsaFen
             TelegramBoost.SaveIssuerCredentials(Convert.ToString(values["issuer"]), Convert.ToString(values["password"]), DateTime.UtcNow.ToString("o"));
             return WebState();
         }
+        #endif
         /// <summary>
         /// Cancels only when the payload id matches the discovery now running. It always returns
         /// true, so a stale cancel request is harmless.
@@ -1305,6 +1338,7 @@ namespace VelsaFen
             if (id == boostDiscoveryId && boostDiscoveryCycle != null) boostDiscoveryCycle.Cancel();
             return true;
         }
+        #if REPEAT
         /// <summary>
         /// Starts route discovery for a game or the full profile. It refuses while another action
         /// is busy or the route base has expired. For "auto-route" it fills in an entry. Requests
@@ -1367,6 +1401,7 @@ namespace VelsaFen
             }
             return ApplyGameBoostDiscovery(values);
         }
+        #endif
         /// <summary>
         /// Needs a game session to exist. The duration is whole seconds since the session started,
         /// so 95.7 s is saved as 95.
@@ -1375,6 +1410,7 @@ namespace VelsaFen
         {
             MatchReports.Save(new { mode = "single", game = boostGameSession.Title, primary = route, ended = DateTime.UtcNow.ToString("o"), duration = (int)(DateTime.UtcNow - boostGameSession.StartedAt).TotalSeconds });
         }
+        #if REPEAT
         /// <summary>
         /// Reads the hardware profile, reporting progress to the page, and returns the quality
         /// choices for it. The profile is clamped to 0–2, so 3 becomes 2. Profile 0 counts as a
@@ -1395,6 +1431,8 @@ namespace VelsaFen
                 bitrates = new { balanced = weak?7000:9000, smooth = weak?11000:18000 },
                 custom = profile==0?(manual??new Hashtable{{"resolution",854},{"bitrate",7000}}):manual };
         }
+        #endif
+        #if REPEAT
         /// <summary>
         /// Saves a quality mode while the game circuit and VPN are off. The mode is clamped to 0–2,
         /// and a machine whose profile is 0 always ends up in mode 0. The diagnostics file is then
@@ -1430,6 +1468,8 @@ namespace VelsaFen
             // The settings are written to Json and read back, so the page gets plain dictionaries.
             return Json.Read(Json.Write(await QualitySettings()));
         }
+        #endif
+        #if REPEAT
         /// <summary>
         /// Reports whether the chosen route for a game is ready. A running launch or a pending
         /// launch message returns not ready with that message. Preview mode always returns ready on
@@ -1460,6 +1500,7 @@ namespace VelsaFen
             // profile.
             return new { ready = exact, port = 19119, part = part ?? TunnelRoutes.FirstAvailable(config).Id, fresh };
         }
+        #endif
         /// <summary>
         /// Shows the direct ping, or "— мс" for null. Only real values are added to the ping
         /// history.
@@ -1484,8 +1525,9 @@ namespace VelsaFen
             if (node == null) return;
             var cycle = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
             connectionPingCycle = cycle;
-            SampleConnectionPing(node, cycle);
+            WatchConnectionPing(node, cycle);
         }
+        #if REPEAT
         /// <summary>
         /// Pings the node until its cycle is cancelled. The first sample is taken at once. Later
         /// samples follow 15 s apart, or 2 s apart once a failure has been seen. Only IP literals
@@ -1526,6 +1568,7 @@ namespace VelsaFen
                 });
             }
         }
+        #endif
         /// <summary>
         /// Stores the tunnel delay on the UI thread. Values that arrive while not connected, or
         /// that are negative, are ignored.
@@ -1537,6 +1580,7 @@ namespace VelsaFen
             if (phase != "connected" || ms < 0) return;
             lastDelay = ms;
         }
+        #if REPEAT
         /// <summary>
         /// Loads the server catalog and measures pings. It returns false when access has expired,
         /// before or after the load, when the catalog is empty, on cancellation, or after a logged
@@ -1578,6 +1622,7 @@ namespace VelsaFen
                 return false;
             }
         }
+        #endif
         /// <summary>
         /// Forgets the catalog and the pings, stops any ping run, and tells the page why servers
         /// are unavailable.
@@ -1604,7 +1649,7 @@ namespace VelsaFen
         {
             try
             {
-                await RefreshProfile(vpn.Phase == "off").ConfigureAwait(true);
+                await RefreshProfile(phase == "off").ConfigureAwait(true);
                 WebSend("boostUpdated", new { value = true });
                 return new { value = true, reserveAvailable = vpn.CanUseReserve };
             }
@@ -1613,6 +1658,17 @@ namespace VelsaFen
                 AppLog.WriteException("VPN: проверка резерва", exception);
                 return new { error = exception.Message };
             }
+        }
+        /// <summary>
+        /// Refreshes the access profile and the server list. With force, which is set while the VPN
+        /// is off, it also measures the reserve on this network, which is what lets UseVpnReserve
+        /// switch to it.
+        /// </summary>
+        private async Task RefreshProfile(bool force)
+        {
+            await BotAccess.Shared.Refresh(force, lifetime.Token).ConfigureAwait(true);
+            await LoadServers(false, false).ConfigureAwait(true);
+            if (force && serverCatalog != null) await vpn.RefreshReserveAsync(serverCatalog, preferences.Clone(), lifetime.Token).ConfigureAwait(true);
         }
         /// <summary>
         /// Switches to the reserve connection. It refuses while another action is busy, in "dpi"

@@ -34,6 +34,7 @@ namespace VelsaFen {
         /// Backing field for SteamState; created on first access and reused afterwards.
         /// </summary>
         private SteamLibraryState steamState;
+        #if REPEAT
         /// <summary>
         /// Cancels any running ping round and fetches the catalog: a full sync when force is set,
         /// otherwise only making sure the access service has started. It then starts a new ping
@@ -63,6 +64,7 @@ namespace VelsaFen {
             PingServers();
             return ServerState();
         }
+        #endif
         /// <summary>
         /// Turns the window into a borderless, non-maximizable splash by hiding the sidebar and
         /// content. The splash control is created only when it is missing or disposed, and is
@@ -86,6 +88,7 @@ namespace VelsaFen {
             // Brought to the front on every call so it covers any controls added after it.
             startupSplash.BringToFront();
         }
+        #if REPEAT
         /// <summary>
         /// Round-trips the payload through Json to get a plain dictionary, then finds the server by
         /// id; an unknown id changes nothing and just returns the current state. A mode of
@@ -102,6 +105,8 @@ namespace VelsaFen {
             await MoveToServer(server);
             return ServerState();
         }
+        #endif
+        #if REPEAT
         /// <summary>
         /// Replaces the ping round: the old token is cancelled and the new source is stored so that
         /// a later call can cancel this one. Region messages go out once per country code, using
@@ -117,6 +122,7 @@ namespace VelsaFen {
             }
             await Task.WhenAll(serverCatalog.Servers.Select(async server => { WebSend("ping", new { id = server.Id, value = await ServerPing.Measure(server, cycle.Token) }); }));
         }
+        #endif
         /// <summary>
         /// Appends a sample stamped with Unix time in milliseconds, then trims the oldest samples
         /// so that at most 40 remain; a 41st sample drops the first one.
@@ -125,6 +131,7 @@ namespace VelsaFen {
             pingHistory.Add(new { at = (DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds, value });
             while (pingHistory.Count > 40) { pingHistory.RemoveAt(0); }
         }
+        #if REPEAT
         /// <summary>
         /// Wires the WebView2 events, navigates to the packaged page and waits for startupReady.
         /// Returns false when there is no view or when any step throws, which includes the
@@ -154,6 +161,7 @@ namespace VelsaFen {
                 return false;
             }
         }
+        #endif
         /// <summary>
         /// Switches to the native interface once, and returns early if that has already happened or
         /// the form is gone. Running BOOST discovery and launch are cancelled first, since region
@@ -188,6 +196,7 @@ namespace VelsaFen {
         /// preview mode; otherwise it is posted to the page.
         /// </summary>
         private void WebNotice(string text) { if (nativeReady) { if (!previewMode) { MessageBox.Show(this, text, "VELSAFEN", MessageBoxButtons.OK, MessageBoxIcon.Information); } } else { WebSend("notice", new { text = text }); } }
+        #if REPEAT
         /// <summary>
         /// Does nothing while stopping, and asks for sign-in first when it is required. When the
         /// VPN is off, it first moves to the first catalog server. With an empty catalog that index
@@ -195,6 +204,7 @@ namespace VelsaFen {
         /// pushed once Toggle returns.
         /// </summary>
         private async void ToggleFromWeb() { if (stopping) { return; } if (await LoginRequired()) { Notice("Для подключения войдите в аккаунт."); return; } if (!vpn.Active) { try { await MoveToServer(serverCatalog.Servers[0]); } catch (Exception ex) { Notice("Не удалось выбрать запасной сервер: " + ex.Message, true); } } Toggle(); WebSend("state", WebState()); }
+        #endif
         /// <summary>
         /// Builds the whole snapshot the page renders. In preview mode the access fields use fixed
         /// sample values, and the expired, login, checking and offline flags are forced to false.
@@ -214,6 +224,7 @@ namespace VelsaFen {
         /// each call.
         /// </summary>
         private object WebDeveloper() { var proxy = previewMode ? previewDeveloper : DeveloperProxy.Load(); return proxy.PublicView(); }
+        #if REPEAT
         /// <summary>
         /// Dispatches a page action by case-insensitive name. The first match wins, and an unknown
         /// action returns null. The returned object becomes the data of the response message. Ping,
@@ -279,6 +290,8 @@ namespace VelsaFen {
             if (string.Equals(action, "updateCheck", StringComparison.OrdinalIgnoreCase)) { LaunchUpdaterAfterExit = true; Close(); return true; }
             return null;
         }
+        #endif
+        #if REPEAT
         /// <summary>
         /// Starts a cancellable sign-in and stores both its token source and a fresh completion
         /// source that CancelLoginCode can complete. Each login step is forwarded to the page.
@@ -286,13 +299,19 @@ namespace VelsaFen {
         /// user cancel.
         /// </summary>
         private async Task<bool> WebLogin() { var cycle = new CancellationTokenSource(); loginCycle = cycle; loginResult = new TaskCompletionSource<bool>(); var login = await BotAccess.Shared.Authorize(vpn.Active, cycle.Token, new Action<object>(step => WebSend("login", step))); if (!login.Success && login.Message != "Вход отменён.") { AppLog.Write("VPN", login.Message, login.Diagnostics, login.Steps); } return login.Success; }
+        #endif
+        #if REPEAT
         private async void RunWebLogin() { await WebLogin(); WebSend("state", WebState()); }
+        #endif
+        #if REPEAT
         /// <summary>
         /// Cancels only when code matches the service's active login, so a stale cancel from the
         /// page does nothing. The fields are copied to locals first, so a login started in the
         /// meantime is not touched. The pending result is then completed with false.
         /// </summary>
         private async void CancelLoginCode(string code) { var cycle = loginCycle; var request = loginResult; if (cycle != null && Convert.ToString(vpn.ActiveLogin) == code) { cycle.Cancel(); await VpnService.CancelLoginAsync(); if (request != null) { request.TrySetResult(false); } } }
+        #endif
+        #if REPEAT
         /// <summary>
         /// Runs the support checklist and streams its progress: each callback replaces one step by
         /// index and sends the compacted list. retry or an active VPN sets the second Run argument,
@@ -305,6 +324,8 @@ namespace VelsaFen {
                 var diagnostic = await Diagnostics.Run(vpn.DpiStrategy ?? preferences.DpiStrategy, vpn.Active || retry, vpn.PolicyNodes, vpn.Active, cycle.Token, false, (index, diagnosticStep) => { steps[index] = diagnosticStep; WebSend("supportDiagnose", new { steps = CompactSupportChecklist(steps), reused = vpn.Active && !retry });
                 }); WebSend("supportDiagnose", new { diagnostic = diagnostic, steps = CompactSupportChecklist(diagnostic.Steps) });
             } catch (Exception ex) { WebSend("supportDiagnose", new { error = ex.Message == "Проверка остановлена." ? ex.Message : "Не удалось выполнить проверку: " + ex.Message }); } }
+        #endif
+        #if REPEAT
         /// <summary>
         /// Fetches credentials, parses them into policy nodes and runs the full diagnostic, using
         /// the classic strategy when none is active. Errors are sent as a diagnose message, with
@@ -314,6 +335,7 @@ namespace VelsaFen {
             var cycle = new CancellationTokenSource(); diagnosticCycle = cycle;
             try { var credentials = await ConnectionControl.FetchCredentials(cycle.Token); var config = ConfigCodec.Parse(credentials.Raw);
                 var diagnostic = await Diagnostics.Run(vpn.DpiStrategy ?? DpiConfiguration.Classic, vpn.Active, config.NodesByPolicy(), vpn.Active, cycle.Token); WebSend("diagnose", diagnostic); } catch (Exception ex) { WebSend("diagnose", new { error = ex.Message == "Проверка остановлена." ? ex.Message : "Не удалось загрузить проверку: " + ex.Message }); } }
+        #endif
         /// <summary>
         /// Tears down everything the web interface started. The startup completion sources are
         /// cancelled so that StartWeb's wait ends and it returns false, and the pending login is
@@ -357,6 +379,7 @@ namespace VelsaFen {
             }
             return true;
         }
+        #if REPEAT
         /// <summary>
         /// Awaits the page's choice. Cancelling the launch cancels the pending choice, so the await
         /// throws and the launch's cancellation handler runs; if cancelling throws, null is set
@@ -370,6 +393,7 @@ namespace VelsaFen {
                 catch { boostRegionChoice.TrySetResult(null); }
             })) { return await boostRegionChoice.Task; }
         }
+        #endif
         /// <summary>
         /// A missing id cancels whatever launch is running, while a given id cancels only when it
         /// matches the current request. Always returns true, even when nothing was running.
@@ -392,6 +416,7 @@ namespace VelsaFen {
             report(new { phase = phase, message = message });
             WebSend("state", WebState());
         }
+        #if REPEAT
         /// <summary>
         /// Tries the region's alternative endpoints in order and keeps the first one that
         /// qualifies. For the auto-select launch id, each candidate is probed and its traffic
@@ -445,6 +470,7 @@ namespace VelsaFen {
             vpn.TransferredNodeCount = check.Nodes;
             return new AutoRouteChoice(selected, check);
         }
+        #endif
         /// <summary>
         /// Recreates the game session for a boost that is already active in the service but has no
         /// reserved session here. The game is matched from the applied preferences: by Steam id
@@ -525,6 +551,7 @@ namespace VelsaFen {
             copy.BoostSteamGames.Clear();
             return copy;
         }
+        #if REPEAT
         /// <summary>
         /// Stops the boosted games and confirms they are gone. After the first stop it waits up to
         /// 7000 ms for their paths to disappear. If any came back or are still counted, it stops
@@ -560,6 +587,7 @@ namespace VelsaFen {
                 throw;
             }
         }
+        #endif
         /// <summary>
         /// Reads an optional id from the payload; a missing payload or id passes null to
         /// StopBoostSession.
@@ -570,6 +598,7 @@ namespace VelsaFen {
             return StopBoostSession(Convert.ToString(
                 values.ContainsKey("id") ? values["id"] : null));
         }
+        #if REPEAT
         /// <summary>
         /// Ends the game session and removes the boost routing, returning null when the session
         /// reports nothing to stop. While this runs, boostStopping marks the state as working. The
@@ -603,6 +632,8 @@ namespace VelsaFen {
                 WebSend("state", WebState());
             }
         }
+        #endif
+        #if REPEAT
         /// <summary>
         /// Called with a VPN generation while game activity is checked. Once the session's exit is
         /// due, it stops the session, unless a launch or a stop is already running. If the VPN
@@ -622,6 +653,7 @@ namespace VelsaFen {
                 vpn.SetPolicyNotice("Выбранная игра закрыта. Обычные правила VPN возвращены.");
             }
         }
+        #endif
         internal SteamCoverCache PreviewSteamCovers { get; set; }
         /// <summary>
         /// Created lazily. Preview mode passes a null path; otherwise the state file is
@@ -629,6 +661,7 @@ namespace VelsaFen {
         /// </summary>
         private SteamLibraryState SteamState { get { return steamState ??
             (steamState = new SteamLibraryState(WebPreview ? null : Path.Combine(Storage.Folder, "steam-library.json"))); } }
+        #if REPEAT
         /// <summary>
         /// Scans on the thread pool, and refresh is passed through to the state builder.
         /// </summary>
@@ -636,6 +669,8 @@ namespace VelsaFen {
             var scan = await Task.Run(() => SteamLibrary.Scan(true));
             return SteamState.State(scan, false, refresh);
         }
+        #endif
+        #if REPEAT
         /// <summary>
         /// Accepts either a dictionary with a favorite flag or a bare value, and a null payload
         /// means false. This path reads the library rather than scanning it.
@@ -645,6 +680,8 @@ namespace VelsaFen {
             var scan = await Task.Run(() => SteamLibrary.Read());
             return SteamState.State(scan, favorite);
         }
+        #endif
+        #if REPEAT
         /// <summary>
         /// Loads covers for a list of ids or for a single id, dropping blank entries from an ids
         /// list; load defaults to true when it is absent. Preview mode keeps one cache in a preview
@@ -667,6 +704,8 @@ namespace VelsaFen {
             for (int i = 0; i < ids.Length; i++) { result[ids[i]] = covers[i]; }
             return result;
         }
+        #endif
+        #if REPEAT
         /// <summary>
         /// Runs a whole BOOST launch for one request: it resolves the executable, starts the game,
         /// finds or asks for a region, confirms the route, connects with boost policy and waits for
@@ -1048,11 +1087,14 @@ namespace VelsaFen {
                 boostLaunchingId = null; boostLaunchMessage = null; boostLaunchRequestId = null; WebSend("state", WebState());
             }
         }
+        #endif
+        #if REPEAT
         /// <summary>
         /// Runs the blocking direct latency measurement across all adapters on the thread pool; the
         /// token also cancels a task that has not yet started.
         /// </summary>
         private static Task<int?> MeasureDirectLatency(Node node, CancellationToken token) { return Task.Run(() => DirectLatency.Measure(node, DirectLatency.Adapters(), token), token); }
+        #endif
         private void ConnectionSectionClick(object param0, EventArgs param1) { SelectSection("connection"); }
         private void AccountSectionClick(object param0, EventArgs param1) { SelectSection("account"); }
         private void SettingsSectionClick(object param0, EventArgs param1) { SelectSection("settings"); }
@@ -1061,12 +1103,14 @@ namespace VelsaFen {
         /// Opens the fixed channel link, except in preview mode.
         /// </summary>
         private void TelegramClick(object param0, EventArgs param1) { if (!previewMode) { TelegramLink.Open("https://t.me/example_channel"); } }
+        #if REPEAT
         /// <summary>
         /// Preview mode shows a password gate instead. While an update session is busy, the native
         /// updater is shown with a wait message. Otherwise the updater is flagged to run after exit
         /// and the route menu opens.
         /// </summary>
         private async void UpdateLinkClicked(object param0, LinkLabelLinkClickedEventArgs param1) { if (previewMode) { ShowPreviewPasswordGate(); return; } if (UpdateSessionBusy) { ShowNativeUpdater(); SetUpdaterMessage("Загружается выбранная сборка. Дождитесь завершения."); return; } LaunchUpdaterAfterExit = true; await RouteMenuAsync(null, EventArgs.Empty); }
+        #endif
         /// <summary>
         /// Sidebar layout is posted with BeginInvoke so that it runs after the current resize has
         /// finished.
@@ -1077,19 +1121,27 @@ namespace VelsaFen {
         private Preferences CurrentPreferences() { return preferences; }
         private ReportContext CurrentReportStatus() { return vpn.ReportStatus; }
         private void TrayOpenClick(object param0, EventArgs param1) { ShowWindow(); }
+        #if REPEAT
         private void RouteMenuClick(object param0, EventArgs param1) { if (UpdateSessionBusy) { ShowNativeUpdater(); SetUpdaterMessage("Выбранная обновление уже выполняется."); return; } RouteMenu(null, EventArgs.Empty); }
+        #endif
         private void TrayTelegramClick(object param0, EventArgs param1) { if (!previewMode) { TelegramLink.Open("https://t.me/example_channel"); } }
+        #if REPEAT
         /// <summary>
         /// Any pending deferred exit is flushed before the toggle.
         /// </summary>
         private async void ToggleClick(object param0, EventArgs param1) { await FlushPendingExit(); await ToggleAsync(); }
+        #endif
         private void CancelExitClick(object param0, EventArgs param1) { CancelDeferredExit(); }
+        #if REPEAT
         /// <summary>
         /// An empty catalog is loaded first unless sign-in is required, and the menu opens either
         /// way.
         /// </summary>
         private async void ServersMenuClick(object param0, EventArgs param1) { if (serverCatalog.Servers.Length == 0 && !await LoginRequired()) { await LoadServers(); } RouteMenu(null, EventArgs.Empty); }
+        #endif
+        #if REPEAT
         private async void DownloadUpdateClick(object param0, EventArgs param1) { await DownloadUpdate(); }
+        #endif
         private void TrayDoubleClick(object param0, EventArgs param1) { ShowWindow(); }
         private void UptimeTimerTick(object param0, EventArgs param1) { UpdateUptime(); }
         private void TimersTick(object param0, EventArgs param1) { UpdateTimers(); }
@@ -1110,12 +1162,14 @@ namespace VelsaFen {
             }
             UpdateTimers();
         }
+        #if REPEAT
         /// <summary>
         /// During a real exit (stopping, or the service exiting) the close goes ahead. Otherwise
         /// e.Cancel is set before the first await, because the close decision is read when the
         /// handler returns at that await, and the app closes to the tray instead.
         /// </summary>
         private async void FormClosingHandler(object sender, FormClosingEventArgs e) { if (stopping || vpn.Exiting) { return; } e.Cancel = true; await FlushPendingExit(); CloseApplicationToTray(); }
+        #endif
         /// <summary>
         /// Download and install progress share the same progress message type.
         /// </summary>
