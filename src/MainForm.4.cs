@@ -156,7 +156,6 @@ namespace VelsaFen
             layoutSidebar();
             UpdateTimers();
         }
-        #if REPEAT
         /// <summary>
         /// Shows a failure of the native layout in a message box titled with the action that failed.
         /// </summary>
@@ -164,6 +163,7 @@ namespace VelsaFen
         {
             MessageBox.Show(this, message, title, MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
+        #if REPEAT
         /// <summary>
         /// Tries the stored key first. If authorization succeeds, it loads the profile and returns
         /// true without showing anything. Otherwise it shows the login page, signals loginReady and
