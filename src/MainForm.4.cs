@@ -417,12 +417,13 @@ namespace VelsaFen
         }
         /// <summary>
         /// Sends message 0xA1 to this window with hit as its first parameter, after mouse capture
-        /// is released. Nothing is sent in preview mode, and while maximized only hit value 2 is
-        /// passed on. BeginInvoke delays the call until the current input handler has returned.
+        /// is released. Nothing is sent in preview mode or off Windows, where user32 is missing and the
+        /// window manager moves the sizable window; while maximized only hit value 2 is passed on.
+        /// BeginInvoke delays the call until the current input handler has returned.
         /// </summary>
         private void BeginWindowMove(int hit)
         {
-            if (previewMode || (WindowState == FormWindowState.Maximized && hit != 2)) return;
+            if (previewMode || Environment.OSVersion.Platform != PlatformID.Win32NT || (WindowState == FormWindowState.Maximized && hit != 2)) return;
             BeginInvoke(new Action(() => {
                 if (!IsDisposed)
                 {
