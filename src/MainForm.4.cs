@@ -67,7 +67,7 @@ namespace VelsaFen
             // the field is cleared either way.
             if (web != null) { try { web.Dispose(); } catch { } web = null; }
             if (startupSplash != null) { startupSplash.Dispose(); startupSplash = null; }
-            // Cancelling loginCycle and completing loginResult with false ends a LoginForInterface
+            // Cancelling loginCycle and completing loginResult with false ends a WaitLogin
             // call that is waiting on the web login page, so that call returns false.
             if (loginCycle != null) loginCycle.Cancel();
             if (loginResult != null) loginResult.TrySetResult(false);
