@@ -86,7 +86,7 @@ namespace VelsaFen
                 if (map.ContainsKey("entryPreference") && map.ContainsKey("exitPreference"))
                 {
                     var selection = new BoostRoutePreference((string)map["entryPreference"], (string)map["exitPreference"]);
-                    var chosen = await MeasureBoostRoutes(configuration, selection, multipath, false, progress, cycle.Token);
+                    var chosen = await CompareAutoRoutes(configuration, selection, multipath, false, progress, cycle.Token);
                     AutoRouteChoice chosenRoute = chosen[0];
                     if (chosenRoute == null)
                         throw new InvalidOperationException("Доступный маршрут BOOST не найден. Повторите замеры или выберите серверы вручную.");
@@ -118,11 +118,12 @@ namespace VelsaFen
                 }
                 else
                 {
-                    // Only direct endpoints, those whose EntryId is "", are opened as probes.
-                    var selected = configuration.Endpoints.Where(e => e.EntryId == "");
+                    // Probes are opened for the candidates: the requested route, or every route to the
+                    // requested exit (all routes without one); OpenSelection adds their entries.
+                    var selected = configuration.Endpoints.Where(e => automatic ? requestedExit.Length == 0 || AutoRoutePicker.Eligible(e, requestedExit) : e.Id == requestedRoute);
                     // An automatic run that names an exit is rejected before any probing if no
                     // endpoint offers that exit.
-                    if (automatic && requestedExit.Length > 0 && !configuration.Endpoints.Any(e => e.ExitId == requestedExit))
+                    if (automatic && requestedExit.Length > 0 && !configuration.Endpoints.Any(e => AutoRoutePicker.IsExit(e, requestedExit)))
                         throw new InvalidOperationException("Выбранный выход недоступен. Обновите серверы.");
                     // The reserve adapter is passed only for multipath runs. The using block
                     // disposes the probes whether Run returns or throws.
@@ -132,8 +133,8 @@ namespace VelsaFen
                             requestedExit, multipath, probes.Measure, probes.Connectivity, progress, cycle.Token);
                 }
                 cycle.Token.ThrowIfCancellationRequested();
-                // The route is verified against the endpoint whose Id equals the chosen EntryId.
-                verifiedBoostRoute = new VerifiedBoostRoute(entryPreference, configuration.Endpoints.First(n => n.Id == result.Choice.EntryId));
+                // The verified route is the chosen endpoint, whose Id the page sends back.
+                verifiedBoostRoute = new VerifiedBoostRoute(entryPreference, result.Choice.Endpoint);
                 return result.PublicView();
             }
             finally
@@ -197,6 +198,34 @@ namespace VelsaFen
                 next.Save();
             preferences = next;
             return next;
+        }
+
+        /// <summary>
+        /// Runs a script in the page on the UI thread. Without a web view nothing runs, and a
+        /// failed script is ignored.
+        /// </summary>
+        private void JS(string script)
+        {
+            if (IsDisposed || !IsHandleCreated)
+                return;
+            BeginInvoke(new Action(async () =>
+            {
+                try { if (web != null && web.CoreWebView2 != null) await web.CoreWebView2.ExecuteScriptAsync(script); }
+                catch { }
+            }));
+        }
+
+        /// <summary>
+        /// The preview's measurement: after 150 ms, count equal readings of 24 ms for an endpoint
+        /// outside automatic choice, 47 for DE and 65 otherwise, plus 8 through an entry node.
+        /// </summary>
+        private async Task<BoostPathSample> PreviewSample(BoostEndpoint endpoint, int count, CancellationToken token)
+        {
+            await Task.Delay(150, token);
+            double delay = !endpoint.AutomaticEligible ? 24 : endpoint.Country == "DE" ? 47 : 65;
+            if (!string.IsNullOrEmpty(endpoint.EntryId))
+                delay += 8d;
+            return BoostPathSample.From(endpoint.Id, Enumerable.Repeat(delay, count).ToList(), count);
         }
     }
 }
