@@ -113,7 +113,7 @@ namespace VelsaFen
         /// </summary>
         internal static string Snapshot()
         {
-            StringBuilder text = new StringBuilder("VELSAFEN 2.5.13\r\nЖурнал событий приложения\r\n\r\n");
+            StringBuilder text = new StringBuilder("VELSAFEN " + AppVersion.Current + "\r\nЖурнал событий приложения\r\n\r\n");
             lock (sync)
             {
                 text.Append(string.Join("\r\n", lines));
