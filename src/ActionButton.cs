@@ -67,7 +67,7 @@ namespace VelsaFen
             if (!Enabled)
             {
                 fill = navigation ? outside : Theme.Surface;
-                border = Theme.Border;
+                border = navigation ? outside : Theme.Border;
                 text = Color.FromArgb(90, 104, 122);
             }
             if (Focused && ShowFocusCues) border = Theme.Purple;

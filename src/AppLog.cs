@@ -34,6 +34,7 @@ namespace VelsaFen
         /// </summary>
         private const int MaxLines = 2000;
         private const long MaxFileBytes = 1 << 20;
+        private static readonly Encoding Utf8 = new UTF8Encoding(false);
 
         private static readonly Regex ProxyLink = new Regex(
             @"\b(vless|vmess|trojan|ssr?|hysteria2?|hy2|tuic|wireguard|socks5?)://[^\s""'<>]+",
@@ -142,9 +143,9 @@ namespace VelsaFen
                 Directory.CreateDirectory(Path.GetDirectoryName(LogPath));
                 FileInfo file = new FileInfo(LogPath);
                 if (file.Exists && file.Length > MaxFileBytes)
-                    File.WriteAllText(LogPath, string.Join(Environment.NewLine, lines) + Environment.NewLine, Encoding.UTF8);
+                    File.WriteAllText(LogPath, string.Join(Environment.NewLine, lines) + Environment.NewLine, Utf8);
                 else
-                    File.AppendAllText(LogPath, line + Environment.NewLine, Encoding.UTF8);
+                    File.AppendAllText(LogPath, line + Environment.NewLine, Utf8);
             }
             catch (IOException) { }
             catch (UnauthorizedAccessException) { }
