@@ -1,6 +1,6 @@
 /*
  * JSON helpers over JavaScriptSerializer with an 8 MiB length limit, plus a Node record holding a
- * name, tag and outbound dictionary, whose server address and port it reads back.
+ * name, tag and outbound dictionary.
  */
 using System.Collections.Generic;
 using System.Web.Script.Serialization;
@@ -29,13 +29,6 @@ namespace VelsaFen
             return new JavaScriptSerializer { MaxJsonLength = 8 * 1024 * 1024 }
                 .Deserialize<Dictionary<string, object>>(value);
         }
-        /// <summary>
-        /// Read into a typed object, with the same serializer and limit as Read.
-        /// </summary>
-        public static T Deserialize<T>(string value)
-        {
-            return new JavaScriptSerializer { MaxJsonLength = 8 * 1024 * 1024 }.Deserialize<T>(value);
-        }
     }
 
     public sealed class Node
@@ -43,8 +36,5 @@ namespace VelsaFen
         public string Name;
         public string Tag;
         public Dictionary<string, object> Outbound;
-        internal string Server { get { return Outbound != null && Outbound.ContainsKey("server") ? System.Convert.ToString(Outbound["server"]) : ""; } }
-        internal int Port { get { return Outbound != null && Outbound.ContainsKey("server_port") ? System.Convert.ToInt32(Outbound["server_port"]) : 0; } }
-        internal string Host { get { return Server; } }
     }
 }

@@ -42,7 +42,7 @@ namespace VelsaFen
             { "RU", new Regex("^RUS$|Россия", RegexOptions.IgnoreCase) }
         };
 
-        internal static string Key(this Node n)
+        internal static string Key(Node n)
         {
             // The tag field is left out, so servers that differ only by tag share a key. Keys are
             // sorted before serialising, so field order does not change the hash. The result is 64
