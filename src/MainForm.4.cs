@@ -494,13 +494,13 @@ namespace VelsaFen
                         if (!string.IsNullOrEmpty(homeApplications[i].Image) && !serviceImages.ContainsKey(path)) serviceImages[path] = homeApplications[i].Image;
                     }
                 }
-                // The second pass runs over the listed applications. LoadHomeApplicationIcons
-                // skips entries marked as services.
-                await Task.Run(() => LoadHomeApplicationIcons(new HomeApplicationSnapshot { Applications = homeApplications }, serviceImages), cycle.Token).ConfigureAwait(true);
+                // The second pass runs over a snapshot that carries the detected service name, or
+                // none. LoadHomeApplicationIcons skips entries marked as services.
+                await Task.Run(() => LoadHomeApplicationIcons(new HomeApplicationSnapshot(homeApplications, service == null ? new string[0] : new[] { service }), serviceImages), cycle.Token).ConfigureAwait(true);
                 if (IsDisposed || nativeServerMeasurement != null) return;
                 // Either the service tip is sent again now that icons are loaded, or the changed
                 // list is applied once more before the final state push.
-                if (service != null) WebSend("serviceTip", service); else if (scanned.Changed) ApplyHomeApplications(new HomeApplicationSnapshot { Applications = homeApplications }, null);
+                if (service != null) WebSend("serviceTip", service); else if (scanned.Changed) ApplyHomeApplications(new HomeApplicationSnapshot(homeApplications), null);
                 WebSend("state", WebState());
             }
             catch (OperationCanceledException)
