@@ -23,9 +23,8 @@ namespace VelsaFen
     public sealed partial class MainForm : Form
     {
         /// <summary>
-        /// The startup and resume flags only choose which routine the Shown handler runs.
-        /// updatedOff is negated before it reaches RunStartupAutomation, and simpleUi is stored
-        /// unchanged as forceNativeUi.
+        /// The startup, resume and updatedOff flags are handed unchanged to the startup routine
+        /// that the Shown handler starts, and simpleUi is stored unchanged as forceNativeUi.
         /// </summary>
         public MainForm(bool preview = false, bool startup = false, bool resume = false, bool updatedOff = false, bool simpleUi = false)
         {
