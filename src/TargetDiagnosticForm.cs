@@ -3,7 +3,6 @@
  * for a UDP check, and sees how VELSAFEN routes it, with the checks and connections of the run.
  * All work goes through the callbacks the owner hands in: diagnose ({kind, target, udp}), apply
  * ({route: "vpn" | "direct"}) for the last result, export, and cancel for a running check.
- * Progress shows a step of a running check.
  */
 using System;
 using System.Drawing;
@@ -70,15 +69,6 @@ namespace VelsaFen
             FormClosing += delegate { if (running) cancel(); };
             SelectKind("site");
             UpdateButtons();
-        }
-
-        /// <summary>
-        /// Shows one step of a running check; steps arriving after it ended are dropped.
-        /// </summary>
-        internal void Progress(object progress)
-        {
-            if (IsDisposed || !running || progress == null) return;
-            status.Text = Convert.ToString(progress);
         }
 
         private void SelectKind(string next)
