@@ -14,8 +14,6 @@ namespace VelsaFen
 {
     internal static class AppLog
     {
-        internal enum Level { Info, Warning, Error }
-
         /// <summary>
         /// The data folder is the one Storage.Folder names.
         /// </summary>
@@ -62,21 +60,7 @@ namespace VelsaFen
 
         internal static void Write(string source, string text)
         {
-            Write(source, text, Level.Info);
-        }
-
-        /// <summary>
-        /// The detail follows the text after a separator; an empty detail adds nothing.
-        /// </summary>
-        internal static void Write(string source, string text, string detail)
-        {
-            Write(source, string.IsNullOrEmpty(detail) ? text : text + " · " + detail, Level.Info);
-        }
-
-        internal static void Write(string source, string text, Level level)
-        {
-            string prefix = level == Level.Error ? "Ошибка: " : level == Level.Warning ? "Внимание: " : "";
-            string line = DateTime.Now.ToString("HH:mm:ss") + "  " + Redact(source) + " · " + prefix +
+            string line = DateTime.Now.ToString("HH:mm:ss") + "  " + Redact(source) + " · " +
                 Redact(text ?? "").Replace("\r", " ").Replace("\n", " ");
             lock (sync)
             {
@@ -89,7 +73,7 @@ namespace VelsaFen
 
         internal static void WriteException(string source, Exception exception)
         {
-            Write(source, exception.GetType().Name + ": " + exception.Message, Level.Error);
+            Write(source, "Ошибка: " + exception.GetType().Name + ": " + exception.Message);
         }
 
         /// <summary>
@@ -102,7 +86,7 @@ namespace VelsaFen
             {
                 if (line.IndexOf(mark, StringComparison.OrdinalIgnoreCase) >= 0)
                 {
-                    Write("Сетевое ядро", line.Trim(), Level.Warning);
+                    Write("Сетевое ядро", line.Trim());
                     return;
                 }
             }

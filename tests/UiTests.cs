@@ -26,16 +26,11 @@ namespace VelsaFen.Tests
         }
 
         [Fact]
-        public void LevelsDetailsAndExceptionsAreMarkedOnOneLine()
+        public void ExceptionsAreMarkedOnOneLine()
         {
             AppLog.Clear();
-            AppLog.Write("BOOST", "Игра запущена.", "nl-1 · udp");
-            AppLog.Write("Настройки", "Не удалось", AppLog.Level.Error);
             AppLog.WriteException("Серверы", new InvalidOperationException("строка1\nстрока2"));
-            string text = AppLog.Snapshot();
-            Assert.Contains("BOOST · Игра запущена. · nl-1 · udp", text);
-            Assert.Contains("Настройки · Ошибка: Не удалось", text);
-            Assert.Contains("Серверы · Ошибка: InvalidOperationException: строка1 строка2", text);
+            Assert.Contains("Серверы · Ошибка: InvalidOperationException: строка1 строка2", AppLog.Snapshot());
         }
 
         [Fact]
@@ -56,7 +51,7 @@ namespace VelsaFen.Tests
             AppLog.CoreError("");
             string text = AppLog.Snapshot();
             Assert.DoesNotContain("inbound/tun started", text);
-            Assert.Contains("Сетевое ядро · Внимание: ERROR [124] outbound/vless: dial tcp", text);
+            Assert.Contains("Сетевое ядро · ERROR [124] outbound/vless: dial tcp", text);
         }
 
         [Theory]
