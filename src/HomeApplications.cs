@@ -26,6 +26,18 @@ internal sealed class HomeApplicationSnapshot
     internal HomeApplication[] Applications = new HomeApplication[0];
     internal GameTarget Game;
     internal string[] DiscordPaths = new string[0];
+    internal HomeApplicationSnapshot() { }
+    /// <summary>
+    /// A snapshot over cards already on screen. Cards of the named services are marked as such,
+    /// so their icons are not loaded from the program file.
+    /// </summary>
+    internal HomeApplicationSnapshot(HomeApplication[] applications, string[] services = null)
+    {
+        Applications = applications;
+        foreach (HomeApplication app in applications.Where(app => app.Service == null && services != null && services.Contains(ServiceName(app.Paths[0]))))
+            app.Service = ServiceName(app.Paths[0]);
+        DiscordPaths = applications.SelectMany(app => app.Paths).Where(IsDiscord).ToArray();
+    }
     /// <summary>
     /// Common Windows tools are hidden from the cards unless the user has put their path in one of
     /// the settings lists; names are compared without case.
