@@ -24,7 +24,7 @@ namespace VelsaFen
         static readonly Regex connection = new Regex("\\[(\\d{3,})(?:\\s[^\\]]*)?\\]");
         static readonly Regex[] destinations =
         {
-            new Regex("(?:outbound (?:packet )?connection to|(?:TCP|UDP) Connect request to|request to|tunneling request to)\\s+(?:tcp:|udp:)?(\\S+?:\\d{1,5})\\b", RegexOptions.IgnoreCase),
+            new Regex("(?:(?:in|out)bound (?:packet )?connection to|(?:TCP|UDP) Connect request to|request to|tunneling request to)\\s+(?:tcp:|udp:)?(\\S+?:\\d{1,5})\\b", RegexOptions.IgnoreCase),
             new Regex("dial (?:tcp|udp)[46]? (\\S+?:\\d{1,5}):", RegexOptions.IgnoreCase),
             new Regex("lookup ([A-Za-z0-9.-]+\\.[A-Za-z]{2,})", RegexOptions.IgnoreCase),
             new Regex("(?:accepted|to) (?:tcp|udp):(\\S+?:\\d{1,5})\\b", RegexOptions.IgnoreCase)

@@ -27,6 +27,8 @@ namespace VelsaFen.Tests
             // Another core's connection with the same id knows nothing of it.
             Assert.Equal("unknown", capture.Observe("b", "[Info] [3362389112] app/proxyman/outbound: failed to find an available destination", Now));
             Assert.Equal("unknown", capture.LastScope);
+            Assert.Null(capture.Observe("b", "INFO [1496338712 0ms] inbound/mixed[mixed-in]: inbound connection to www.example.org:443", Now));
+            Assert.Equal("www.example.org:443", capture.Observe("b", "ERROR [1496338712 3s] inbound/mixed[mixed-in]: process connection from 127.0.0.1:60416: TLS handshake: EOF", Now));
         }
 
         [Fact]
