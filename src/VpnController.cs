@@ -1,11 +1,12 @@
 /*
- * Runs the VPN session life cycle. Connect or RequestReconnect start a background Run loop. Each
- * pass starts an ordinary or reserve session, waits for it, reports "connected", then polls health
- * until its attempt is cancelled. Cancellation leads to a restart, a router restore or a paced
- * retry. Exceptions lead to hiding failing servers, switching to the reserve channel, or exiting
- * with an error. The loop shares mutable state (guard, core, dpi, AppliedPreferences, the recovery
- * fields, reportPhase) with status properties and boost helpers the interface calls, and Stop
- * waits for the loop, shuts the guard down within a time limit and resets that state.
+ * Runs the VPN session life cycle. Connect or RequestReconnect start a background ConnectLoop
+ * (VpnController.4.cs). Each pass runs the session, which connects and then supervises the link
+ * until it fails or its attempt is cancelled; the loop retries with a growing pause or ends with
+ * an error. The names the interface calls lead to the bodies in VpnController.2-.8.cs; the variants
+ * written here for another engine stay out of the build (#if REPEAT). The loop shares mutable
+ * state (guard, core, dpi, AppliedPreferences, the recovery fields, reportPhase) with status
+ * properties and boost helpers the interface calls, and Stop waits for the loop through
+ * DisconnectAsync and resets that state.
  */
 using System;
 using System.Linq;
