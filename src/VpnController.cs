@@ -19,8 +19,8 @@ namespace VelsaFen {
     public sealed partial class VpnController : IDisposable {
         volatile bool updatingBoost;
         /// <summary>
-        /// Cancellation source for the current pass of Run only. RequestReconnect cancels it to
-        /// restart one attempt without ending the loop. Run disposes it and sets it back to null at
+        /// Cancellation source for the current pass of ConnectLoop only. RequestReconnect cancels it to
+        /// restart one attempt without ending the loop. ConnectLoop disposes it and sets it back to null at
         /// the end of every pass, so the field is null between passes.
         /// </summary>
         CancellationTokenSource attempt;
@@ -43,7 +43,7 @@ namespace VelsaFen {
         Action<int> pingMeasured;
         readonly Func<Preferences> preferences;
         /// <summary>
-        /// Session started by each non-reserve pass of Run. The public constructor makes it
+        /// Session started by each non-reserve pass of ConnectLoop. The public constructor makes it
         /// RunConnection. Likewise wait defaults to Task.Delay and paces every poll, settle delay
         /// and back-off in this class.
         /// </summary>
@@ -104,7 +104,7 @@ namespace VelsaFen {
         /// </summary>
         volatile string reportPhase = "off";
         /// <summary>
-        /// Cancels the whole Run loop. Connect and RequestReconnect recreate it when they start a
+        /// Cancels the whole ConnectLoop. Connect and RequestReconnect recreate it when they start a
         /// worker, and Stop replaces it with a fresh one when it finishes.
         /// </summary>
         CancellationTokenSource cancellation;
@@ -114,20 +114,20 @@ namespace VelsaFen {
         RoutingGuard guard;
         /// <summary>
         /// boostDisabled is set by DisableBoost and cleared by AllowBoost, and it blocks
-        /// BoostActive and idle recovery. restarting is set by RequestReconnect so that Run's
+        /// BoostActive and idle recovery. restarting is set by RequestReconnect so that ConnectLoop's
         /// cancellation handler tears the session down and starts again instead of treating the
         /// cancellation as a lost link.
         /// </summary>
         bool boostDisabled, restarting;
         string expectedExit;
         /// <summary>
-        /// UTC time of the first successful reserve start, set by RunReserve. Run compares it
-        /// against FallbackWaitSeconds when deciding whether to go back to the main server. Connect
-        /// and Stop clear it.
+        /// UTC time the session last reported "connected". ConnectLoop clears it at each pass and
+        /// uses it to tell a session that lasted over two minutes from a failing one. Connect
+        /// clears it.
         /// </summary>
         DateTime? connectedAt;
         /// <summary>
-        /// Delay of the server most recently chosen by TryVerified. It is shown with the
+        /// Delay of the route SwitchWorker most recently switched to. It is shown with the
         /// "connected" notice for ordinary sessions.
         /// </summary>
         int? switchedDelay;
@@ -479,14 +479,14 @@ namespace VelsaFen {
             // Does nothing when nothing is connected or running.
             if (!Active) return;
             recoveryFailures = 0; recoveryServer = null;
-            // If the loop has ended while the router is still up, a fresh Run is started instead
+            // If the loop has ended while the router is still up, a fresh ConnectLoop is started instead
             // of restarting an attempt.
             if (worker == null || worker.IsCompleted) {
                 if (cancellation != null) cancellation.Dispose();
                 cancellation = new CancellationTokenSource();
                 worker = ConnectLoop(cancellation.Token); return;
             }
-            // Marks the cancellation as a restart before cancelling the attempt, so Run's handler
+            // Marks the cancellation as a restart before cancelling the attempt, so ConnectLoop's handler
             // tears down and restarts without a lost-link report.
             restarting = true;
             Notify("busy", "Применяем настройки подключения…");
