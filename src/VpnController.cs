@@ -1,11 +1,12 @@
 /*
- * Runs the VPN session life cycle. Connect or RequestReconnect start a background Run loop. Each
- * pass starts an ordinary or reserve session, waits for it, reports "connected", then polls health
- * until its attempt is cancelled. Cancellation leads to a restart, a router restore or a paced
- * retry. Exceptions lead to hiding failing servers, switching to the reserve channel, or exiting
- * with an error. The loop shares mutable state (guard, core, dpi, AppliedPreferences, the recovery
- * fields, reportPhase) with status properties and boost helpers the interface calls, and Stop
- * waits for the loop, shuts the guard down within a time limit and resets that state.
+ * Runs the VPN session life cycle. Connect or RequestReconnect start a background ConnectLoop
+ * (VpnController.4.cs). Each pass runs the session, which connects and then supervises the link
+ * until it fails or its attempt is cancelled; the loop retries with a growing pause or ends with
+ * an error. The names the interface calls lead to the bodies in VpnController.2-.8.cs; the variants
+ * written here for another engine stay out of the build (#if REPEAT). The loop shares mutable
+ * state (guard, core, dpi, AppliedPreferences, the recovery fields, reportPhase) with status
+ * properties and boost helpers the interface calls, and Stop waits for the loop through
+ * DisconnectAsync and resets that state.
  */
 using System;
 using System.Linq;
@@ -18,8 +19,8 @@ namespace VelsaFen {
     public sealed partial class VpnController : IDisposable {
         volatile bool updatingBoost;
         /// <summary>
-        /// Cancellation source for the current pass of Run only. RequestReconnect cancels it to
-        /// restart one attempt without ending the loop. Run disposes it and sets it back to null at
+        /// Cancellation source for the current pass of ConnectLoop only. RequestReconnect cancels it to
+        /// restart one attempt without ending the loop. ConnectLoop disposes it and sets it back to null at
         /// the end of every pass, so the field is null between passes.
         /// </summary>
         CancellationTokenSource attempt;
@@ -42,7 +43,7 @@ namespace VelsaFen {
         Action<int> pingMeasured;
         readonly Func<Preferences> preferences;
         /// <summary>
-        /// Session started by each non-reserve pass of Run. The public constructor makes it
+        /// Session started by each non-reserve pass of ConnectLoop. The public constructor makes it
         /// RunConnection. Likewise wait defaults to Task.Delay and paces every poll, settle delay
         /// and back-off in this class.
         /// </summary>
@@ -103,7 +104,7 @@ namespace VelsaFen {
         /// </summary>
         volatile string reportPhase = "off";
         /// <summary>
-        /// Cancels the whole Run loop. Connect and RequestReconnect recreate it when they start a
+        /// Cancels the whole ConnectLoop. Connect and RequestReconnect recreate it when they start a
         /// worker, and Stop replaces it with a fresh one when it finishes.
         /// </summary>
         CancellationTokenSource cancellation;
@@ -113,20 +114,20 @@ namespace VelsaFen {
         RoutingGuard guard;
         /// <summary>
         /// boostDisabled is set by DisableBoost and cleared by AllowBoost, and it blocks
-        /// BoostActive and idle recovery. restarting is set by RequestReconnect so that Run's
+        /// BoostActive and idle recovery. restarting is set by RequestReconnect so that ConnectLoop's
         /// cancellation handler tears the session down and starts again instead of treating the
         /// cancellation as a lost link.
         /// </summary>
         bool boostDisabled, restarting;
         string expectedExit;
         /// <summary>
-        /// UTC time of the first successful reserve start, set by RunReserve. Run compares it
-        /// against FallbackWaitSeconds when deciding whether to go back to the main server. Connect
-        /// and Stop clear it.
+        /// UTC time the session last reported "connected". ConnectLoop clears it at each pass and
+        /// uses it to tell a session that lasted over two minutes from a failing one. Connect
+        /// clears it.
         /// </summary>
         DateTime? connectedAt;
         /// <summary>
-        /// Delay of the server most recently chosen by TryVerified. It is shown with the
+        /// Delay of the route SwitchWorker most recently switched to. It is shown with the
         /// "connected" notice for ordinary sessions.
         /// </summary>
         int? switchedDelay;
@@ -478,14 +479,14 @@ namespace VelsaFen {
             // Does nothing when nothing is connected or running.
             if (!Active) return;
             recoveryFailures = 0; recoveryServer = null;
-            // If the loop has ended while the router is still up, a fresh Run is started instead
+            // If the loop has ended while the router is still up, a fresh ConnectLoop is started instead
             // of restarting an attempt.
             if (worker == null || worker.IsCompleted) {
                 if (cancellation != null) cancellation.Dispose();
                 cancellation = new CancellationTokenSource();
                 worker = ConnectLoop(cancellation.Token); return;
             }
-            // Marks the cancellation as a restart before cancelling the attempt, so Run's handler
+            // Marks the cancellation as a restart before cancelling the attempt, so ConnectLoop's handler
             // tears down and restarts without a lost-link report.
             restarting = true;
             Notify("busy", "Применяем настройки подключения…");
