@@ -14,11 +14,7 @@ namespace VelsaFen
 {
     internal static class AppLog
     {
-        /// <summary>
-        /// The data folder is the one Storage.Folder names.
-        /// </summary>
-        internal static readonly string LogPath = Path.Combine(
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "VELSAFEN"), "events.log");
+        internal static readonly string LogPath = Path.Combine(Storage.Folder, "events.log");
 
         /// <summary>
         /// Raised from whatever thread wrote or cleared the log.
