@@ -1,9 +1,10 @@
-// Rules of the VPN engine: DNS choices, resolver chains and the worker's egress.
+// Rules of the VPN engine: worker configuration, sampling, recovery, DNS choices and checks, exit probe, proxy modes.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace VelsaFen.Tests
@@ -81,6 +82,171 @@ namespace VelsaFen.Tests
             Assert.Equal("198.18.0.5", DirectLatency.ParseDns(reply, query, true).ToString());
             Assert.Throws<FormatException>(() => DirectLatency.ParseDns(Reply(query, 0, new byte[] { 127, 0, 0, 1 }), query));
             Assert.Throws<FormatException>(() => DirectLatency.ParseDns(reply, Query("example.org")));
+        }
+
+        [Fact]
+        public void WorkerConfigurationChainsNodesThroughTheDeveloperProxyBehindTheVpnSelector()
+        {
+            var sub = new Subscription();
+            foreach (string tag in new[] { "a", "b" }) sub.Nodes.Add(new Node { Tag = tag, Outbound = Json.Obj("type", "vless", "tag", tag, "server", tag + ".example", "detour", "dev-proxy") });
+            var preferences = new Preferences { Developer = new DeveloperProxy { Mode = "chain", Host = "proxy.example", Port = 3128 } };
+            var config = Configuration.Build(sub, 9090, "secret", "b", false, "192.0.2.53", 1080, preferences, "pw");
+            var outbounds = ((IEnumerable<object>)config["outbounds"]).Cast<Dictionary<string, object>>().ToArray();
+            Assert.Equal(new[] { "a", "b", "dev-proxy", "vpn" }, outbounds.Select(o => (string)o["tag"]));
+            Assert.Same(sub.Nodes[0].Outbound, outbounds[0]);
+            Assert.Equal(new[] { "a", "b" }, (string[])outbounds[3]["outbounds"]);
+            Assert.Equal("b", outbounds[3]["default"]);
+            var inbound = (Dictionary<string, object>)((IEnumerable<object>)config["inbounds"]).Single();
+            Assert.Equal("mixed", inbound["type"]);
+            Assert.Equal(1080, inbound["listen_port"]);
+            var user = ((Dictionary<string, object>[])inbound["users"]).Single();
+            Assert.Equal("velsafen", user["username"]); Assert.Equal("pw", user["password"]);
+            Assert.Equal("vpn", ((Dictionary<string, object>)config["route"])["final"]);
+            var api = (Dictionary<string, object>)((Dictionary<string, object>)config["experimental"])["clash_api"];
+            Assert.Equal("127.0.0.1:9090", api["external_controller"]); Assert.Equal("secret", api["secret"]);
+            Assert.Contains("\"server\":\"192.0.2.53\"", Json.Write(config["dns"]));
+        }
+
+        [Fact]
+        public void ProbeConfigurationHasNoInboundWithoutPortAndStartsOnTheFirstNodeForAnUnknownTag()
+        {
+            var sub = new Subscription();
+            sub.Nodes.Add(new Node { Tag = "a", Outbound = Json.Obj("type", "vless", "tag", "a") });
+            var config = Configuration.Build(sub, 9090, "secret", "gone", false, "192.0.2.53", 0, new Preferences { Developer = new DeveloperProxy() }, null);
+            Assert.Empty((IEnumerable<object>)config["inbounds"]);
+            var outbounds = ((IEnumerable<object>)config["outbounds"]).Cast<Dictionary<string, object>>().ToArray();
+            Assert.Equal(new[] { "a", "vpn" }, outbounds.Select(o => (string)o["tag"]));
+            Assert.False(outbounds[1].ContainsKey("default"));
+        }
+
+        [Fact]
+        public void TunnelMeasurementTakesMedianJitterAndFailuresAndNothingWhenAllFail()
+        {
+            var delays = new Queue<int?>(new int?[] { 100, null, 130 });
+            var m = TunnelSampling.Measure("a", ct => Task.FromResult(delays.Dequeue()), CancellationToken.None).Result;
+            Assert.Equal("a", m.Tag);
+            Assert.Equal(115, m.Milliseconds);
+            Assert.Equal(30, m.Jitter);
+            Assert.Equal(1, m.Failed);
+            Assert.Null(TunnelSampling.Measure("a", ct => Task.FromResult<int?>(null), CancellationToken.None).Result);
+        }
+
+        [Fact]
+        public void RecoveryBlamesRouterThenWorkerThenNetworkAndTheServerOnlyWhenDirectWorks()
+        {
+            Assert.Equal(RecoveryCause.Router, RecoveryDecision.Classify(false, false, false, false, false, false, 9));
+            Assert.Equal(RecoveryCause.Worker, RecoveryDecision.Classify(false, true, false, false, false, false, 9));
+            Assert.Equal(RecoveryCause.Offline, RecoveryDecision.Classify(false, true, true, true, false, false, 9));
+            Assert.Equal(RecoveryCause.Unconfirmed, RecoveryDecision.Classify(true, true, true, true, false, false, 1));
+            Assert.Equal(RecoveryCause.Dns, RecoveryDecision.Classify(true, true, true, true, true, false, 2));
+            Assert.Equal(RecoveryCause.Unconfirmed, RecoveryDecision.Classify(true, true, true, true, true, true, 2));
+            Assert.Equal(RecoveryCause.Unconfirmed, RecoveryDecision.Classify(true, true, true, false, false, true, 2));
+            Assert.Equal(RecoveryCause.Server, RecoveryDecision.Classify(true, true, true, true, false, true, 2));
+            Assert.True(RecoveryDecision.RecreateRouter(RecoveryCause.Router));
+            Assert.True(RecoveryDecision.RecreateWorker(RecoveryCause.Dns));
+            Assert.False(RecoveryDecision.RecreateWorker(RecoveryCause.Offline));
+        }
+
+        [Fact]
+        public void RecoveryBudgetAllowsThreeRepairsInTenMinutes()
+        {
+            var budget = new RecoveryBudget();
+            var start = new DateTime(2026, 1, 1);
+            Assert.True(budget.TryRepair(start));
+            Assert.True(budget.TryRepair(start.AddMinutes(2)));
+            Assert.True(budget.TryRepair(start.AddMinutes(4)));
+            Assert.False(budget.TryRepair(start.AddMinutes(9)));
+            Assert.True(budget.TryRepair(start.AddMinutes(10)));
+            Assert.False(budget.TryRepair(start.AddMinutes(11)));
+        }
+
+        [Fact]
+        public void RankingSamplesTheChallengerAndOneMoreBeforeTheCurrentServer()
+        {
+            Assert.Equal(new[] { "c", "b", "cur" }, ConnectionStability.RankingTags("cur", new[] { "a", "b", "c" }, "c", 1));
+            Assert.Equal(new[] { "a", "b", "cur" }, ConnectionStability.RankingTags("cur", new[] { "a", "b", "c" }, null, 0));
+            Assert.Equal(new[] { "cur" }, ConnectionStability.RankingTags("cur", new string[0], "c", 0));
+        }
+
+        [Fact]
+        public void RefreshedServersKeepTheirTagsAndProfileKeyIgnoresTagsAndOrder()
+        {
+            var previous = new Subscription();
+            previous.Nodes.Add(new Node { Name = "A", Tag = "node-7", Outbound = Json.Obj("type", "vless", "tag", "node-7", "server", "a.example", "server_port", 443, "uuid", "u") });
+            var refreshed = new Subscription();
+            refreshed.Nodes.Add(new Node { Name = "B", Tag = "node-1", Outbound = Json.Obj("type", "vless", "tag", "node-1", "server", "b.example", "server_port", 443, "uuid", "u") });
+            refreshed.Nodes.Add(new Node { Name = "A", Tag = "node-2", Outbound = Json.Obj("type", "vless", "tag", "node-2", "server", "a.example", "server_port", 443, "uuid", "u") });
+            var kept = ConnectionStability.PreserveTags(refreshed, previous);
+            Assert.Equal("node-7", kept.Nodes[1].Tag);
+            Assert.Equal("node-7", kept.Nodes[1].Outbound["tag"]);
+            Assert.StartsWith("updated-", kept.Nodes[0].Tag);
+            Assert.True(ConnectionStability.CurrentUnchanged(previous.Nodes[0], refreshed));
+            Assert.Equal(ConnectionStability.ProfileKey(refreshed), ConnectionStability.ProfileKey(kept));
+        }
+
+        [Fact]
+        public void ResolverCheckReadsTheAnswerOfALocalResolverPort()
+        {
+            using (var resolver = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0)))
+            {
+                int port = ((System.Net.IPEndPoint)resolver.Client.LocalEndPoint).Port;
+                var serve = Task.Run(() => { var from = new System.Net.IPEndPoint(System.Net.IPAddress.Any, 0); byte[] q = resolver.Receive(ref from); byte[] r = Reply(q, 0, new byte[] { 203, 0, 113, 9 }); resolver.Send(r, r.Length, from); });
+                var answer = NetworkChecks.Resolve(port, "www.microsoft.com", CancellationToken.None).Result;
+                serve.Wait();
+                Assert.True(answer.Responded);
+                Assert.Equal("203.0.113.9", answer.Addresses.Single().ToString());
+            }
+            Assert.Equal("not_running", NetworkChecks.Resolve(0, "example.com", CancellationToken.None).Result.Code);
+        }
+
+        [Fact]
+        public void ResolverAnswerWithASyntheticAddressOrAFailureCodeIsNotAnAnswer()
+        {
+            byte[] query = NetworkChecks.Question("example.com");
+            Assert.Equal("synthetic", NetworkChecks.ParseDns(Reply(query, 0, new byte[] { 1, 2, 3, 4 }, new byte[] { 198, 19, 0, 1 }), query).Code);
+            Assert.Equal("nxdomain", NetworkChecks.ParseDns(Reply(query, 3), query).Code);
+            Assert.False(NetworkChecks.ParseDns(Reply(query, 2), query).Responded);
+            byte[] other = NetworkChecks.Question("example.org");
+            Assert.Throws<FormatException>(() => NetworkChecks.ParseDns(Reply(query, 0), other));
+        }
+
+        [Fact]
+        public void ExitAddressIsTheLastTraceIpAndNeverAPrivateOrSyntheticOne()
+        {
+            Assert.Equal("203.0.113.5", ExitAddressProbe.Parse("fl=1\nip=192.0.2.1\nip=203.0.113.5\nloc=NL\n"));
+            Assert.Equal("2001:db8::1", ExitAddressProbe.Parse("2001:db8::1"));
+            foreach (string address in new[] { "10.1.2.3", "172.20.0.1", "192.168.1.1", "100.64.0.1", "198.18.0.1", "127.0.0.1", "fd00::1" })
+                Assert.Null(ExitAddressProbe.Parse(address));
+            Assert.Null(ExitAddressProbe.Parse("fl=1\nloc=NL\n"));
+        }
+
+        [Fact]
+        public void XrayWorkerGetsAPasswordSocksInboundAndTheNodesVlessTransport()
+        {
+            var node = new Node { Tag = "a", Outbound = Json.Obj("server", "a.example", "server_port", 443, "uuid", "id-1", "flow", "xtls-rprx-vision",
+                "transport", Json.Obj("type", "ws", "path", "/x"), "tls", Json.Obj("enabled", true, "server_name", "cdn.example", "reality", Json.Obj("enabled", true, "public_key", "pk", "short_id", "01"))) };
+            var text = Json.Write(XrayConfiguration.Build(node, 1080, "pw"));
+            Assert.Contains("\"port\":1080,\"protocol\":\"socks\",\"settings\":{\"auth\":\"password\",\"accounts\":[{\"user\":\"velsafen\",\"pass\":\"pw\"}],\"udp\":true}", text);
+            Assert.Contains("\"users\":[{\"id\":\"id-1\",\"encryption\":\"none\",\"flow\":\"xtls-rprx-vision\"}]", text);
+            Assert.Contains("\"network\":\"ws\",\"wsSettings\":{\"path\":\"/x\"}", text);
+            Assert.Contains("\"security\":\"reality\",\"realitySettings\":{\"serverName\":\"cdn.example\",\"publicKey\":\"pk\",\"shortId\":\"01\"}", text);
+            node.Outbound.Remove("uuid");
+            Assert.Throws<InvalidOperationException>(() => XrayConfiguration.Build(node, 1080, "pw"));
+        }
+
+        [Fact]
+        public void DeveloperProxyChainsEveryNodeOrReplacesThemAndChecksSocksCredentials()
+        {
+            var sub = new Subscription();
+            sub.Nodes.Add(new Node { Name = "A", Tag = "a", Outbound = Json.Obj("type", "vless", "tag", "a") });
+            var chained = new DeveloperProxy { Mode = "chain", Host = "proxy.example", Port = 3128 }.Prepare(sub);
+            Assert.Equal("dev-proxy", chained.Nodes.Single().Outbound["detour"]);
+            Assert.False(sub.Nodes[0].Outbound.ContainsKey("detour"));
+            var http = new DeveloperProxy { Mode = "http", Host = "proxy.example", Port = 3128 }.Prepare(sub);
+            Assert.Equal("dev-proxy", http.Nodes.Single().Tag);
+            Assert.Same(sub, new DeveloperProxy().Prepare(sub));
+            Assert.Throws<InvalidOperationException>(() => new DeveloperProxy { Mode = "chain", Protocol = "socks5", Host = "proxy.example", Username = "u" }.Validate());
+            Assert.Throws<InvalidOperationException>(() => new DeveloperProxy { Mode = "browsers", Host = "proxy.example", Browsers = new[] { "C:\\chrome.exe" } }.Validate());
         }
 
         internal static byte[] Query(string name, byte type = 1)
