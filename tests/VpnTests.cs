@@ -185,6 +185,24 @@ namespace VelsaFen.Tests
         }
 
         [Fact]
+        public void RouterConfigurationOrdersUserListsBeforeRussianDirectRulesAndSendsTheRestToTheVpn()
+        {
+            var preferences = new Preferences { DirectDnsMode = "system", VpnDnsMode = "google" };
+            var config = SmartRouting.Build(9090, "secret", false, "192.0.2.53", new object[] { Json.Obj("type", "direct", "tag", "direct") }, new List<object>(), 0, null, null, 0, preferences);
+            var route = (Dictionary<string, object>)config["route"];
+            var rules = ((List<object>)route["rules"]).Cast<Dictionary<string, object>>().ToList();
+            Func<string, int> at = set => rules.FindIndex(r => r.ContainsKey("rule_set") && ((string[])r["rule_set"]).Contains(set));
+            Assert.True(at("user-vpn") < at("user-direct") && at("user-direct") < at("games") && at("games") < at("ru-domains") && at("ru-domains") < at("ru-addresses"));
+            Assert.Equal("vpn", route["final"]);
+            Assert.DoesNotContain(rules, r => r.ContainsKey("process_path_regex"));
+            var dns = (Dictionary<string, object>)config["dns"];
+            var servers = ((List<object>)dns["servers"]).Cast<Dictionary<string, object>>().ToList();
+            Assert.Equal("8.8.8.8", servers.Single(x => (string)x["tag"] == "dns-vpn-chosen")["server"]);
+            Assert.DoesNotContain(servers, x => ((string)x["tag"]).StartsWith("dns-direct-"));
+            Assert.Equal("dns-vpn", dns["final"]);
+        }
+
+        [Fact]
         public void ResolverCheckReadsTheAnswerOfALocalResolverPort()
         {
             using (var resolver = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0)))
