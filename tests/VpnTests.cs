@@ -132,6 +132,23 @@ namespace VelsaFen.Tests
         }
 
         [Fact]
+        public void SelectionSwitchesOnlyAfterTwoClearWinsOfOneChallengerAndFiveMinutes()
+        {
+            var policy = new SelectionPolicy();
+            var start = new DateTime(2026, 1, 1);
+            policy.Connected(start);
+            var current = new Measurement { Tag = "cur", Milliseconds = 300 };
+            var close = new Measurement { Tag = "near", Milliseconds = 250 };
+            var fast = new Measurement { Tag = "fast", Milliseconds = 200 };
+            Assert.Same(current, policy.Choose(new[] { current, close }, "cur", start.AddMinutes(1)));
+            Assert.Same(current, policy.Choose(new[] { current, fast }, "cur", start.AddMinutes(2)));
+            Assert.Same(current, policy.Choose(new[] { current, fast }, "cur", start.AddMinutes(3)));
+            Assert.Equal("fast", policy.Challenger);
+            Assert.Same(fast, policy.Choose(new[] { current, fast }, "cur", start.AddMinutes(6)));
+            Assert.Same(fast, policy.Choose(new[] { close, fast }, "gone", start.AddMinutes(6)));
+        }
+
+        [Fact]
         public void RecoveryBlamesRouterThenWorkerThenNetworkAndTheServerOnlyWhenDirectWorks()
         {
             Assert.Equal(RecoveryCause.Router, RecoveryDecision.Classify(false, false, false, false, false, false, 9));
