@@ -1,6 +1,13 @@
-// The multipath wire, its delivery window and the parity repair that BOOST's Мультисвап rests on.
+// BOOST: route discovery and ranking, the Russian catalog, and the multipath wire, its channel,
+// delivery window and parity repair that Мультисвап rests on.
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace VelsaFen.Tests
@@ -126,6 +133,126 @@ namespace VelsaFen.Tests
             // A parity body whose lengths do not match its size is refused.
             var broken = (byte[])parity.Body.Clone(); MultipathWire.Put(broken, 0, 500, 2);
             Assert.Null(new PacketPairs().Add(7, broken, true, 0));
+        }
+
+        static BoostConfiguration Routes()
+        {
+            var config = new BoostConfiguration();
+            foreach (var id in new[] { "de", "nl", "de-nl" })
+                config.Endpoints.Add(new BoostEndpoint { Id = id, Name = "Узел " + id, Host = id + ".boost.example", Port = 443, Password = "secret-" + id, ProbePort = 19119, Country = id == "nl" ? "NL" : "DE", EntryId = id == "de-nl" ? "nl" : "", ExitId = id == "de-nl" ? "de" : id });
+            config.Validate();
+            return config;
+        }
+
+        [Fact]
+        public async Task DiscoveryPicksTheFastestPathToTheExitAndShowsItWithoutSecrets()
+        {
+            var delays = new Dictionary<string, double> { { "de", 80 }, { "nl", 20 }, { "de-nl", 30 } };
+            var events = new List<string>();
+            BoostDiscoveryResult result = await BoostRouteDiscovery.Run(Routes(), true, "", "de", false,
+                (e, count, timeout, spacing, token) => Task.FromResult(BoostPathSample.From(e.Id, Enumerable.Repeat(delays[e.Id], count).ToList(), count)),
+                (e, token) => Task.FromResult(new BoostConnectivity { tcp = true, udp = true }),
+                status => events.Add(Json.Write(status)), CancellationToken.None);
+            Assert.Equal("de-nl", result.Choice.Endpoint.Id);
+            Assert.Equal(30, result.Choice.Score);
+            string view = Json.Write(result.PublicView());
+            Assert.Contains("\"route\":\"de-nl\"", view);
+            Assert.DoesNotContain("secret", view);
+            Assert.DoesNotContain("boost.example", view);
+            Assert.DoesNotContain(events, e => e.Contains("secret") || e.Contains("boost.example"));
+        }
+
+        [Fact]
+        public void RankKeepsThePreviousRouteWithinItsMarginAndAddsTheGameLeg()
+        {
+            BoostConfiguration config = Routes();
+            Func<string, double, int?, AutoRouteChoice> choice = (id, delay, leg) => new AutoRouteChoice { Endpoint = config.Endpoint(id), Sample = BoostPathSample.From(id, Enumerable.Repeat(delay, 5).ToList(), 5), GameLeg = leg };
+            Assert.Equal("de", AutoRoutePicker.Rank(new[] { choice("nl", 40, null), choice("de", 47, null) }, "de")[0].Endpoint.Id);
+            Assert.Equal("nl", AutoRoutePicker.Rank(new[] { choice("nl", 40, null), choice("de", 49, null) }, "de")[0].Endpoint.Id);
+            Assert.Equal("de", AutoRoutePicker.Rank(new[] { choice("nl", 40, 30), choice("de", 49, 5) }, "")[0].Endpoint.Id);
+            Assert.Single(AutoRoutePicker.Rank(new[] { choice("nl", 40, null), new AutoRouteChoice { Endpoint = config.Endpoint("de"), Sample = BoostPathSample.From("de", new List<double>(), 5) } }, ""));
+        }
+
+        [Fact]
+        public async Task CatalogFallsBackToShippedListsAndCachesAValidUpdate()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")), cache = Path.Combine(folder, "catalog.json");
+            try
+            {
+                RouteCatalog shipped = RouteCatalog.Load(cache);
+                Assert.Equal(DateTime.MinValue, shipped.Updated);
+                Assert.True(RouteCatalog.EntryCount(shipped.Addresses) >= 100);
+                Assert.True(RouteCatalog.EntryCount(shipped.Domains) >= 20);
+                string domains = Json.Write(shipped.Domains), addresses = Json.Write(shipped.Addresses).Replace("\"2.60.0.0/14\"", "\"2.60.0.0/14\",\"2a00:1fa0::/29\"");
+                Assert.True(await RouteCatalog.Update(CancellationToken.None, true, cache, (path, token) => Task.FromResult(path.StartsWith("geoip") ? addresses : domains)));
+                RouteCatalog updated = RouteCatalog.Load(cache);
+                Assert.Equal(RouteCatalog.EntryCount(shipped.Addresses) + 1, RouteCatalog.EntryCount(updated.Addresses));
+                Assert.Equal("updated", RouteCatalog.Status(cache)["result"]);
+                // A broken download keeps the cached lists and records the error.
+                Assert.False(await RouteCatalog.Update(CancellationToken.None, true, cache, (path, token) => Task.FromResult(path.StartsWith("geoip") ? "{\"version\":2,\"rules\":[{\"ip_cidr\":[\"1.0.0.0/4\"]}]}" : domains)));
+                Assert.Equal(RouteCatalog.EntryCount(updated.Addresses), RouteCatalog.EntryCount(RouteCatalog.Load(cache).Addresses));
+                Assert.Equal("error", RouteCatalog.Status(cache)["result"]);
+            }
+            finally { if (Directory.Exists(folder)) Directory.Delete(folder, true); }
+        }
+
+        [Fact]
+        public void CatalogValidationRefusesForeignShapes()
+        {
+            Func<int, string> list = count => string.Join(",", Enumerable.Range(0, count).Select(i => "\"10." + i + ".0.0/16\""));
+            string many = list(120);
+            Assert.NotNull(RouteCatalog.Validate("{\"version\":2,\"rules\":[{\"ip_cidr\":[" + many + "]}]}", true));
+            Assert.Throws<InvalidDataException>(() => RouteCatalog.Validate("{\"version\":1,\"rules\":[{\"ip_cidr\":[" + many + "]}]}", true));
+            Assert.Throws<InvalidDataException>(() => RouteCatalog.Validate("{\"version\":2,\"rules\":[{\"ip_cidr\":[" + many + "],\"domain\":[\"a.ru\"]}]}", true));
+            Assert.Throws<InvalidDataException>(() => RouteCatalog.Validate("{\"version\":2,\"rules\":[{\"ip_cidr\":[" + many + ",\"10.0.0.0/7\"]}]}", true));
+            Assert.Throws<InvalidDataException>(() => RouteCatalog.Validate("{\"version\":2,\"rules\":[{\"ip_cidr\":[" + list(99) + "]}]}", true));
+            Assert.Throws<InvalidOperationException>(() => RouteCatalog.Validate("{\"version\":2,\"rules\":[{\"domain_suffix\":[\"ru\",\"Bad_Name.ru\"]}]}", false));
+        }
+
+        [Fact]
+        public void PublicTargetAdmitsOnlyPublicAddressesWithAPort()
+        {
+            Func<string, int, byte[]> socks = (ip, port) => { var a = System.Net.IPAddress.Parse(ip).GetAddressBytes(); return new[] { (byte)(a.Length == 4 ? 1 : 4) }.Concat(a).Concat(new[] { (byte)(port >> 8), (byte)port }).Concat(new byte[] { 1, 2, 3 }).ToArray(); };
+            Assert.True(MultipathWire.PublicTarget(socks("8.8.8.8", 53)));
+            Assert.True(MultipathWire.PublicTarget(socks("2a00:1450::1", 443)));
+            Assert.False(MultipathWire.PublicTarget(socks("8.8.8.8", 0)));
+            Assert.False(MultipathWire.PublicTarget(socks("127.0.0.1", 19119)));
+            Assert.False(MultipathWire.PublicTarget(socks("192.168.1.1", 53)));
+            Assert.False(MultipathWire.PublicTarget(socks("fe80::1", 53)));
+            Assert.False(MultipathWire.PublicTarget(new byte[] { 3, 3, 97, 46, 98, 0, 53 }));
+            Assert.False(MultipathWire.PublicTarget(new byte[] { 1, 8, 8 }));
+        }
+
+        [Fact]
+        public void ChannelSendsAndReceivesRawFramesThroughTheAssociation()
+        {
+            // A loopback SOCKS5 relay that answers each datagram with its body reversed, under the
+            // header of the address it was sent to.
+            var listener = new TcpListener(IPAddress.Loopback, 0); listener.Start();
+            var relay = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            int relayPort = ((IPEndPoint)relay.Client.LocalEndPoint).Port;
+            var server = Task.Run(() =>
+            {
+                using (TcpClient control = listener.AcceptTcpClient())
+                {
+                    var stream = control.GetStream(); Func<int, byte[]> read = n => { var b = new byte[n]; for (int o = 0; o < n;) o += stream.Read(b, o, n - o); return b; };
+                    read(3); stream.Write(new byte[] { 5, 2 }, 0, 2);
+                    var head = read(2); read(head[1]); read(read(1)[0]); stream.Write(new byte[] { 1, 0 }, 0, 2);
+                    read(10); stream.Write(new byte[] { 5, 0, 0, 1, 127, 0, 0, 1, (byte)(relayPort >> 8), (byte)relayPort }, 0, 10);
+                    var from = new IPEndPoint(IPAddress.Any, 0); byte[] data = relay.Receive(ref from);
+                    relay.Send(new byte[] { 0, 0, 0, 1, 10, 0, 0, 1, 0, 1, 9 }, 11, from);
+                    byte[] reply = data.Take(10).Concat(data.Skip(10).Reverse()).ToArray(); relay.Send(reply, reply.Length, from);
+                    stream.Read(new byte[1], 0, 1);
+                }
+            });
+            using (var channel = new MultipathChannel(((IPEndPoint)listener.LocalEndpoint).Port, "secret", 19120))
+            {
+                channel.Send(new byte[] { 1, 2, 3 });
+                Assert.Null(channel.Receive());
+                Assert.Equal(new byte[] { 3, 2, 1 }, channel.Receive());
+                Assert.Null(channel.Receive());
+            }
+            server.Wait(5000); listener.Stop(); relay.Close();
         }
     }
 }
