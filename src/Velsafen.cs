@@ -326,7 +326,7 @@ namespace VelsaFen
         private readonly WinEventCallback foregroundChanged;
         /// <summary>
         /// The message-only window, the foreground hook and the hotkey are Windows desktop
-        /// facilities; elsewhere the overlay keeps a plain hidden handle and its poll.
+        /// facilities; elsewhere the overlay has only its poll.
         /// </summary>
         private static readonly bool windows = Environment.OSVersion.Platform == PlatformID.Win32NT;
         public bool HotkeyAvailable { get { return hotkey; } }
@@ -348,8 +348,8 @@ namespace VelsaFen
         {
             settings = preferences; status = snapshot;
             // The HWND_MESSAGE parent makes this an invisible message-only window that can still
-            // receive hotkeys and posted messages.
-            CreateHandle(new CreateParams { Caption = "VELSAFEN overlay keys", Parent = windows ? new IntPtr(HwndMessage) : IntPtr.Zero });
+            // receive hotkeys and posted messages; nothing else needs it.
+            if (windows) CreateHandle(new CreateParams { Caption = "VELSAFEN overlay keys", Parent = new IntPtr(HwndMessage) });
             foregroundChanged = delegate
             {
                 if (!disposed) PostMessage(Handle, WmForegroundChanged, IntPtr.Zero, IntPtr.Zero);
