@@ -254,5 +254,20 @@ namespace VelsaFen.Tests
             }
             server.Wait(5000); listener.Stop(); relay.Close();
         }
+    
+
+        [Fact]
+        public void OverlayWaitsAfterFirstSightAndShowsAStateOnce()
+        {
+            var schedule = new OverlaySchedule();
+            Assert.False(schedule.ShouldPresent("42:1", "connected|boost", 0, false));
+            Assert.False(schedule.ShouldPresent("42:1", "connected|boost", 9999, false));
+            Assert.True(schedule.ShouldPresent("42:1", "connected|boost", 10000, false));
+            Assert.False(schedule.ShouldPresent("42:1", "connected|boost", 20000, false));
+            Assert.True(schedule.ShouldPresent("42:1", "degraded|boost", 21000, false));
+            // The shortcut shows at once, even a state already shown.
+            Assert.True(schedule.ShouldPresent("7:1", "connected|vpn", 0, true));
+            Assert.True(schedule.ShouldPresent("42:1", "degraded|boost", 22000, true));
+        }
     }
 }
