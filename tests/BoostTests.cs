@@ -269,5 +269,58 @@ namespace VelsaFen.Tests
             Assert.True(schedule.ShouldPresent("7:1", "connected|vpn", 0, true));
             Assert.True(schedule.ShouldPresent("42:1", "degraded|boost", 22000, true));
         }
+    
+
+        [Fact]
+        public void BoostProfileChecksTheRouteGraphAndMultipathKeyAndHidesSecrets()
+        {
+            string view = Json.Write(Routes().PublicView());
+            Assert.Contains("\"de-nl\"", view);
+            Assert.DoesNotContain("secret", view);
+            Assert.DoesNotContain("boost.example", view);
+            BoostConfiguration config = Routes();
+            config.Endpoints[2].EntryId = "de";
+            Assert.Throws<InvalidOperationException>(() => config.Validate());
+            config = Routes();
+            config.Endpoints[0].MultipathKey = Convert.ToBase64String(new byte[16]);
+            Assert.Throws<InvalidOperationException>(() => config.Validate());
+            config.Endpoints[0].MultipathKey = Convert.ToBase64String(new byte[32]);
+            config.Validate();
+            Assert.True(config.Endpoints[0].MultipathReady);
+        }
+
+        [Fact]
+        public void GameSessionStopsOnlyAfterTenSecondsOfUnbrokenAbsence()
+        {
+            var session = new BoostGameSession();
+            var start = new DateTime(2026, 1, 1, 12, 0, 0, DateTimeKind.Utc);
+            session.Begin("730", "Counter-Strike 2");
+            Assert.False(session.ShouldStopAfterExit(BoostGameActivity.Absent, start.AddSeconds(60)));
+            session.Started();
+            Assert.False(session.ShouldStopAfterExit(BoostGameActivity.Absent, start));
+            Assert.False(session.ShouldStopAfterExit(BoostGameActivity.Executable, start.AddSeconds(1)));
+            Assert.False(session.ShouldStopAfterExit(BoostGameActivity.Absent, start.AddSeconds(2)));
+            // A library "running" report no longer counts once the executable was seen.
+            Assert.False(session.ShouldStopAfterExit(BoostGameActivity.SteamRunning, start.AddSeconds(11)));
+            Assert.True(session.ShouldStopAfterExit(BoostGameActivity.Absent, start.AddSeconds(12)));
+            Assert.False(session.ShouldStopAfterExit(BoostGameActivity.Executable, start.AddSeconds(13)));
+            Assert.False(session.ShouldStopAfterExit(BoostGameActivity.Absent, start.AddSeconds(14)));
+            Assert.False(session.ShouldStopAfterExit(BoostGameActivity.Absent, start.AddSeconds(23)));
+            session.BeginStop("730");
+            Assert.False(session.ShouldStopAfterExit(BoostGameActivity.Absent, start.AddSeconds(30)));
+        }
+
+        [Fact]
+        public void PolicyMarkerAnswersNoContent()
+        {
+            using (var marker = new BoostPolicyMarker())
+            using (var client = new TcpClient())
+            {
+                client.Connect(IPAddress.Loopback, marker.Port);
+                var request = System.Text.Encoding.ASCII.GetBytes("GET /boost-policy HTTP/1.1\r\nHost: x\r\n\r\n");
+                client.GetStream().Write(request, 0, request.Length);
+                Assert.StartsWith("HTTP/1.1 204", new StreamReader(client.GetStream()).ReadLine());
+            }
+        }
     }
 }
