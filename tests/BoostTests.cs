@@ -1,4 +1,4 @@
-// BOOST: route discovery and ranking, the Russian catalog, and the multipath wire, its channel,
+// BOOST: route discovery and ranking, the Russian catalog, and the multipath wire, its target rule,
 // delivery window and parity repair that Мультисвап rests on.
 using System;
 using System.Collections.Generic;
