@@ -337,7 +337,7 @@ public sealed class Core : IDisposable {
     }
     public async Task<List<Measurement>> MeasureAll(Subscription sub,CancellationToken token)
     { return await MeasureAll(sub,token,null,null).ConfigureAwait(false); }
-    internal async Task<List<Measurement>> MeasureAll(Subscription sub,CancellationToken token,NodeHistory history,string current=null)
+    internal async Task<List<Measurement>> MeasureAll(Subscription sub,CancellationToken token,NodeHistory history,string current)
     {
         // Telemetry is refreshed first, so the NodePenalty values read below come after the
         // refresh.
