@@ -2,6 +2,9 @@
 using System.Collections.Generic;
 using Xunit;
 
+// Tests share the process environment and the program's static state, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace VelsaFen.Tests
 {
     public class RouteRulesTests
