@@ -1,5 +1,5 @@
-// BOOST: route discovery and ranking, the Russian catalog, and the multipath wire, its target rule,
-// delivery window and parity repair that Мультисвап rests on.
+// BOOST: route discovery and ranking, the Russian catalog, and the multipath wire, its target
+// rule, channel, delivery window and parity repair that Мультисвап rests on.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -288,6 +288,40 @@ namespace VelsaFen.Tests
                 client.GetStream().Write(request, 0, request.Length);
                 Assert.StartsWith("HTTP/1.1 204", new StreamReader(client.GetStream()).ReadLine());
             }
+        }
+    
+
+        [Fact]
+        public void ChannelSendsAndReceivesRawFramesThroughTheAssociation()
+        {
+            // A loopback SOCKS5 relay that answers each datagram with its body reversed, under the
+            // header of the address it was sent to.
+            var listener = new TcpListener(IPAddress.Loopback, 0); listener.Start();
+            var relay = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            int relayPort = ((IPEndPoint)relay.Client.LocalEndPoint).Port;
+            var server = new Thread(() =>
+            {
+                using (TcpClient control = listener.AcceptTcpClient())
+                {
+                    var stream = control.GetStream(); Func<int, byte[]> read = n => { var b = new byte[n]; for (int o = 0; o < n;) o += stream.Read(b, o, n - o); return b; };
+                    read(3); stream.Write(new byte[] { 5, 2 }, 0, 2);
+                    var head = read(2); read(head[1]); read(read(1)[0]); stream.Write(new byte[] { 1, 0 }, 0, 2);
+                    read(10); stream.Write(new byte[] { 5, 0, 0, 1, 127, 0, 0, 1, (byte)(relayPort >> 8), (byte)relayPort }, 0, 10);
+                    var from = new IPEndPoint(IPAddress.Any, 0); byte[] data = relay.Receive(ref from);
+                    relay.Send(new byte[] { 0, 0, 0, 1, 10, 0, 0, 1, 0, 1, 9 }, 11, from);
+                    byte[] reply = data.Take(10).Concat(data.Skip(10).Reverse()).ToArray(); relay.Send(reply, reply.Length, from);
+                    stream.Read(new byte[1], 0, 1);
+                }
+            });
+            server.Start();
+            using (var channel = new MultipathChannel(((IPEndPoint)listener.LocalEndpoint).Port, "secret", 19120))
+            {
+                channel.Send(new byte[] { 1, 2, 3 });
+                Assert.Null(channel.Receive());
+                Assert.Equal(new byte[] { 3, 2, 1 }, channel.Receive());
+                Assert.Null(channel.Receive());
+            }
+            server.Join(5000); listener.Stop(); relay.Close();
         }
     }
 }
