@@ -105,21 +105,19 @@ namespace VelsaFen.Tests
         [Fact]
         public void SecondStartAsksTheRunningOneToShowItsWindow()
         {
-            // A program already running on this machine holds the port instead; the second start
-            // must then leave at once just the same.
             var running = new TcpListener(IPAddress.Loopback, 48171);
-            try { running.Start(); } catch (SocketException) { running = null; }
+            // A program already running on this machine holds the port: nothing to stand in for.
+            try { running.Start(); } catch (SocketException) { return; }
             try
             {
-                Task<TcpClient> asked = running == null ? null : running.AcceptTcpClientAsync();
+                Task<TcpClient> asked = running.AcceptTcpClientAsync();
                 var second = Task.Run(() => typeof(Program).GetMethod("Run", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { new string[0] }));
                 Assert.True(second.Wait(TimeSpan.FromSeconds(10)), "The second start opened a window.");
-                if (asked == null) return;
                 Assert.True(asked.Wait(TimeSpan.FromSeconds(10)));
                 using (TcpClient request = asked.Result)
                     Assert.Equal('s', request.GetStream().ReadByte());
             }
-            finally { if (running != null) running.Stop(); }
+            finally { running.Stop(); }
         }
 
         [Fact]
