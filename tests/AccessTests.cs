@@ -268,7 +268,8 @@ namespace VelsaFen.Tests
             Assert.Equal(100, last);
             System.Diagnostics.Process.Start("chmod", "+x " + path).WaitForExit();
             UpdateInstaller.Launch(path, System.Threading.CancellationToken.None).Wait();
-            for (int i = 0; i < 50 && !File.Exists(log); i++) System.Threading.Thread.Sleep(100);
+            // The shell creates the file before it writes the line: wait for the line.
+            for (int i = 0; i < 50 && !(File.Exists(log) && new FileInfo(log).Length > 0); i++) System.Threading.Thread.Sleep(100);
             Assert.Contains("/RESTARTARGS=--updated-off", File.ReadAllText(log));
         }
 
