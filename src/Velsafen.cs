@@ -390,7 +390,8 @@ namespace VelsaFen
             // Hides the card when the overlay is turned off or the current game is on the
             // exclusion list, compared without regard to case.
             if (!next.OverlayEnabled || (active != null && next.OverlayExcluded.Contains(active.Path, StringComparer.OrdinalIgnoreCase))) window.Dismiss();
-            bool want = next.OverlayEnabled && next.OverlayHotkeyEnabled;
+            // Off Windows there is no global hotkey to hold, so none is wanted.
+            bool want = next.OverlayEnabled && next.OverlayHotkeyEnabled && windows;
             if (hotkey && want && modifiers == next.OverlayModifiers && key == next.OverlayKey) return true;
             bool previous = hotkey;
             int oldModifiers = modifiers, oldKey = key, newModifiers = next.OverlayModifiers, newKey = next.OverlayKey;

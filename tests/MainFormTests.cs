@@ -158,6 +158,21 @@ namespace VelsaFen.Tests
         }
 
         [Fact]
+        public void AcceptedSettingsPageIsSavedAndSaysSo()
+        {
+            bool saved = OnWindow(async form =>
+            {
+                for (int i = 0; i < 500 && !form.NativeReady; i++) await Task.Delay(20);
+                form.SelectSection("settings");
+                SettingsForm page = All(form).OfType<SettingsForm>().Single();
+                All(page).OfType<ActionButton>().Single(b => b.Text == "Сохранить").PerformClick();
+                for (int i = 0; i < 500 && !All(page).OfType<Label>().Any(l => l.Text == "Настройки сохранены"); i++) await Task.Delay(20);
+                return All(page).OfType<Label>().Any(l => l.Text == "Настройки сохранены");
+            });
+            Assert.True(saved);
+        }
+
+        [Fact]
         public void PhaseShownFromOneArgumentAndRedrawnFromNone()
         {
             string[] texts = OnWindow(form =>
