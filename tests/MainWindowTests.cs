@@ -10,6 +10,11 @@ using Xunit;
 
 namespace VelsaFen.Tests
 {
+    // Mono's WinForms is not thread-safe: these windows are built only while no other test runs.
+    [CollectionDefinition("MainWindow", DisableParallelization = true)]
+    public class MainWindowCollection { }
+
+    [Collection("MainWindow")]
     public class MainWindowTests
     {
         static FieldInfo Field(string name)
@@ -78,6 +83,19 @@ namespace VelsaFen.Tests
                 var result = Task.Run(() => diagnose(new { kind = "site", target = "192.168.1.10", udp = false })).Result;
                 Assert.Equal("direct", result.route);
                 Assert.Contains("192.168.1.10", result.Text());
+            }
+        }
+
+        [Fact]
+        public void ReserveIsRefusedInDpiMode()
+        {
+            using (var form = new MainForm(simpleUi: true))
+            {
+                ((Preferences)Field("preferences").GetValue(form)).ConnectionMode = "dpi";
+                var refusal = Assert.Throws<TargetInvocationException>(() => typeof(MainForm)
+                    .GetMethod("UseVpnReserve", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, null));
+                Assert.IsType<InvalidOperationException>(refusal.InnerException);
+                Assert.Contains("режим VPN", refusal.InnerException.Message);
             }
         }
     }
