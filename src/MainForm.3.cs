@@ -521,7 +521,9 @@ namespace VelsaFen {
             UpdateExitAddress();
             // Off is written as "отключено". Other phases reuse the lower-cased state text, plus
             // the last TCP delay when one is known.
-            tray.Text = "VELSAFEN · " + (current == "off" ? "отключено" : state.Text.ToLowerInvariant()) + (lastTcpDelay.HasValue ? " · TCP " + lastTcpDelay + " мс" : "");
+            string trayText = "VELSAFEN · " + (current == "off" ? "отключено" : state.Text.ToLowerInvariant()) + (lastTcpDelay.HasValue ? " · TCP " + lastTcpDelay + " мс" : "");
+            // NotifyIcon refuses a text over 63 characters, so a long BOOST summary is cut.
+            tray.Text = trayText.Length > 63 ? trayText.Substring(0, 63) : trayText;
             // A new icon is assigned before the old one is disposed, so the tray never points at a
             // disposed icon. Only a phase change rebuilds it.
             if (changed) {

@@ -44,6 +44,8 @@ namespace VelsaFen {
         private static extern int GetClassName(IntPtr window, StringBuilder name, int size);
         [DllImport("dwmapi.dll")]
         private static extern int DwmGetWindowAttribute(IntPtr window, int attribute, out int value, int size);
+        [DllImport("libc", EntryPoint = "readlink")]
+        private static extern int ReadLink(string path, byte[] target, int size);
 
         /// <summary>
         /// Decides from already-read window facts whether a window counts as an application window.
@@ -70,6 +72,9 @@ namespace VelsaFen {
         /// </summary>
         private static HashSet<string> WindowApplications() {
             var paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            // Window ownership is read from the Windows desktop only; elsewhere no process counts as
+            // having a window.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT) return paths;
             // The callback returns true on every path, so enumeration never stops early, and the
             // outer catch keeps any managed exception from escaping into the native enumeration.
             EnumWindows((window, parameter) => {
@@ -180,6 +185,13 @@ namespace VelsaFen {
         /// the handle is closed in finally whenever one was obtained.
         /// </summary>
         private static string ProcessPath(int id, StringBuilder buffer) {
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT) {
+                // Off Windows the image path is the target of /proc/<id>/exe; kernel threads and
+                // processes of other users have none readable.
+                byte[] target = new byte[4096];
+                int length = ReadLink("/proc/" + id + "/exe", target, target.Length);
+                return length > 0 ? Encoding.UTF8.GetString(target, 0, length) : null;
+            }
             IntPtr handle = IntPtr.Zero;
             try {
                 handle = OpenProcess(0x1000, false, id);

@@ -179,7 +179,7 @@ namespace VelsaFen {
      } else {
       // The key is generated on the thread pool and saved before the enrol call, so a failed
       // enrolment keeps the same key for the next attempt.
-      string keyXml = await Task.Run(() => { using (var rsa = new RSACng(2048)) return rsa.ToXmlString(true); }, token);
+      string keyXml = await Task.Run(() => { using (var rsa = NewRsa()) return rsa.ToXmlString(true); }, token);
       identity = Json.Obj("key", keyXml);
       SaveIdentity();
      }
@@ -188,7 +188,7 @@ namespace VelsaFen {
     // rejected; if another caller replaced that token while this one waited on the lock, the
     // comparison fails and the new token is reused.
     if (string.IsNullOrEmpty(DeviceId) || !identity.ContainsKey("token") || string.IsNullOrEmpty((string) identity["token"]) || (string) identity["token"] == rejectedToken) {
-     using (var rsa = new RSACng()) {
+     using (var rsa = NewRsa()) {
       rsa.FromXmlString((string) identity["key"]);
       var p = rsa.ExportParameters(false);
       // Only the public modulus and exponent are sent; the private key stays in the identity.
@@ -321,7 +321,8 @@ namespace VelsaFen {
   /// 32 bytes are the AES-256 key and last 32 the HMAC-SHA256 key.
   /// </summary>
   internal static Dictionary<string, object> OpenEnvelope(Dictionary<string, object> envelope, RSA key) {
-   byte[] keys = key.Decrypt(Convert.FromBase64String((string) envelope["key"]), RSAEncryptionPadding.OaepSHA256);
+   byte[] wrapped = Convert.FromBase64String((string) envelope["key"]);
+   byte[] keys = key is RSACryptoServiceProvider ? OaepSha256(key, wrapped) : key.Decrypt(wrapped, RSAEncryptionPadding.OaepSHA256);
    if (keys.Length != 64) throw new CryptographicException();
    byte[] encryptionKey = new byte[32], integrityKey = new byte[32];
    Buffer.BlockCopy(keys, 0, encryptionKey, 0, 32);
@@ -354,6 +355,25 @@ namespace VelsaFen {
       return Json.Read(Encoding.UTF8.GetString(decryptor.TransformFinalBlock(data, 0, data.Length)));
     }
    } finally { Array.Clear(keys, 0, keys.Length); Array.Clear(encryptionKey, 0, encryptionKey.Length); Array.Clear(integrityKey, 0, integrityKey.Length); }
+  }
+
+  /// <summary>
+  /// The device key: RSACng on Windows; Mono has no CNG, so elsewhere RSACryptoServiceProvider,
+  /// which does the XML, signing and verifying here but not OAEP-SHA256 (OaepSha256 does that).
+  /// </summary>
+  internal static RSA NewRsa() {
+   return Environment.OSVersion.Platform == PlatformID.Win32NT ? (RSA) new RSACng(2048) : new RSACryptoServiceProvider(2048);
+  }
+
+  /// <summary>
+  /// RSA-OAEP with SHA-256 through BouncyCastle; a wrong key or damaged data throws
+  /// CryptographicException, as RSACng's Decrypt does.
+  /// </summary>
+  private static byte[] OaepSha256(RSA key, byte[] wrapped) {
+   var oaep = new Org.BouncyCastle.Crypto.Encodings.OaepEncoding(new Org.BouncyCastle.Crypto.Engines.RsaEngine(), new Org.BouncyCastle.Crypto.Digests.Sha256Digest());
+   oaep.Init(false, Org.BouncyCastle.Security.DotNetUtilities.GetRsaKeyPair(key.ExportParameters(true)).Private);
+   try { return oaep.ProcessBlock(wrapped, 0, wrapped.Length); }
+   catch (Org.BouncyCastle.Crypto.CryptoException error) { throw new CryptographicException(error.Message); }
   }
 
   /// <summary>
@@ -405,7 +425,7 @@ namespace VelsaFen {
   /// signature alone identifies the device.
   /// </summary>
   private async Task<Dictionary<string, object>> ReserveSubscription(string path, string nonce, CancellationToken token, HttpClient transport = null, bool authority = false) {
-   using (var rsa = new RSACng()) {
+   using (var rsa = NewRsa()) {
     rsa.FromXmlString((string) identity["key"]);
     var proof = ReserveProof(rsa, path, DeviceId, nonce, BotAccess.Now);
     using (var content = new StringContent(Json.Write(proof), Encoding.UTF8, "application/json"))
@@ -482,7 +502,7 @@ namespace VelsaFen {
   /// because 130 &gt; 120.
   /// </summary>
   private Dictionary<string, object> OpenReply(Dictionary<string, object> body, string nonce) {
-   using (var rsa = new RSACng()) {
+   using (var rsa = NewRsa()) {
     rsa.FromXmlString((string) identity["key"]);
     var reply = OpenEnvelope(body, rsa);
     long now = (long) (DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;
@@ -515,7 +535,7 @@ namespace VelsaFen {
    // Size uses the invariant culture, so the signed text is the same on every locale.
    string signed = release.Version + "\n" + release.Hash + "\n" + release.Size.ToString(CultureInfo.InvariantCulture) + "\n" + release.Path;
    try {
-    using (var rsa = new RSACng()) {
+    using (var rsa = NewRsa()) {
      rsa.FromXmlString(signingKey);
      return rsa.VerifyData(Encoding.UTF8.GetBytes(signed), Convert.FromBase64String(release.Signature), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
     }

@@ -348,8 +348,9 @@ namespace VelsaFen
         {
             settings = preferences; status = snapshot;
             // The HWND_MESSAGE parent makes this an invisible message-only window that can still
-            // receive hotkeys and posted messages.
-            CreateHandle(new CreateParams { Caption = "VELSAFEN overlay keys", Parent = windows ? new IntPtr(HwndMessage) : IntPtr.Zero });
+            // receive hotkeys and posted messages. Only Windows sends it any, so elsewhere there is
+            // none (Mono cannot destroy a window that belongs to no control).
+            if (windows) CreateHandle(new CreateParams { Caption = "VELSAFEN overlay keys", Parent = new IntPtr(HwndMessage) });
             foregroundChanged = delegate
             {
                 if (!disposed) PostMessage(Handle, WmForegroundChanged, IntPtr.Zero, IntPtr.Zero);
