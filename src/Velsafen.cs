@@ -326,7 +326,7 @@ namespace VelsaFen
         private readonly WinEventCallback foregroundChanged;
         /// <summary>
         /// The message-only window, the foreground hook and the hotkey are Windows desktop
-        /// facilities; elsewhere the overlay keeps a plain hidden handle and its poll.
+        /// facilities; elsewhere the overlay has only its poll.
         /// </summary>
         private static readonly bool windows = Environment.OSVersion.Platform == PlatformID.Win32NT;
         public bool HotkeyAvailable { get { return hotkey; } }
@@ -348,8 +348,7 @@ namespace VelsaFen
         {
             settings = preferences; status = snapshot;
             // The HWND_MESSAGE parent makes this an invisible message-only window that can still
-            // receive hotkeys and posted messages. Only Windows sends it any, so elsewhere there is
-            // none (Mono cannot destroy a window that belongs to no control).
+            // receive hotkeys and posted messages; nothing else needs it.
             if (windows) CreateHandle(new CreateParams { Caption = "VELSAFEN overlay keys", Parent = new IntPtr(HwndMessage) });
             foregroundChanged = delegate
             {
@@ -391,7 +390,8 @@ namespace VelsaFen
             // Hides the card when the overlay is turned off or the current game is on the
             // exclusion list, compared without regard to case.
             if (!next.OverlayEnabled || (active != null && next.OverlayExcluded.Contains(active.Path, StringComparer.OrdinalIgnoreCase))) window.Dismiss();
-            bool want = next.OverlayEnabled && next.OverlayHotkeyEnabled;
+            // Off Windows there is no global hotkey to hold, so none is wanted.
+            bool want = next.OverlayEnabled && next.OverlayHotkeyEnabled && windows;
             if (hotkey && want && modifiers == next.OverlayModifiers && key == next.OverlayKey) return true;
             bool previous = hotkey;
             int oldModifiers = modifiers, oldKey = key, newModifiers = next.OverlayModifiers, newKey = next.OverlayKey;
