@@ -3,14 +3,14 @@
  * lists of provider ids and display names. Validate accepts "auto", "system" (direct lookups only)
  * or a provider id. Server builds the sing-box DNS-over-HTTPS server of a provider; the one used
  * through the tunnel is dialled over the "vpn" outbound, the direct one over the system network.
- * DirectMode (DnsOptions.2.cs) reads the direct choice from the preferences.
+ * DirectMode reads the direct choice from the preferences, "auto" without preferences.
  */
 using System;
 using System.Collections.Generic;
 using System.Linq;
 
 namespace VelsaFen {
-    internal static partial class DnsOptions {
+    internal static class DnsOptions {
         internal static readonly string[] Providers = { "cloudflare", "google", "yandex" };
         internal static readonly string[] Names = { "Cloudflare", "Google", "Яндекс" };
         /// <summary>
@@ -33,5 +33,7 @@ namespace VelsaFen {
             if (viaVpn) server["detour"] = "vpn";
             return server;
         }
+
+        internal static string DirectMode(Preferences preferences) { return preferences?.DirectDnsMode ?? "auto"; }
     }
 }

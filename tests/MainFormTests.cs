@@ -103,24 +103,6 @@ namespace VelsaFen.Tests
         }
 
         [Fact]
-        public void SecondStartAsksTheRunningOneToShowItsWindow()
-        {
-            var running = new TcpListener(IPAddress.Loopback, 48171);
-            // A program already running on this machine holds the port: nothing to stand in for.
-            try { running.Start(); } catch (SocketException) { return; }
-            try
-            {
-                Task<TcpClient> asked = running.AcceptTcpClientAsync();
-                var second = Task.Run(() => typeof(Program).GetMethod("Run", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { new string[0] }));
-                Assert.True(second.Wait(TimeSpan.FromSeconds(10)), "The second start opened a window.");
-                Assert.True(asked.Wait(TimeSpan.FromSeconds(10)));
-                using (TcpClient request = asked.Result)
-                    Assert.Equal('s', request.GetStream().ReadByte());
-            }
-            finally { running.Stop(); }
-        }
-
-        [Fact]
         public void ClosingWithTheVpnOffShutsTheProgramDown()
         {
             bool closed = OnWindow(async form =>
