@@ -11,10 +11,7 @@ using Xunit;
 namespace VelsaFen.Tests
 {
     // Mono's WinForms is not thread-safe: these windows are built only while no other test runs.
-    [CollectionDefinition("MainWindow", DisableParallelization = true)]
-    public class MainWindowCollection { }
-
-    [Collection("MainWindow")]
+    [Collection("MainForm")]
     public class MainWindowTests
     {
         static FieldInfo Field(string name)
@@ -96,6 +93,29 @@ namespace VelsaFen.Tests
                     .GetMethod("UseVpnReserve", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, null));
                 Assert.IsType<InvalidOperationException>(refusal.InnerException);
                 Assert.Contains("режим VPN", refusal.InnerException.Message);
+            }
+        }
+
+        [Fact]
+        public void HomeListGetsACardForARunningProgramNamedInTheSettings()
+        {
+            string folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "velsafen-home-" + Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(folder);
+            string image = System.IO.Path.Combine(folder, "Editor.exe");
+            System.IO.File.Copy("/bin/sleep", image);
+            System.Diagnostics.Process.Start("chmod", "+x \"" + image + "\"").WaitForExit();
+            using (var program = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(image, "30") { UseShellExecute = false }))
+            using (var form = new MainForm(simpleUi: true))
+            {
+                try
+                {
+                    ((Preferences)Field("preferences").GetValue(form)).Applications.Add(image);
+                    var refresh = typeof(MainForm).GetMethod("RefreshHomeGame", BindingFlags.Instance | BindingFlags.NonPublic);
+                    Task.Run(() => (Task)refresh.Invoke(form, null)).Wait(20000);
+                    var cards = (HomeApplication[])Field("homeApplications").GetValue(form);
+                    Assert.Contains(cards, card => card.Paths.Contains(image) && card.Title != null);
+                }
+                finally { program.Kill(); program.WaitForExit(); System.IO.Directory.Delete(folder, true); }
             }
         }
     }
