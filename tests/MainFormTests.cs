@@ -1,6 +1,7 @@
-// The main window as the start runs it: the startup routine, the page's dispatcher and the phase display.
+// The main window as the start runs it: the startup routine, the page's bridge and dispatcher and the phase display.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -8,6 +9,8 @@ using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using Microsoft.Web.WebView2.Core;
+using Microsoft.Win32;
 using Xunit;
 
 namespace VelsaFen.Tests
@@ -167,6 +170,244 @@ namespace VelsaFen.Tests
                 return Task.FromResult(new[] { first, second });
             });
             Assert.Equal(new[] { "error", "busy" }, texts);
+        }
+
+        static Dictionary<string, object> Read(object value)
+        {
+            return Json.Read(Json.Write(value));
+        }
+
+        static Dictionary<string, object>[] Games(object library)
+        {
+            return ((System.Collections.ArrayList)Read(library)["games"]).Cast<Dictionary<string, object>>().ToArray();
+        }
+
+        static async Task<string> RefusalOf(Task<object> action)
+        {
+            try { await action; return ""; }
+            catch (InvalidOperationException e) { return e.Message; }
+        }
+
+        /// <summary>
+        /// Hands WebCommandReceived a page message as WebView2 does: its raw interface is embedded
+        /// in the WebView2 assembly, so the message's class is made at run time.
+        /// </summary>
+        static void Post(MainForm form, string source, string json)
+        {
+            Type raw = typeof(CoreWebView2).Assembly.GetType("Microsoft.Web.WebView2.Core.Raw.ICoreWebView2WebMessageReceivedEventArgs");
+            if (message == null)
+            {
+                var module = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName("PageMessages"), System.Reflection.Emit.AssemblyBuilderAccess.Run).DefineDynamicModule("PageMessages");
+                var type = module.DefineType("PageMessage", TypeAttributes.Public | TypeAttributes.Class, typeof(object), new[] { raw });
+                var fields = new[] { type.DefineField("source", typeof(string), FieldAttributes.Public), type.DefineField("json", typeof(string), FieldAttributes.Public) };
+                foreach (MethodInfo method in raw.GetMethods())
+                {
+                    var body = type.DefineMethod(method.Name, MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.NewSlot | MethodAttributes.Final, typeof(string), Type.EmptyTypes);
+                    var code = body.GetILGenerator();
+                    code.Emit(System.Reflection.Emit.OpCodes.Ldarg_0);
+                    code.Emit(System.Reflection.Emit.OpCodes.Ldfld, method.Name == "get_Source" ? fields[0] : fields[1]);
+                    code.Emit(System.Reflection.Emit.OpCodes.Ret);
+                    type.DefineMethodOverride(body, method);
+                }
+                message = type.CreateType();
+            }
+            object args = Activator.CreateInstance(message);
+            message.GetField("source").SetValue(args, source);
+            message.GetField("json").SetValue(args, json);
+            var received = (CoreWebView2WebMessageReceivedEventArgs)Activator.CreateInstance(typeof(CoreWebView2WebMessageReceivedEventArgs),
+                BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { args }, null);
+            typeof(MainForm).GetMethod("WebCommandReceived", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { received });
+        }
+
+        static Type message;
+
+        /// <summary>
+        /// Lays out a Steam folder with one installed game (570, "Dota 2") and records it where the
+        /// Steam client does, in the user's registry, for the body's run.
+        /// </summary>
+        static T WithSteamGame<T>(Func<T> body)
+        {
+            string root = Path.Combine(Path.GetTempPath(), "velsafen-steam-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(root, "steamapps", "common", "dota 2 beta"));
+            File.WriteAllText(Path.Combine(root, "steamapps", "appmanifest_570.acf"),
+                "\"AppState\"\n{\n\t\"appid\"\t\t\"570\"\n\t\"name\"\t\t\"Dota 2\"\n\t\"StateFlags\"\t\t\"4\"\n\t\"installdir\"\t\t\"dota 2 beta\"\n}\n");
+            object previous;
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey("Software\\Valve\\Steam"))
+            {
+                previous = key.GetValue("SteamPath");
+                key.SetValue("SteamPath", root);
+            }
+            try { return body(); }
+            finally
+            {
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey("Software\\Valve\\Steam", true))
+                    if (previous == null) key.DeleteValue("SteamPath", false); else key.SetValue("SteamPath", previous);
+                SteamLibrary.Read(true);
+                Directory.Delete(root, true);
+            }
+        }
+
+        [Fact]
+        public void LogActionsShowCopyAndClearTheProgramLog()
+        {
+            AppLog.Write("Программа", "Запись для журнала страницы.");
+            string[] texts = OnWindow(async form =>
+            {
+                string shown = Convert.ToString(Read(await Web(form, "logs", null))["text"]);
+                await Web(form, "copyLogs", null);
+                string copied = Clipboard.GetText();
+                string cleared = Convert.ToString(Read(await Web(form, "clearLogs", null))["text"]);
+                return new[] { shown, copied, cleared };
+            });
+            Assert.Contains("Программа · Запись для журнала страницы.", texts[0]);
+            Assert.Contains("Программа · Запись для журнала страницы.", texts[1]);
+            Assert.DoesNotContain("Запись для журнала страницы.", texts[2]);
+            Assert.DoesNotContain("Запись для журнала страницы.", AppLog.Snapshot());
+        }
+
+        [Fact]
+        public void SavedSettingIsStoredAndReadBackThroughThePage()
+        {
+            bool stored = Preferences.Load().AutoRecover;
+            object read = OnWindow(async form =>
+            {
+                var next = Read(await Web(form, "preferences", null));
+                next["AutoRecover"] = !stored;
+                await Web(form, "save", next);
+                return await Web(form, "preferences", null);
+            });
+            Assert.Equal(!stored, Read(read)["AutoRecover"]);
+            Assert.Equal(!stored, Preferences.Load().AutoRecover);
+            Assert.Contains(stored ? "Автовосстановление выключено." : "Автовосстановление включено.", AppLog.Snapshot());
+        }
+
+        [Fact]
+        public void DeveloperProxyKeepsTheStoredPasswordUntilTheClearIsAsked()
+        {
+            var proxy = new Dictionary<string, object> { { "Mode", "http" }, { "Protocol", "http" }, { "Host", "127.0.0.1" }, { "Port", 3128 }, { "Username", "user" }, { "Password", "secret" } };
+            try
+            {
+                object[] views = OnWindow(async form =>
+                {
+                    await Web(form, "saveDeveloper", proxy);
+                    proxy["Password"] = "";
+                    object kept = await Web(form, "saveDeveloper", proxy);
+                    string keptPassword = DeveloperProxy.Load().Password;
+                    proxy["ClearPassword"] = true;
+                    await Web(form, "saveDeveloper", proxy);
+                    return new[] { kept, keptPassword, await Web(form, "developer", null) };
+                });
+                Assert.Equal(true, Read(views[0])["HasPassword"]);
+                Assert.Equal("secret", views[1]);
+                var cleared = Read(views[2]);
+                Assert.Equal(new object[] { "http", "127.0.0.1", false }, new[] { cleared["Mode"], cleared["Host"], cleared["HasPassword"] });
+                Assert.Equal("", DeveloperProxy.Load().Password);
+            }
+            finally { new DeveloperProxy().Save(); }
+        }
+
+        [Fact]
+        public void SubscriptionRefreshCancelledFromThePageIsReportedInItsStatus()
+        {
+            object status = OnWindow(async form =>
+            {
+                Task<object> refresh = Web(form, "refreshSubscription", null);
+                await Web(form, "cancelSubscriptionRefresh", null);
+                await refresh;
+                return await Web(form, "subscriptionStatus", null);
+            });
+            var values = Read(status);
+            Assert.Equal(Preferences.Load().SubscriptionSource, values["source"]);
+            Assert.Equal(false, values["busy"]);
+            Assert.Equal("Обновление отменено", values["result"]);
+        }
+
+        [Fact]
+        public void SteamLibraryListsTheInstalledGameAndKeepsItsFavourite()
+        {
+            object[] results = WithSteamGame(() => OnWindow(async form =>
+            {
+                object listed = await Web(form, "refreshSteamGames", null);
+                await Web(form, "steamFavorite", new Dictionary<string, object> { { "id", "570" }, { "favorite", true } });
+                object marked = await Web(form, "steamGames", null);
+                string missing = await RefusalOf(Web(form, "steamFavorite", new Dictionary<string, object> { { "id", "730" }, { "favorite", true } }));
+                return new[] { listed, marked, missing };
+            }));
+            Assert.Equal("Dota 2", Assert.Single(Games(results[0]))["title"]);
+            Assert.Equal(true, Games(results[1]).Single()["favorite"]);
+            Assert.Equal("Игра больше не установлена. Обновите библиотеку Steam.", results[2]);
+        }
+
+        [Fact]
+        public void PageBridgeRunsOnlyItsOwnMessagesWithinTheLimits()
+        {
+            bool[] kept = OnWindow(form =>
+            {
+                Func<bool> present = () => AppLog.Snapshot().Contains("Запись до очистки.");
+                AppLog.Write("Программа", "Запись до очистки.");
+                Post(form, "https://elsewhere.example/", "{\"id\":\"1\",\"action\":\"clearLogs\"}");
+                bool foreign = present();
+                Post(form, "https://app.velsafen.local/", "{\"id\":\"2\",\"action\":\"clearLogs\",\"payload\":\"" + new string('x', 100000) + "\"}");
+                bool large = present();
+                Post(form, "https://app.velsafen.local/", "{\"id\":\"" + new string('3', 81) + "\",\"action\":\"clearLogs\"}");
+                bool longId = present();
+                Post(form, "https://app.velsafen.local/index.html", "{\"id\":\"4\",\"action\":\"clearLogs\"}");
+                return Task.FromResult(new[] { foreign, large, longId, present() });
+            });
+            Assert.Equal(new[] { true, true, true, false }, kept);
+        }
+
+        [Fact]
+        public void RepeatOfAPageActionStillRunningIsRefused()
+        {
+            bool favorite = WithSteamGame(() => OnWindow(async form =>
+            {
+                await Web(form, "refreshSteamGames", null);
+                await Web(form, "steamFavorite", new Dictionary<string, object> { { "id", "570" }, { "favorite", false } });
+                Post(form, "https://app.velsafen.local/", "{\"id\":\"1\",\"action\":\"steamFavorite\",\"payload\":{\"id\":\"570\",\"favorite\":true}}");
+                Post(form, "https://app.velsafen.local/", "{\"id\":\"2\",\"action\":\"steamFavorite\",\"payload\":{\"id\":\"570\",\"favorite\":false}}");
+                Func<Task<bool>> favorite = async () => Equals(Games(await Web(form, "steamGames", null)).Single()["favorite"], true);
+                for (int i = 0; i < 250 && !await favorite(); i++) await Task.Delay(20);
+                await Task.Delay(500);
+                return await favorite();
+            }));
+            Assert.True(favorite);
+        }
+
+        [Fact]
+        public void ChangingActionsAreRefusedWhileALaunchRunsAndItsCancelPasses()
+        {
+            string[] messages = OnWindow(async form =>
+            {
+                Task<object> launch = Web(form, "launchBoostGame", new Dictionary<string, object> { { "id", "570" } });
+                string running = launch.IsCompleted ? "finished at once" : "";
+                string save = await RefusalOf(Web(form, "save", Read(await Web(form, "preferences", null))));
+                await Web(form, "cancelBoostLaunch", null);
+                return new[] { running, save, await RefusalOf(launch) };
+            });
+            Assert.Equal("", messages[0]);
+            Assert.Equal("Сначала дождитесь запуска игры или отмените его.", messages[1]);
+            Assert.Equal("Запуск остановлен. Игра не запускалась.", messages[2]);
+        }
+
+        [Fact]
+        public void UnknownActionAndWindowEdgeAreRefused()
+        {
+            string[] refused = OnWindow(async form => new[]
+            {
+                await RefusalOf(Web(form, "noSuchAction", null)),
+                await RefusalOf(Web(form, "windowResize", new Dictionary<string, object> { { "edge", "x" } }))
+            });
+            Assert.Equal(new[] { "Неизвестное действие.", "Неизвестная сторона окна." }, refused);
+        }
+
+        [Fact]
+        public void RouteCatalogShowsTheBuiltInLists()
+        {
+            var catalog = Read(OnWindow(form => Web(form, "catalog", null)));
+            Assert.True(Convert.ToInt32(catalog["domains"]) > 0 && Convert.ToInt32(catalog["addresses"]) > 0);
+            Assert.Equal(12, Convert.ToString(catalog["domainVersion"]).Length);
+            Assert.Equal("Встроенные списки", catalog["changed"]);
         }
     }
 }
