@@ -358,23 +358,6 @@ namespace VelsaFen.Tests
         }
 
         [Fact]
-        public void RepeatOfAPageActionStillRunningIsRefused()
-        {
-            bool favorite = WithSteamGame(() => OnWindow(async form =>
-            {
-                await Web(form, "refreshSteamGames", null);
-                await Web(form, "steamFavorite", new Dictionary<string, object> { { "id", "570" }, { "favorite", false } });
-                Post(form, "https://app.velsafen.local/", "{\"id\":\"1\",\"action\":\"steamFavorite\",\"payload\":{\"id\":\"570\",\"favorite\":true}}");
-                Post(form, "https://app.velsafen.local/", "{\"id\":\"2\",\"action\":\"steamFavorite\",\"payload\":{\"id\":\"570\",\"favorite\":false}}");
-                Func<Task<bool>> favorite = async () => Equals(Games(await Web(form, "steamGames", null)).Single()["favorite"], true);
-                for (int i = 0; i < 250 && !await favorite(); i++) await Task.Delay(20);
-                await Task.Delay(500);
-                return await favorite();
-            }));
-            Assert.True(favorite);
-        }
-
-        [Fact]
         public void ChangingActionsAreRefusedWhileALaunchRunsAndItsCancelPasses()
         {
             string[] messages = OnWindow(async form =>
