@@ -9,6 +9,10 @@ namespace VelsaFen
 {
     internal static class HttpsProbe
     {
+        // Off Windows the host's curl and /dev/null stand where curl.exe and NUL do.
+        internal static readonly string Curl = Environment.OSVersion.Platform == PlatformID.Win32NT ? "curl.exe" : "curl";
+        internal static readonly string Discard = Environment.OSVersion.Platform == PlatformID.Win32NT ? "NUL" : "/dev/null";
+
         /// <summary>
         /// True only when curl exited with 35 or 60, stderr mentions schannel, names no
         /// revoked-certificate marker and does name an offline-revocation marker, so a genuinely
@@ -78,7 +82,7 @@ namespace VelsaFen
                    " --max-time " + seconds +
                    (bestEffort ? " --ssl-revoke-best-effort" : "") +
                    (head ? " --head" : "") +
-                   " -o NUL -w \"%{http_code}|%{time_total}\" " + Quote(url);
+                   " -o " + Discard + " -w \"%{http_code}|%{time_total}\" " + Quote(url);
         }
 
         /// <summary>
@@ -170,7 +174,7 @@ namespace VelsaFen
             return Task.Run(async () =>
             {
                 token.ThrowIfCancellationRequested();
-                var info = new ProcessStartInfo("curl.exe",
+                var info = new ProcessStartInfo(Curl,
                     Arguments(port, password, url, bestEffort, ms, head))
                 {
                     UseShellExecute = false, CreateNoWindow = true,

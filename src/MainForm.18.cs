@@ -88,7 +88,7 @@ namespace VelsaFen
                     e.Cancel = !trusted;
                     if (!trusted && uri != null &&
                         (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps))
-                        Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });
+                        WindowsIntegration.OpenAddress(uri.AbsoluteUri);
                 };
                 core.NewWindowRequested += delegate(object s, CoreWebView2NewWindowRequestedEventArgs e) { e.Handled = true; };
                 core.PermissionRequested += delegate(object s, CoreWebView2PermissionRequestedEventArgs e) {

@@ -239,10 +239,8 @@ namespace VelsaFen {
             if (previewMode)
                 return "https://velsafen.example/download";
             string installer = await ServerClient.Shared.InstallerAddress(lifetime.Token);
-            ProcessStartInfo info = new ProcessStartInfo(installer);
-            // Shell execute lets the system's default handler open the address.
-            info.UseShellExecute = true;
-            Process.Start(info);
+            // The system's default handler opens the address.
+            WindowsIntegration.OpenAddress(installer);
             return installer;
         }
 

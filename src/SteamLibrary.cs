@@ -246,6 +246,6 @@ internal static class SteamLibrary
     /// Shell execution hands the URI to whatever handler is registered for it; LaunchUri throws
     /// first on an invalid id.
     /// </summary>
-    internal static void Launch(string id){Process.Start(new ProcessStartInfo(LaunchUri(id)){UseShellExecute=true});}
+    internal static void Launch(string id){WindowsIntegration.OpenAddress(LaunchUri(id));}
 }
 }

@@ -18,6 +18,6 @@ internal static class TelegramLink
         {
             throw new InvalidOperationException("Не удалось открыть Telegram. Обновите код входа.");
         }
-        Process.Start(new ProcessStartInfo(target.AbsoluteUri) { UseShellExecute = true });
+        WindowsIntegration.OpenAddress(target.AbsoluteUri);
     }
 }

@@ -3,8 +3,11 @@
  * XDG autostart entry elsewhere; both start the program with --startup, which sends it to the
  * tray) and whether the shell wants quiet now (notifications suppressed, or a full-screen
  * Direct3D window owning the display). Off Windows nothing reports quiet or full screen.
+ * Addresses open with the shell's handler on Windows and through xdg-open elsewhere, where
+ * Mono's shell execute fails for every address.
  */
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
@@ -20,6 +23,12 @@ namespace VelsaFen
         private static extern int SHQueryUserNotificationState(out int state);
 
         private static bool Windows { get { return Environment.OSVersion.Platform == PlatformID.Win32NT; } }
+
+        internal static void OpenAddress(string address)
+        {
+            if (Windows) Process.Start(new ProcessStartInfo(address) { UseShellExecute = true });
+            else Process.Start(new ProcessStartInfo("xdg-open", "\"" + address + "\"") { UseShellExecute = false });
+        }
 
         /// <summary>
         /// Adds or removes the logon entry for exe. With verify, the entry is read back and a

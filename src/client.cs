@@ -135,11 +135,11 @@ namespace VelsaFen
                 // bytes, followed by a newline and the status line. This relies on Arguments
                 // emitting that exact fragment; otherwise the string is left unchanged.
                 string args = HttpsProbe.Arguments(port, password, url, bestEffort, ms, false)
-                    .Replace("-o NUL -w \"%{http_code}|%{time_total}\"",
+                    .Replace("-o " + HttpsProbe.Discard + " -w \"%{http_code}|%{time_total}\"",
                         "--max-filesize 4096 -w \"\\n%{http_code}|%{time_total}\"");
                 using (Process process = new Process())
                 {
-                    process.StartInfo = new ProcessStartInfo("curl.exe", args)
+                    process.StartInfo = new ProcessStartInfo(HttpsProbe.Curl, args)
                     { UseShellExecute = false, CreateNoWindow = true,
                         RedirectStandardOutput = true, RedirectStandardError = true };
                     process.Start();
