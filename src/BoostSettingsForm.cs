@@ -23,9 +23,9 @@ namespace VelsaFen
             var route = new ComboBox { Location=new Point(28,164), Width=504, DropDownStyle=ComboBoxStyle.DropDownList };
             route.Items.Add("Автоматически");
             route.Items.AddRange(nodes.Select(e => e.Name).ToArray());
-            // Index 0 is "Automatic", so endpoint i sits at i+1; an unknown or empty BoostRoute
-            // makes FindIndex return -1, which maps to 0.
-            route.SelectedIndex = Math.Max(0, Array.FindIndex(nodes, e => e.Id == Result.BoostRoute) + 1);
+            // Index 0 is "Automatic", so endpoint i sits at i+1; automatic choice, or an unknown or
+            // empty BoostRoute (FindIndex returns -1), maps to 0.
+            route.SelectedIndex = Result.BoostAutoSelect ? 0 : Math.Max(0, Array.FindIndex(nodes, e => e.Id == Result.BoostRoute) + 1);
             Controls.Add(route);
             // Маршруты только задаёт сервис Boost; предупреждение — строго при реально пустом списке.
             Caption(nodes.Length > 0 ? "Локации предоставлены сервисом VELSAFEN."
@@ -61,10 +61,11 @@ namespace VelsaFen
             };
             Caption("Одновременно Boost работает для одной игры.\nОтключить Boost можно на главном экране.", 28, 572, 504, 48, 9, Theme.Muted, false);
             Footer("Сохранить", delegate {
-                // "Automatic" stores an empty id and name; any other index is shifted back by one
-                // to reach its endpoint.
+                // "Automatic" stores an empty id and name and turns automatic choice on; any other
+                // index is shifted back by one to reach its endpoint and turns it off.
                 Result.BoostRoute = route.SelectedIndex > 0 ? nodes[route.SelectedIndex - 1].Id : "";
                 Result.BoostRouteName = route.SelectedIndex > 0 ? nodes[route.SelectedIndex - 1].Name : "";
+                Result.BoostAutoSelect = route.SelectedIndex <= 0;
                 DialogResult = DialogResult.OK;
             });
             // Fills the list once from the cloned preferences before the dialog is shown.

@@ -92,7 +92,7 @@ namespace VelsaFen {
         /// <summary>
         /// Does nothing while preferences are being changed or after disposal. Each page is created
         /// on its first visit and then kept. The settings page is the exception: it is rebuilt
-        /// after a cancel.
+        /// after a cancel and on every new visit.
         /// </summary>
         internal void SelectSection(string next) {
             if (changingPreferences || IsDisposed) return;
@@ -100,6 +100,9 @@ namespace VelsaFen {
             // connection panel.
             if (currentPage != null) currentPage.Hide();
             connectionPage.Visible = next == "connection";
+            // A new visit builds the page anew from the preferences as they are now, so its save
+            // cannot undo a change made elsewhere since the page was last shown.
+            if (next == "settings" && section != "settings" && settingsPage != null) { var stale = settingsPage; settingsPage = null; stale.Close(); stale.Dispose(); }
             if (next == "settings" && settingsPage == null) {
                 settingsPage = new SettingsForm(preferences);
                 settingsPage.SupportRequested += ShowNativeDiagnostics;

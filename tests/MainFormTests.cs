@@ -158,6 +158,24 @@ namespace VelsaFen.Tests
         }
 
         [Fact]
+        public void SettingsPageSavesAChangeMadeElsewhereSinceItWasShown()
+        {
+            int limit = OnWindow(async form =>
+            {
+                for (int i = 0; i < 500 && !form.NativeReady; i++) await Task.Delay(20);
+                form.SelectSection("settings");
+                form.SelectSection("connection");
+                await Web(form, "saveBoostQuality", new Dictionary<string, object> { { "adapter", "" }, { "mode", "adaptive" }, { "limit", 333 } });
+                form.SelectSection("settings");
+                SettingsForm page = All(form).OfType<SettingsForm>().Single();
+                All(page).OfType<ActionButton>().Single(b => b.Text == "Сохранить").PerformClick();
+                for (int i = 0; i < 500 && !All(page).OfType<Label>().Any(l => l.Text == "Настройки сохранены"); i++) await Task.Delay(20);
+                return Preferences.Load().BoostReserveMiB;
+            });
+            Assert.Equal(333, limit);
+        }
+
+        [Fact]
         public void PhaseShownFromOneArgumentAndRedrawnFromNone()
         {
             string[] texts = OnWindow(form =>

@@ -144,5 +144,8 @@ document.addEventListener("click", function (e) {
 $("bar").addEventListener("mousedown", function (e) { if (e.target === this || e.target.tagName === "B") rpc("windowDrag"); });
 $("grip").addEventListener("mousedown", function () { rpc("windowResize", { edge: "se" }); });
 
+// Route discovery reports its progress by calling this object (MainForm.15.cs).
+window.MeltenorUi = { boostBest: function (status) { logEvent("boostBest", status); } };
+
 buildForms();
 rpc("uiReady").then(function () { return rpc("state"); }).then(showState);
