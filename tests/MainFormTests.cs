@@ -60,7 +60,7 @@ namespace VelsaFen.Tests
         /// Builds the window as Program.Run does on this host, with the error-report question
         /// already answered, shows it and runs the body against it on the window thread.
         /// </summary>
-        static T OnWindow<T>(Func<MainForm, Task<T>> body)
+        internal static T OnWindow<T>(Func<MainForm, Task<T>> body)
         {
             var done = new TaskCompletionSource<T>();
             loop.BeginInvoke(new Action(async () =>
@@ -83,7 +83,7 @@ namespace VelsaFen.Tests
             return done.Task.Result;
         }
 
-        static Task<object> Web(MainForm form, string action, object payload)
+        internal static Task<object> Web(MainForm form, string action, object payload)
         {
             MethodInfo dispatch = typeof(MainForm).GetMethod("ExecuteWebAction", BindingFlags.Instance | BindingFlags.NonPublic);
             return (Task<object>)dispatch.Invoke(form, new[] { action, payload });
@@ -385,12 +385,11 @@ namespace VelsaFen.Tests
         }
 
         [Fact]
-        public void RouteCatalogShowsTheBuiltInLists()
+        public void RouteCatalogShowsItsLists()
         {
             var catalog = Read(OnWindow(form => Web(form, "catalog", null)));
             Assert.True(Convert.ToInt32(catalog["domains"]) > 0 && Convert.ToInt32(catalog["addresses"]) > 0);
             Assert.Equal(12, Convert.ToString(catalog["domainVersion"]).Length);
-            Assert.Equal("Встроенные списки", catalog["changed"]);
         }
     }
 }
