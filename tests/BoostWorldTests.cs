@@ -265,7 +265,8 @@ namespace VelsaFen.Tests
                     tray.ContextMenuStrip.Items.OfType<ToolStripMenuItem>().Single(i => i.Text == "Выйти после закрытия игры").PerformClick();
                     await Task.Delay(5000);
                     bool waited = !form.IsDisposed && Running(game).Length > 0;
-                    bool ended = await Until(() => form.IsDisposed, 60);
+                    // The world offers a newer release; its question (a modal box over the hidden window) is declined.
+                    bool ended = await Until(() => { foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.Text == "Обновление VELSAFEN").ToList()) box.DialogResult = DialogResult.No; return form.IsDisposed; }, 60);
                     return new[] { waited, Running(game).Length == 0, ended };
                 }, 200);
                 Assert.Equal(new[] { true, true, true }, seen);
