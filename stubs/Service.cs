@@ -2,7 +2,8 @@
 // Enrolment keeps each device's public key; sign-in codes complete when a test's own call confirms them (the Telegram
 // bot's part); access and profile answer "not paid" until a test's own call marks the device paid; signed proofs,
 // diagnostics, heartbeat and reports; the world's release signed with stubs/release-key.xml and its download with
-// Range. The test-only calls live under /_world/ on service.example and exist only here.
+// Range. The test-only calls live under /_world/ on service.example and exist only here; /_world/arrived also lists
+// the download requests (kind "downloads": path and Range).
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -53,6 +53,7 @@ namespace VelsaFen.Stubs
         // GET the package: whole (200) or from "Range: bytes=N-" / "bytes=N-M" on (206 with Content-Range).
         HttpReply Download(HttpRequest r)
         {
+            Keep("downloads", new Dictionary<string, object> { { "path", r.Path }, { "range", r.Header("Range") } });
             Match range = Regex.Match(r.Header("Range") ?? "", @"^bytes=(\d+)-(\d*)$");
             if (!range.Success) return HttpReply.Bytes(200, package, "application/zip");
             long from = long.Parse(range.Groups[1].Value), to = range.Groups[2].Value.Length > 0 ? Math.Min(long.Parse(range.Groups[2].Value), package.Length - 1) : package.Length - 1;
