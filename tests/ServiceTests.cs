@@ -8,7 +8,6 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows.Forms;
 using Xunit;
 
 namespace VelsaFen.Tests
@@ -16,62 +15,9 @@ namespace VelsaFen.Tests
     [Collection("MainForm")]
     public class ServiceTests
     {
-        static readonly Control loop = StartLoop();
+        static T OnWindow<T>(Func<MainForm, Task<T>> body) => MainFormTests.OnWindow(body);
 
-        static Control StartLoop()
-        {
-            Control marshal = null;
-            using (var ready = new ManualResetEventSlim())
-            {
-                var thread = new Thread(() =>
-                {
-                    marshal = new Control();
-                    IntPtr window = marshal.Handle;
-                    ready.Set();
-                    Application.Run();
-                }) { IsBackground = true };
-                thread.SetApartmentState(ApartmentState.STA);
-                thread.Start();
-                ready.Wait();
-            }
-            return marshal;
-        }
-
-        /// <summary>
-        /// Runs the body against a shown main window on this class's message loop, as MainFormTests
-        /// does; Mono's shared WinForms context is pointed at this loop first.
-        /// </summary>
-        static T OnWindow<T>(Func<MainForm, Task<T>> body)
-        {
-            var done = new TaskCompletionSource<T>();
-            loop.BeginInvoke(new Action(async () =>
-            {
-                try
-                {
-                    new WindowsFormsSynchronizationContext().Dispose();
-                    FieldInfo shared = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic);
-                    if (shared != null) shared.SetValue(null, loop);
-                    Storage.Prepare();
-                    Preferences answered = Preferences.Load();
-                    answered.ErrorReportsAsked = true;
-                    answered.Save();
-                    using (var form = new MainForm(simpleUi: true))
-                    {
-                        form.Show();
-                        done.SetResult(await body(form));
-                    }
-                }
-                catch (Exception e) { done.SetException(e); }
-            }));
-            Assert.True(done.Task.Wait(TimeSpan.FromSeconds(120)), "The window thread did not finish.");
-            return done.Task.Result;
-        }
-
-        static Task<object> Web(MainForm form, string action, object payload = null)
-        {
-            MethodInfo dispatch = typeof(MainForm).GetMethod("ExecuteWebAction", BindingFlags.Instance | BindingFlags.NonPublic);
-            return (Task<object>)dispatch.Invoke(form, new[] { action, payload });
-        }
+        static Task<object> Web(MainForm form, string action, object payload = null) => MainFormTests.Web(form, action, payload);
 
         static T Field<T>(object owner, string name)
         {
