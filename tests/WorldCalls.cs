@@ -54,6 +54,9 @@ namespace VelsaFen.Tests
             return ((object[])Call(HttpMethod.Get, "/_world/arrived?kind=" + Uri.EscapeDataString(kind))).Cast<Dictionary<string, object>>().ToList();
         }
 
+        /// <summary>
+        /// The next count requests of that kind (diagnostic-reports or error-reports) answer 503; 0 ends a refusal.
+        /// </summary>
         public static void Refuse(string kind, int count) { Call(HttpMethod.Post, "/_world/refuse", new { kind, count }); }
     }
 }
