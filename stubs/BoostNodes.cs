@@ -58,7 +58,7 @@ namespace VelsaFen.Stubs
             {
                 var remote = new IPEndPoint(IPAddress.Any, 0);
                 byte[] data = socket.Receive(ref remote);
-                if (data.Length > 0 && data[0] == '{') { var from = remote; new Thread(() => Send(Target(data), from)) { IsBackground = true }.Start(); }
+                if (data.Length > 0 && data[0] == '{') { var from = remote; new Thread(() => { try { Send(Target(data), from); } catch (Exception ex) { Console.Error.WriteLine("boost target " + Id + ": " + ex.Message); } }) { IsBackground = true }.Start(); }
                 else Send(Answer(data), remote);
             });
             BoostNodes.Loop("links " + Id, () => { try { foreach (var peer in peers) Measure(peer); } finally { Thread.Sleep(10000); } });
