@@ -79,6 +79,15 @@ namespace VelsaFen.Tests
             return condition();
         }
 
+        /// <summary>
+        /// The world offers a newer release: its question, a modal box that disables the other windows (a hidden one
+        /// included, which Mono then will not close), is answered «Нет».
+        /// </summary>
+        static void DeclineUpdate()
+        {
+            foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.Text == "Обновление VELSAFEN").ToList()) box.DialogResult = DialogResult.No;
+        }
+
         static IEnumerable<Control> All(Control parent) => parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 
         /// <summary>
@@ -119,11 +128,16 @@ namespace VelsaFen.Tests
         static void Ready()
         {
             var token = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(60)).Token;
-            if (!BotAccess.Shared.Linked)
+            // A code that does not come is asked for again, as «Новый QR-код» does.
+            for (int attempt = 0; !BotAccess.Shared.Linked && attempt < 3; attempt++)
             {
-                var start = BotAccess.Shared.Begin(token).Result;
-                WorldCalls.Confirm((string)start["code"]);
-                BotAccess.Shared.Poll((string)start["code"], token).Wait();
+                try
+                {
+                    var start = BotAccess.Shared.Begin(token).Result;
+                    WorldCalls.Confirm((string)start["code"]);
+                    BotAccess.Shared.Poll((string)start["code"], token).Wait();
+                }
+                catch (AggregateException) when (attempt < 2) { System.Threading.Thread.Sleep(1000); }
             }
             WorldCalls.MarkPaid();
             Storage.Prepare();
@@ -182,11 +196,20 @@ namespace VelsaFen.Tests
                 string[] applied = OnWindow(async form =>
                 {
                     await Until(() => form.NativeReady, 20);
-                    All(form).OfType<ActionButton>().First(b => b.Text == "Boost для игр").PerformClick();
-                    Assert.True(await Until(() => Application.OpenForms.OfType<BoostSettingsForm>().Any(), 20), "The BOOST dialog did not open.");
+                    // Clicked from the loop, as a user's click is (the dialog runs modally inside it), once the window
+                    // takes clicks.
+                    var open = All(form).OfType<ActionButton>().First(b => b.Text == "Boost для игр");
+                    DateTime clicked = DateTime.MinValue;
+                    Assert.True(await Until(() =>
+                    {
+                        DeclineUpdate();
+                        if (open.Enabled && form.Enabled && DateTime.UtcNow - clicked > TimeSpan.FromSeconds(5)) { clicked = DateTime.UtcNow; form.BeginInvoke(new Action(open.PerformClick)); }
+                        return Application.OpenForms.OfType<BoostSettingsForm>().Any();
+                    }, 30), "The BOOST dialog did not open.");
                     var dialog = Application.OpenForms.OfType<BoostSettingsForm>().Single();
                     All(dialog).OfType<ComboBox>().Single().SelectedItem = "Нидерланды · Амстердам";
-                    All(dialog).OfType<ActionButton>().Single(b => b.Text == "Сохранить").PerformClick();
+                    var save = All(dialog).OfType<ActionButton>().Single(b => b.Text == "Сохранить");
+                    await Until(() => { DeclineUpdate(); if (dialog.Enabled) save.PerformClick(); return dialog.IsDisposed || !dialog.Visible; }, 20);
                     await Until(() => Preferences.Load().BoostRoute == "ams", 30);
                     await Web(form, "toggle");
                     var vpn = (VpnController)typeof(MainForm).GetField("vpn", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
@@ -265,8 +288,7 @@ namespace VelsaFen.Tests
                     tray.ContextMenuStrip.Items.OfType<ToolStripMenuItem>().Single(i => i.Text == "Выйти после закрытия игры").PerformClick();
                     await Task.Delay(5000);
                     bool waited = !form.IsDisposed && Running(game).Length > 0;
-                    // The world offers a newer release; its question (a modal box over the hidden window) is declined.
-                    bool ended = await Until(() => { foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.Text == "Обновление VELSAFEN").ToList()) box.DialogResult = DialogResult.No; return form.IsDisposed; }, 60);
+                    bool ended = await Until(() => { DeclineUpdate(); return form.IsDisposed; }, 60);
                     return new[] { waited, Running(game).Length == 0, ended };
                 }, 200);
                 Assert.Equal(new[] { true, true, true }, seen);
