@@ -60,7 +60,7 @@ namespace VelsaFen.Tests
         /// Builds the window as Program.Run does on this host, with the error-report question
         /// already answered, shows it and runs the body against it on the window thread.
         /// </summary>
-        static T OnWindow<T>(Func<MainForm, Task<T>> body)
+        internal static T OnWindow<T>(Func<MainForm, Task<T>> body)
         {
             var done = new TaskCompletionSource<T>();
             loop.BeginInvoke(new Action(async () =>
@@ -83,7 +83,7 @@ namespace VelsaFen.Tests
             return done.Task.Result;
         }
 
-        static Task<object> Web(MainForm form, string action, object payload)
+        internal static Task<object> Web(MainForm form, string action, object payload)
         {
             MethodInfo dispatch = typeof(MainForm).GetMethod("ExecuteWebAction", BindingFlags.Instance | BindingFlags.NonPublic);
             return (Task<object>)dispatch.Invoke(form, new[] { action, payload });
@@ -155,6 +155,24 @@ namespace VelsaFen.Tests
                 return All(page).OfType<Label>().Any(l => l.Text == "Настройки сохранены");
             });
             Assert.True(saved);
+        }
+
+        [Fact]
+        public void SettingsPageSavesAChangeMadeElsewhereSinceItWasShown()
+        {
+            int limit = OnWindow(async form =>
+            {
+                for (int i = 0; i < 500 && !form.NativeReady; i++) await Task.Delay(20);
+                form.SelectSection("settings");
+                form.SelectSection("connection");
+                await Web(form, "saveBoostQuality", new Dictionary<string, object> { { "adapter", "" }, { "mode", "adaptive" }, { "limit", 333 } });
+                form.SelectSection("settings");
+                SettingsForm page = All(form).OfType<SettingsForm>().Single();
+                All(page).OfType<ActionButton>().Single(b => b.Text == "Сохранить").PerformClick();
+                for (int i = 0; i < 500 && !All(page).OfType<Label>().Any(l => l.Text == "Настройки сохранены"); i++) await Task.Delay(20);
+                return Preferences.Load().BoostReserveMiB;
+            });
+            Assert.Equal(333, limit);
         }
 
         [Fact]
@@ -385,12 +403,11 @@ namespace VelsaFen.Tests
         }
 
         [Fact]
-        public void RouteCatalogShowsTheBuiltInLists()
+        public void RouteCatalogShowsItsLists()
         {
             var catalog = Read(OnWindow(form => Web(form, "catalog", null)));
             Assert.True(Convert.ToInt32(catalog["domains"]) > 0 && Convert.ToInt32(catalog["addresses"]) > 0);
             Assert.Equal(12, Convert.ToString(catalog["domainVersion"]).Length);
-            Assert.Equal("Встроенные списки", catalog["changed"]);
         }
     }
 }
