@@ -1,0 +1,336 @@
+// The VPN jobs inside the world (stubs/run), through the main window as the program joins it: connect, disconnect,
+// reconnect after a save, the servers, a node going down, the route check, the connection check and the support
+// report's tunnel checks, and the refusal of an unpaid device.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Xunit;
+
+namespace VelsaFen.Tests
+{
+    [Collection("MainForm")]
+    public class ConnectTests
+    {
+        static readonly Dictionary<string, object> world = Json.Read(File.ReadAllText(Environment.GetEnvironmentVariable("STUBS_WORLD") ?? "world.json"));
+        static readonly Control loop = StartLoop();
+
+        static Control StartLoop()
+        {
+            Control marshal = null;
+            using (var ready = new ManualResetEventSlim())
+            {
+                var thread = new Thread(() => { marshal = new Control(); IntPtr window = marshal.Handle; ready.Set(); Application.Run(); }) { IsBackground = true };
+                thread.SetApartmentState(ApartmentState.STA);
+                thread.Start();
+                ready.Wait();
+            }
+            return marshal;
+        }
+
+        /// <summary>
+        /// As MainFormTests.OnWindow, on this class's loop and with room for two connects: this run's device signed in
+        /// (the test confirms the code as the bot) and paid, the window built as the program does, shown, the body run.
+        /// </summary>
+        static void OnWindow(Func<MainForm, Task> body)
+        {
+            if (!BotAccess.Shared.Allowed)
+            {
+                var token = new CancellationTokenSource(TimeSpan.FromSeconds(60)).Token;
+                Storage.Prepare();
+                var start = BotAccess.Shared.Begin(token).Result;
+                WorldCalls.Confirm((string)start["code"]);
+                Assert.Equal("complete", BotAccess.Shared.Poll((string)start["code"], token).Result["state"]);
+                WorldCalls.MarkPaid();
+                Assert.True(BotAccess.Shared.EnsureConnectionAccess(token).Result, BotAccess.Shared.Message);
+            }
+            var done = new TaskCompletionSource<bool>();
+            loop.BeginInvoke(new Action(async () =>
+            {
+                try
+                {
+                    new WindowsFormsSynchronizationContext().Dispose();
+                    FieldInfo shared = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic);
+                    if (shared != null) shared.SetValue(null, loop);
+                    Preferences answered = Preferences.Load();
+                    answered.ErrorReportsAsked = true;
+                    answered.Save();
+                    using (var form = new MainForm(simpleUi: true))
+                    {
+                        form.Show();
+                        Assert.True(await Until(() => form.NativeReady, 20));
+                        await body(form);
+                    }
+                    done.SetResult(true);
+                }
+                catch (Exception e) { done.SetException(e); }
+            }));
+            Assert.True(done.Task.Wait(TimeSpan.FromSeconds(170)), "The window thread did not finish.");
+            done.Task.Wait();
+        }
+
+        static Task<object> Web(MainForm form, string action, object payload = null) => MainFormTests.Web(form, action, payload);
+
+        static async Task<Dictionary<string, object>> WebJson(MainForm form, string action, object payload = null) => Json.Read(Json.Write(await Web(form, action, payload)));
+
+        static T Field<T>(object owner, string name) => (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
+
+        static IEnumerable<Dictionary<string, object>> Items(object list) => ((IEnumerable)list).Cast<Dictionary<string, object>>();
+
+        static async Task<bool> Until(Func<bool> done, int seconds)
+        {
+            for (int i = 0; i < seconds * 10; i++) { if (done()) return true; await Task.Delay(100); }
+            return done();
+        }
+
+        // The world's address of a server name, and the world's country of an address.
+        static string Address(string name) => Items(world["nodes"]).Where(n => (string)n["name"] == name).Select(n => (string)n["address"]).FirstOrDefault();
+
+        static string Country(string address) => ((Dictionary<string, object>)world["countries"]).TryGetValue(address ?? "", out var c) ? (string)c : "";
+
+        static string Phase(MainForm form) => Field<string>(form, "phase");
+
+        // Waits for "connected" with the exit address looked up, which must be the current server's address.
+        static async Task<VpnController> Connected(MainForm form, int seconds = 50)
+        {
+            Assert.True(await Until(() => Phase(form) == "connected" && Field<string>(form, "exitAddress") != null, seconds), "phase " + Phase(form) + ": " + Field<Label>(form, "description").Text);
+            var vpn = Field<VpnController>(form, "vpn");
+            Assert.Equal(Address(vpn.CurrentServerName), Field<string>(form, "exitAddress"));
+            return vpn;
+        }
+
+        static async Task<VpnController> Connect(MainForm form)
+        {
+            await Web(form, "toggle");
+            return await Connected(form);
+        }
+
+        // A reconnect the program asked for: the phase leaves "connected" and comes back with a fresh exit lookup.
+        static async Task<VpnController> Reconnected(MainForm form)
+        {
+            Assert.True(await Until(() => Phase(form) != "connected", 20), "no reconnect");
+            return await Connected(form);
+        }
+
+        static async Task Disconnect(MainForm form)
+        {
+            await Web(form, "toggle");
+            Assert.True(await Until(() => Phase(form) == "off" && !Field<bool>(form, "stopping"), 20), "phase " + Phase(form));
+        }
+
+        [Fact]
+        public void ConnectReachesTheChosenNodesExitAndDisconnectKeepsTheRouterOnDirect()
+        {
+            OnWindow(async form =>
+            {
+                var vpn = await Connect(form);
+                string exit = Field<string>(form, "exitAddress");
+                Assert.Equal(ServerChoice.ExitCountry(vpn.CurrentServerName), Country(exit));
+                var router = Field<RoutingGuard>(vpn, "guard");
+                await Disconnect(form);
+                Assert.Same(router, Field<RoutingGuard>(vpn, "guard"));
+                Assert.True(router.Alive && !router.VpnEnabled);
+                // The router's traffic now leaves from the user's own address.
+                Assert.Equal((string)((Dictionary<string, object>)world["adapter"])["address"], await router.ExitAddress(CancellationToken.None));
+            });
+        }
+
+        [Fact]
+        public void SavedSettingsReconnect()
+        {
+            OnWindow(async form =>
+            {
+                await Connect(form);
+                var next = await WebJson(form, "preferences");
+                next["VpnDomains"] = new[] { "example.com" };
+                await Web(form, "save", next);
+                await Reconnected(form);
+                Assert.Contains("example.com", Field<Preferences>(form, "preferences").VpnDomains);
+            });
+        }
+
+        [Fact]
+        public void ServersArePingedAndAnotherChoiceMovesTheExit()
+        {
+            OnWindow(async form =>
+            {
+                var vpn = await Connect(form);
+                var servers = Items((await WebJson(form, "servers"))["nodes"]).ToList();
+                Assert.Equal(Items(world["nodes"]).Select(n => (string)n["name"]).OrderBy(n => n), servers.Select(s => (string)s["name"]).OrderBy(n => n));
+                await Web(form, "pingServers");
+                var pings = Field<Dictionary<string, int?>>(form, "directPings");
+                Assert.All(servers, s => Assert.True(pings[(string)s["id"]] > 0, (string)s["name"] + " has no TCP ping"));
+                var other = servers.First(s => (string)s["name"] != vpn.CurrentServerName);
+                await Web(form, "selectServer", new Dictionary<string, object> { ["id"] = other["id"] });
+                vpn = await Reconnected(form);
+                Assert.Equal((string)other["name"], vpn.CurrentServerName);
+            });
+        }
+
+        static void Ip(string args)
+        {
+            using (var ip = Process.Start(new ProcessStartInfo("ip", args) { UseShellExecute = false })) ip.WaitForExit();
+        }
+
+        [Fact]
+        public void ANodeTakenDownIsLeftForAnother()
+        {
+            OnWindow(async form =>
+            {
+                await Connect(form);
+                string down = Field<string>(form, "exitAddress");
+                Ip("addr del " + down + "/32 dev eth0");
+                try
+                {
+                    Assert.True(await Until(() => Phase(form) == "connected" && Field<string>(form, "exitAddress") != null && Field<string>(form, "exitAddress") != down, 120), "phase " + Phase(form) + ": " + Field<Label>(form, "description").Text);
+                    var vpn = Field<VpnController>(form, "vpn");
+                    Assert.True(vpn.OnReserve || Field<string>(form, "exitAddress") == Address(vpn.CurrentServerName));
+                }
+                finally
+                {
+                    Ip("addr add " + down + "/32 dev eth0");
+                    Ip("route replace local " + down + " dev eth0 table local proto kernel scope host src " + ((Dictionary<string, object>)world["adapter"])["address"]);
+                }
+            });
+        }
+
+        // Opens a connection to host:443 through the router's route-check inbound and keeps it open.
+        static TcpClient Hold(RoutingGuard router, string host)
+        {
+            var client = new TcpClient("127.0.0.1", router.DiagnosticPort);
+            var s = client.GetStream();
+            byte[] user = Encoding.ASCII.GetBytes("velsafen"), pass = Encoding.ASCII.GetBytes(router.Password), name = Encoding.ASCII.GetBytes(host);
+            s.Write(new byte[] { 5, 1, 2 }, 0, 3);
+            s.Read(new byte[2], 0, 2);
+            var auth = new byte[] { 1, (byte)user.Length }.Concat(user).Concat(new[] { (byte)pass.Length }).Concat(pass).ToArray();
+            s.Write(auth, 0, auth.Length);
+            s.Read(new byte[2], 0, 2);
+            var connect = new byte[] { 5, 1, 0, 3, (byte)name.Length }.Concat(name).Concat(new byte[] { 1, 187 }).ToArray();
+            s.Write(connect, 0, connect.Length);
+            var reply = new byte[10];
+            s.Read(reply, 0, 10);
+            Assert.Equal(0, reply[1]);
+            return client;
+        }
+
+        static async Task<Dictionary<string, object>> LiveRoute(MainForm form, string site)
+        {
+            using (Hold(Field<RoutingGuard>(Field<VpnController>(form, "vpn"), "guard"), site))
+            {
+                var result = await WebJson(form, "targetDiagnose", new Dictionary<string, object> { ["kind"] = "site", ["target"] = site, ["udp"] = true });
+                Assert.All(Items(result["checks"]), c => Assert.True((string)c["status"] == "ok", c["title"] + ": " + c["detail"]));
+                return Items(result["connections"]).Single(c => (string)c["host"] == site);
+            }
+        }
+
+        [Fact]
+        public void RouteCheckShowsTheLiveRouteAndAppliesARule()
+        {
+            OnWindow(async form =>
+            {
+                await Connect(form);
+                var live = await LiveRoute(form, "telegram.org");
+                Assert.Equal("vpn", live["route"]);
+                await Web(form, "applyDiagnosticRoute", new Dictionary<string, object> { ["route"] = "direct" });
+                await Reconnected(form);
+                live = await LiveRoute(form, "telegram.org");
+                Assert.Equal("direct", live["route"]);
+                Assert.Contains("user-direct", (string)live["rule"]);
+            });
+        }
+
+        [Fact]
+        public void ConnectionCheckAndSupportReportTunnelsPass()
+        {
+            OnWindow(async form =>
+            {
+                await Connect(form);
+                await Web(form, "diagnose");
+                Assert.Contains("Проверка завершена. Соединение и зарубежные сайты отвечают.", Field<string>(form, "diagnosticText"));
+                await Web(form, "supportDiagnose");
+                Assert.Contains("✓ Отчёт получен сервером", Field<string>(form, "diagnosticText"));
+                var tunnels = Field<SupportReport>(form, "pendingSupportReport").checks.Where(c => c.kind == "tunnel" || c.kind == "live_path").ToList();
+                Assert.Equal(4, tunnels.Count);
+                Assert.All(tunnels, c => Assert.True(c.status == "ok", c.target + ": " + c.status));
+            });
+        }
+        [Fact]
+        public void AnUnpaidDeviceIsRefusedBeforeAnyEngineStarts()
+        {
+            // A device of its own (signed in, never paid): the program's statics and data folder in a domain of their own.
+            string data = Path.Combine(Environment.GetEnvironmentVariable("STUBS_RUN") ?? Path.GetTempPath(), "unpaid-" + Guid.NewGuid().ToString("N"));
+            AppDomain domain = AppDomain.CreateDomain("unpaid-connect", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                var run = (UnpaidConnect)domain.CreateInstanceAndUnwrap(typeof(UnpaidConnect).Assembly.FullName, typeof(UnpaidConnect).FullName);
+                string result = run.Refused(data);
+                Assert.True(result == "", result);
+            }
+            finally { AppDomain.Unload(domain); }
+        }
+    }
+
+    /// <summary>
+    /// Connects an unpaid device through VpnController as the program does; returns what went wrong, or "" when the
+    /// connect ended in the access refusal while no engine process was ever started.
+    /// </summary>
+    public class UnpaidConnect : MarshalByRefObject
+    {
+        public string Refused(string dataHome)
+        {
+            string previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
+            try { return Run(dataHome); }
+            finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", previous); }
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        static string Run(string dataHome)
+        {
+            if (!Storage.Folder.StartsWith(dataHome)) return "the data folder is " + Storage.Folder;
+            Storage.Prepare();
+            var token = new CancellationTokenSource(TimeSpan.FromSeconds(60)).Token;
+            var start = BotAccess.Shared.Begin(token).Result;
+            WorldCalls.Confirm((string)start["code"]);
+            BotAccess.Shared.Poll((string)start["code"], token).Wait();
+            var reports = new List<string>();
+            var vpn = new VpnController(() => new Preferences());
+            vpn.Changed += (phase, detail, delay) => { lock (reports) reports.Add(phase + ": " + detail); };
+            bool engine = false;
+            vpn.Connect();
+            for (int i = 0; i < 600 && !reports.ToArray().Any(r => r.StartsWith("error")); i++) { engine |= EngineStarted(); Thread.Sleep(50); }
+            vpn.Stop(true).Wait();
+            if (engine) return "an engine was started";
+            return reports.Contains("error: Доступ не оплачен. Оплатите подписку в Telegram.") ? "" : string.Join("; ", reports);
+        }
+
+        // A child of this process running a VPN engine: the router, a VPN worker or a node probe. The access requests'
+        // own cores through the account relays (outbounds account-boost-*) are how the access check is reached.
+        static bool EngineStarted()
+        {
+            string self = Process.GetCurrentProcess().Id.ToString();
+            return Directory.GetDirectories("/proc").Any(d =>
+            {
+                try
+                {
+                    string stat = File.ReadAllText(d + "/stat");
+                    if (stat.Substring(stat.LastIndexOf(')') + 2).Split(' ')[1] != self) return false;
+                    string[] argv = File.ReadAllText(d + "/cmdline").Split('\0');
+                    int config = Array.IndexOf(argv, "-c") + 1;
+                    return argv.Any(a => a.EndsWith("core/xray.exe")) || argv.Any(a => a.EndsWith("core/sing-box.exe")) && config > 0 && !File.ReadAllText(argv[config]).Contains("\"account-boost-");
+                }
+                catch (IOException) { return false; }
+                catch (UnauthorizedAccessException) { return false; }
+            });
+        }
+    }
+}
+
