@@ -21,24 +21,9 @@ namespace VelsaFen.Tests
     public class ConnectTests
     {
         static readonly Dictionary<string, object> world = Json.Read(File.ReadAllText(Environment.GetEnvironmentVariable("STUBS_WORLD") ?? "world.json"));
-        static readonly Control loop = StartLoop();
-
-        static Control StartLoop()
-        {
-            Control marshal = null;
-            using (var ready = new ManualResetEventSlim())
-            {
-                var thread = new Thread(() => { marshal = new Control(); IntPtr window = marshal.Handle; ready.Set(); Application.Run(); }) { IsBackground = true };
-                thread.SetApartmentState(ApartmentState.STA);
-                thread.Start();
-                ready.Wait();
-            }
-            return marshal;
-        }
-
         /// <summary>
-        /// As MainFormTests.OnWindow, on this class's loop and with room for two connects: this run's device signed in
-        /// (the test confirms the code as the bot) and paid, the window built as the program does, shown, the body run.
+        /// MainFormTests.OnWindow with this run's device signed in (the test confirms the code as the bot) and paid,
+        /// and the start settled on its interface.
         /// </summary>
         static void OnWindow(Func<MainForm, Task> body)
         {
@@ -52,29 +37,12 @@ namespace VelsaFen.Tests
                 WorldCalls.MarkPaid();
                 Assert.True(BotAccess.Shared.EnsureConnectionAccess(token).Result, BotAccess.Shared.Message);
             }
-            var done = new TaskCompletionSource<bool>();
-            loop.BeginInvoke(new Action(async () =>
+            MainFormTests.OnWindow(async form =>
             {
-                try
-                {
-                    new WindowsFormsSynchronizationContext().Dispose();
-                    FieldInfo shared = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic);
-                    if (shared != null) shared.SetValue(null, loop);
-                    Preferences answered = Preferences.Load();
-                    answered.ErrorReportsAsked = true;
-                    answered.Save();
-                    using (var form = new MainForm(simpleUi: true))
-                    {
-                        form.Show();
-                        Assert.True(await Until(() => form.NativeReady, 20));
-                        await body(form);
-                    }
-                    done.SetResult(true);
-                }
-                catch (Exception e) { done.SetException(e); }
-            }));
-            Assert.True(done.Task.Wait(TimeSpan.FromSeconds(170)), "The window thread did not finish.");
-            done.Task.Wait();
+                Assert.True(await Until(() => form.NativeReady, 20));
+                await body(form);
+                return true;
+            });
         }
 
         static Task<object> Web(MainForm form, string action, object payload = null) => MainFormTests.Web(form, action, payload);
@@ -99,7 +67,7 @@ namespace VelsaFen.Tests
         static string Phase(MainForm form) => Field<string>(form, "phase");
 
         // Waits for "connected" with the exit address looked up, which must be the current server's address.
-        static async Task<VpnController> Connected(MainForm form, int seconds = 50)
+        static async Task<VpnController> Connected(MainForm form, int seconds = 30)
         {
             Assert.True(await Until(() => Phase(form) == "connected" && Field<string>(form, "exitAddress") != null, seconds), "phase " + Phase(form) + ": " + Field<Label>(form, "description").Text);
             var vpn = Field<VpnController>(form, "vpn");
@@ -190,7 +158,7 @@ namespace VelsaFen.Tests
                 Ip("addr del " + down + "/32 dev eth0");
                 try
                 {
-                    Assert.True(await Until(() => Phase(form) == "connected" && Field<string>(form, "exitAddress") != null && Field<string>(form, "exitAddress") != down, 120), "phase " + Phase(form) + ": " + Field<Label>(form, "description").Text);
+                    Assert.True(await Until(() => Phase(form) == "connected" && Field<string>(form, "exitAddress") != null && Field<string>(form, "exitAddress") != down, 40), "phase " + Phase(form) + ": " + Field<Label>(form, "description").Text);
                     var vpn = Field<VpnController>(form, "vpn");
                     Assert.True(vpn.OnReserve || Field<string>(form, "exitAddress") == Address(vpn.CurrentServerName));
                 }
