@@ -155,7 +155,9 @@ namespace VelsaFen.Tests
             {
                 await Connect(form);
                 string down = Field<string>(form, "exitAddress");
+                // The world keeps a local route for every address (its source the user's own); it goes with the address.
                 Ip("addr del " + down + "/32 dev eth0");
+                Ip("route del local " + down + " table local");
                 try
                 {
                     Assert.True(await Until(() => Phase(form) == "connected" && Field<string>(form, "exitAddress") != null && Field<string>(form, "exitAddress") != down, 40), "phase " + Phase(form) + ": " + Field<Label>(form, "description").Text);
