@@ -319,7 +319,7 @@ namespace VelsaFen.Stubs
             {
                 int timeout = int.TryParse(Arg("timeout"), out var ms) ? ms : 5000;
                 var watch = Stopwatch.StartNew();
-                var probe = Task.Run(() => Fetch(Chain(parts[1])[0], new Uri(Arg("url") ?? "https://www.gstatic.com/generate_204")));
+                var probe = Task.Factory.StartNew(() => Fetch(Chain(parts[1])[0], new Uri(Arg("url") ?? "https://www.gstatic.com/generate_204")), TaskCreationOptions.LongRunning);
                 try { probe.Wait(timeout); } catch (AggregateException) { }
                 if (!probe.IsCompleted) { status = 504; reply = new { message = "Timeout" }; }
                 else if (probe.IsFaulted || probe.Result <= 0) { status = 503; reply = new { message = "An error occurred in the delay test: " + probe.Exception?.GetBaseException().Message }; }
@@ -334,6 +334,7 @@ namespace VelsaFen.Stubs
             var f = new Flow { Inbound = "", Host = IPAddress.TryParse(url.Host, out _) ? "" : url.Host, Ip = IPAddress.TryParse(url.Host, out var ip) ? ip : null, Port = url.Port };
             using (var socket = Dial(Outbound(tag), f))
             {
+                socket.ReceiveTimeout = 15000;
                 Stream stream = new NetworkStream(socket, false);
                 if (url.Scheme == "https")
                 {
