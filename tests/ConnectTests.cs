@@ -23,7 +23,7 @@ namespace VelsaFen.Tests
         static readonly Dictionary<string, object> world = Json.Read(File.ReadAllText(Environment.GetEnvironmentVariable("STUBS_WORLD") ?? "world.json"));
         /// <summary>
         /// MainFormTests.OnWindow with this run's device signed in (the test confirms the code as the bot) and paid,
-        /// and the start settled on its interface.
+        /// default settings, and the start settled on its interface.
         /// </summary>
         static void OnWindow(Func<MainForm, Task> body)
         {
@@ -37,6 +37,8 @@ namespace VelsaFen.Tests
                 WorldCalls.MarkPaid();
                 Assert.True(BotAccess.Shared.EnsureConnectionAccess(token).Result, BotAccess.Shared.Message);
             }
+            // Each job starts from the program's default settings (other tests leave theirs, e.g. auto-recovery off).
+            new Preferences().Save();
             MainFormTests.OnWindow(async form =>
             {
                 Assert.True(await Until(() => form.NativeReady, 20));
