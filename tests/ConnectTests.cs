@@ -21,6 +21,7 @@ namespace VelsaFen.Tests
     public class ConnectTests
     {
         static readonly Dictionary<string, object> world = Json.Read(File.ReadAllText(Environment.GetEnvironmentVariable("STUBS_WORLD") ?? "world.json"));
+
         /// <summary>
         /// MainFormTests.OnWindow with this run's device signed in (the test confirms the code as the bot) and paid,
         /// default settings, and the start settled on its interface.
