@@ -1,8 +1,8 @@
 // Stand-in for the maker's HTTPS service: service.example, its reserve host 203.0.113.10:8443 and authority.example.
 // Enrolment keeps each device's public key; sign-in codes complete when a test's own call confirms them (the Telegram
 // bot's part); access and profile answer "not paid" until a test's own call marks the device paid; signed proofs,
-// diagnostics, heartbeat and reports; the world's release signed with stubs/release-key.xml and its download with
-// Range. The test-only calls live under /_world/ on service.example and exist only here; /_world/arrived also lists
+// diagnostics, heartbeat and reports; the world's release signed with stubs/release-key.xml (published only by a
+// test's own call, as the maker would publish it) and its download with Range. The test-only calls live under /_world/ on service.example and exist only here; /_world/arrived also lists
 // the download requests (kind "downloads": path and Range).
 using System;
 using System.Collections;
@@ -44,6 +44,7 @@ namespace VelsaFen.Stubs
         readonly Dictionary<string, Code> codes = new Dictionary<string, Code>();
         readonly Dictionary<string, List<object>> arrived = new Dictionary<string, List<object>>();
         readonly Dictionary<string, int> refusals = new Dictionary<string, int>();
+        bool published;
 
         public Service(WorldData data)
         {
@@ -84,7 +85,8 @@ namespace VelsaFen.Stubs
             if (r.Host == "authority.example")
                 return route == "POST /bridge/reserve/profile" ? Proof(r, "profile") : Empty(404);
             if (route == "GET /health") return Empty(200);
-            if (route == "GET /api/v1/release") return HttpReply.Json(200, release);
+            // Until a test's own call publishes the world's release (the maker's part), there is none ("0.0.0").
+            if (route == "GET /api/v1/release") return HttpReply.Json(200, published ? release : new Dictionary<string, object> { { "version", "0.0.0" } });
             if (r.Method == "GET" && r.Path == releasePath) return Download(r);
             if (route == "GET /download") return HttpReply.Text(200, "<!doctype html><title>VELSAFEN</title><a href=\"" + releasePath + "\">VELSAFEN " + releaseVersion + "</a>", "text/html; charset=utf-8");
             if (reserve)
@@ -269,7 +271,8 @@ namespace VelsaFen.Stubs
             return true;
         }
 
-        // The test-only calls: mark a device paid, confirm a sign-in code (the bot's part), read what arrived, refuse the next N.
+        // The test-only calls: mark a device paid, confirm a sign-in code (the bot's part), read what arrived, refuse the
+        // next N, publish the release or take it back.
         HttpReply World(HttpRequest r, string route)
         {
             switch (route)
@@ -289,6 +292,9 @@ namespace VelsaFen.Stubs
                     }
                 case "GET /_world/arrived":
                     return HttpReply.Json(200, arrived.TryGetValue(r.Arg("kind") ?? "", out List<object> list) ? list.ToArray() : new object[0]);
+                case "POST /_world/release":
+                    published = Convert.ToBoolean(r.Json()["published"]);
+                    return Empty(200);
                 case "POST /_world/refuse":
                     {
                         var body = r.Json();

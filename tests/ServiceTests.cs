@@ -79,7 +79,10 @@ namespace VelsaFen.Tests
         public void UpdateIsFoundResumedAfterACutAndItsInstallerStarted()
         {
             var token = new CancellationTokenSource(TimeSpan.FromSeconds(90)).Token;
-            ReleaseInfo release = ServerClient.Shared.CheckRelease(token).Result;
+            WorldCalls.Publish(true);
+            ReleaseInfo release;
+            try { release = ServerClient.Shared.CheckRelease(token).Result; }
+            finally { WorldCalls.Publish(false); }
             Assert.Equal("2.6.0", release.Version);
             string cached = ServerClient.Shared.CacheRelease(release, null, token).Result;
             // A cut: only the first half reached the disk.

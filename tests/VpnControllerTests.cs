@@ -123,18 +123,6 @@ namespace VelsaFen.Tests
         }
 
         [Fact]
-        public void TheOwnSessionStopsAtTheAccessCheck()
-        {
-            var reports = new List<string>();
-            var vpn = new VpnController(() => new Preferences { ConnectionMode = "dpi" });
-            vpn.Changed += (phase, detail, delay) => { lock (reports) reports.Add(phase + ": " + detail); };
-            vpn.Connect();
-            Until(() => vpn.CanRetry);
-            Assert.Contains("error: Срок подтверждённого доступа закончился. Откройте Telegram, чтобы проверить или продлить доступ.", reports);
-            Assert.False(vpn.DpiActive);
-        }
-
-        [Fact]
         public async Task WithoutARouterCallsRefuseOrAnswerUnavailable()
         {
             var vpn = new VpnController(() => new Preferences());

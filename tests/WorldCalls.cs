@@ -1,6 +1,6 @@
 // The tests' side of the service stand-in's test-only calls (stubs/Service.cs; they exist only in the world that
 // stubs/run makes): mark the program's device paid, confirm a sign-in code as the Telegram bot would, read what
-// reached the service, and make it refuse the next requests of a kind.
+// reached the service, make it refuse the next requests of a kind, and publish its release.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -58,5 +58,10 @@ namespace VelsaFen.Tests
         /// The next count requests of that kind (diagnostic-reports or error-reports) answer 503; 0 ends a refusal.
         /// </summary>
         public static void Refuse(string kind, int count) { Call(HttpMethod.Post, "/_world/refuse", new { kind, count }); }
+
+        /// <summary>
+        /// Publishes the world's release, or takes it back (then the service has none, and no window offers it).
+        /// </summary>
+        public static void Publish(bool published) { Call(HttpMethod.Post, "/_world/release", new { published }); }
     }
 }
