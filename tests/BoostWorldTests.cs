@@ -23,33 +23,7 @@ namespace VelsaFen.Tests
     {
         static readonly string Home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
 
-        /// <summary>
-        /// Runs the body on the window thread of the MainForm tests (one message loop for every window), with a
-        /// window built as the program builds it, and waits up to the given time.
-        /// </summary>
-        static T OnWindow<T>(Func<MainForm, Task<T>> body, int seconds)
-        {
-            var loop = (Control)typeof(MainFormTests).GetField("loop", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
-            var done = new TaskCompletionSource<T>();
-            loop.BeginInvoke(new Action(async () =>
-            {
-                try
-                {
-                    Storage.Prepare();
-                    Preferences answered = Preferences.Load();
-                    answered.ErrorReportsAsked = true;
-                    answered.Save();
-                    using (var form = new MainForm(simpleUi: true))
-                    {
-                        form.Show();
-                        done.SetResult(await body(form));
-                    }
-                }
-                catch (Exception e) { done.SetException(e); }
-            }));
-            Assert.True(done.Task.Wait(TimeSpan.FromSeconds(seconds)), "The window thread did not finish.");
-            return done.Task.Result;
-        }
+        static T OnWindow<T>(Func<MainForm, Task<T>> body, int seconds) => MainFormTests.OnWindow(body, seconds);
 
         static async Task<Dictionary<string, object>> Web(MainForm form, string action, object payload = null) => (Dictionary<string, object>)await Reply(form, action, payload);
 

@@ -60,7 +60,7 @@ namespace VelsaFen.Tests
         /// Builds the window as Program.Run does on this host, with the error-report question
         /// already answered, shows it and runs the body against it on the window thread.
         /// </summary>
-        internal static T OnWindow<T>(Func<MainForm, Task<T>> body)
+        internal static T OnWindow<T>(Func<MainForm, Task<T>> body, int seconds = 60)
         {
             var done = new TaskCompletionSource<T>();
             loop.BeginInvoke(new Action(async () =>
@@ -79,7 +79,7 @@ namespace VelsaFen.Tests
                 }
                 catch (Exception e) { done.SetException(e); }
             }));
-            Assert.True(done.Task.Wait(TimeSpan.FromSeconds(60)), "The window thread did not finish.");
+            Assert.True(done.Task.Wait(TimeSpan.FromSeconds(seconds)), "The window thread did not finish.");
             return done.Task.Result;
         }
 
