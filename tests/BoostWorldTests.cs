@@ -116,7 +116,7 @@ namespace VelsaFen.Tests
             WorldCalls.MarkPaid();
             Storage.Prepare();
             var preferences = Preferences.Load();
-            preferences.BoostApplications.Clear(); preferences.BoostSteamGames.Clear(); preferences.BoostRoute = "";
+            preferences.BoostApplications.Clear(); preferences.BoostSteamGames.Clear(); preferences.BoostRoute = ""; preferences.BoostAutoSelect = true;
             preferences.Save();
         }
 
@@ -162,9 +162,6 @@ namespace VelsaFen.Tests
         {
             Ready();
             string game = SteamGame("4110", "Dialog Test Game", "600");
-            var preferences = Preferences.Load();
-            preferences.BoostApplications.Add(game);
-            preferences.Save();
             try
             {
                 string[] applied = OnWindow(async form =>
@@ -181,6 +178,8 @@ namespace VelsaFen.Tests
                         return Application.OpenForms.OfType<BoostSettingsForm>().Any();
                     }, 30), "The BOOST dialog did not open.");
                     var dialog = Application.OpenForms.OfType<BoostSettingsForm>().Single();
+                    // The game and the location are chosen in one save (the game as «Выбрать игру» adds it to Result).
+                    dialog.Result.BoostApplications.Add(game);
                     All(dialog).OfType<ComboBox>().Single().SelectedItem = "Нидерланды · Амстердам";
                     var save = All(dialog).OfType<ActionButton>().Single(b => b.Text == "Сохранить");
                     await Until(() => { DeclineUpdate(); if (dialog.Enabled) save.PerformClick(); return dialog.IsDisposed || !dialog.Visible; }, 20);
@@ -188,12 +187,12 @@ namespace VelsaFen.Tests
                     await Web(form, "toggle");
                     var vpn = (VpnController)typeof(MainForm).GetField("vpn", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
                     await Until(() => (string)State(form)["phase"] == "connected" && vpn.BoostActive, 90);
-                    string[] result = { Preferences.Load().BoostRoute, (string)State(form)["phase"], vpn.AppliedPreferences?.BoostRoute, vpn.BoostActive.ToString() };
+                    string[] result = { Preferences.Load().BoostRoute, Preferences.Load().BoostAutoSelect.ToString(), (string)State(form)["phase"], vpn.AppliedPreferences?.BoostRoute, vpn.BoostActive.ToString() };
                     await Web(form, "toggle");
                     await Until(() => !vpn.Active, 30);
                     return result;
                 }, 200);
-                Assert.Equal(new[] { "ams", "connected", "ams", "True" }, applied);
+                Assert.Equal(new[] { "ams", "False", "connected", "ams", "True" }, applied);
             }
             finally { Stop(game); }
         }
