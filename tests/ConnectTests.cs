@@ -271,6 +271,8 @@ namespace VelsaFen.Tests
             if (!Storage.Folder.StartsWith(dataHome)) return "the data folder is " + Storage.Folder;
             Storage.Prepare();
             var token = new CancellationTokenSource(TimeSpan.FromSeconds(60)).Token;
+            // The domain's first TLS work (its code compiled again here) is done before the program's 3-second budgets.
+            WorldCalls.Arrived("logout");
             var start = BotAccess.Shared.Begin(token).Result;
             WorldCalls.Confirm((string)start["code"]);
             BotAccess.Shared.Poll((string)start["code"], token).Wait();
