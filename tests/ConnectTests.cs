@@ -238,44 +238,19 @@ namespace VelsaFen.Tests
         [Fact]
         public void AnUnpaidDeviceIsRefusedBeforeAnyEngineStarts()
         {
-            // A device of its own (signed in, never paid): the program's statics and data folder in a domain of their own.
-            string data = Path.Combine(Environment.GetEnvironmentVariable("STUBS_RUN") ?? Path.GetTempPath(), "unpaid-" + Guid.NewGuid().ToString("N"));
-            AppDomain domain = AppDomain.CreateDomain("unpaid-connect", null, AppDomain.CurrentDomain.SetupInformation);
-            try
-            {
-                var run = (UnpaidConnect)domain.CreateInstanceAndUnwrap(typeof(UnpaidConnect).Assembly.FullName, typeof(UnpaidConnect).FullName);
-                string result = run.Refused(data);
-                Assert.True(result == "", result);
-            }
-            finally { AppDomain.Unload(domain); }
+            string result = FreshDevice.Run<UnpaidConnect>();
+            Assert.True(result == "", result);
         }
     }
 
     /// <summary>
-    /// Connects an unpaid device through VpnController as the program does; returns what went wrong, or "" when the
+    /// Connects a fresh, unpaid device through VpnController as the program does; returns what went wrong, or "" when the
     /// connect ended in the access refusal while no engine process was ever started.
     /// </summary>
-    public class UnpaidConnect : MarshalByRefObject
+    public class UnpaidConnect : FreshDevice
     {
-        public string Refused(string dataHome)
+        protected override string Then(CancellationToken token)
         {
-            string previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
-            try { return Run(dataHome); }
-            finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", previous); }
-        }
-
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        static string Run(string dataHome)
-        {
-            if (!Storage.Folder.StartsWith(dataHome)) return "the data folder is " + Storage.Folder;
-            Storage.Prepare();
-            var token = new CancellationTokenSource(TimeSpan.FromSeconds(60)).Token;
-            // The domain's first TLS work (its code compiled again here) is done before the program's 3-second budgets.
-            WorldCalls.Arrived("logout");
-            var start = BotAccess.Shared.Begin(token).Result;
-            WorldCalls.Confirm((string)start["code"]);
-            BotAccess.Shared.Poll((string)start["code"], token).Wait();
             var reports = new List<string>();
             var vpn = new VpnController(() => new Preferences());
             vpn.Changed += (phase, detail, delay) => { lock (reports) reports.Add(phase + ": " + detail); };

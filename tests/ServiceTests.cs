@@ -64,15 +64,8 @@ namespace VelsaFen.Tests
         [Fact]
         public void AccessCheckRefusesAnUnpaidDeviceUntilItIsPaid()
         {
-            // A device of its own: the program's statics and data folder in a domain of their own.
-            string data = Path.Combine(Environment.GetEnvironmentVariable("STUBS_RUN") ?? Path.GetTempPath(), "unpaid-" + Guid.NewGuid().ToString("N"));
-            AppDomain domain = AppDomain.CreateDomain("unpaid", null, AppDomain.CurrentDomain.SetupInformation);
-            try
-            {
-                var run = (UnpaidDeviceRun)domain.CreateInstanceAndUnwrap(typeof(UnpaidDeviceRun).Assembly.FullName, typeof(UnpaidDeviceRun).FullName);
-                string result = run.RefusedUntilPaid(data); Assert.True(result == "", result);
-            }
-            finally { AppDomain.Unload(domain); }
+            string result = FreshDevice.Run<UnpaidDeviceRun>();
+            Assert.True(result == "", result);
         }
 
         [Fact]
@@ -146,34 +139,13 @@ namespace VelsaFen.Tests
     }
 
     /// <summary>
-    /// The program's access in a domain of its own, with its own data folder and so its own device:
-    /// signs in (the test confirms the code), is refused while unpaid, passes once paid.
+    /// The program's access on a fresh device: refused while unpaid, passes once paid.
     /// Returns what went wrong, or "" when every step held.
     /// </summary>
-    public class UnpaidDeviceRun : MarshalByRefObject
+    public class UnpaidDeviceRun : FreshDevice
     {
-        public string RefusedUntilPaid(string dataHome)
+        protected override string Then(CancellationToken token)
         {
-            // Storage.Folder is fixed when code that uses it is first compiled in this domain, so
-            // the variable is set here and the work runs in a method of its own.
-            string previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
-            try { return Run(dataHome); }
-            finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", previous); }
-        }
-
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        static string Run(string dataHome)
-        {
-            if (!Storage.Folder.StartsWith(dataHome)) return "the data folder is " + Storage.Folder;
-            Storage.Prepare();
-            var token = new CancellationTokenSource(TimeSpan.FromSeconds(120)).Token;
-            // The domain's first TLS work (its code compiled again here) is done before the program's 3-second budgets.
-            WorldCalls.Arrived("logout");
-            var start = BotAccess.Shared.Begin(token).Result;
-            WorldCalls.Confirm((string)start["code"]);
-            string state = (string)BotAccess.Shared.Poll((string)start["code"], token).Result["state"];
-            if (state != "complete") return "poll said " + state;
             if (BotAccess.Shared.EnsureConnectionAccess(token).Result) return "an unpaid device was let in";
             if (!BotAccess.Shared.Linked || BotAccess.Shared.Message != "Доступ не оплачен. Оплатите подписку в Telegram.") return "refused with: " + BotAccess.Shared.Message;
             WorldCalls.MarkPaid();

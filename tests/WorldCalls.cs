@@ -1,8 +1,10 @@
 // The tests' side of the service stand-in's test-only calls (stubs/Service.cs; they exist only in the world that
 // stubs/run makes): mark the program's device paid, confirm a sign-in code as the Telegram bot would, read what
-// reached the service, make it refuse the next requests of a kind, and publish its release.
+// reached the service, make it refuse the next requests of a kind, and publish its release; and a fresh device,
+// signed in and never paid, in a domain of its own.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
@@ -63,5 +65,46 @@ namespace VelsaFen.Tests
         /// Publishes the world's release, or takes it back (then the service has none, and no window offers it).
         /// </summary>
         public static void Publish(bool published) { Call(HttpMethod.Post, "/_world/release", new { published }); }
+    }
+
+    /// <summary>
+    /// A device of its own: the program's statics and data folder in an AppDomain of their own, signed in (the test
+    /// confirms the code as the bot would) and never paid. Then runs on it and returns what went wrong, or "".
+    /// </summary>
+    public abstract class FreshDevice : MarshalByRefObject
+    {
+        public static string Run<T>() where T : FreshDevice
+        {
+            string data = Path.Combine(Environment.GetEnvironmentVariable("STUBS_RUN") ?? Path.GetTempPath(), "unpaid-" + Guid.NewGuid().ToString("N"));
+            AppDomain domain = AppDomain.CreateDomain(typeof(T).Name, null, AppDomain.CurrentDomain.SetupInformation);
+            try { return ((T)domain.CreateInstanceAndUnwrap(typeof(T).Assembly.FullName, typeof(T).FullName)).Run(data); }
+            finally { AppDomain.Unload(domain); }
+        }
+
+        public string Run(string dataHome)
+        {
+            // Storage.Folder is fixed when code that uses it is first compiled in this domain, so the variable is
+            // set here and the work runs in a method of its own.
+            string previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
+            try { return SignIn(dataHome); }
+            finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", previous); }
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        string SignIn(string dataHome)
+        {
+            if (!Storage.Folder.StartsWith(dataHome)) return "the data folder is " + Storage.Folder;
+            Storage.Prepare();
+            var token = new CancellationTokenSource(TimeSpan.FromSeconds(120)).Token;
+            // The domain's first TLS work (its code compiled again here) is done before the program's 3-second budgets.
+            WorldCalls.Arrived("logout");
+            var start = BotAccess.Shared.Begin(token).Result;
+            WorldCalls.Confirm((string)start["code"]);
+            string state = (string)BotAccess.Shared.Poll((string)start["code"], token).Result["state"];
+            return state != "complete" ? "poll said " + state : Then(token);
+        }
+
+        protected abstract string Then(CancellationToken token);
     }
 }
