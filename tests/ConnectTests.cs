@@ -196,11 +196,12 @@ namespace VelsaFen.Tests
 
         static async Task<Dictionary<string, object>> LiveRoute(MainForm form, string site)
         {
-            using (Hold(Field<RoutingGuard>(Field<VpnController>(form, "vpn"), "guard"), site))
+            using (var held = Hold(Field<RoutingGuard>(Field<VpnController>(form, "vpn"), "guard"), site))
             {
                 var result = await WebJson(form, "targetDiagnose", new Dictionary<string, object> { ["kind"] = "site", ["target"] = site, ["udp"] = true });
                 Assert.All(Items(result["checks"]), c => Assert.True((string)c["status"] == "ok", c["title"] + ": " + c["detail"]));
-                return Items(result["connections"]).Single(c => (string)c["host"] == site);
+                // The check's own probes may show up beside it: the held connection is the one from its source.
+                return Items(result["connections"]).Single(c => (string)c["host"] == site && (string)c["source"] == held.Client.LocalEndPoint.ToString());
             }
         }
 

@@ -109,7 +109,7 @@ namespace VelsaFen.Tests
                 await Web(form, "retryDiagnosticReport");
                 Assert.Contains("✓ Отчёт получен сервером", Field<string>(form, "diagnosticText"));
                 string id = Field<SupportReport>(form, "pendingSupportReport").report_id;
-                Assert.Single(WorldCalls.Arrived("diagnostic-reports").Where(r => (string)r["report_id"] == id));
+                Assert.Single(WorldCalls.Arrived("diagnostic-reports"), r => (string)r["report_id"] == id);
                 return true;
             });
         }
