@@ -15,6 +15,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
+using static VelsaFen.Tests.MainFormTests;
 
 namespace VelsaFen.Tests
 {
@@ -22,8 +23,6 @@ namespace VelsaFen.Tests
     public class BoostWorldTests
     {
         static readonly string Home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-
-        static T OnWindow<T>(Func<MainForm, Task<T>> body, int seconds) => MainFormTests.OnWindow(body, seconds);
 
         static async Task<Dictionary<string, object>> Web(MainForm form, string action, object payload = null) => (Dictionary<string, object>)await Reply(form, action, payload);
 
@@ -45,14 +44,6 @@ namespace VelsaFen.Tests
             return map;
         }
 
-        static IEnumerable<Dictionary<string, object>> Items(object list) => ((IEnumerable)list).Cast<Dictionary<string, object>>();
-
-        static async Task<bool> Until(Func<bool> condition, int seconds)
-        {
-            for (int i = 0; i < seconds * 5 && !condition(); i++) await Task.Delay(200);
-            return condition();
-        }
-
         /// <summary>
         /// The world offers a newer release: its question, a modal box that disables the other windows (a hidden one
         /// included, which Mono then will not close), is answered «Нет».
@@ -61,8 +52,6 @@ namespace VelsaFen.Tests
         {
             foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.Text == "Обновление VELSAFEN").ToList()) box.DialogResult = DialogResult.No;
         }
-
-        static IEnumerable<Control> All(Control parent) => parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 
         /// <summary>
         /// A Steam folder (its library list, a manifest, the game folder with its executable, a copy of /bin/sleep,

@@ -14,6 +14,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
+using static VelsaFen.Tests.MainFormTests;
 
 namespace VelsaFen.Tests
 {
@@ -48,19 +49,7 @@ namespace VelsaFen.Tests
             });
         }
 
-        static Task<object> Web(MainForm form, string action, object payload = null) => MainFormTests.Web(form, action, payload);
-
         static async Task<Dictionary<string, object>> WebJson(MainForm form, string action, object payload = null) => Json.Read(Json.Write(await Web(form, action, payload)));
-
-        static T Field<T>(object owner, string name) => (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
-
-        static IEnumerable<Dictionary<string, object>> Items(object list) => ((IEnumerable)list).Cast<Dictionary<string, object>>();
-
-        static async Task<bool> Until(Func<bool> done, int seconds)
-        {
-            for (int i = 0; i < seconds * 10; i++) { if (done()) return true; await Task.Delay(100); }
-            return done();
-        }
 
         // The world's address of a server name, and the world's country of an address.
         static string Address(string name) => Items(world["nodes"]).Where(n => (string)n["name"] == name).Select(n => (string)n["address"]).FirstOrDefault();

@@ -1,5 +1,6 @@
 // The main window as the start runs it: the startup routine, the page's bridge and dispatcher and the phase display.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -83,15 +84,31 @@ namespace VelsaFen.Tests
             return done.Task.Result;
         }
 
-        internal static Task<object> Web(MainForm form, string action, object payload)
+        internal static Task<object> Web(MainForm form, string action, object payload = null)
         {
             MethodInfo dispatch = typeof(MainForm).GetMethod("ExecuteWebAction", BindingFlags.Instance | BindingFlags.NonPublic);
             return (Task<object>)dispatch.Invoke(form, new[] { action, payload });
         }
 
-        static IEnumerable<Control> All(Control parent)
+        internal static IEnumerable<Control> All(Control parent)
         {
             return parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+        }
+
+        internal static T Field<T>(object owner, string name)
+        {
+            return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
+        }
+
+        internal static IEnumerable<Dictionary<string, object>> Items(object list) => ((IEnumerable)list).Cast<Dictionary<string, object>>();
+
+        /// <summary>
+        /// Waits on the window thread, looking every 100 ms, until done holds or the seconds pass; says whether it holds.
+        /// </summary>
+        internal static async Task<bool> Until(Func<bool> done, int seconds)
+        {
+            for (int i = 0; i < seconds * 10; i++) { if (done()) return true; await Task.Delay(100); }
+            return done();
         }
 
         [Fact]
@@ -99,8 +116,7 @@ namespace VelsaFen.Tests
         {
             bool ready = OnWindow(async form =>
             {
-                for (int i = 0; i < 500 && !form.NativeReady; i++) await Task.Delay(20);
-                return form.NativeReady;
+                return await Until(() => form.NativeReady, 10);
             });
             Assert.True(ready);
         }
@@ -111,8 +127,7 @@ namespace VelsaFen.Tests
             bool closed = OnWindow(async form =>
             {
                 form.Close();
-                for (int i = 0; i < 500 && !form.IsDisposed; i++) await Task.Delay(20);
-                return form.IsDisposed;
+                return await Until(() => form.IsDisposed, 10);
             });
             Assert.True(closed);
         }
@@ -147,12 +162,11 @@ namespace VelsaFen.Tests
         {
             bool saved = OnWindow(async form =>
             {
-                for (int i = 0; i < 500 && !form.NativeReady; i++) await Task.Delay(20);
+                await Until(() => form.NativeReady, 10);
                 form.SelectSection("settings");
                 SettingsForm page = All(form).OfType<SettingsForm>().Single();
                 All(page).OfType<ActionButton>().Single(b => b.Text == "Сохранить").PerformClick();
-                for (int i = 0; i < 500 && !All(page).OfType<Label>().Any(l => l.Text == "Настройки сохранены"); i++) await Task.Delay(20);
-                return All(page).OfType<Label>().Any(l => l.Text == "Настройки сохранены");
+                return await Until(() => All(page).OfType<Label>().Any(l => l.Text == "Настройки сохранены"), 10);
             });
             Assert.True(saved);
         }
@@ -162,14 +176,14 @@ namespace VelsaFen.Tests
         {
             int limit = OnWindow(async form =>
             {
-                for (int i = 0; i < 500 && !form.NativeReady; i++) await Task.Delay(20);
+                await Until(() => form.NativeReady, 10);
                 form.SelectSection("settings");
                 form.SelectSection("connection");
                 await Web(form, "saveBoostQuality", new Dictionary<string, object> { { "adapter", "" }, { "mode", "adaptive" }, { "limit", 333 } });
                 form.SelectSection("settings");
                 SettingsForm page = All(form).OfType<SettingsForm>().Single();
                 All(page).OfType<ActionButton>().Single(b => b.Text == "Сохранить").PerformClick();
-                for (int i = 0; i < 500 && !All(page).OfType<Label>().Any(l => l.Text == "Настройки сохранены"); i++) await Task.Delay(20);
+                await Until(() => All(page).OfType<Label>().Any(l => l.Text == "Настройки сохранены"), 10);
                 return Preferences.Load().BoostReserveMiB;
             });
             Assert.Equal(333, limit);

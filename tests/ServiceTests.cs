@@ -9,27 +9,13 @@ using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
+using static VelsaFen.Tests.MainFormTests;
 
 namespace VelsaFen.Tests
 {
     [Collection("MainForm")]
     public class ServiceTests
     {
-        static T OnWindow<T>(Func<MainForm, Task<T>> body) => MainFormTests.OnWindow(body);
-
-        static Task<object> Web(MainForm form, string action, object payload = null) => MainFormTests.Web(form, action, payload);
-
-        static T Field<T>(object owner, string name)
-        {
-            return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
-        }
-
-        static async Task<bool> Until(Func<bool> done, int seconds)
-        {
-            for (int i = 0; i < seconds * 10; i++) { if (done()) return true; await Task.Delay(100); }
-            return done();
-        }
-
         [Fact]
         public void SignInCompletesWhenTheBotConfirmsAndLogoutUnlinks()
         {
