@@ -85,7 +85,7 @@ internal static class NetworkChecks {
     /// Returns true on the first TCP connect to port 443 that finishes within 1.2 s. It tries at
     /// most the first two adapters, with two hosts each, and gives false if listing adapters fails.
     /// </summary>
-    internal static async Task<bool> DirectInternet(CancellationToken token) => await Task.Run(()=>{ DirectLatency.Adapter[] adapters; try { adapters=DirectLatency.Adapters(); } catch { return false; }; foreach(var a in adapters.Take(2)) foreach(string host in new[]{"1.1.1.1","8.8.8.8"}) { token.ThrowIfCancellationRequested(); try { using(var s=DirectLatency.Bound(a,SocketType.Stream,ProtocolType.Tcp)) using (token.Register(s.Close)) { var r=s.BeginConnect(IPAddress.Parse(host),443,null,null); try { if (r.AsyncWaitHandle.WaitOne(1200)) { s.EndConnect(r); return true; } } finally { r.AsyncWaitHandle?.Dispose(); } } } catch { token.ThrowIfCancellationRequested(); } }
+    internal static async Task<bool> DirectInternet(CancellationToken token) => await Task.Run(()=>{ DirectLatency.Adapter[] adapters; try { adapters=DirectLatency.Adapters(); } catch { return false; }; foreach(var a in adapters.Take(2)) foreach(string host in new[]{"1.1.1.1","8.8.8.8"}) { token.ThrowIfCancellationRequested(); try { using(var s=DirectLatency.Bound(a,SocketType.Stream,ProtocolType.Tcp)) using (token.Register(s.Close)) { var r=s.BeginConnect(IPAddress.Parse(host),443,null,null); if (r.AsyncWaitHandle.WaitOne(1200)) using (r.AsyncWaitHandle) { s.EndConnect(r); return true; } } } catch { token.ThrowIfCancellationRequested(); } }
         return false;
     }, token).ConfigureAwait(false);
     /// <summary>

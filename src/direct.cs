@@ -149,8 +149,9 @@ internal static class DirectLatency{
  internal static int? Measure(Node node,Adapter[] adapters,CancellationToken token){var Values=new List<int>();
   foreach(Adapter A in adapters){token.ThrowIfCancellationRequested();try{IPAddress Host=Resolve(A,Convert.ToString(node.Outbound["server"]),token);var Current=new List<int>();
     // Makes three connect attempts, each waited for up to 1800 ms. A timeout skips the sample, and
-    // any elapsed time is recorded as at least 1 ms.
-    for(int i=0;i<3;i++){token.ThrowIfCancellationRequested();try{using(Socket S=Bound(A,SocketType.Stream,ProtocolType.Tcp))using(token.Register(S.Close)){Stopwatch W=Stopwatch.StartNew();IAsyncResult Async=S.BeginConnect(Host,Convert.ToInt32(node.Outbound["server_port"]),null,null);using(WaitHandle H=Async.AsyncWaitHandle){if(!H.WaitOne(1800))continue;S.EndConnect(Async);Current.Add(Math.Max(1,(int)W.ElapsedMilliseconds));}}}catch{token.ThrowIfCancellationRequested();}}
+    // any elapsed time is recorded as at least 1 ms. A pending connect's wait handle is left open,
+    // since Mono sets it when the closed socket's connect ends.
+    for(int i=0;i<3;i++){token.ThrowIfCancellationRequested();try{using(Socket S=Bound(A,SocketType.Stream,ProtocolType.Tcp))using(token.Register(S.Close)){Stopwatch W=Stopwatch.StartNew();IAsyncResult Async=S.BeginConnect(Host,Convert.ToInt32(node.Outbound["server_port"]),null,null);{WaitHandle H=Async.AsyncWaitHandle;if(!H.WaitOne(1800))continue;using(H)S.EndConnect(Async);Current.Add(Math.Max(1,(int)W.ElapsedMilliseconds));}}}catch{token.ThrowIfCancellationRequested();}}
     // Needs two samples and takes the upper median: [40,55,90] gives 55, and [40,55] gives 55.
     if(Current.Count>=2){Current.Sort();Values.Add(Current[Current.Count/2]);}}catch{token.ThrowIfCancellationRequested();}}
   // Returns the fastest adapter's median, or null when no adapter produced one.

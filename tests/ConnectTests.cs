@@ -147,21 +147,56 @@ namespace VelsaFen.Tests
             {
                 await Connect(form);
                 string down = Field<string>(form, "exitAddress");
-                // The world keeps a local route for every address (its source the user's own); it goes with the address.
-                Ip("addr del " + down + "/32 dev eth0");
-                Ip("route del local " + down + " table local");
-                try
+                await WithNodeDown(down, async () =>
                 {
                     Assert.True(await Until(() => Phase(form) == "connected" && Field<string>(form, "exitAddress") != null && Field<string>(form, "exitAddress") != down, 40), "phase " + Phase(form) + ": " + Field<Label>(form, "description").Text);
                     var vpn = Field<VpnController>(form, "vpn");
                     Assert.True(vpn.OnReserve || Field<string>(form, "exitAddress") == Address(vpn.CurrentServerName));
-                }
-                finally
-                {
-                    Ip("addr add " + down + "/32 dev eth0");
-                    Ip("route replace local " + down + " dev eth0 table local proto kernel scope host src " + ((Dictionary<string, object>)world["adapter"])["address"]);
-                }
+                });
             });
+        }
+
+        [Fact]
+        public void AServerThatDoesNotAnswerHasNoPingAndTheProcessLivesOn()
+        {
+            var node = Items(world["nodes"]).First();
+            WithNodeDown((string)node["address"], async () =>
+            {
+                // A process of its own: the test host lives through an exception on a pool thread, the program does not.
+                using (var run = Process.Start(new ProcessStartInfo("mono", "\"" + new Uri(typeof(ConnectTests).Assembly.CodeBase).LocalPath + "\" " + node["address"] + " " + node["port"]) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
+                {
+                    var error = run.StandardError.ReadToEndAsync();
+                    string output = await run.StandardOutput.ReadToEndAsync();
+                    run.WaitForExit();
+                    Assert.True(run.ExitCode == 0, await error);
+                    Assert.Equal("none", output.Trim());
+                }
+            }).Wait();
+        }
+
+        // The test above's process: measures the node's direct TCP ping, then lives on while the unanswered connects,
+        // still pending when their waits ended, end after their sockets close. Prints "none" when there is no sample.
+        public static int Main(string[] args)
+        {
+            var node = new Node { Name = args[0], Outbound = new Dictionary<string, object> { ["server"] = args[0], ["server_port"] = int.Parse(args[1]) } };
+            int? ms = DirectLatency.Measure(node, DirectLatency.Adapters(), CancellationToken.None);
+            Thread.Sleep(5000);
+            Console.WriteLine(ms?.ToString() ?? "none");
+            return 0;
+        }
+
+        // Runs body with the node's address taken out of the world (its SYNs go unanswered), then puts it back.
+        // The world keeps a local route for every address (its source the user's own); it goes with the address.
+        static async Task WithNodeDown(string address, Func<Task> body)
+        {
+            Ip("addr del " + address + "/32 dev eth0");
+            Ip("route del local " + address + " table local");
+            try { await body(); }
+            finally
+            {
+                Ip("addr add " + address + "/32 dev eth0");
+                Ip("route replace local " + address + " dev eth0 table local proto kernel scope host src " + ((Dictionary<string, object>)world["adapter"])["address"]);
+            }
         }
 
         // Opens a connection to host:443 through the router's route-check inbound and keeps it open.
