@@ -1,4 +1,4 @@
-// Stand-in for a BOOST exit's multipath service on node-local UDP 19120 (boost.md §1.6), on the exit's own address.
+// Stand-in for a BOOST exit's multipath service on node-local UDP 19120, on the exit's own address.
 // Frames: "IBM1", fragment length, kind, path, count, index, 16-byte session, flow, sequence (42 B, big-endian), the
 // AES-256-CTR fragment (key Kd, counter from the tag) and a 16-byte tag (HMAC-SHA256 under Kt over the direction byte,
 // the header and the plain fragment); Kt/Kd = HMAC-SHA256(MultipathKey, "IBM1 tag"/"IBM1 data"). One session per

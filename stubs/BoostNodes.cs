@@ -1,4 +1,4 @@
-// Stand-in for the BOOST relay nodes' node-local UDP services (boost.md §1.3, §1.6). On every BOOST exit's own
+// Stand-in for the BOOST relay nodes' node-local UDP services. On every BOOST exit's own
 // address (world.json boost Endpoints with an empty EntryId: their Host) it runs the probe service on UDP 19119 and
 // the multipath exit on UDP 19120 (BoostExit.cs), each answering from the socket it listens on. The engine stand-in
 // delivers a BOOST outbound's 127.0.0.1:19119/19120 to <exit address>:19119/19120.
@@ -141,7 +141,7 @@ namespace VelsaFen.Stubs
                 for (int i = 0; i < 4; i++)
                 {
                     var query = new List<byte> { (byte)(i + 1), (byte)Environment.TickCount, 1, 0, 0, 1, 0, 0, 0, 0, 0, 0 };
-                    foreach (string label in "one.one.one.one".Split('.')) { query.Add((byte)label.Length); query.AddRange(Encoding.ASCII.GetBytes(label)); }
+                    foreach (string label in "cloudflare-dns.com".Split('.')) { query.Add((byte)label.Length); query.AddRange(Encoding.ASCII.GetBytes(label)); }
                     query.AddRange(new byte[] { 0, 0, 1, 0, 1 });
                     var watch = Stopwatch.StartNew(); var buf = new byte[2048];
                     try

@@ -1,4 +1,4 @@
-// Stand-in for core/sing-box.exe and core/xray.exe (engines.md §1–3, §7; boost.md §1.2, §1.7): `run -c <config>`.
+// Stand-in for core/sing-box.exe and core/xray.exe: `run -c <config>`.
 // Reads the config the program wrote, serves its inbounds (EngineNet.cs), routes by its rules and rule-set files,
 // answers the clash API (sing-box only) and carries traffic "through a node" by binding sockets to the node's address.
 // Exits when killed or when its parent process is gone.
@@ -59,7 +59,7 @@ namespace VelsaFen.Stubs
             return 0;
         }
 
-        // Polls the parent every second: the engine ends with the program that started it (engines.md §1.3).
+        // Polls the parent every second: the engine ends with the program that started it.
         static void WatchParent()
         {
             int Parent() { string s = File.ReadAllText("/proc/self/stat"); return int.Parse(s.Substring(s.LastIndexOf(')') + 2).Split(' ')[1]); }
@@ -87,7 +87,7 @@ namespace VelsaFen.Stubs
             foreach (var i in L(config.ContainsKey("inbounds") ? config["inbounds"] : null).Select(D))
             {
                 string type = S(i["type"]), tag = S(i.ContainsKey("tag") ? i["tag"] : type);
-                if (!i.ContainsKey("listen_port")) continue;   // tun: accepted and ignored, no device is made (engines.md §2.3)
+                if (!i.ContainsKey("listen_port")) continue;   // tun: accepted and ignored, no device is made
                 var at = new IPEndPoint(IPAddress.Parse(S(i.ContainsKey("listen") ? i["listen"] : "127.0.0.1")), Convert.ToInt32(i["listen_port"]));
                 var users = L(i.ContainsKey("users") ? i["users"] : null).Select(D).ToDictionary(u => S(u["username"]), u => S(u["password"]));
                 if (type == "mixed" || type == "socks" || type == "http") Listen(tag, type, at, users);

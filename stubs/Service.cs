@@ -205,12 +205,26 @@ namespace VelsaFen.Stubs
                 + "?type=tcp&security=none&encryption=none#" + Uri.EscapeDataString((string)n["name"]))) + "\n";
         }
 
+        // Each node's penalty from whether the world reaches it now (a TCP connect within a second): 0, or the most
+        // (150) for a node that does not answer; the message names the nodes that do not.
         Dictionary<string, object> Diagnostics(string nonce)
         {
             long now = Now;
+            var nodes = data.Nodes.ToList();
+            var down = nodes.Where(n => !Reached((string)n["address"], Convert.ToInt32(n["port"]))).ToList();
+            string message = down.Count == 0 ? "Серверы сервиса работают. Проверьте интернет или выберите другой сервер."
+                : down.Count == nodes.Count ? "Серверы сервиса не отвечают. Попробуйте позже."
+                : "Не отвечают серверы: " + string.Join(", ", down.Select(n => (string)n["name"])) + ". Выберите другой сервер.";
             return new Dictionary<string, object> {
-                { "nonce", nonce }, { "issued", now }, { "message", "Серверы сервиса работают. Проверьте интернет или выберите другой сервер." },
-                { "node_penalties", data.Nodes.ToDictionary(n => (string)n["address"], n => (object)0) }, { "node_metrics_until", now + 900 } };
+                { "nonce", nonce }, { "issued", now }, { "message", message },
+                { "node_penalties", nodes.ToDictionary(n => (string)n["address"], n => (object)(down.Contains(n) ? 150 : 0)) }, { "node_metrics_until", now + 900 } };
+        }
+
+        static bool Reached(string address, int port)
+        {
+            using (var client = new System.Net.Sockets.TcpClient())
+                try { return client.ConnectAsync(address, port).Wait(1000); }
+                catch { return false; }
         }
 
         // A signed proof (reserve host, authority): {device, nonce, issued, signature} signed by the device's own key.

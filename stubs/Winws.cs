@@ -1,4 +1,4 @@
-// Stand-in for core/dpi/winws.exe, the DPI tool (boost.md §4): it does no packet work. It appends its arguments as
+// Stand-in for core/dpi/winws.exe, the DPI tool: it does no packet work. It appends its arguments as
 // one line (an argument with spaces in double quotes) to $STUBS_RUN/winws.txt, or to winws.txt beside itself when
 // STUBS_RUN is unset, says so on stdout, and runs until it is killed or its parent process is gone.
 using System;

@@ -1,4 +1,4 @@
-// Stand-in for the internet endpoints the program probes (engines.md §4): generate_204, the Cloudflare traces, ipify,
+// Stand-in for the internet endpoints the program probes: generate_204, the Cloudflare traces, ipify,
 // Microsoft's favicon, the Discord/Telegram/YouTube checks, the route catalog's two lists (stubs/catalog-*.json),
 // Steam covers, DNS over HTTPS on 1.1.1.1, and 200 for any host's "/" (route checks send HEAD to user targets).
 using System;
@@ -29,7 +29,7 @@ namespace VelsaFen.Stubs
             string host = request.Host, path = request.Path;
             if ((host == "www.gstatic.com" || host == "www.youtube.com") && path == "/generate_204")
                 return HttpReply.Text(204, "");
-            if ((host == "www.cloudflare.com" || host == "1.1.1.1" || host == "one.one.one.one") && path == "/cdn-cgi/trace")
+            if ((host == "www.cloudflare.com" || host == "1.1.1.1") && path == "/cdn-cgi/trace")
                 return HttpReply.Text(200, Trace(request));
             if (host == "api.ipify.org" && path == "/")
                 return HttpReply.Text(200, Caller(request));
