@@ -1,6 +1,6 @@
 /*
- * The version of this build, in one place: the heartbeat, the update check, error and support
- * reports and the download user agent all read it.
+ * The version that SubscriptionSources names: its download user agent and its diagnostic
+ * reports read it (and the log's copy header).
  */
 namespace VelsaFen
 {

@@ -94,7 +94,6 @@ sealed class BotAccess {
   /// <summary>
   /// Falls back to the issued time when profile_saved cannot be parsed.
   /// </summary>
-  internal DateTime ProfileSaved { get { long saved; return Allowed && HasProfile && long.TryParse(Text("profile_saved"), out saved) && saved>0 && saved<=Now ? new DateTime(1970,1,1,0,0,0,DateTimeKind.Utc).AddSeconds(saved) : DateTime.MinValue; } }
   internal string ProfileDate { get { if (!Allowed || !HasProfile) return ""; long saved; if (!long.TryParse(Text("profile_saved"), out saved) && !long.TryParse(Text("issued"), out saved)) return ""; if (saved<=0 || saved>Now) return ""; var utc=new DateTime(1970,1,1,0,0,0,DateTimeKind.Utc).AddSeconds(saved); return utc.ToLocalTime().ToString("dd.MM.yyyy HH:mm"); } }
   internal bool LoginRequired { get { return !Offline && !Checking && !Allowed && !Linked && statusChecked; } }
   internal bool Linked { get { return cached!=null && cached.ContainsKey("linked") && (bool)cached["linked"]; } }

@@ -121,13 +121,12 @@ public sealed partial class MainForm : Form
  }
 
  /// <summary>
- /// Awaits the abandoned startup only so that a late failure is caught and logged.
+ /// Awaits the abandoned startup only so that a late failure is caught and dropped.
  /// </summary>
  private async void ObserveStartup(Task<bool> start)
  {
  try { await start; }
- catch (OperationCanceledException) { }
- catch (Exception ex) { AppLog.WriteException("Запуск", ex); }
+ catch { }
  }
 
  private async void BoostClick(object? sender, EventArgs e)

@@ -117,7 +117,7 @@ lastMonitorError = DateTime.MinValue;
 
             UiIcon updateIcon = new UiIcon("refresh") { Location = new Point(26, 679), Size = new Size(19, 19), BackColor = sidebar.BackColor, AccessibleName = "Обновления" }; sidebar.Controls.Add(updateIcon);
             updateLink = new LinkLabel { Text = "Проверить обновления", Location = new Point(52, 677), Size = new Size(154, 23), Anchor = AnchorStyles.Bottom | AnchorStyles.Left, TextAlign = ContentAlignment.MiddleLeft, LinkColor = Theme.Mint, ActiveLinkColor = Theme.Text, LinkBehavior = LinkBehavior.HoverUnderline, Font = new Font("Segoe UI", 8.5f), TabIndex = 4 }; sidebar.Controls.Add(updateLink); updateLink.LinkClicked += async (_, __) => await (availableRelease == null ? UpdateLoopAsync() : DownloadUpdateFromButton());
-            Label version = AddLabel(sidebar, "Версия " + AppVersion.Current, 26, 709, 170, 20, 8.5f, Theme.Muted, FontStyle.Regular);
+            Label version = AddLabel(sidebar, "Версия 2.5.13", 26, 709, 170, 20, 8.5f, Theme.Muted, FontStyle.Regular);
             version.BackColor = sidebar.BackColor; version.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
             accessCard.Anchor = updateLink.Anchor = version.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
             layoutSidebar = () => LayoutSidebar(newsLink, accessCard, updateIcon, version);

@@ -100,7 +100,7 @@ namespace VelsaFen
             // The status control doubles as the connect button. A click stops the connection when
             // phase is "connected" and starts it otherwise. A failure is shown under
             // "Подключение", and UpdateState then redraws the status.
-            state.Click += async (sender, arguments) => { try { await ConnectionButtonAsync(true); } catch (Exception exception) { ShowError("Подключение", exception.Message); UpdateState(phase, description.Text, lastDelay); } };
+            state.Click += async (sender, arguments) => { try { await ConnectionButtonAsync(true); } catch (Exception exception) { ShowError("Подключение", exception.Message); UpdateState(); } };
             // The connect prompt replaces the label only while idle and outside "dpi" mode. Other
             // phases keep the text UpdateState gave them.
             if (phase == "off" && preferences.ConnectionMode != "dpi") state.Text = "Подключиться";

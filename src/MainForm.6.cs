@@ -245,7 +245,7 @@ namespace VelsaFen
                 });
                 return;
             }
-            if (MessageBox.Show(this, "Установлена версия " + AppVersion.Current + ". Доступна " + availableRelease.Version + ".\n\n" + availableRelease.Notes + "\n\nОбновить и перезапустить VELSAFEN?", "Обновление VELSAFEN", MessageBoxButtons.YesNo, MessageBoxIcon.Asterisk) != DialogResult.Yes)
+            if (MessageBox.Show(this, "Установлена версия 2.5.13. Доступна " + availableRelease.Version + ".\n\n" + availableRelease.Notes + "\n\nОбновить и перезапустить VELSAFEN?", "Обновление VELSAFEN", MessageBoxButtons.YesNo, MessageBoxIcon.Asterisk) != DialogResult.Yes)
                 return;
             await DownloadUpdateFromButton();
         }

@@ -67,7 +67,7 @@ namespace VelsaFen {
             // Skipped on a startup launch, where the window is hidden below.
             if (!startup)
                 AskErrorReports();
-            AppLog.Write("Программа", "Запуск версии " + AppVersion.Current + ".");
+            AppLog.Write("Программа", "Запуск версии 2.5.13.");
             updateTask = RefreshUpdates();
             // The lambdas read preferences and status at each call, so the overlay sees current
             // values. Applied falls back to preferences when nothing is applied.

@@ -18,8 +18,8 @@ using System.Threading.Tasks;
 namespace VelsaFen {
     internal static class SubscriptionSources {
         /// <summary>
-        /// Every source except the first names a file; the first has a null File, is rejected by
-        /// Load, and its update time is that of the personal profile BotAccess keeps.
+        /// Every source except the first names a file; the first has a null File and is rejected by
+        /// Load, skipped by Due and reported as never updated.
         /// </summary>
         internal static readonly SubscriptionSource[] All = new[] {
             new SubscriptionSource("meltenor", "MELTENOR VPN", null, false),
@@ -41,11 +41,11 @@ namespace VelsaFen {
         internal static SubscriptionSource[] Desktop { get { return All.Where(s => s.Id == "meltenor").ToArray(); } }
 
         /// <summary>
-        /// A missing file or failed lookup gives DateTime.MinValue, which Due then treats as stale;
-        /// the null-File source answers with the time its profile was saved.
+        /// A missing file, null-File source or failed lookup gives DateTime.MinValue, which Due
+        /// then treats as stale.
         /// </summary>
         internal static DateTime Updated(string id, string folder = null) {
-            var source = Get(id); if (source.File == null) return BotAccess.Shared.ProfileSaved;
+            var source = Get(id); if (source.File == null) return DateTime.MinValue;
             try { return File.GetLastWriteTimeUtc(Path.Combine(folder ?? Storage.Folder, "subscription-" + id + ".txt")); } catch { return DateTime.MinValue; }
         }
         /// <summary>
@@ -54,7 +54,7 @@ namespace VelsaFen {
         /// or never gives true.
         /// </summary>
         internal static bool Due(string id, DateTime now, DateTime attempted, string folder = null) {
-            if (now - attempted < TimeSpan.FromMinutes(5)) return false;
+            if (Get(id).File == null || now - attempted < TimeSpan.FromMinutes(5)) return false;
             var updated = Updated(id, folder); return updated > now || now - updated >= TimeSpan.FromHours(1);
         }
         internal static SubscriptionSource Get(string id) {

@@ -135,7 +135,6 @@ namespace VelsaFen.Tests
             reply = Json.Obj("active", true, "linked", true, "issued", now, "expires", now + 86400, "lease_until", now + 600, "binding", 7);
             Assert.True(access.Refresh(false, System.Threading.CancellationToken.None).Result);
             Assert.Equal("AMS1", Subscription.Parse(access.Profile(System.Threading.CancellationToken.None, false).Result, true).Nodes[0].Name);
-            Assert.Equal(now, (long)(access.ProfileSaved - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds);
         }
 
         [Fact]

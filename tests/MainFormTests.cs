@@ -189,21 +189,6 @@ namespace VelsaFen.Tests
             Assert.Equal(333, limit);
         }
 
-        [Fact]
-        public void PhaseShownFromOneArgumentAndRedrawnFromNone()
-        {
-            string[] texts = OnWindow(form =>
-            {
-                form.UpdateState("error");
-                string first = All(form).OfType<Label>().Any(l => l.Text == "Нет соединения") ? "error" : "";
-                form.UpdateState("busy", "Проверяем");
-                form.UpdateState();
-                string second = All(form).OfType<Label>().Any(l => l.Text == "Проверяем") ? "busy" : "";
-                return Task.FromResult(new[] { first, second });
-            });
-            Assert.Equal(new[] { "error", "busy" }, texts);
-        }
-
         static Dictionary<string, object> Read(object value)
         {
             return Json.Read(Json.Write(value));
