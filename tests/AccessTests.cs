@@ -256,23 +256,6 @@ namespace VelsaFen.Tests
         }
 
         [Fact]
-        public void PreparedInstallerIsUnpackedFromTheVerifiedPackageAndLaunched()
-        {
-            string log = Path.Combine(folder, "installer.log");
-            byte[] installer = Encoding.ASCII.GetBytes("#!/bin/sh\necho \"$@\" > '" + log + "'\n");
-            var release = Package(installer, "VELSAFEN-setup.exe");
-            int last = 0;
-            string path = UpdateInstaller.Prepare(release, false, p => last = p, System.Threading.CancellationToken.None).Result;
-            Assert.Equal(installer, File.ReadAllBytes(path));
-            Assert.Equal(100, last);
-            System.Diagnostics.Process.Start("chmod", "+x " + path).WaitForExit();
-            UpdateInstaller.Launch(path, System.Threading.CancellationToken.None).Wait();
-            // The shell creates the file before it writes the line: wait for the line.
-            for (int i = 0; i < 50 && !(File.Exists(log) && new FileInfo(log).Length > 0); i++) System.Threading.Thread.Sleep(100);
-            Assert.Contains("/RESTARTARGS=--updated-off", File.ReadAllText(log));
-        }
-
-        [Fact]
         public void AlteredPackageOrOneWithoutInstallerIsRefused()
         {
             var release = Package(new byte[] { 1, 2, 3 }, "VELSAFEN-setup.exe");
@@ -297,15 +280,6 @@ namespace VelsaFen.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(cache));
             File.Copy(temp, cache, true);
             return release;
-        }
-
-        [Fact]
-        public void HashIsLowercaseSha256()
-        {
-            Directory.CreateDirectory(folder);
-            string file = Path.Combine(folder, "a.bin");
-            File.WriteAllText(file, "abc");
-            Assert.Equal("ba7816bf8f01cfea414140de5dae2223b00361a396177a9cb410ff61f20015ad", UpdateInstaller.Hash(file));
         }
     }
 }

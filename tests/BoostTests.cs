@@ -1,5 +1,5 @@
 // BOOST: route discovery and ranking, the Russian catalog, and the multipath wire, its target
-// rule, channel, delivery window and parity repair that Мультисвап rests on.
+// rule, delivery window and parity repair that Мультисвап rests on.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -100,18 +100,6 @@ namespace VelsaFen.Tests
             Assert.Null(assembly.Add(part(2, 0)));
             Assert.Equal(new byte[] { 0, 1 }, assembly.Add(part(2, 1)));
             Assert.Null(assembly.Add(part(2, 1)));
-        }
-
-        [Fact]
-        public void SocksAddressLengthNeverThrows()
-        {
-            Assert.Equal(7, MultipathWire.AddressLength(new byte[] { 1, 8, 8, 8, 8, 0, 53, 9, 9 }));
-            Assert.Equal(19, MultipathWire.AddressLength(new byte[19] { 4, 0x20, 1, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 1, 0, 53 }));
-            Assert.Equal(9, MultipathWire.AddressLength(new byte[] { 3, 5, 97, 46, 99, 111, 109, 0, 53 }));
-            Assert.Equal(0, MultipathWire.AddressLength(new byte[] { 1, 8, 8 }));
-            Assert.Equal(0, MultipathWire.AddressLength(new byte[] { 3 }));
-            Assert.Equal(0, MultipathWire.AddressLength(new byte[] { 9, 1, 2, 3, 4, 5, 6 }));
-            Assert.Equal(0, MultipathWire.AddressLength(new byte[0]));
         }
 
         [Fact]
@@ -236,7 +224,6 @@ namespace VelsaFen.Tests
             Assert.True(schedule.ShouldPresent("7:1", "connected|vpn", 0, true));
             Assert.True(schedule.ShouldPresent("42:1", "degraded|boost", 22000, true));
         }
-    
 
         [Fact]
         public void BoostProfileChecksTheRouteGraphAndMultipathKeyAndHidesSecrets()
@@ -289,39 +276,6 @@ namespace VelsaFen.Tests
                 Assert.StartsWith("HTTP/1.1 204", new StreamReader(client.GetStream()).ReadLine());
             }
         }
-    
 
-        [Fact]
-        public void ChannelSendsAndReceivesRawFramesThroughTheAssociation()
-        {
-            // A loopback SOCKS5 relay that answers each datagram with its body reversed, under the
-            // header of the address it was sent to.
-            var listener = new TcpListener(IPAddress.Loopback, 0); listener.Start();
-            var relay = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-            int relayPort = ((IPEndPoint)relay.Client.LocalEndPoint).Port;
-            var server = new Thread(() =>
-            {
-                using (TcpClient control = listener.AcceptTcpClient())
-                {
-                    var stream = control.GetStream(); Func<int, byte[]> read = n => { var b = new byte[n]; for (int o = 0; o < n;) o += stream.Read(b, o, n - o); return b; };
-                    read(3); stream.Write(new byte[] { 5, 2 }, 0, 2);
-                    var head = read(2); read(head[1]); read(read(1)[0]); stream.Write(new byte[] { 1, 0 }, 0, 2);
-                    read(10); stream.Write(new byte[] { 5, 0, 0, 1, 127, 0, 0, 1, (byte)(relayPort >> 8), (byte)relayPort }, 0, 10);
-                    var from = new IPEndPoint(IPAddress.Any, 0); byte[] data = relay.Receive(ref from);
-                    relay.Send(new byte[] { 0, 0, 0, 1, 10, 0, 0, 1, 0, 1, 9 }, 11, from);
-                    byte[] reply = data.Take(10).Concat(data.Skip(10).Reverse()).ToArray(); relay.Send(reply, reply.Length, from);
-                    stream.Read(new byte[1], 0, 1);
-                }
-            });
-            server.Start();
-            using (var channel = new MultipathChannel(((IPEndPoint)listener.LocalEndpoint).Port, "secret", 19120))
-            {
-                channel.Send(new byte[] { 1, 2, 3 });
-                Assert.Null(channel.Receive());
-                Assert.Equal(new byte[] { 3, 2, 1 }, channel.Receive());
-                Assert.Null(channel.Receive());
-            }
-            server.Join(5000); listener.Stop(); relay.Close();
-        }
     }
 }

@@ -31,8 +31,7 @@ namespace VelsaFen.Tests
         /// </summary>
         static async Task<object> Reply(MainForm form, string action, object payload)
         {
-            MethodInfo dispatch = typeof(MainForm).GetMethod("ExecuteWebAction", BindingFlags.Instance | BindingFlags.NonPublic);
-            return Json.Read(Json.Write(new { reply = await (Task<object>)dispatch.Invoke(form, new[] { action, payload }) }))["reply"];
+            return Json.Read(Json.Write(new { reply = await MainFormTests.Web(form, action, payload) }))["reply"];
         }
 
         static Dictionary<string, object> State(MainForm form) => Json.Read(Json.Write(typeof(MainForm).GetMethod("WebState", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, null)));
@@ -91,17 +90,7 @@ namespace VelsaFen.Tests
         static void Ready()
         {
             var token = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(60)).Token;
-            // A code that does not come is asked for again, as «Новый QR-код» does.
-            for (int attempt = 0; !BotAccess.Shared.Linked && attempt < 3; attempt++)
-            {
-                try
-                {
-                    var start = BotAccess.Shared.Begin(token).Result;
-                    WorldCalls.Confirm((string)start["code"]);
-                    BotAccess.Shared.Poll((string)start["code"], token).Wait();
-                }
-                catch (AggregateException) when (attempt < 2) { System.Threading.Thread.Sleep(1000); }
-            }
+            if (!BotAccess.Shared.Linked) WorldCalls.SignIn(token);
             WorldCalls.MarkPaid();
             Storage.Prepare();
             var preferences = Preferences.Load();
@@ -196,12 +185,14 @@ namespace VelsaFen.Tests
                 await Web(form, "refreshSteamGames"),
                 await Web(form, "steamFavorite", Map("id", "4120", "favorite", true)),
                 await Web(form, "steamGames"),
-                await Reply(form, "steamCovers", Map("ids", new[] { "4120" }))
+                await Reply(form, "steamCovers", Map("ids", new[] { "4120" })),
+                await RefusalOf(MainFormTests.Web(form, "steamFavorite", Map("id", "730", "favorite", true)))
             }, 60);
             Assert.Contains("Library Test Game", Items(((Dictionary<string, object>)results[0])["games"]).Select(g => g["title"]));
             Assert.Equal(true, Items(((Dictionary<string, object>)results[2])["games"]).Single(g => (string)g["id"] == "4120")["favorite"]);
             Assert.Equal("4120", Items(results[3]).Single()["id"]);
             Assert.True(File.Exists(Path.Combine(Storage.Folder, "steam-covers", "4120.jpg")));
+            Assert.Equal("Игра больше не установлена. Обновите библиотеку Steam.", results[4]);
         }
 
         [Fact]

@@ -33,9 +33,7 @@ namespace VelsaFen.Tests
             {
                 var token = new CancellationTokenSource(TimeSpan.FromSeconds(60)).Token;
                 Storage.Prepare();
-                var start = BotAccess.Shared.Begin(token).Result;
-                WorldCalls.Confirm((string)start["code"]);
-                Assert.Equal("complete", BotAccess.Shared.Poll((string)start["code"], token).Result["state"]);
+                Assert.Equal("complete", WorldCalls.SignIn(token));
                 WorldCalls.MarkPaid();
                 Assert.True(BotAccess.Shared.EnsureConnectionAccess(token).Result, BotAccess.Shared.Message);
             }
@@ -260,6 +258,7 @@ namespace VelsaFen.Tests
                 Assert.All(tunnels, c => Assert.True(c.status == "ok", c.target + ": " + c.status));
             });
         }
+
         [Fact]
         public void AnUnpaidDeviceIsRefusedBeforeAnyEngineStarts()
         {
@@ -308,4 +307,3 @@ namespace VelsaFen.Tests
         }
     }
 }
-

@@ -1,4 +1,4 @@
-// The main window as the start runs it: the startup routine, the page's bridge and dispatcher and the phase display.
+// The main window as the start runs it: the startup routine, and the page's bridge and dispatcher.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -11,7 +11,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
-using Microsoft.Win32;
 using Xunit;
 
 namespace VelsaFen.Tests
@@ -194,12 +193,7 @@ namespace VelsaFen.Tests
             return Json.Read(Json.Write(value));
         }
 
-        static Dictionary<string, object>[] Games(object library)
-        {
-            return ((System.Collections.ArrayList)Read(library)["games"]).Cast<Dictionary<string, object>>().ToArray();
-        }
-
-        static async Task<string> RefusalOf(Task<object> action)
+        internal static async Task<string> RefusalOf(Task<object> action)
         {
             try { await action; return ""; }
             catch (InvalidOperationException e) { return e.Message; }
@@ -237,32 +231,6 @@ namespace VelsaFen.Tests
         }
 
         static Type message;
-
-        /// <summary>
-        /// Lays out a Steam folder with one installed game (570, "Dota 2") and records it where the
-        /// Steam client does, in the user's registry, for the body's run.
-        /// </summary>
-        static T WithSteamGame<T>(Func<T> body)
-        {
-            string root = Path.Combine(Path.GetTempPath(), "velsafen-steam-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(root, "steamapps", "common", "dota 2 beta"));
-            File.WriteAllText(Path.Combine(root, "steamapps", "appmanifest_570.acf"),
-                "\"AppState\"\n{\n\t\"appid\"\t\t\"570\"\n\t\"name\"\t\t\"Dota 2\"\n\t\"StateFlags\"\t\t\"4\"\n\t\"installdir\"\t\t\"dota 2 beta\"\n}\n");
-            object previous;
-            using (RegistryKey key = Registry.CurrentUser.CreateSubKey("Software\\Valve\\Steam"))
-            {
-                previous = key.GetValue("SteamPath");
-                key.SetValue("SteamPath", root);
-            }
-            try { return body(); }
-            finally
-            {
-                using (RegistryKey key = Registry.CurrentUser.OpenSubKey("Software\\Valve\\Steam", true))
-                    if (previous == null) key.DeleteValue("SteamPath", false); else key.SetValue("SteamPath", previous);
-                SteamLibrary.Read(true);
-                Directory.Delete(root, true);
-            }
-        }
 
         [Fact]
         public void LogActionsShowCopyAndClearTheProgramLog()
@@ -337,22 +305,6 @@ namespace VelsaFen.Tests
             Assert.Equal(Preferences.Load().SubscriptionSource, values["source"]);
             Assert.Equal(false, values["busy"]);
             Assert.Equal("Обновление отменено", values["result"]);
-        }
-
-        [Fact]
-        public void SteamLibraryListsTheInstalledGameAndKeepsItsFavourite()
-        {
-            object[] results = WithSteamGame(() => OnWindow(async form =>
-            {
-                object listed = await Web(form, "refreshSteamGames", null);
-                await Web(form, "steamFavorite", new Dictionary<string, object> { { "id", "570" }, { "favorite", true } });
-                object marked = await Web(form, "steamGames", null);
-                string missing = await RefusalOf(Web(form, "steamFavorite", new Dictionary<string, object> { { "id", "730" }, { "favorite", true } }));
-                return new[] { listed, marked, missing };
-            }));
-            Assert.Equal("Dota 2", Assert.Single(Games(results[0]))["title"]);
-            Assert.Equal(true, Games(results[1]).Single()["favorite"]);
-            Assert.Equal("Игра больше не установлена. Обновите библиотеку Steam.", results[2]);
         }
 
         [Fact]

@@ -7,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
+using static VelsaFen.Tests.MainFormTests;
 
 namespace VelsaFen.Tests
 {
@@ -14,11 +15,6 @@ namespace VelsaFen.Tests
     [Collection("MainForm")]
     public class MainWindowTests
     {
-        static FieldInfo Field(string name)
-        {
-            return typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic);
-        }
-
         [Fact]
         public void StatusLabelPressCancelsAPendingBoostLaunch()
         {
@@ -26,8 +22,8 @@ namespace VelsaFen.Tests
             {
                 var launch = new CancellationTokenSource();
                 form.ShowNativeInterface();
-                Field("boostLaunchCycle").SetValue(form, launch);
-                var state = (Label)Field("state").GetValue(form);
+                typeof(MainForm).GetField("boostLaunchCycle", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, launch);
+                var state = Field<Label>(form, "state");
                 typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(state, new object[] { EventArgs.Empty });
                 Assert.True(launch.IsCancellationRequested);
             }
@@ -55,7 +51,7 @@ namespace VelsaFen.Tests
             {
                 Node measured = null;
                 form.connectionPingMeasure = (node, token) => { measured = node; return Task.FromResult<int?>(37); };
-                var latency = (Label)Field("tcpLatency").GetValue(form);
+                var latency = Field<Label>(form, "tcpLatency");
                 var server = new Node { Name = "Finland" };
                 form.UpdateDirectPing(server);
                 Assert.Same(server, measured);
@@ -75,8 +71,7 @@ namespace VelsaFen.Tests
                 var check = form.OwnedForms.OfType<TargetDiagnosticForm>().Single();
                 // The window's check button runs this callback; it is called off the UI thread here
                 // because the test thread runs no message loop for its awaits.
-                var diagnose = (Func<object, Task<RouteDiagnosticResult>>)typeof(TargetDiagnosticForm)
-                    .GetField("diagnose", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(check);
+                var diagnose = Field<Func<object, Task<RouteDiagnosticResult>>>(check, "diagnose");
                 var result = Task.Run(() => diagnose(new { kind = "site", target = "192.168.1.10", udp = false })).Result;
                 Assert.Equal("direct", result.route);
                 Assert.Contains("192.168.1.10", result.Text());
@@ -88,7 +83,7 @@ namespace VelsaFen.Tests
         {
             using (var form = new MainForm(simpleUi: true))
             {
-                ((Preferences)Field("preferences").GetValue(form)).ConnectionMode = "dpi";
+                Field<Preferences>(form, "preferences").ConnectionMode = "dpi";
                 var refusal = Assert.Throws<TargetInvocationException>(() => typeof(MainForm)
                     .GetMethod("UseVpnReserve", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, null));
                 Assert.IsType<InvalidOperationException>(refusal.InnerException);
@@ -109,10 +104,10 @@ namespace VelsaFen.Tests
             {
                 try
                 {
-                    ((Preferences)Field("preferences").GetValue(form)).Applications.Add(image);
+                    Field<Preferences>(form, "preferences").Applications.Add(image);
                     var refresh = typeof(MainForm).GetMethod("RefreshHomeGame", BindingFlags.Instance | BindingFlags.NonPublic);
                     Task.Run(() => (Task)refresh.Invoke(form, null)).Wait(20000);
-                    var cards = (HomeApplication[])Field("homeApplications").GetValue(form);
+                    var cards = Field<HomeApplication[]>(form, "homeApplications");
                     Assert.Contains(cards, card => card.Paths.Contains(image) && card.Title != null);
                 }
                 finally { program.Kill(); program.WaitForExit(); System.IO.Directory.Delete(folder, true); }

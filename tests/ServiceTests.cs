@@ -72,8 +72,10 @@ namespace VelsaFen.Tests
             Assert.Equal(release.Hash, UpdateInstaller.Hash(cached));
             Assert.Equal("bytes=" + whole.Length / 2 + "-", WorldCalls.Arrived("downloads").Last()["range"]);
 
-            string installer = UpdateInstaller.Prepare(release, false, null, token).Result;
+            int progress = 0;
+            string installer = UpdateInstaller.Prepare(release, false, p => progress = p, token).Result;
             Assert.Equal("VELSAFEN-2.6.0-setup.exe", Path.GetFileName(installer));
+            Assert.Equal(100, progress);
             string record = Path.Combine(Environment.GetEnvironmentVariable("STUBS_RUN"), "installer.txt");
             if (File.Exists(record)) File.Delete(record);
             UpdateInstaller.Launch(installer, token).Wait();

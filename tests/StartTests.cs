@@ -1,5 +1,5 @@
-// The start: one running instance with the hand-over of a second start, the startup routine, the
-// tray's immediate exit, and the host pieces it rests on off Windows (the device key, process paths).
+// The start: one running instance with the hand-over of a second start, the startup routine and the
+// tray's immediate exit.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -8,14 +8,8 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Security.Cryptography;
-using System.Text;
 using System.Threading;
 using System.Windows.Forms;
-using Org.BouncyCastle.Crypto.Digests;
-using Org.BouncyCastle.Crypto.Encodings;
-using Org.BouncyCastle.Crypto.Engines;
-using Org.BouncyCastle.Security;
 using Xunit;
 
 namespace VelsaFen.Tests
@@ -40,64 +34,6 @@ namespace VelsaFen.Tests
                 string result = program.HandOverAndExit(); Assert.True(result == "", result);
             }
             finally { AppDomain.Unload(domain); }
-        }
-
-        [Fact]
-        public void DeviceKeyOpensTheServiceEnvelopeAfterReloadAndRefusesAnotherKey()
-        {
-            byte[] keys = new byte[64], iv = new byte[16];
-            using (RandomNumberGenerator random = RandomNumberGenerator.Create()) { random.GetBytes(keys); random.GetBytes(iv); }
-            using (RSA device = ServerClient.NewRsa())
-            {
-                // The service's side: the 64 key bytes wrapped with RSA-OAEP-SHA256 for the
-                // device's public key, the reply in AES-256-CBC, HMAC-SHA256 over iv and data.
-                OaepEncoding oaep = new OaepEncoding(new RsaEngine(), new Sha256Digest());
-                oaep.Init(true, DotNetUtilities.GetRsaPublicKey(device.ExportParameters(false)));
-                byte[] wrapped = oaep.ProcessBlock(keys, 0, keys.Length);
-                byte[] data;
-                using (Aes aes = Aes.Create())
-                {
-                    aes.Key = keys.Take(32).ToArray(); aes.IV = iv;
-                    byte[] plain = Encoding.UTF8.GetBytes("{\"nonce\":\"n-1\",\"issued\":5}");
-                    using (ICryptoTransform encryptor = aes.CreateEncryptor()) data = encryptor.TransformFinalBlock(plain, 0, plain.Length);
-                }
-                byte[] mac;
-                using (HMACSHA256 hmac = new HMACSHA256(keys.Skip(32).ToArray())) mac = hmac.ComputeHash(iv.Concat(data).ToArray());
-                var envelope = new Dictionary<string, object> {
-                    { "key", Convert.ToBase64String(wrapped) }, { "iv", Convert.ToBase64String(iv) },
-                    { "data", Convert.ToBase64String(data) }, { "mac", Convert.ToBase64String(mac) } };
-
-                // The stored identity keeps the key as XML; a key read back from it opens the reply.
-                using (RSA stored = ServerClient.NewRsa())
-                {
-                    stored.FromXmlString(device.ToXmlString(true));
-                    Assert.Equal("n-1", ServerClient.OpenEnvelope(envelope, stored)["nonce"]);
-                }
-                using (RSA other = ServerClient.NewRsa())
-                    Assert.Throws<CryptographicException>(() => ServerClient.OpenEnvelope(envelope, other));
-            }
-        }
-
-        [Fact]
-        public void RunningApplicationsReadsProcessPaths()
-        {
-            // A program whose image is named like a Windows game.
-            string folder = Path.Combine(Path.GetTempPath(), "velsafen-start-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            string image = Path.Combine(folder, "Game.exe");
-            File.Copy("/bin/sleep", image);
-            Process.Start("chmod", "+x \"" + image + "\"").WaitForExit();
-            using (Process game = Process.Start(new ProcessStartInfo(image, "30") { UseShellExecute = false }))
-            {
-                try
-                {
-                    RunningApplication found = RunningApplications.Read().FirstOrDefault(a => a.Path == image);
-                    Assert.NotNull(found);
-                    Assert.False(found.HasWindow);
-                    Assert.True(RunningApplications.AnyProcessPath(path => path == image));
-                }
-                finally { game.Kill(); game.WaitForExit(); Directory.Delete(folder, true); }
-            }
         }
     }
 

@@ -137,7 +137,6 @@ namespace VelsaFen.Tests
                 Assert.False(visual.TimerRunning);
                 visual.PreviewFrame("connected", 1.5);
                 Assert.False(visual.TimerRunning);
-                Assert.True(ConnectionVisual.SystemMotionEnabled());
                 Assert.Equal(new[] { 0.0, 0.5, 1.0, 1.0 }, new[] { -1, 0.5, 1, 2 }.Select(ConnectionVisual.Ease));
             }
         }

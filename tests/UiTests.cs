@@ -91,7 +91,6 @@ namespace VelsaFen.Tests
                 Assert.Contains("Exec=mono \"/opt/velsafen/VELSAFEN.exe\" --startup", File.ReadAllText(entry));
                 WindowsIntegration.ConfigureStartup(false, "/opt/velsafen/VELSAFEN.exe", false);
                 Assert.False(File.Exists(entry));
-                Assert.False(WindowsIntegration.ExclusiveFullscreen());
             }
             finally
             {

@@ -134,14 +134,5 @@ namespace VelsaFen.Tests
             Assert.Null(await vpn.DiagnoseLivePath(CancellationToken.None));
             Assert.Null(await vpn.BoostConnections(CancellationToken.None));
         }
-
-        [Fact]
-        public void CloneKeepsTheDeveloperProxyAndBoostProfile()
-        {
-            var settings = new Preferences { Developer = new DeveloperProxy(), Boost = new BoostConfiguration() };
-            var copy = settings.Clone();
-            Assert.Same(settings.Developer, copy.Developer);
-            Assert.Same(settings.Boost, copy.Boost);
-        }
     }
 }

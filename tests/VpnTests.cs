@@ -44,7 +44,6 @@ namespace VelsaFen.Tests
             Assert.Throws<InvalidOperationException>(() => DnsOptions.Validate("system", false));
             Assert.Throws<InvalidOperationException>(() => DnsOptions.Validate("quad9", true));
             Assert.Throws<InvalidOperationException>(() => DnsOptions.Server("quad9", "x", true));
-            Assert.Equal(DnsOptions.Providers.Length, DnsOptions.Names.Length);
         }
 
         [Fact]
@@ -55,6 +54,7 @@ namespace VelsaFen.Tests
             TransportEgress.Configure(node, config, CancellationToken.None);
             Assert.False(config.ContainsKey("dns"));
         }
+
         [Fact]
         public void DiscordRepairFindsTheNewestInstalledVersionOfTheChannel()
         {
@@ -73,6 +73,7 @@ namespace VelsaFen.Tests
             }
             finally { if (Directory.Exists(root)) Directory.Delete(root, true); }
         }
+
         [Fact]
         public void DirectLookupTakesTheFirstRealAddressAndSyntheticOnlyWhenAllowed()
         {

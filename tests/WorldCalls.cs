@@ -48,6 +48,22 @@ namespace VelsaFen.Tests
         public static void Confirm(string code) { Call(HttpMethod.Post, "/_world/confirm", new { code }); }
 
         /// <summary>
+        /// Signs the program's device in, confirming the code as the bot would; a code that does not come is asked for
+        /// again, as «Новый QR-код» does. Returns the poll's last state.
+        /// </summary>
+        public static string SignIn(CancellationToken token)
+        {
+            for (int attempt = 0; ; attempt++)
+                try
+                {
+                    var start = BotAccess.Shared.Begin(token).Result;
+                    Confirm((string)start["code"]);
+                    return (string)BotAccess.Shared.Poll((string)start["code"], token).Result["state"];
+                }
+                catch (AggregateException) when (attempt < 2) { Thread.Sleep(1000); }
+        }
+
+        /// <summary>
         /// What arrived, oldest first: heartbeat, diagnostics, error-reports (the unpacked archives),
         /// diagnostic-reports, auth-cancel, logout, downloads (path and Range of each request).
         /// </summary>
@@ -99,9 +115,7 @@ namespace VelsaFen.Tests
             var token = new CancellationTokenSource(TimeSpan.FromSeconds(120)).Token;
             // The domain's first TLS work (its code compiled again here) is done before the program's 3-second budgets.
             WorldCalls.Arrived("logout");
-            var start = BotAccess.Shared.Begin(token).Result;
-            WorldCalls.Confirm((string)start["code"]);
-            string state = (string)BotAccess.Shared.Poll((string)start["code"], token).Result["state"];
+            string state = WorldCalls.SignIn(token);
             return state != "complete" ? "poll said " + state : Then(token);
         }
 
