@@ -360,5 +360,52 @@ namespace VelsaFen.Tests
             Assert.True(Convert.ToInt32(catalog["domains"]) > 0 && Convert.ToInt32(catalog["addresses"]) > 0);
             Assert.Equal(12, Convert.ToString(catalog["domainVersion"]).Length);
         }
+
+        [Fact]
+        public void RunningProgramIsFoundBySearchAndPickedForThePage()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "velsafen-pick-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            string[] images = { Path.Combine(folder, "RallyRacer.exe"), Path.Combine(folder, "Launcher.exe") };
+            var programs = images.Select(image =>
+            {
+                File.Copy("/bin/sleep", image);
+                System.Diagnostics.Process.Start("chmod", "+x \"" + image + "\"").WaitForExit();
+                return System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(image, "60") { UseShellExecute = false });
+            }).ToArray();
+            try
+            {
+                string[] rows = null;
+                object picked = OnWindow(async form =>
+                {
+                    // The picker is modal: its own loop runs this while the page's action waits on it.
+                    Func<Task> choose = async () =>
+                    {
+                        await Until(() => Application.OpenForms.OfType<RunningApplicationPicker>().Any(), 10);
+                        var picker = Application.OpenForms.OfType<RunningApplicationPicker>().Single();
+                        var list = Field<ListView>(picker, "list");
+                        await Until(() => list.Items.Count > 0, 20);
+                        Field<TextBox>(picker, "search").Text = "racer";
+                        rows = list.Items.Cast<ListViewItem>().Select(item => (string)item.Tag).ToArray();
+                        ListViewItem row = list.Items.Cast<ListViewItem>().FirstOrDefault(item => (string)item.Tag == images[0]);
+                        if (row == null) { picker.Close(); return; }
+                        row.Selected = true;
+                        Field<Button>(picker, "select").PerformClick();
+                    };
+                    Task driving = choose();
+                    object reply = await Web(form, "pickRunningApp");
+                    await driving;
+                    return reply;
+                });
+                Assert.Contains(images[0], rows);
+                Assert.DoesNotContain(images[1], rows);
+                Assert.Equal(images[0], picked);
+            }
+            finally
+            {
+                foreach (var program in programs) { program.Kill(); program.WaitForExit(); }
+                Directory.Delete(folder, true);
+            }
+        }
     }
 }
