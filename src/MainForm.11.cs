@@ -257,7 +257,7 @@ public sealed partial class MainForm : Form
  {
  measure.Enabled=false;
  // Each NodeResult is marshalled to the UI thread, and the handler is removed in finally.
- EventHandler snapshot=(a,b)=>NativeUi.Dispatch(owner,ShowMeasurement);
+ EventHandler snapshot=(a,b)=>NativeUi.Dispatch(owner,(object? _)=>ShowMeasurement(b));
  ServerClient.NodeResult+=snapshot;
  try
  {
