@@ -122,14 +122,13 @@ lastMonitorError = DateTime.MinValue;
             accessCard.Anchor = updateLink.Anchor = version.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
             layoutSidebar = () => LayoutSidebar(newsLink, accessCard, updateIcon, version);
 #if REPEAT
-            // Starts at 904, and every ActionButton with Top ≥ 300 and Bottom > 308 that is not on
-            // the same surface raises linksBottom to its Bottom + 54. The 198 px block holding
-            // version, card and update link is then centred in the space left, with the gap
-            // clamped to 12–60. For a 740 px sidebar: available = max(0, 740 − 904) = 0, (0 − 198)
-            // / 2 = −99, clamped to 12, so the version goes to 916, the card to 958 and the update
-            // link to 1059, reachable through the sidebar's AutoScroll.
+            // Starts at the news button's Bottom + 54, and every ActionButton with Top ≥ 300 and
+            // Bottom > 308 that is not on the same surface raises linksBottom to its Bottom + 54.
+            // The 198 px block holding version, card and update link is then centred in the space
+            // left, with the gap clamped to 12–60, so at the normal 740 px height the block sits
+            // below the menu within the visible sidebar.
             layoutSidebar = () => {
-                int linksBottom = 904;
+                int linksBottom = newsLink.Bottom + 54;
                 foreach (Control c in sidebar.Controls)
                     if (c is ActionButton && c.Top >= 300 && c.Bottom > 308
                         && !TouchPoints.SameSurface(sidebar, c)) linksBottom = Math.Max(linksBottom, c.Bottom + 54);
