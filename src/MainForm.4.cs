@@ -940,7 +940,7 @@ namespace VelsaFen
                             // With two ports, the route is built from the whole result and the
                             // dynamic ports are stored too. With one port, it is built from the
                             // entry and exit ids.
-                            DraftPresents.Save((int)request["port"],result.ClientPort==null?(int?)null:int.Parse(result.ClientPort),request, ports.Length>1?TunnelRoutes.Build(result,candidate):TunnelRoutes.Build(candidate,result.EntryId??result.Id,result.Id),discovery);
+                            DraftPresents.Save(ports[0],result.ClientPort==null?(int?)null:int.Parse(result.ClientPort),request, ports.Length>1?TunnelRoutes.Build(result,candidate):TunnelRoutes.Build(candidate,result.EntryId??result.Id,result.Id),discovery);
                             if (ports.Length>1)DynamicPorts.Save(result.Id,TunnelRoutes.Dynamic(result,candidate));
                         }
                         else if (ports.Length > 1)
@@ -987,7 +987,7 @@ namespace VelsaFen
                     throw new InvalidOperationException("Unavailable Minecraft set");
                 }
                 var multipass = local != null;
-                if (config == null || local == null && exit == local.Id && CardBoost.Presets().Length > config.Endpoints.Count(value => value.Country == local.Country))
+                if (config == null || local != null && exit == local.Id && CardBoost.Presets().Length > config.Endpoints.Count(value => value.Country == local.Country))
                 {
                     throw new InvalidOperationException("Unavailable Minecraft profile");
                 }
@@ -1093,8 +1093,8 @@ namespace VelsaFen
                 var finalSettings = new Hashtable { { "boost", config.ToDictionary() }, { "boostCountry", country }, { "boostMinecraft", new Hashtable() }, { "boostRoute", exit }, { "forceProxy", false } };
                 SavePreferences(finalSettings);
                 SaveCurrentBoostForMode(finalSettings);
-                SaveSingleReport(TunnelRoutes.Snapshot(config.EntryId));
                 boostGameSession = new BoostGameSession { Key = games[0], Title = string.Join(", ", games.Select(game => CardBoost.Preset(game).Name).ToArray()), Started = true, StartedAt = DateTime.UtcNow };
+                SaveSingleReport(TunnelRoutes.Snapshot(config.EntryId));
                 updateCurrentGames(card => { if (Array.IndexOf(games, card.Id) >= 0) card.Limited = history.Blocked(card.Id); });
                 // A daemon restart or sync failure is logged under "Boost для игры" and does not
                 // undo a launch that is already saved.
@@ -1546,7 +1546,7 @@ namespace VelsaFen
                 var required = last == long.MinValue ? 0L : TimeSpan.FromSeconds(loss > 0 ? 2 : 15).Ticks - (DateTime.UtcNow.Ticks - last);
                 // ConfigureAwait(false) lets the loop carry on off the UI thread, which is why
                 // results are shown through InvokeOnUi.
-                if (required > 0) await Task.Delay(TimeSpan.FromTicks(required), cycle.Token).ConfigureAwait(false);
+                if (required > 0) try { await Task.Delay(TimeSpan.FromTicks(required), cycle.Token).ConfigureAwait(false); } catch (OperationCanceledException) { return; }
                 if (cycle.IsCancellationRequested || IsDisposed) return;
                 int ping;
                 using (var ping_object = new Ping())
