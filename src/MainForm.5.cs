@@ -146,7 +146,12 @@ namespace VelsaFen {
                 web.CoreWebView2.NewWindowRequested += (sender, args) => { args.Handled = true; };
                 // Every page message is a command string, and its result is posted back as a
                 // response message; no payload is passed on this path.
-                web.CoreWebView2.WebMessageReceived += async (sender, args) => WebSend("response", await WebCommand(Convert.ToString(args.TryGetWebMessageAsString()), null));
+                web.CoreWebView2.WebMessageReceived += async (sender, args) => {
+                    object reply = null;
+                    try { reply = await WebCommand(Convert.ToString(args.TryGetWebMessageAsString()), null); }
+                    catch (Exception ex) { AppLog.Write("Интерфейс", ex.Message); WebNotice(ex.Message); }
+                    WebSend("response", reply);
+                };
                 // Only failures other than a frame's render process exiting switch the app to the
                 // native interface.
                 web.CoreWebView2.ProcessFailed += (sender, args) => { if (args.ProcessFailedKind != CoreWebView2ProcessFailedKind.FrameRenderProcessExited) { WebRecovery(); } };
@@ -441,7 +446,7 @@ namespace VelsaFen {
                     await AutoRouteProbe.Check(response,
                         vpn.DpiStrategy ?? preferences.DpiStrategy, vpn.Active, config,
                         delegate(object value) { report(value); }, token) :
-                    null;
+                    response;
                 double? disturbance = boostLaunchingId == BoostConfiguration.AutoSelectId ?
                     await BoostTrafficMonitor.Measure(selected, token) : null;
                 bool loadAffected = AutoRoutePicker.Qualified(response, check, disturbance,
