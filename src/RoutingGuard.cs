@@ -55,9 +55,9 @@ namespace VelsaFen {
   void WriteBoostRules(Preferences settings,BoostPolicyMarker marker) {var rules=BoostConfiguration.Rules(settings).ToList();if(marker!=null)rules.Add(Json.Obj("ip_cidr",new[]{"127.0.0.1/32"},"port",new[]{marker.Port},"network",new[]{"tcp"}));Write("user-boost",Json.Obj("version",2,"rules",rules.ToArray()));}
   internal async Task ApplyBoostRules(Preferences settings,CancellationToken token){
    await boostUpdates.WaitAsync(token);
-   // An equal key means these rules are already confirmed. With boost locations not ready and no
-   // boost games, the file is written with the current marker and accepted without verification.
-   try{var key=BoostConfiguration.RulesKey(settings);if(key==BoostRulesKey)return;if(!BoostReady && !settings.HasBoostGames){WriteBoostRules(settings,policyMarker);BoostRulesKey=key;return;}
+   // An equal key means these rules are already confirmed. With boost locations not ready, the
+   // file is written with the current marker and accepted without verification.
+   try{var key=BoostConfiguration.RulesKey(settings);if(key==BoostRulesKey)return;if(!BoostReady){WriteBoostRules(settings,policyMarker);BoostRulesKey=key;return;}
     // Verification gets at most 6 seconds. On timeout, ThrowIfCancellationRequested or Task.Delay
     // raises OperationCanceledException and BoostRulesKey stays unchanged.
     using var verification=CancellationTokenSource.CreateLinkedTokenSource(token);verification.CancelAfter(6000);
