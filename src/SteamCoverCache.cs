@@ -3,8 +3,8 @@
  * as files named by game id and hands them back as base64 data URIs. Get first tries Read on the
  * disk copy. It then takes one of four semaphore slots, checks the disk again, fetches the bytes
  * (Download by default), resizes them with Thumbnail and writes the file through a temporary name.
- * A failed fetch or decode blocks that id for ten minutes in a shared dictionary, while
- * cancellation passes straight to the caller and sets no block.
+ * A failed or timed-out fetch or decode blocks that id for ten minutes in a shared dictionary,
+ * while the caller's cancellation passes straight back to it and sets no block.
  */
 using System;
 using System.Collections.Generic;
@@ -96,11 +96,12 @@ internal sealed class SteamCoverCache
             finally{if(File.Exists(temporary))File.Delete(temporary);}
             return "data:image/jpeg;base64,"+Convert.ToBase64String(jpeg);
         }
-        catch(OperationCanceledException){throw;}
+        catch(OperationCanceledException) when(token.IsCancellationRequested){throw;}
         catch
         {
-            // Any failure other than cancellation, including a bad image from Thumbnail or an HTTP
-            // error, blocks this id for ten minutes so repeated calls do not refetch it.
+            // Any failure other than cancellation by the caller, including a timeout, a bad image
+            // from Thumbnail or an HTTP error, blocks this id for ten minutes so repeated calls do
+            // not refetch it.
             lock(retryAt)retryAt[id]=DateTime.UtcNow.AddMinutes(10);
             return null;
         }

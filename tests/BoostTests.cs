@@ -277,5 +277,17 @@ namespace VelsaFen.Tests
             }
         }
 
+        [Fact]
+        public async Task CoverThatTimesOutIsBlockedInsteadOfFetchedAgain()
+        {
+            int fetches = 0;
+            // HttpClient reports its own timeout as a cancellation while the caller's token is not cancelled.
+            var covers = new SteamCoverCache(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")),
+                (id, token) => { fetches++; throw new TaskCanceledException(); });
+            Assert.Null(await covers.Get("4120", CancellationToken.None));
+            Assert.Null(await covers.Get("4120", CancellationToken.None));
+            Assert.Equal(1, fetches);
+        }
+
     }
 }
