@@ -27,6 +27,7 @@ namespace VelsaFen
             // the rollback restores if the new route fails.
             RoutingGuard activeGuard = guard;
             Preferences activeSettings = AppliedPreferences;
+            bool boostWasActive = BoostActive;
             // Cloning keeps the caller's object unchanged, and Developer is copied from the active
             // settings so a boost change never alters proxy settings.
             settings = settings.Clone();
@@ -66,8 +67,17 @@ namespace VelsaFen
                     {
                         try
                         {
-                            await activeGuard.DisableBoost(CancellationToken.None);
-                            await activeGuard.ApplyBoostRules(activeSettings, CancellationToken.None);
+                            if (boostWasActive)
+                            {
+                                await activeGuard.ConfigureBoost(activeSettings, CancellationToken.None);
+                                await activeGuard.ApplyBoostRules(activeSettings, CancellationToken.None);
+                                await SetCurrentBoostRoute(activeSettings, CancellationToken.None);
+                            }
+                            else
+                            {
+                                await activeGuard.DisableBoost(CancellationToken.None);
+                                await activeGuard.ApplyBoostRules(activeSettings, CancellationToken.None);
+                            }
                         }
                         catch { }
                     }
