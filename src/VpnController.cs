@@ -506,6 +506,7 @@ namespace VelsaFen {
                     var cycle = OnReserve;
                     var settings = cycle ? ReserveProfile.Apply(preferences()) : preferences();
                     restarting = false;
+                    heartbeat = null;
                     attempt = new CancellationTokenSource();
                     // The session ends when either the whole loop or only this attempt is
                     // cancelled.
@@ -539,6 +540,7 @@ namespace VelsaFen {
                         // server/DNS, plus "/TCP" when Encrypted, and the switched delay.
                         Notify("connected", cycle ? ReserveMessage : Server.Current + "/" + Server.Dns.ToUpperInvariant() + (settings.Encrypted ? "/TCP" : ""), cycle ? (int?)null : switchedDelay);
                         if (willReturn) {
+                            connectedAt = null;
                             Notify("busy", "Возвращаем основной сервер…");
                             continue;
                         }
@@ -580,7 +582,9 @@ namespace VelsaFen {
                         // means the link came back without reconnecting.
                         if (RouterAlive) {
                             Notify("busy", "Восстанавливаем соединение…");
-                            var recovered = await RestoreRouter(settings, token).ConfigureAwait(false);
+                            int? recovered = null;
+                            try { recovered = await RestoreRouter(settings, token).ConfigureAwait(false); }
+                            catch { if (token.IsCancellationRequested) return; }
                             if (recovered != null) { Healthy(recovered.Value, true); continue; }
                         }
                         Notify("reconnecting", "Переподключаемся…");
@@ -623,8 +627,8 @@ namespace VelsaFen {
                         }
                         if (settings.AutoSwitch != "manual") {
                             recoveryFailures++;
-                            if (recoveryFailures >= 2) BotAccess.Shared.Hide(current("vpn") ? Server.Current : Server.Dns, current("vpn") ? Server.Dns : null);
-                            recoveryFailures = 0; recoveryServer = null;
+                            if (recoveryFailures >= 2) { BotAccess.Shared.Hide(current("vpn") ? Server.Current : Server.Dns, current("vpn") ? Server.Dns : null); recoveryFailures = 0; }
+                            recoveryServer = null;
                             Notify("busy", "Телефон недоступен. Ищем исправный канал…");
                             var routes = await ConnectionFailure(settings, token).ConfigureAwait(false);
                             // A route description starting with the reserve-channel server prefix
@@ -718,7 +722,8 @@ namespace VelsaFen {
         /// </summary>
         async Task<bool> SwitchWorker(Subscription sub, Measurement selected, Measurement previous, Preferences settings,
                 string dns, bool xray, CancellationToken token) {
-            using (var switchSession = new Core(Addr.VkTun)) {
+            var switchSession = new Core(Addr.VkTun);
+            try {
                 Notify(ConnectionStage.Starting, "Запускаем " + sub.Nodes.First(n => n.Tag == selected.Tag).Name);
                 if (xray) await switchSession.StartXray(sub, selected.Tag, null, settings.Encrypted, token, Server.NodeConfig).ConfigureAwait(false);
                 else await switchSession.StartSingbox(sub, selected.Tag, null, settings.Encrypted, token, Server.NodeConfig).ConfigureAwait(false);
@@ -729,7 +734,7 @@ namespace VelsaFen {
                 if (core != null) core.Dispose(); core = switchSession;
                 return newDelay == previous.Delay || previous.Delay > 0
                     && Math.Abs(newDelay - previous.Delay) <= Math.Max(40, (int)(previous.Delay * .2));
-            }
+            } catch { switchSession.Dispose(); throw; }
         }
 #endif
         Task<bool> SwitchWorker(Subscription sub, Measurement selected, Measurement previous, Preferences settings,
@@ -927,7 +932,7 @@ namespace VelsaFen {
                     using (var bounded = new CancellationTokenSource(TimeSpan.FromSeconds(8))) {
                         var exiting = exit.Exit(releaseRouter, bounded.Token);
                         var finished = await Task.WhenAny(exiting, Task.Delay(TimeSpan.FromSeconds(8.5))).ConfigureAwait(false);
-                        if (finished == exiting) await exiting.ConfigureAwait(false);
+                        if (finished == exiting) { try { await exiting.ConfigureAwait(false); } catch (OperationCanceledException) when (bounded.IsCancellationRequested) { } }
                         else await Task.WhenAny(exiting, Task.Delay(3000)).ConfigureAwait(false);
                     }
                     exit.Dispose();
