@@ -1035,10 +1035,10 @@ namespace VelsaFen
                     }
                     else
                     {
-                        var server = config.Endpoint(exit);
+                        var server = config.Endpoint(config.EntryId);
                         var probes = games.Select(game => CardBoost.Preset(game).Probes()).ToArray();
-                        // Measure.Ready tests one tunnel through the exit address with every
-                        // game's probes at once.
+                        // The exit is not an endpoint of the profile, so Measure.Ready tests one
+                        // tunnel through the entry address with every game's probes at once.
                         if (!await Task.Run(() => Measure.Ready(TunnelPath.Create(new[] { server.Address }, server.Port, server.PublicKey, config.EntryPassword), null, probes, boostLaunchCycle.Token), boostLaunchCycle.Token).ConfigureAwait(true))
                         {
                             boostLaunchMessage = CardBoost.Preset(games[0]).Name + " — " + AutoRouteStage.Route;
@@ -1049,7 +1049,7 @@ namespace VelsaFen
                     }
                     // Without verified results, each game is saved with the chosen exit, the name
                     // "Выбранный выход" and zero timings.
-                    var selections = games.Select(game => verified == null ? new { Key = game, Id = exit, Name = "Выбранный выход", Country = config.Endpoint(exit).Country, RouteMs = 0, PingMs = 0, SecondMs = 0, Port = 0 } : new { verified[Array.IndexOf(games, game)].Key, verified[Array.IndexOf(games, game)].Id, verified[Array.IndexOf(games, game)].Name, verified[Array.IndexOf(games, game)].Country, verified[Array.IndexOf(games, game)].RouteMs, verified[Array.IndexOf(games, game)].PingMs, verified[Array.IndexOf(games, game)].SecondMs, verified[Array.IndexOf(games, game)].Port });
+                    var selections = games.Select(game => verified == null ? new { Key = game, Id = exit, Name = "Выбранный выход", Country = (config.Endpoint(exit) ?? config.Endpoint(config.EntryId)).Country, RouteMs = 0, PingMs = 0, SecondMs = 0, Port = 0 } : new { verified[Array.IndexOf(games, game)].Key, verified[Array.IndexOf(games, game)].Id, verified[Array.IndexOf(games, game)].Name, verified[Array.IndexOf(games, game)].Country, verified[Array.IndexOf(games, game)].RouteMs, verified[Array.IndexOf(games, game)].PingMs, verified[Array.IndexOf(games, game)].SecondMs, verified[Array.IndexOf(games, game)].Port });
                     var settingsOnly = new Hashtable { { "boost", config.ToDictionary() }, { "boostCountry", country }, { "boostMinecraft", new Hashtable() }, { "boostRoute", exit }, { "forceProxy", false }, { "boostSelections", new ArrayList(games.Select(game => selections.FirstOrDefault(item => item.Key == game)).Where(item => item != null).Select(item => (object)new Hashtable { { item.Key, new Hashtable { { "id", item.Id }, { "name", item.Name }, { "country", item.Country }, { "routeMs", item.RouteMs }, { "pingMs", item.PingMs }, { "secondMs", item.SecondMs }, { "port", item.Port } } } }).ToArray()) } };
                     try
                     {
