@@ -299,7 +299,7 @@ public sealed partial class MainForm : Form
  if (index<0 || nodes==null)
  return;
  // A forced call skips this pending-endpoint prompt; on Yes, the pending endpoint is selected
- // under RetryEndpoint.
+ // as the automatic entry, as index 0 is below.
  if (!force && index==0 && ServerClient.Shared.PendingEndpoint.Length>=15)
  {
  if (MessageBox.Show(holder.dialog,owner.text.PendingPrompt,"Подключение",MessageBoxButtons.YesNo)!=DialogResult.Yes)
@@ -309,7 +309,7 @@ public sealed partial class MainForm : Form
  refresh.Enabled=false;
  apply.Enabled=false;
  string endpoint=ServerClient.Shared.PendingEndpoint;
- await ServerClient.Shared.Select(Preferences.RetryEndpoint,endpoint,ServerClient.Shared.PendingName);
+ await ServerClient.Shared.Select(true,endpoint,ServerClient.Shared.PendingName);
  if(!holder.dialog.IsDisposed)
  holder.dialog.DialogResult=DialogResult.OK;
  return;
