@@ -1,8 +1,8 @@
 /*
  * Runs the VPN session life cycle. Connect or RequestReconnect start a background ConnectLoop
- * (VpnController.4.cs). Each pass runs the session, which connects and then supervises the link
+ * (VpnController.ConnectLoop.cs). Each pass runs the session, which connects and then supervises the link
  * until it fails or its attempt is cancelled; the loop retries with a growing pause or ends with
- * an error. The names the interface calls lead to the bodies in VpnController.2-.8.cs; the variants
+ * an error. The names the interface calls lead to the bodies in VpnController.*.cs; the variants
  * written here for another engine stay out of the build (#if REPEAT). The loop shares mutable
  * state (guard, core, dpi, AppliedPreferences, the recovery fields, reportPhase) with status
  * properties and boost helpers the interface calls, and Stop waits for the loop through
