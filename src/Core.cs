@@ -234,8 +234,8 @@ public sealed class Core : IDisposable {
             process=new Process { StartInfo=info };
             process.ErrorDataReceived+=ObserveOutput; process.OutputDataReceived+=ObserveOutput;
             process.Start(); job=new ChildJob(process); process.BeginErrorReadLine(); process.BeginOutputReadLine();
-            var client=new HttpClientHandler { UseProxy=false };
-            api=new HttpClient(client) { BaseAddress=new Uri("http://127.0.0.1:"+port), Timeout=TimeSpan.FromSeconds(12) };
+            var handler=new HttpClientHandler { UseProxy=false };
+            api=new HttpClient(handler) { BaseAddress=new Uri("http://127.0.0.1:"+port), Timeout=TimeSpan.FromSeconds(12) };
             api.DefaultRequestHeaders.Authorization=new AuthenticationHeaderValue("Bearer",controlSecret);
             // Polls /version up to 80 times with 150 ms pauses. The first success status means the
             // API is up; in TUN mode DNS is flushed at that point so stale entries are dropped.

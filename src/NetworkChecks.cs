@@ -103,8 +103,8 @@ internal static class NetworkChecks {
                 if (!Read(stream,2).SequenceEqual(new byte[]{5,2})) return false;
                 // Lengths are single bytes, so a password over 255 UTF-8 bytes fails.
                 byte[] user=System.Text.Encoding.ASCII.GetBytes("velsafen"), pass=System.Text.Encoding.UTF8.GetBytes(password); if (pass.Length>255) return false;
-                var sub=new List<byte>{1,(byte)user.Length}; sub.AddRange(user); sub.Add((byte)pass.Length); sub.AddRange(pass);
-                stream.Write(sub.ToArray(),0,sub.Count); if (!Read(stream,2).SequenceEqual(new byte[]{1,0})) return false;
+                var authRequest=new List<byte>{1,(byte)user.Length}; authRequest.AddRange(user); authRequest.Add((byte)pass.Length); authRequest.AddRange(pass);
+                stream.Write(authRequest.ToArray(),0,authRequest.Count); if (!Read(stream,2).SequenceEqual(new byte[]{1,0})) return false;
                 using (var udp=new Socket(AddressFamily.InterNetwork,SocketType.Dgram,ProtocolType.Udp))
                 using (limit.Token.Register(udp.Close)) {
                 udp.Bind(new IPEndPoint(IPAddress.Loopback,0)); udp.ReceiveTimeout=2200;

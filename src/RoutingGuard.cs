@@ -136,13 +136,13 @@ namespace VelsaFen {
    Apply(preferences);
    string dns=Core.GetLocalDns();
    // The vpn selector defaults to vpn-worker, and SetVpnEnabled switches it to direct.
-   var outputs=new List<object>{Json.Obj("type","selector","tag","vpn","outbounds",new[]{"vpn-worker","direct"},"default","vpn-worker","interrupt_exist_connections",true),
+   var outbounds=new List<object>{Json.Obj("type","selector","tag","vpn","outbounds",new[]{"vpn-worker","direct"},"default","vpn-worker","interrupt_exist_connections",true),
     Json.Obj("type","socks","tag","vpn-worker","server","127.0.0.1","server_port",Port,"version","5","username","velsafen","password",Password),Json.Obj("type","direct","tag","direct")};
-   if(preferences.Developer!=null && preferences.Developer.Mode=="browsers")outputs.Add(preferences.Developer.Outbound("dev-browser-proxy"));
+   if(preferences.Developer!=null && preferences.Developer.Mode=="browsers")outbounds.Add(preferences.Developer.Outbound("dev-browser-proxy"));
    DiagnosticPort=testPort>0?testPort:Core.FreePort();
    await router.StartConfig(
-    (api,key)=>{
-     var config=SmartRouting.Build(api,key,tun,dns,outputs.ToArray(),RuleSets(),DiagnosticPort,Password,preferences.Developer,healthPort,preferences);
+    (apiPort,secret)=>{
+     var config=SmartRouting.Build(apiPort,secret,tun,dns,outbounds.ToArray(),RuleSets(),DiagnosticPort,Password,preferences.Developer,healthPort,preferences);
      // Outbounds of the boost endpoints are bound to the main adapter, so their traffic leaves
      // through it.
      if(mainAdapter!=null){var bound=new HashSet<string>(preferences.Boost.Endpoints.Select(e=>e.Tag));foreach(var item in ((System.Collections.IEnumerable)config["outbounds"]).Cast<Dictionary<string,object>>()){if(bound.Contains(Convert.ToString(item["tag"])))item["bind_interface"]=mainAdapter;}}
@@ -170,9 +170,8 @@ namespace VelsaFen {
   internal async Task SetVpnEnabled(bool enabled,CancellationToken token){var key=enabled?"vpn-worker":"direct";await router.Select(key,token,"vpn");if(await router.Selected(token,"vpn")!=key)throw new InvalidOperationException("Не удалось подтвердить переключение VPN.");VpnEnabled=enabled;}
   internal async Task SetBoostRoute(Preferences settings,CancellationToken token){
    if(BoostReady){
-    bool replacingGameRoute=settings.HasBoostGames;
     // With no boost games, boost is switched off instead of rerouted.
-    if(!replacingGameRoute){await DisableBoost(token);}
+    if(!settings.HasBoostGames){await DisableBoost(token);}
     else{
      string target=settings.Boost.Endpoint(settings.BoostRoute).Tag;
      // Select is skipped when the endpoint is already chosen, but the read-back check runs in both

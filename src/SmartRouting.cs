@@ -122,22 +122,22 @@ namespace VelsaFen
             if (tun) inbounds.Add(Json.Obj("type", "tun", "tag", "tun", "interface_name", "VELSAFEN", "address", new[] { "172.29.217.1/30", "fdfe:dcba:9876::1/126" }, "mtu", 1500, "auto_route", true, "strict_route", true, "stack", "mixed"));
             if (testPort > 0) inbounds.Add(Json.Obj("type", "mixed", "tag", "routing-test", "listen", "127.0.0.1", "listen_port", testPort, "users", new[] { Json.Obj("username", "velsafen", "password", testPassword) }));
             if (healthPort > 0) inbounds.Add(Json.Obj("type", "mixed", "tag", "health-check", "listen", "127.0.0.1", "listen_port", healthPort, "users", new[] { Json.Obj("username", "velsafen", "password", testPassword) }));
-            var services = new List<object>();
-            var dnsRoutes = new List<object>();
+            var dnsServers = new List<object>();
+            var dnsRules = new List<object>();
             // DirectDns gets the possibly null preferences through DnsOptions, while VpnDns falls
             // back to "auto" when preferences is null.
-            DirectDns.Add(inbounds, services, dnsRoutes, routes, DnsOptions.DirectMode(preferences));
-            VpnDns.Add(inbounds, services, dnsRoutes, routes, preferences == null ? "auto" : preferences.VpnDnsMode);
+            DirectDns.Add(inbounds, dnsServers, dnsRules, routes, DnsOptions.DirectMode(preferences));
+            VpnDns.Add(inbounds, dnsServers, dnsRules, routes, preferences == null ? "auto" : preferences.VpnDnsMode);
             // Converted to a list so BoostConfiguration can append outbounds.
             var actualOutbounds = outbounds.ToList();
-            BoostConfiguration.Add(values, actualOutbounds, routes, services);
+            BoostConfiguration.Add(values, actualOutbounds, routes, dnsServers);
             outbounds = actualOutbounds.ToArray();
-            services.Add(Json.Obj("type", "fakeip", "tag", "dns-fake", "inet4_range", "198.18.0.0/15", "inet6_range", "2001:2::/48"));
+            dnsServers.Add(Json.Obj("type", "fakeip", "tag", "dns-fake", "inet4_range", "198.18.0.0/15", "inet6_range", "2001:2::/48"));
             // These DNS rules come before the fake IP rule, so the listed names get real answers
             // from direct DNS.
-            dnsRoutes.Add(Json.Obj("domain", new[] { "raw.githubusercontent.com", "api.github.com", "github.com" }, "action", "route", "server", "dns-direct"));
-            dnsRoutes.Add(Json.Obj("domain_suffix", new[] { "local", "lan", "home.arpa" }, "action", "route", "server", "dns-direct"));
-            dnsRoutes.Add(Json.Obj("query_type", new[] { "A", "AAAA" }, "action", "route", "server", "dns-fake"));
+            dnsRules.Add(Json.Obj("domain", new[] { "raw.githubusercontent.com", "api.github.com", "github.com" }, "action", "route", "server", "dns-direct"));
+            dnsRules.Add(Json.Obj("domain_suffix", new[] { "local", "lan", "home.arpa" }, "action", "route", "server", "dns-direct"));
+            dnsRules.Add(Json.Obj("query_type", new[] { "A", "AAAA" }, "action", "route", "server", "dns-fake"));
             // Unmatched traffic goes to "vpn" and unmatched queries to dns-vpn. Logging is "debug"
             // when there is no TUN. The Clash API listens only on loopback at apiPort and is
             // guarded by secret.
@@ -148,7 +148,7 @@ namespace VelsaFen
                 "route", Json.Obj("auto_detect_interface", true, "find_process", true,
                     "default_domain_resolver", Json.Obj("server", "dns-direct", "strategy", "prefer_ipv4", "timeout", "8s"),
                     "rule_set", sets, "rules", routes, "final", "vpn"),
-                "dns", Json.Obj("servers", services, "rules", dnsRoutes,
+                "dns", Json.Obj("servers", dnsServers, "rules", dnsRules,
                                                 "final", "dns-vpn", "reverse_mapping", true, "strategy", "prefer_ipv4"),
                 "experimental", Json.Obj("clash_api", Json.Obj("external_controller", "127.0.0.1:" + apiPort, "secret", secret))
             );

@@ -123,7 +123,7 @@ namespace VelsaFen
             int degraded = 0;
             // Cheap checks run every 2.5 s tick, while HTTPS probes run at most every 45 s,
             // counted from when the previous probe finished.
-            DateTime nextReconfigure = DateTime.UtcNow.AddSeconds(45);
+            DateTime nextProbe = DateTime.UtcNow.AddSeconds(45);
             while (true)
             {
                 await Task.Delay(2500, token);
@@ -132,9 +132,9 @@ namespace VelsaFen
                     throw new InvalidOperationException("Процесс обхода DPI остановился.");
                 if (tracker.Changed(NetworkSnapshot.Read(), DateTime.UtcNow))
                     throw new InvalidOperationException("Сеть изменилась. Требуется повторная проверка DPI.");
-                if (DateTime.UtcNow < nextReconfigure) continue;
+                if (DateTime.UtcNow < nextProbe) continue;
                 DpiCheck[] results = await DpiProbe.Check(settings, token, false);
-                nextReconfigure = DateTime.UtcNow.AddSeconds(45);
+                nextProbe = DateTime.UtcNow.AddSeconds(45);
                 // One passing round resets the counter to zero. Three failing rounds in a row (1,
                 // 2, 3) throw, which is about 90 s after the first failure.
                 if (results.All(item => item.Success))
@@ -204,7 +204,7 @@ namespace VelsaFen
         async Task RefreshBoostSelectionForPreferences(Preferences settings, CancellationToken token)
         {
             RoutingGuard activeGuard = guard;
-            // Once network failure has disabled boost, a preference refresh keeps it off instead
+            // Once DisableBoost has disabled boost, a preference refresh keeps it off instead
             // of setting a route.
             if (boostDisabled)
             {
@@ -213,7 +213,7 @@ namespace VelsaFen
             }
             await activeGuard.SetBoostRoute(settings, token);
         }
-        async Task DisableBoostForNetworkFailure(Preferences settings, CancellationToken token)
+        async Task DisableBoostAsync(Preferences settings, CancellationToken token)
         {
             // The flag is set before any await, so a refresh running at the same time already sees
             // boost as disabled.

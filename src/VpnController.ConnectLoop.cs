@@ -38,15 +38,15 @@ namespace VelsaFen {
                             // A session that lasted over two minutes restarts the recovery count
                             // at 1; otherwise each generic failure adds one.
                             recoveryFailures = connectedAt.HasValue && (DateTime.UtcNow-connectedAt.Value)>TimeSpan.FromMinutes(2) ? 1 : recoveryFailures+1;
-                            string public_="Не удалось восстановить связь. Проверьте интернет.";
+                            string message="Не удалось восстановить связь. Проверьте интернет.";
                             // InvalidOperationException messages are shown to the user as they
                             // are, which is how the repair messages in ConnectSessionRepair and
                             // CoreRestored reach the status line; other exceptions get the generic
                             // text.
-                            if(ex is InvalidOperationException) public_=ex.Message;
+                            if(ex is InvalidOperationException) message=ex.Message;
                             // Core and dpi are released after every attempt, whether it succeeded,
                             // failed or was cancelled.
-                            reason=public_; } finally { OnReserve=false; if(core!=null) { core.Dispose(); core=null; } if(dpi!=null) { dpi.Dispose(); dpi=null; } }
+                            reason=message; } finally { OnReserve=false; if(core!=null) { core.Dispose(); core=null; } if(dpi!=null) { dpi.Dispose(); dpi=null; } }
                     }
                     attempt=null;
                     token.ThrowIfCancellationRequested();
@@ -161,8 +161,8 @@ namespace VelsaFen {
                 await core.Select(selected.Tag,token,"vpn"); switchedDelay=await guard.Delay(token);
                 bool matched=switchedDelay!=null;
                 if(matched && settings.Developer.Mode!="http") {
-                    string address=await ExitAddressProbe.Country(guard.Port,guard.Password,token);
-                    matched=BoostReserve.MatchesExit(address,expectedExit);
+                    string country=await ExitAddressProbe.Country(guard.Port,guard.Password,token);
+                    matched=BoostReserve.MatchesExit(country,expectedExit);
                 }
                 if(matched) return true;
                 await core.Select(previous.Tag,token,"vpn"); return false;
@@ -173,8 +173,8 @@ namespace VelsaFen {
             core.Dispose(); core=new Core("vpn",xray);
             try { await core.Start(sub,selected.Tag,false,dns,token,guard.Port,settings,guard.Password); switchedDelay=await guard.Delay(token);
                 if(switchedDelay==null) throw new InvalidOperationException("Новый маршрут не ответил."); if(settings.Developer.Mode!="http") {
-                    string address=await ExitAddressProbe.Country(guard.Port,guard.Password,token);
-                    if(!BoostReserve.MatchesExit(address,expectedExit)) throw new InvalidOperationException("Новый маршрут не ответил.");}
+                    string country=await ExitAddressProbe.Country(guard.Port,guard.Password,token);
+                    if(!BoostReserve.MatchesExit(country,expectedExit)) throw new InvalidOperationException("Новый маршрут не ответил.");}
                     CatalogTransport.Set(core,guard.Port,guard.Password);return true;
             } catch { token.ThrowIfCancellationRequested(); }
             // The fallback starts the previous tag on a fresh core and throws if it also gives no

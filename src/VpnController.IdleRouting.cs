@@ -150,9 +150,9 @@ namespace VelsaFen
             // Keys are taken from the settings as prepared above. The loop polls every 150 ms
             // until the applied settings and the guard match them and boost is ready. An error
             // phase ends the wait at once.
-            string networkKey = settings.RoutingKey();
+            string routingKey = settings.RoutingKey();
             string rulesKey = BoostConfiguration.RulesKey(settings);
-            while (!this.RouterAlive || this.AppliedPreferences == null || this.AppliedPreferences.RoutingKey() != networkKey ||
+            while (!this.RouterAlive || this.AppliedPreferences == null || this.AppliedPreferences.RoutingKey() != routingKey ||
                 this.guard.BoostRulesKey != rulesKey || !this.guard.BoostReady)
             {
                 token.ThrowIfCancellationRequested();
@@ -166,8 +166,8 @@ namespace VelsaFen
             token.ThrowIfCancellationRequested();
             // The current preferences are compared as well, so a settings change made during the
             // wait also aborts the launch.
-            if (!object.ReferenceEquals(warmed, this.guard) || !this.BoostActive || this.AppliedPreferences.RoutingKey() != networkKey ||
-                this.preferences().RoutingKey() != networkKey)
+            if (!object.ReferenceEquals(warmed, this.guard) || !this.BoostActive || this.AppliedPreferences.RoutingKey() != routingKey ||
+                this.preferences().RoutingKey() != routingKey)
                 throw new InvalidOperationException("Маршрут изменился. Повторите запуск игры.");
         }
 

@@ -61,7 +61,7 @@ namespace VelsaFen
             // Developer preparation runs in every mode, after the session pool, so `sub` below is
             // already the final list of nodes for this session.
             sub = settings.Developer.Prepare(sub);
-            bool vlessUdp = settings.Developer.Mode == "vless";
+            bool vlessMode = settings.Developer.Mode == "vless";
 
             ConnectionStep = "ordinary";
             Notify("busy", "Настраиваем маршруты…");
@@ -124,27 +124,27 @@ namespace VelsaFen
             manualReserveNetwork = null;
             // Automatic mode means no preferred server and a non-HTTP developer mode; only this
             // mode can skip probing and go straight to the reserve.
-            bool automaticXray = string.IsNullOrEmpty(settings.PreferredServer) && settings.Developer.Mode != "http";
-            if (reuseReserveResult && automaticXray)
+            bool automaticSelection = string.IsNullOrEmpty(settings.PreferredServer) && settings.Developer.Mode != "http";
+            if (reuseReserveResult && automaticSelection)
             {
                 await RunReserve(settings, localDns, token);
                 return;
             }
 
             Measurement best;
-            if (automaticXray)
+            if (automaticSelection)
             {
                 // The version returned by `Begin` is handed to `Complete`, tying the availability
                 // result to this particular probing run.
                 int reserveVersion = reserveAvailability.Begin();
-                best = await StartVerified(AutomaticPool(sub), settings, vlessUdp, localDns, history, token, null);
-                string prepared = ReserveNetwork();
+                best = await StartVerified(AutomaticPool(sub), settings, vlessMode, localDns, history, token, null);
+                string networkAfter = ReserveNetwork();
                 // If the network changed while servers were being probed, the result belongs to a
                 // different network, so it is not recorded and the attempt throws.
-                if (prepared != network) throw new InvalidOperationException("Сеть изменилась. Повторяем проверку.");
+                if (networkAfter != network) throw new InvalidOperationException("Сеть изменилась. Повторяем проверку.");
                 // Records whether any server was verified. When none was, the reserve route takes
                 // over right away.
-                reserveAvailability.Complete(reserveVersion, network, prepared, best != null);
+                reserveAvailability.Complete(reserveVersion, network, networkAfter, best != null);
                 if (best == null)
                 {
                     await RunReserve(settings, localDns, token);
@@ -153,11 +153,11 @@ namespace VelsaFen
             }
             else if (settings.Developer.Mode != "http")
             {
-                best = await StartVerified(candidates, settings, vlessUdp, localDns, history, token, sub);
+                best = await StartVerified(candidates, settings, vlessMode, localDns, history, token, sub);
                 // A second pass tries the nodes left out of the candidate list. For example, with
                 // 10 nodes and 3 candidates, the other 7 are verified before giving up.
                 if (best == null && sub.Nodes.Count > candidates.Nodes.Count)
-                    best = await StartVerified(new Subscription{ Nodes = sub.Nodes.Where(n => !candidates.Contains(ServerChoice.Key(n))).ToList() }, settings, vlessUdp, localDns, history, token, sub);
+                    best = await StartVerified(new Subscription{ Nodes = sub.Nodes.Where(n => !candidates.Contains(ServerChoice.Key(n))).ToList() }, settings, vlessMode, localDns, history, token, sub);
                 if (best == null)
                 {
                     // The reserve route is used only when an expected exit country is known and is
@@ -194,7 +194,7 @@ namespace VelsaFen
             // Only HTTP mode starts the VPN core here, bound to the guard's port and password.
             if (settings.Developer.Mode == "http")
             {
-                core = new Core("vpn", vlessUdp);
+                core = new Core("vpn", vlessMode);
                 await core.Start(sub, best.Tag, false, localDns, token, guard.Port, settings, guard.Password);
             }
             // HTTP mode measures the full route through the guard. Other modes reuse the delay
@@ -212,8 +212,8 @@ namespace VelsaFen
             // reported.
             if (settings.Developer.Mode == "browsers")
             {
-                int? browser = await guard.BrowserDelay(token);
-                if (browser == null) throw new InvalidOperationException("Прокси для браузеров недоступен. Проверьте его настройки.");
+                int? browserDelay = await guard.BrowserDelay(token);
+                if (browserDelay == null) throw new InvalidOperationException("Прокси для браузеров недоступен. Проверьте его настройки.");
             }
             // `Begin` is called again once a route is confirmed; its version is not kept here.
             reserveAvailability.Begin();
@@ -226,7 +226,7 @@ namespace VelsaFen
 
             // Consecutive health failures are counted over the confirmation window. `Failed`
             // reports when a failure is confirmed, and `Succeeded` resets the count.
-            TunnelFailureTracker failures = new TunnelFailureTracker(ConnectionStability.FailureConfirmationWindow, 4);
+            TunnelFailureTracker failures = new TunnelFailureTracker(ConnectionStability.FailureConfirmationWindow, ConnectionStability.FailureConfirmationCount);
             DateTime nextHealth = DateTime.UtcNow.Add(ConnectionStability.HealthInterval);
             DateTime nextRanking = DateTime.UtcNow.Add(ConnectionStability.RankingInterval);
             DateTime nextRouteRefresh = DateTime.UtcNow.AddMinutes(5);
@@ -322,7 +322,7 @@ namespace VelsaFen
                                     // tag, and `First` throws if that tag is gone. In other modes,
                                     // nodes missing from the update are only removed; new nodes
                                     // wait for the next connect.
-                                    if (vlessUdp)
+                                    if (vlessMode)
                                     {
                                         if (ranking != null)
                                         {
@@ -378,7 +378,7 @@ namespace VelsaFen
                             if (currentMeasured != null && failures.Failures == 0)
                             {
                                 Measurement faster = policy.Choose(measured, best.Tag, DateTime.UtcNow);
-                                if (faster != null && faster.Tag != best.Tag && await SwitchWorker(sub, faster, best, settings, localDns, vlessUdp, token))
+                                if (faster != null && faster.Tag != best.Tag && await SwitchWorker(sub, faster, best, settings, localDns, vlessMode, token))
                                 {
                                     best = faster;
                                     Selected(sub, best, history);
@@ -437,7 +437,7 @@ namespace VelsaFen
                                         // the third failure, and only when other nodes exist. The
                                         // value 3 fills the argument that receives
                                         // `recoveryFailures` at session start.
-                                        if (vlessUdp && failures.Failures >= 3 && sub.Nodes.Count > 1)
+                                        if (vlessMode && failures.Failures >= 3 && sub.Nodes.Count > 1)
                                         {
                                             Subscription nearby = ServerChoice.RecoveryCandidates(sub, ServerChoice.Key(sub.Nodes.First(n => n.Tag == best.Tag)), 3);
                                             Notify("degraded", "Сервер не восстанавливается. Проверяем другие локации…");
@@ -452,7 +452,7 @@ namespace VelsaFen
                                                 AppLog.Write("Восстановление", "DNS через VPN не ответил. Обновляем VPN-транспорт, сохраняя адаптер и прямые соединения.");
                                             if (!repairs.TryRepair(DateTime.UtcNow))
                                                 throw new InvalidOperationException("Повторяющиеся обрывы: частые переключения временно ограничены.");
-                                            if (await SwitchWorker(sub, replacement ?? best, best, settings, localDns, vlessUdp, token))
+                                            if (await SwitchWorker(sub, replacement ?? best, best, settings, localDns, vlessMode, token))
                                             {
                                                 best = replacement ?? best;
                                                 Selected(sub, best, history);
@@ -487,7 +487,7 @@ namespace VelsaFen
                                 rankedFor = best.Tag;
                                 // VLESS mode ranks through `Rank`; other modes measure through the
                                 // running core, passing the current tag.
-                                ranking = vlessUdp ? MeasureAllAsync(sub, tags, localDns, history, rankingCancellation.Token) : core.MeasureAll(sub, rankingCancellation.Token, history, best.Tag);
+                                ranking = vlessMode ? MeasureAllAsync(sub, tags, localDns, history, rankingCancellation.Token) : core.MeasureAll(sub, rankingCancellation.Token, history, best.Tag);
                             }
                             else nextRanking = DateTime.UtcNow.Add(ConnectionStability.RankingInterval);
                         }

@@ -160,7 +160,7 @@ namespace VelsaFen
             // a dead VPN: four failures are required before the tunnel is torn
             // down. Every probe that does pass resets the tracker, so only
             // solid evidence reaches the expensive recovery.
-            var failures = new TunnelFailureTracker(ConnectionStability.FailureConfirmationWindow, 4);
+            var failures = new TunnelFailureTracker(ConnectionStability.FailureConfirmationWindow, ConnectionStability.FailureConfirmationCount);
             // The connection was just verified, so the first health probe
             // happens after the interval.
             var nextHealth = DateTime.UtcNow + ConnectionStability.HealthInterval;

@@ -215,7 +215,7 @@ namespace VelsaFen {
 #endif
         internal void AllowBoost() { boostDisabled = false; }
         internal async Task DisableBoost(Preferences settings, CancellationToken token) {
-            await DisableBoostForNetworkFailure(settings, token).ConfigureAwait(false);
+            await DisableBoostAsync(settings, token).ConfigureAwait(false);
 #if REPEAT
             // Set before the router call, so BoostActive and idle recovery are switched off even
             // when the router is not alive or StopBoost fails.

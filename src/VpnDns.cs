@@ -22,7 +22,7 @@ internal static class VpnDns
         int port; // Pin the upstream resolver to a free local port, not UDP/53.
         // Binding to port 0 lets the operating system pick a free port, which is read and then
         // released when the socket closes.
-        using (UdpClient sockets = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0))) port = ((IPEndPoint)sockets.Client.LocalEndPoint).Port;
+        using (UdpClient socket = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0))) port = ((IPEndPoint)socket.Client.LocalEndPoint).Port;
         inbounds.Add(Json.Obj("type", "direct", "tag", Inbound, "listen", "127.0.0.1", "listen_port", port, "network", "udp"));
         // Inserted at index 0 so the hijack rule is checked before any route already in the list.
         routes.Insert(0, Json.Obj("inbound", new[] { Inbound }, "action", "hijack-dns"));
