@@ -152,7 +152,7 @@ public sealed partial class MainForm : Form
  {
   try
   {
-  await GetSettings();
+  await ShowBoostSettings();
   }
   catch (InvalidOperationException ex)
   {

@@ -127,7 +127,7 @@ namespace VelsaFen
                 Location = new Point(252, 117),
                 Size = new Size(180, 36)
             };
-            boost.Click += async (sender, arguments) => { try { await GetSettings(); } catch (Exception exception) { ShowError("Boost для игр", exception.Message); } };
+            boost.Click += async (sender, arguments) => { try { await ShowBoostSettings(); } catch (Exception exception) { ShowError("Boost для игр", exception.Message); } };
             connectionPage.Controls.Add(boost);
             // Help is visible only if phase was "error" when this layout was built. The field lets
             // later state changes show or hide it.
@@ -144,8 +144,8 @@ namespace VelsaFen
             // Preview mode shows a fixed label. Otherwise the label comes from the current
             // DeveloperProxy settings. The tooltip repeats the text because the 230-pixel label
             // can cut it off.
-            var route = AddLabel(connectionPage, previewMode ? "Режим: VLESS" : "Режим: " + DeveloperProxy.Load().Label, 32, 160, 230, 64, 9F, Theme.Muted, FontStyle.Regular);
-            tips.SetToolTip(route, route.Text);
+            var modeLabel = AddLabel(connectionPage, previewMode ? "Режим: VLESS" : "Режим: " + DeveloperProxy.Load().Label, 32, 160, 230, 64, 9F, Theme.Muted, FontStyle.Regular);
+            tips.SetToolTip(modeLabel, modeLabel.Text);
             RefreshServices();
             // Every label whose text is exactly "Подключение" is widened to 480 pixels.
             foreach (var label in connectionPage.Controls.OfType<Label>().Where(x => x.Text == "Подключение")) label.Width = 480;
@@ -799,12 +799,12 @@ namespace VelsaFen
                 var local = candidate.Endpoint(entryId);
                 Func<BoostEndpoint, bool> exitIsMoscow = current => current != null && current.Country == "RU" && string.Equals(current.Region, "Москва", StringComparison.OrdinalIgnoreCase);
                 Func<BoostEndpoint, bool> entryIsMoscow = current => current != null && current.Country == "RU" && (string.Equals(current.Region, "Белокаменная", StringComparison.OrdinalIgnoreCase) || string.Equals(current.Id, TunnelRoutes.RelayId, StringComparison.OrdinalIgnoreCase));
-                var continuousCountry = new[] { firstRoute, secondRoute }.FirstOrDefault(current => current != null && current.Id != TunnelRoutes.DiscordId && current.Country != "RU");
+                var foreignRoute = new[] { firstRoute, secondRoute }.FirstOrDefault(current => current != null && current.Id != TunnelRoutes.DiscordId && current.Country != "RU");
                 var relayRoute = candidate.Endpoint(TunnelRoutes.RelayId);
                 // When the first route exits in the Moscow region, the relay also enters there,
                 // and one of the pair is a foreign route other than Discord, the second route is
                 // replaced by the local entry before the pair is checked.
-                if (exitIsMoscow(firstRoute) && entryIsMoscow(relayRoute) && continuousCountry != null)
+                if (exitIsMoscow(firstRoute) && entryIsMoscow(relayRoute) && foreignRoute != null)
                 {
                     secondRoute = local;
                 }
@@ -1185,7 +1185,7 @@ namespace VelsaFen
             var results = new AutoRouteChoice[order.Length];
             var starts = new Dictionary<string, int>();
             var finals = new Dictionary<string, int>();
-            var next = 1;
+            var nextStartRank = 1;
             var invokedTunnels=0;
             for (var index = 0; index < order.Length; index++)
             {
@@ -1222,7 +1222,7 @@ namespace VelsaFen
                 results[index] = result;
                 // Start ranks are numbered 1, 2, … in the order candidates pass, and they are used
                 // later as startRank.
-                starts[candidate.Id]=next++;
+                starts[candidate.Id]=nextStartRank++;
             }
             if (token.IsCancellationRequested)
             {
@@ -1243,7 +1243,7 @@ namespace VelsaFen
                 enrichBoostAvailability(result, Math.Max(0, 500 - (Environment.TickCount - allPingsFinishedAt)));
                 report(new { key = selection.Key, id = result.Id, country=result.Country, firstMs = result.FirstMs, pingMs = result.PingMs, routeMs = result.RouteMs, secondMs = result.SecondMs, server = results.ToList().IndexOf(result) + 1, servers = order.Length, server_id = result.ExitId, iteration = 1 });
             }
-            var next3 = 4;
+            var nextFinishRank = 4;
             for (var index = 0; index < available.Length && multipath; index++)
             {
                 var result = available[index];
@@ -1251,7 +1251,7 @@ namespace VelsaFen
                 enrichBoostAvailability(result, Math.Max(0, 500 - (Environment.TickCount - allPingsFinishedAt)));
                 report(new { key = selection.Key, id = result.Id, country=result.Country, firstMs = result.FirstMs, pingMs = result.PingMs, routeMs = result.RouteMs, secondMs = result.SecondMs, server = results.ToList().IndexOf(result) + 1, servers = order.Length, server_id = result.ExitId, iteration = 1 });
                 // Finish ranks for multipath start at 4.
-                finals[result.ServerRef.Id] = next3++;
+                finals[result.ServerRef.Id] = nextFinishRank++;
             }
             for (var index=0;index<available.Length&&multipath;index++)
             {
@@ -1549,11 +1549,11 @@ namespace VelsaFen
                 if (required > 0) try { await Task.Delay(TimeSpan.FromTicks(required), cycle.Token).ConfigureAwait(false); } catch (OperationCanceledException) { return; }
                 if (cycle.IsCancellationRequested || IsDisposed) return;
                 int ping;
-                using (var ping_object = new Ping())
+                using (var pinger = new Ping())
                 {
                     IPAddress address;
                     ping = IPAddress.TryParse(node.Host, out address)
-                        ? (ping_object.Send(address, 1500) is PingReply reply_measurement && reply_measurement.Status == IPStatus.Success ? (int)reply_measurement.RoundtripTime : -1) : -1;
+                        ? (pinger.Send(address, 1500) is PingReply reply && reply.Status == IPStatus.Success ? (int)reply.RoundtripTime : -1) : -1;
                 }
                 last = DateTime.UtcNow.Ticks;
                 if (cycle.IsCancellationRequested || IsDisposed) return;

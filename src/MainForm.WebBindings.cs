@@ -85,7 +85,7 @@ namespace VelsaFen
         static SteamGame[] ReadSteamGames() { return SteamLibrary.Read(false); }
         static string SteamGameId(SteamGame g) { return g.Id; }
         static bool NotNull(object item) { return item != null; }
-        async Task GetSettings()
+        async Task ShowBoostSettings()
         {
             BoostConfiguration configuration = await GetBoost(false);
             using (var form = new BoostSettingsForm(preferences, configuration))

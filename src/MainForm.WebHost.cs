@@ -217,7 +217,7 @@ namespace VelsaFen {
         /// formatted as hh:mm:ss. working is true while any stop, download, preference change,
         /// launch or boost stop is running.
         /// </summary>
-        private object WebState() { var bot = BotAccess.Shared; return new { homeApps = HomeApplicationsState(), exitAddress = exitAddress, exitAddressStatus = exitAddressStatus, source = preferences.SubscriptionSource, mode = preferences.ConnectionMode, dpiStrategy = DpiConfiguration.Name(vpn.DpiStrategy ?? preferences.DpiStrategy), server = ServerState(), version = "2.5.13", installation = new { portable = PortableInstallation }, preview = WebPreview, phase = phase, detail = phase == "connected" && vpn.OnReserve ? vpn.ReserveMessage : description.Text, tcpPing = lastTcpDelay, duration = uptime.Elapsed.ToString("hh\\:mm\\:ss"), history = pingHistory.ToArray(), active = vpn.Active, preparing = connectionPreparation != null, updateBusy = UpdateSessionBusy, working = stopping || downloading || changingPreferences || boostLaunchCycle != null || boostStopping, boostGame = BoostGameState(), boostLaunchingId = boostLaunchingId, boostLaunchMessage = boostLaunchMessage, boostActive = vpn.BoostActive, access = new { savedAt = bot.ProfileDate, expired = !WebPreview && bot.HasExpired, loginRequired = !WebPreview && bot.LoginRequired, checking = !WebPreview && bot.Checking, allowed = WebPreview || bot.Allowed, linked = WebPreview || bot.Linked, title = WebPreview ? "Мой VPN · пример" : bot.Title, expiry = WebPreview ? "До 31.12.2026 · пример" : bot.ExpiryText, devices = WebPreview ? "До 4 устройств · пример" : bot.DeviceText, message = WebPreview ? "" : bot.Message, offline = !WebPreview && bot.Offline }, update = availableRelease == null ? null : availableRelease.Version }; }
+        private object WebState() { var bot = BotAccess.Shared; return new { homeApps = HomeApplicationsState(), exitAddress = exitAddress, exitAddressStatus = exitAddressStatus, source = preferences.SubscriptionSource, mode = preferences.ConnectionMode, dpiStrategy = DpiConfiguration.Name(vpn.DpiStrategy ?? preferences.DpiStrategy), server = ServerState(), version = AppVersion.Current, installation = new { portable = PortableInstallation }, preview = WebPreview, phase = phase, detail = phase == "connected" && vpn.OnReserve ? vpn.ReserveMessage : description.Text, tcpPing = lastTcpDelay, duration = uptime.Elapsed.ToString("hh\\:mm\\:ss"), history = pingHistory.ToArray(), active = vpn.Active, preparing = connectionPreparation != null, updateBusy = UpdateSessionBusy, working = stopping || downloading || changingPreferences || boostLaunchCycle != null || boostStopping, boostGame = BoostGameState(), boostLaunchingId = boostLaunchingId, boostLaunchMessage = boostLaunchMessage, boostActive = vpn.BoostActive, access = new { savedAt = bot.ProfileDate, expired = !WebPreview && bot.HasExpired, loginRequired = !WebPreview && bot.LoginRequired, checking = !WebPreview && bot.Checking, allowed = WebPreview || bot.Allowed, linked = WebPreview || bot.Linked, title = WebPreview ? "Мой VPN · пример" : bot.Title, expiry = WebPreview ? "До 31.12.2026 · пример" : bot.ExpiryText, devices = WebPreview ? "До 4 устройств · пример" : bot.DeviceText, message = WebPreview ? "" : bot.Message, offline = !WebPreview && bot.Offline }, update = availableRelease == null ? null : availableRelease.Version }; }
         /// <summary>
         /// Summarizes the route lists for the page: entry counts, the first 12 characters of each
         /// list fingerprint, and local timestamps. Fixed placeholder text replaces a timestamp that
@@ -416,9 +416,9 @@ namespace VelsaFen {
         /// Stores the message so that WebState carries it as boostLaunchMessage, reports the phase
         /// and message as a launch event, then pushes the full state so the page sees both.
         /// </summary>
-        private void LaunchStage(Action<object> report, string phase, string message) {
+        private void LaunchStage(Action<object> report, string stage, string message) {
             boostLaunchMessage = message;
-            report(new { phase = phase, message = message });
+            report(new { phase = stage, message = message });
             WebSend("state", WebState());
         }
         #if REPEAT
@@ -439,19 +439,19 @@ namespace VelsaFen {
             for (int option = 0; option < alternatives.Length; option++) {
                 token.ThrowIfCancellationRequested();
                 selected = alternatives[option];
-                var response = new AutoRouteCheck(selected) {
+                var candidate = new AutoRouteCheck(selected) {
                     NodeIndex = option + 1, Total = alternatives.Length
                 };
                 check = boostLaunchingId == BoostConfiguration.AutoSelectId ?
-                    await AutoRouteProbe.Check(response,
+                    await AutoRouteProbe.Check(candidate,
                         vpn.DpiStrategy ?? preferences.DpiStrategy, vpn.Active, config,
                         delegate(object value) { report(value); }, token) :
-                    response;
+                    candidate;
                 double? disturbance = boostLaunchingId == BoostConfiguration.AutoSelectId ?
                     await BoostTrafficMonitor.Measure(selected, token) : null;
-                bool loadAffected = AutoRoutePicker.Qualified(response, check, disturbance,
+                bool qualified = AutoRoutePicker.Qualified(candidate, check, disturbance,
                     boostLaunchingId == BoostConfiguration.AutoSelectId);
-                check.Failed = !loadAffected;
+                check.Failed = !qualified;
                 report(new {
                     activity = selected.Id,
                     recommended = selected.Id + "|" + (check.Failed ? "FAIL" : "NATIVE_OK"),
@@ -1100,62 +1100,62 @@ namespace VelsaFen {
         /// </summary>
         private static Task<int?> MeasureDirectLatency(Node node, CancellationToken token) { return Task.Run(() => DirectLatency.Measure(node, DirectLatency.Adapters(), token), token); }
         #endif
-        private void ConnectionSectionClick(object param0, EventArgs param1) { SelectSection("connection"); }
-        private void AccountSectionClick(object param0, EventArgs param1) { SelectSection("account"); }
-        private void SettingsSectionClick(object param0, EventArgs param1) { SelectSection("settings"); }
-        private void LogsSectionClick(object param0, EventArgs param1) { SelectSection("logs"); }
+        private void ConnectionSectionClick(object sender, EventArgs e) { SelectSection("connection"); }
+        private void AccountSectionClick(object sender, EventArgs e) { SelectSection("account"); }
+        private void SettingsSectionClick(object sender, EventArgs e) { SelectSection("settings"); }
+        private void LogsSectionClick(object sender, EventArgs e) { SelectSection("logs"); }
         /// <summary>
         /// Opens the fixed channel link, except in preview mode.
         /// </summary>
-        private void TelegramClick(object param0, EventArgs param1) { if (!previewMode) { TelegramLink.Open("https://t.me/example_channel"); } }
+        private void TelegramClick(object sender, EventArgs e) { if (!previewMode) { TelegramLink.Open("https://t.me/example_channel"); } }
         #if REPEAT
         /// <summary>
         /// Preview mode shows a password gate instead. While an update session is busy, the native
         /// updater is shown with a wait message. Otherwise the updater is flagged to run after exit
         /// and the route menu opens.
         /// </summary>
-        private async void UpdateLinkClicked(object param0, LinkLabelLinkClickedEventArgs param1) { if (previewMode) { ShowPreviewPasswordGate(); return; } if (UpdateSessionBusy) { ShowNativeUpdater(); SetUpdaterMessage("Загружается выбранная сборка. Дождитесь завершения."); return; } LaunchUpdaterAfterExit = true; await RouteMenuAsync(null, EventArgs.Empty); }
+        private async void UpdateLinkClicked(object sender, LinkLabelLinkClickedEventArgs e) { if (previewMode) { ShowPreviewPasswordGate(); return; } if (UpdateSessionBusy) { ShowNativeUpdater(); SetUpdaterMessage("Загружается выбранная сборка. Дождитесь завершения."); return; } LaunchUpdaterAfterExit = true; await RouteMenuAsync(null, EventArgs.Empty); }
         #endif
         /// <summary>
         /// Sidebar layout is posted with BeginInvoke so that it runs after the current resize has
         /// finished.
         /// </summary>
-        private void SidebarResize(object param0, EventArgs param1) { if (IsHandleCreated && !IsDisposed) { BeginInvoke((Action)layoutSidebar); } }
-        private void AuxiliaryActionClick(object param0, EventArgs param1) { }
-        private void TargetDiagnosticsLinkClicked(object param0, LinkLabelLinkClickedEventArgs param1) { ShowNativeTargetDiagnostics(); }
+        private void SidebarResize(object sender, EventArgs e) { if (IsHandleCreated && !IsDisposed) { BeginInvoke(layoutSidebar); } }
+        private void AuxiliaryActionClick(object sender, EventArgs e) { }
+        private void TargetDiagnosticsLinkClicked(object sender, LinkLabelLinkClickedEventArgs e) { ShowNativeTargetDiagnostics(); }
         private Preferences CurrentPreferences() { return preferences; }
         private ReportContext CurrentReportStatus() { return vpn.ReportStatus; }
-        private void TrayOpenClick(object param0, EventArgs param1) { ShowWindow(); }
+        private void TrayOpenClick(object sender, EventArgs e) { ShowWindow(); }
         #if REPEAT
-        private void RouteMenuClick(object param0, EventArgs param1) { if (UpdateSessionBusy) { ShowNativeUpdater(); SetUpdaterMessage("Выбранная обновление уже выполняется."); return; } RouteMenu(null, EventArgs.Empty); }
+        private void RouteMenuClick(object sender, EventArgs e) { if (UpdateSessionBusy) { ShowNativeUpdater(); SetUpdaterMessage("Выбранная обновление уже выполняется."); return; } RouteMenu(null, EventArgs.Empty); }
         #endif
-        private void TrayTelegramClick(object param0, EventArgs param1) { if (!previewMode) { TelegramLink.Open("https://t.me/example_channel"); } }
+        private void TrayTelegramClick(object sender, EventArgs e) { if (!previewMode) { TelegramLink.Open("https://t.me/example_channel"); } }
         #if REPEAT
         /// <summary>
         /// Any pending deferred exit is flushed before the toggle.
         /// </summary>
-        private async void ToggleClick(object param0, EventArgs param1) { await FlushPendingExit(); await ToggleAsync(); }
+        private async void ToggleClick(object sender, EventArgs e) { await FlushPendingExit(); await ToggleAsync(); }
         #endif
-        private void CancelExitClick(object param0, EventArgs param1) { CancelDeferredExit(); }
+        private void CancelExitClick(object sender, EventArgs e) { CancelDeferredExit(); }
         #if REPEAT
         /// <summary>
         /// An empty catalog is loaded first unless sign-in is required, and the menu opens either
         /// way.
         /// </summary>
-        private async void ServersMenuClick(object param0, EventArgs param1) { if (serverCatalog.Servers.Length == 0 && !await LoginRequired()) { await LoadServers(); } RouteMenu(null, EventArgs.Empty); }
+        private async void ServersMenuClick(object sender, EventArgs e) { if (serverCatalog.Servers.Length == 0 && !await LoginRequired()) { await LoadServers(); } RouteMenu(null, EventArgs.Empty); }
         #endif
         #if REPEAT
-        private async void DownloadUpdateClick(object param0, EventArgs param1) { await DownloadUpdate(); }
+        private async void DownloadUpdateClick(object sender, EventArgs e) { await DownloadUpdate(); }
         #endif
-        private void TrayDoubleClick(object param0, EventArgs param1) { ShowWindow(); }
-        private void UptimeTimerTick(object param0, EventArgs param1) { UpdateUptime(); }
-        private void TimersTick(object param0, EventArgs param1) { UpdateTimers(); }
+        private void TrayDoubleClick(object sender, EventArgs e) { ShowWindow(); }
+        private void UptimeTimerTick(object sender, EventArgs e) { UpdateUptime(); }
+        private void TimersTick(object sender, EventArgs e) { UpdateTimers(); }
         /// <summary>
         /// Minimizing hides the window. Otherwise, deferred connection metrics are shown once
         /// layout has settled. The flag is checked again inside the posted call because it may have
         /// been cleared in the meantime.
         /// </summary>
-        private void FormResize(object param0, EventArgs param1) {
+        private void FormResize(object sender, EventArgs e) {
             if (WindowState == FormWindowState.Minimized) {
                 Hide();
             } else if (metricsDeferred && IsHandleCreated) {

@@ -395,14 +395,14 @@ namespace VelsaFen {
             if (!IsHandleCreated || applyingWindowFrame) return;
             applyingWindowFrame = true;
             try {
-                int on = 1;
-                DwmSetWindowAttribute(Handle, 20, ref on, 4);
-                // The rendering policy and border preference below both depend on whether the form
+                int darkMode = 1;
+                DwmSetWindowAttribute(Handle, 20, ref darkMode, 4);
+                // The rendering policy and border colour below both depend on whether the form
                 // is borderless, so they must be set again when FormBorderStyle changes.
                 int renderingPolicy = FormBorderStyle == FormBorderStyle.None ? 1 : 0;
                 DwmSetWindowAttribute(Handle, 2, ref renderingPolicy, 4);
-                int borderPreference = FormBorderStyle == FormBorderStyle.None ? -2 : -1;
-                DwmSetWindowAttribute(Handle, 34, ref borderPreference, 4);
+                int borderColor = FormBorderStyle == FormBorderStyle.None ? -2 : -1;
+                DwmSetWindowAttribute(Handle, 34, ref borderColor, 4);
                 int corners = 2;
                 DwmSetWindowAttribute(Handle, 33, ref corners, 4);
                 // Called after the attributes are set, with no position or size change.
@@ -713,11 +713,11 @@ namespace VelsaFen {
                 // without that algorithm. A missing profile becomes a new one with a 256 × 1024 =
                 // 262144-byte receive buffer.
                 if (String.IsNullOrEmpty(preferences.GalleryALicense) && !File.Exists(Files.GalleryAnalyzerPath)) { AppLog.Write("Интернет", "Индивидуальный алгоритм обработки ненадёжного соединения не загружался: нужен доступ VELSAFEN. Продолжаю без него."); isp = isp == null ? new IspProfile { ReceivedBufferBytes = 256 * 1024 } : isp.WithoutGallery(); }
-                bool progressifiedCensorMesh = probe != null && !preferences.CensorMandatory && dpiMode && preferences.ProxyMode == "none";
+                bool useProgressiveMesh = probe != null && !preferences.CensorMandatory && dpiMode && preferences.ProxyMode == "none";
                 // StaleUltraMode returns 0 when nothing is stale. 1 selects the game-session
                 // message and any other non-zero value the direct-mode message. Either way it is
                 // only logged here.
-                int staleUltra = StabilityProfile.StaleUltraMode(progressifiedCensorMesh ? StabilityModeTransform.ToProgressiveMesh(preferences.StabilityMode) : preferences.StabilityMode, preferences.ConnectionMode); if (staleUltra != 0) AppLog.Write("Стабильность", staleUltra == 1 ? "Игровая сессия WinDivert уже активна. Ultra не изменю численным MTU, потому что потребуется повторный ручной выбор карты ПК." : "Прямой режим уже активен. Ultra не включу заочно: сначала переключите его на Диагностику и проверьте сайты.");
+                int staleUltra = StabilityProfile.StaleUltraMode(useProgressiveMesh ? StabilityModeTransform.ToProgressiveMesh(preferences.StabilityMode) : preferences.StabilityMode, preferences.ConnectionMode); if (staleUltra != 0) AppLog.Write("Стабильность", staleUltra == 1 ? "Игровая сессия WinDivert уже активна. Ultra не изменю численным MTU, потому что потребуется повторный ручной выбор карты ПК." : "Прямой режим уже активен. Ultra не включу заочно: сначала переключите его на Диагностику и проверьте сайты.");
                 Task<StabilityProfile> cellularTask = null, smartProfileTask = null, manualQuickAutoTask = null;
                 // The adaptive checks start before access gating and run while later steps
                 // continue; preview starts none. The if/else-if chain starts at most one of the

@@ -66,7 +66,7 @@ namespace VelsaFen {
   internal ErrorReport Prepare(DateTime now){ State.Events.RemoveAll(e=>DateTime.Parse(e.at).ToUniversalTime()<now.AddDays(-7)); if(State.Pending!=null&&DateTime.Parse(State.Pending.created_utc).ToUniversalTime()<now.AddDays(-7))State.Pending=null; if(!Enabled||now<State.Next)return null;State.Next=now.AddHours(1);
    // A new report is built only when nothing is pending. It takes the event list itself, and the
    // queue starts a fresh list, so later events go into the next report.
-   if(State.Pending==null&&State.Events.Count>0){State.Pending=new ErrorReport{report_id=Guid.NewGuid().ToString("N"),app_version="2.5.13",created_utc=now.ToString("o"),include_sites=Sites,events=State.Events};
+   if(State.Pending==null&&State.Events.Count>0){State.Pending=new ErrorReport{report_id=Guid.NewGuid().ToString("N"),app_version=AppVersion.Current,created_utc=now.ToString("o"),include_sites=Sites,events=State.Events};
    State.Events=new System.Collections.Generic.List<ReportEvent>();} return State.Pending; }
   /// <summary>
   /// Only a matching id clears the pending report, so completing a stale report does nothing.

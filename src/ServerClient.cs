@@ -520,7 +520,7 @@ namespace VelsaFen {
   /// </summary>
   public async Task Heartbeat(string state, CancellationToken token) {
    await EnsureIdentity(token);
-   await Send("/api/v1/heartbeat", Json.Obj("state", state, "version", "2.5.13"), token);
+   await Send("/api/v1/heartbeat", Json.Obj("state", state, "version", AppVersion.Current), token);
   }
   /// <summary>
   /// Checks the shape before the signature: a parsable version, a 64-character lowercase hex hash,
@@ -586,7 +586,7 @@ namespace VelsaFen {
       if (!ValidateRelease(release)) throw new CryptographicException();
       release.History = ReadReleaseHistory(data);
       // Only a signed release newer than this build is offered.
-      return new Version(release.Version) > new Version("2.5.13") ? release : null;
+      return new Version(release.Version) > new Version(AppVersion.Current) ? release : null;
      } catch (Exception error) {
       // Parsing and validation errors become HttpRequestException so the caller moves on to the
       // next source; other exception types propagate unchanged.
