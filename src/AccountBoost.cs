@@ -4,7 +4,7 @@ namespace VelsaFen;
 
 internal static class AccountBoost
 {
-    private const string ChannelName = "<relay-password>";
+    private const string RelayPassword = "<relay-password>";
 
     /// <summary>
     /// The tag becomes both the node's Tag and the outbound's "tag", so the node and its outbound
@@ -17,7 +17,7 @@ internal static class AccountBoost
         {
             Name = "BOOST · аккаунт", Tag = tag, Outbound = Json.Obj(
                 "type", "hysteria2", "tag", tag, "server", host, "server_port", 8443,
-                "password", ChannelName, "obfs", Json.Obj("type", "salamander", "password", ChannelName),
+                "password", RelayPassword, "obfs", Json.Obj("type", "salamander", "password", RelayPassword),
                 "tls", Json.Obj("enabled", true, "server_name", "account-boost.velsafen.example",
                   "certificate_public_key_sha256", new[] { pin }))
         };

@@ -377,7 +377,7 @@ namespace VelsaFen {
     var test=ProbeBytes("IBR1",32);
     // A single 32-byte echo decides availability before any burst is sent.
     var alive=await Task.Run(()=>channel.Exchange(test,1600,p=>p.SequenceEqual(test))!=null,token);
-    if(!alive) return (Object)new { available=false };
+    if(!alive) return new { available=false };
    }
    // Four separate associations each send two bursts of five sizes, 40 datagrams in all, which
    // matches sent=40 below.
@@ -393,7 +393,7 @@ namespace VelsaFen {
    // The timeline is fetched only for routes that already have link history.
    var timeline=history==null?null:await Task.Run(()=>Timeline(endpoint,token),token);
    // Associations counts the channels that got at least one echo back.
-   return (Object)new {available=true,sent=40,received=received,associations=groups.Count(g=>g.Count>0),sizes=paths,history=history,timeline=timeline};
+   return new {available=true,sent=40,received=received,associations=groups.Count(g=>g.Count>0),sizes=paths,history=history,timeline=timeline};
   }
   private Object Timeline(BoostEndpoint endpoint,CancellationToken token) {
    try {

@@ -274,7 +274,7 @@ namespace VelsaFen
             var result = new List<object>();
             string[] direct = p.BoostApplications.Where(path => !GameDetector.IsSupportingProcess(path)).ToArray();
             if (direct.Length > 0) result.Add(SmartRouting.ApplicationPaths(direct));
-            result.AddRange(SteamLibrary.Selected(p).Select(g => (object)SteamLibrary.DirectoryRule(g)));
+            result.AddRange(SteamLibrary.Selected(p).Select(g => SteamLibrary.DirectoryRule(g)));
             return SmartRouting.NonEmpty(result);
         }
 

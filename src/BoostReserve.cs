@@ -150,10 +150,9 @@ namespace VelsaFen
                         // exit-country probe.
                         Stopwatch timer = Stopwatch.StartNew();
                         string country = await ExitAddressProbe.Country(port, path, request.Token);
-                        string actual = country;
                         // An exit in the wrong country yields null rather than an error.
-                        return !MatchesExit(actual, expected) ? null : new Measurement
-                        { Tag = node.Tag, Milliseconds = (int)timer.ElapsedMilliseconds, Country = actual };
+                        return !MatchesExit(country, expected) ? null : new Measurement
+                        { Tag = node.Tag, Milliseconds = (int)timer.ElapsedMilliseconds, Country = country };
                     }
                 }
                 catch (AccessRevokedException) { throw; }
@@ -165,11 +164,11 @@ namespace VelsaFen
         {
             // ToDictionary throws if two nodes share a tag.
             Dictionary<string, Node> nodes = sub.Nodes.ToDictionary(n => n.Tag);
-            string[] ready = nodes.Keys.ToArray();
+            string[] tags = nodes.Keys.ToArray();
             // Distinct keeps first occurrences, so preferred tags move to the front and every tag
             // appears once.
-            if (history != null) ready = history.Preferred(ready, DateTime.UtcNow).Concat(ready).Distinct().ToArray();
-            return StartupSelection.Choose(ready, null, async (tag, ct) =>
+            if (history != null) tags = history.Preferred(tags, DateTime.UtcNow).Concat(tags).Distinct().ToArray();
+            return StartupSelection.Choose(tags, null, async (tag, ct) =>
             {
                 Measurement measurement = await Measure(nodes[tag], settings, xray, dns, ct, expected);
                 if (measurement != null && history != null)
@@ -203,11 +202,11 @@ namespace VelsaFen
                     routes.Insert(0, new Node { Name = choice.Name, Tag = choice.Tag, Outbound = choice.Outbound() });
                 }
             }
-            List<Node> fastest = AccountBoost.Relays().ToList();
-            if (accountOrder % 2 == 1) fastest.Reverse();
+            List<Node> relays = AccountBoost.Relays().ToList();
+            if (accountOrder % 2 == 1) relays.Reverse();
             // Relays go right after the first route: routes R1, R2 and relays F1, F2 give R1, F1,
             // F2, R2.
-            List<Node> alternated = routes.Take(1).Concat(fastest).Concat(routes.Skip(1)).ToList();
+            List<Node> alternated = routes.Take(1).Concat(relays).Concat(routes.Skip(1)).ToList();
             string last = Volatile.Read(ref lastAccountRoute);
             // OrderByDescending is stable, so only the last successful tag moves to the front and
             // the others keep their order.
@@ -269,8 +268,8 @@ namespace VelsaFen
                         token.ThrowIfCancellationRequested();
                         // Two node fetches run at once, or three while the authority is still
                         // pending, so the authority does not take a node's place.
-                        int spare = authoritative != null && pending.Contains(authoritative) ? 3 : 2;
-                        while (pending.Count < spare && remaining.Count > 0)
+                        int maxPending = authoritative != null && pending.Contains(authoritative) ? 3 : 2;
+                        while (pending.Count < maxPending && remaining.Count > 0)
                         {
                             Node next = remaining.Dequeue();
                             pending.Add(FetchThrough(next, dns, async (client, ct) =>
@@ -307,10 +306,10 @@ namespace VelsaFen
                 throw new HttpRequestException("Через резервный канал не удалось обновить подписку.");
             }
         }
-        private static async Task<T> FetchAuthority<T>(Func<CancellationToken, Task<T>> request, bool boostStarted, CancellationToken token)
+        private static async Task<T> FetchAuthority<T>(Func<CancellationToken, Task<T>> request, bool nodesPending, CancellationToken token)
         {
             // The delay gives the backup routes a head start over the direct source.
-            if (boostStarted) await Task.Delay(5000, token);
+            if (nodesPending) await Task.Delay(5000, token);
             using (CancellationTokenSource authority = CancellationTokenSource.CreateLinkedTokenSource(token))
             {
                 // A timeout of 10 seconds becomes an HttpRequestException, which Race treats as an

@@ -64,13 +64,13 @@ namespace VelsaFen
                         }
                     }));
                 // Only filters out unusable samples here; FirstConnected does the ordering.
-                var sorted = measured.Where(choice => choice.Sample.Usable).ToArray();
+                var usable = measured.Where(choice => choice.Sample.Usable).ToArray();
                 if (!compareRegions)
                 {
                     // The single slot holds null when FirstConnected finds nothing.
                     var one = new AutoRouteChoice[1];
                     one[0] = await FirstConnected(
-                        sorted,
+                        usable,
                         connectivity,
                         progress,
                         token);
@@ -80,12 +80,12 @@ namespace VelsaFen
                 // which fixes the index meaning of the result.
                 return await Task.WhenAll(
                     FirstConnected(
-                        sorted.Where(c => !c.Endpoint.AutomaticEligible),
+                        usable.Where(c => !c.Endpoint.AutomaticEligible),
                         connectivity,
                         progress,
                         token),
                     FirstConnected(
-                        sorted.Where(c => c.Endpoint.AutomaticEligible),
+                        usable.Where(c => c.Endpoint.AutomaticEligible),
                         connectivity,
                         progress,
                         token));

@@ -113,9 +113,9 @@ namespace VelsaFen {
             string catalog; if (known.TryGetValue(file, out catalog)) return catalog;
             // The longest matching install folder wins, so an install nested inside another is
             // credited to the inner title.
-            GameLibrary made = installed.Where(x => IsWithin(path, x.Directory))
+            GameLibrary library = installed.Where(x => IsWithin(path, x.Directory))
                 .OrderByDescending(x => x.Directory.Length).FirstOrDefault();
-            if (made != null) return made.Title;
+            if (library != null) return library.Title;
             // A java window counts only when both its title and its window class point to the
             // game, since that runtime hosts many programs.
             if (file.Equals("javaw.exe", StringComparison.OrdinalIgnoreCase) && windowTitle.IndexOf("Minecraft", StringComparison.OrdinalIgnoreCase) >= 0 &&
@@ -333,7 +333,7 @@ namespace VelsaFen {
         /// <summary>
         /// Shared instance so Route reuses one cached library list.
         /// </summary>
-        static readonly GameDetector routes = new GameDetector();
+        static readonly GameDetector detector = new GameDetector();
         internal bool DpiMode { get { return Applied != null && Applied.ConnectionMode == "dpi"; } }
         public string NetworkState {
             get {
@@ -366,7 +366,7 @@ namespace VelsaFen {
             if (Applied.Applications.Contains(gamePath, StringComparer.OrdinalIgnoreCase)) return "Игра через VPN";
             // Otherwise the route depends on RoutedDirectly, which may rescan libraries when its
             // five-minute cache has expired.
-            return routes.RoutedDirectly(gamePath, Applied) ? "Игра напрямую" : "По общим правилам";
+            return detector.RoutedDirectly(gamePath, Applied) ? "Игра напрямую" : "По общим правилам";
         }
         public string Detail { get {
             if (DpiMode) return NetworkState + "  ·  Игра напрямую  ·  " + (Phase == "connected" ? Duration.ToString(@"hh\:mm\:ss") : "00:00");

@@ -105,10 +105,10 @@ internal sealed class GameRouteMemory {
         foreach (object item in ((System.Collections.IEnumerable)raw).Cast<object>().Take(4000)) {
             // Only connections whose chains include "boost" or "boost-dual" count. At most 4000
             // connections are examined.
-            var connection=item as Dictionary<string,object>; if (connection==null || !connection.TryGetValue("metadata", out object metadata) || !connection.TryGetValue("chains", out object chains) || !(chains is System.Collections.IEnumerable) || !((IEnumerable<object>)((System.Collections.IEnumerable)chains).Cast<object>()).Any(c=>Convert.ToString(c)=="boost" || Convert.ToString(c)=="boost-dual")) continue;
+            var connection=item as Dictionary<string,object>; if (connection==null || !connection.TryGetValue("metadata", out object metadata) || !connection.TryGetValue("chains", out object chains) || !(chains is System.Collections.IEnumerable) || !((System.Collections.IEnumerable)chains).Cast<object>().Any(c=>Convert.ToString(c)=="boost" || Convert.ToString(c)=="boost-dual")) continue;
             var m=metadata as Dictionary<string,object>; if (m==null) continue;
-            Func<string,string> value=k=>m.ContainsKey(k)?Convert.ToString(m[k]):"";
-            string process=value("processPath"), address=value("destinationIP"), protocol=value("network");
+            Func<string,string> field=k=>m.ContainsKey(k)?Convert.ToString(m[k]):"";
+            string process=field("processPath"), address=field("destinationIP"), protocol=field("network");
             // The process must be a game executable and either a listed path (ignoring case) or
             // inside the game directory. The destination must be a public IPv4 address over udp or
             // tcp.

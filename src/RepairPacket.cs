@@ -43,19 +43,19 @@ namespace VelsaFen
             if (g.Odd != null && g.Even != null)
             {
                 groups.Remove(id);
-                var p = new byte[4 + Math.Max(g.Odd.Length, g.Even.Length)];
-                MultipathWire.Put(p, 0, (ulong)g.Odd.Length, 2); MultipathWire.Put(p, 2, (ulong)g.Even.Length, 2);
-                for (var i = 4; i < p.Length; i++) p[i] = (byte)((i - 4 < g.Odd.Length ? g.Odd[i - 4] : 0) ^ (i - 4 < g.Even.Length ? g.Even[i - 4] : 0));
-                return new RepairPacket { Sequence = id, Body = p, Parity = true };
+                var parity = new byte[4 + Math.Max(g.Odd.Length, g.Even.Length)];
+                MultipathWire.Put(parity, 0, (ulong)g.Odd.Length, 2); MultipathWire.Put(parity, 2, (ulong)g.Even.Length, 2);
+                for (var i = 4; i < parity.Length; i++) parity[i] = (byte)((i - 4 < g.Odd.Length ? g.Odd[i - 4] : 0) ^ (i - 4 < g.Even.Length ? g.Even[i - 4] : 0));
+                return new RepairPacket { Sequence = id, Body = parity, Parity = true };
             }
             if (g.Repair == null || (g.Odd == null && g.Even == null)) return null;
-            // If odd 7 is missing, i2 is 0: the even length is checked at offset 2, the odd length
-            // is read at offset 0, and the result keeps sequence 7. If even 8 is missing, i2 is 1
+            // If odd 7 is missing, `missing` is 0: the even length is checked at offset 2, the odd length
+            // is read at offset 0, and the result keeps sequence 7. If even 8 is missing, `missing` is 1
             // and the result is sequence 8.
-            var b = g.Odd ?? g.Even; var i2 = g.Odd == null ? 0 : 1; if ((int)MultipathWire.Get(g.Repair, 2 * (1 - i2), 2) != b.Length) return null;
-            var m = new byte[(int)MultipathWire.Get(g.Repair, i2 * 2, 2)];
-            for (var i = 0; i < m.Length; i++) m[i] = (byte)(g.Repair[i + 4] ^ (i < b.Length ? b[i] : 0));
-            groups.Remove(id); return new RepairPacket { Sequence = id + (ulong)i2, Body = m };
+            var present = g.Odd ?? g.Even; var missing = g.Odd == null ? 0 : 1; if ((int)MultipathWire.Get(g.Repair, 2 * (1 - missing), 2) != present.Length) return null;
+            var rebuilt = new byte[(int)MultipathWire.Get(g.Repair, missing * 2, 2)];
+            for (var i = 0; i < rebuilt.Length; i++) rebuilt[i] = (byte)(g.Repair[i + 4] ^ (i < present.Length ? present[i] : 0));
+            groups.Remove(id); return new RepairPacket { Sequence = id + (ulong)missing, Body = rebuilt };
         }
     }
     internal sealed class PathHealth

@@ -62,12 +62,12 @@ namespace VelsaFen
                 {
                     if (new FileInfo(path).Length > 4L * 1024 * 1024) throw new InvalidDataException();
                     var data = Json.Read(File.ReadAllText(path));
-                    var changed = DateTime.Parse((string)data["updated"], null, DateTimeStyles.RoundtripKind).ToUniversalTime();
+                    var updated = DateTime.Parse((string)data["updated"], null, DateTimeStyles.RoundtripKind).ToUniversalTime();
                     return new RouteCatalog {
                         Domains = Validate(Json.Write(data["domains"]), false),
                         Addresses = Validate(Json.Write(data["addresses"]), true),
-                        Updated = changed,
-                        ContentChanged = data.ContainsKey("changed") ? ReadDate(data, "changed") : changed
+                        Updated = updated,
+                        ContentChanged = data.ContainsKey("changed") ? ReadDate(data, "changed") : updated
                     };
                 }
             }

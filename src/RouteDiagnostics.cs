@@ -125,8 +125,7 @@ namespace VelsaFen
             {
                 foreach (var pair in section)
                 {
-                    var kv = pair;
-                    if (((System.Collections.IEnumerable)kv.Value).Cast<string>().Any(v => kv.Key == "domain" ? host.Equals(v, StringComparison.OrdinalIgnoreCase) : Suffix(host, v)))
+                    if (((System.Collections.IEnumerable)pair.Value).Cast<string>().Any(v => pair.Key == "domain" ? host.Equals(v, StringComparison.OrdinalIgnoreCase) : Suffix(host, v)))
                     {
                         return true;
                     }
@@ -154,17 +153,17 @@ namespace VelsaFen
         {
             bool hasHost = !string.IsNullOrEmpty(host);
             bool hasApp = !string.IsNullOrEmpty(app);
-            IPAddress loose;
+            IPAddress hostAddress;
             // For a host that is an IP literal, the addresses passed in are replaced by that
             // single address.
-            bool literal = hasHost && IpRouting.TryAddress(host, out loose);
+            bool literal = hasHost && IpRouting.TryAddress(host, out hostAddress);
             if (literal)
             {
-                IpRouting.TryAddress(host, out loose);
-                addresses = new[] { loose };
-                if (IpRouting.Contains(IpRouting.HostRanges, loose))
+                IpRouting.TryAddress(host, out hostAddress);
+                addresses = new[] { hostAddress };
+                if (IpRouting.Contains(IpRouting.HostRanges, hostAddress))
                 {
-                    return IpRouting.Explain(p, loose);
+                    return IpRouting.Explain(p, hostAddress);
                 }
             }
             if (hasApp && BoostConfiguration.Matches(p, app))
