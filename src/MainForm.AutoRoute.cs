@@ -78,13 +78,13 @@ namespace VelsaFen {
     // This key is passed to both Recent and Verified, so it ties a remembered route to the network
     // state, configuration, exit, multipath flag and reserve adapter.
     string key=NetworkSnapshot.Read()+"|"+config.Key()+"|"+exit+"|"+multipath+"|"+preferences.BoostReserveAdapter;
-    AutoRouteChoice[] light=null; bool full=false;
+    AutoRouteChoice[] candidates=null; bool full=false;
     BoostPathSample remembered=RouteMemory.Recent(game,key,SteamLibraryState.Now);
     BoostEndpoint rem=remembered==null?null:config.Endpoints.FirstOrDefault(e=>e.Id==remembered.Id && AutoRoutePicker.Eligible(e,exit));
     if(rem!=null) {
      status("Быстро проверяем недавний маршрут…");
-     var egress=new[]{rem}; var token2=token; string main=await AutoRouteProbes.MainAdapter(multipath?preferences.BoostReserveAdapter:null,token);
-     using(var probes=await AutoRouteProbes.Open(egress,token2,main)) {
+     var egress=new[]{rem}; string main=await AutoRouteProbes.MainAdapter(multipath?preferences.BoostReserveAdapter:null,token);
+     using(var probes=await AutoRouteProbes.Open(egress,token,main)) {
       BoostPathSample s=await BoostRouteDiscovery.Observe(probes.Measure,report)(rem,4,700,25,token);
       // The remembered route is kept if its new cost is within max(15, 20%) of the old: an old
       // cost of 50 allows 65, and 200 allows 240.
@@ -101,13 +101,13 @@ namespace VelsaFen {
      try {
       // The light pass, with true as its last argument, throws InvalidOperationException when
       // quick paths fail; full is then set so the retry loop does not widen a second time.
-      light=await AutoRoutePicker.Select(config,exit,targets,
+      candidates=await AutoRoutePicker.Select(config,exit,targets,
        RouteMemory.LastRoute(game),
        measure,probes.Target,status,token,multipath,true);
      } catch(InvalidOperationException) {
       full=true;token.ThrowIfCancellationRequested();status("Быстрые пути не ответили. Расширяем проверку…");
      }
-     if(light==null) light=await AutoRoutePicker.Select(config,exit,targets,
+     if(candidates==null) candidates=await AutoRoutePicker.Select(config,exit,targets,
       RouteMemory.LastRoute(game),
       measure,
       probes.Target,status,
@@ -115,14 +115,14 @@ namespace VelsaFen {
      // There are at most two rounds: first the current list, then one full reselection if the list
      // was not already full.
      for(int attempt=0;attempt<2;attempt++) {
-      foreach(var choice in light) {
+      foreach(var choice in candidates) {
        token.ThrowIfCancellationRequested();
        status("Проверяем подключение: "+choice.Endpoint.Name);
        if(await CheckAutoRoute(probes,choice,token,report)) {RouteMemory.Verified(game,key,choice.Sample,SteamLibraryState.Now);return choice;}
       }
       if(attempt==0 && !full) {
        full=true;status("Расширяем проверку подключения…");
-       light=await AutoRoutePicker.Select(config,exit,targets,
+       candidates=await AutoRoutePicker.Select(config,exit,targets,
         RouteMemory.LastRoute(game),
         measure,probes.Target,
         status,token,multipath,false);

@@ -38,7 +38,7 @@ public sealed partial class MainForm : Form {
                     nextRouteCatalog = DateTime.UtcNow.AddMinutes(30);
                 } catch (OperationCanceledException) { break; }
             }
-            string profileError = null;
+            string accessRevokedMessage = null;
             try {
                 // A forced refresh is requested when access is offline or a profile refresh is
                 // due.
@@ -46,7 +46,7 @@ public sealed partial class MainForm : Form {
                 bool accessRefreshed = await BotAccess.Shared.Refresh(force, lifetime.Token).ConfigureAwait(true);
                 if (!accessRefreshed && serverCatalog != null) ClearUnavailableServers();
                 // Losing access while a tunnel, a boost or a boost launch is active is turned into
-                // an AccessRevokedException, so its message reaches profileError below.
+                // an AccessRevokedException, so its message reaches accessRevokedMessage below.
                 if (!accessRefreshed && (vpn.Active || vpn.BoostActive || boostLaunchCycle != null))
                     throw new AccessRevokedException(BotAccess.Shared.Message);
                 if (force && accessRefreshed && !BotAccess.Shared.Offline) vpn.RefreshProfileSoon();
@@ -67,7 +67,7 @@ public sealed partial class MainForm : Form {
                 // Reports the current phase to the server on every pass where no exception was
                 // thrown earlier.
                 await ServerClient.Shared.Heartbeat(phase, lifetime.Token).ConfigureAwait(true);
-            } catch (AccessRevokedException ex) { profileError = ex.Message; }
+            } catch (AccessRevokedException ex) { accessRevokedMessage = ex.Message; }
             catch (OperationCanceledException) {
                 // A cancellation that isn't from lifetime counts as a timeout, and the loop
                 // carries on.
@@ -81,9 +81,9 @@ public sealed partial class MainForm : Form {
             if (accountPage != null) accountPage.RefreshView();
             // The stop happens after the access card and account page are refreshed, and the error
             // state then carries the revocation message.
-            if (profileError != null) {
+            if (accessRevokedMessage != null) {
                 await StopForAccessChange().ConfigureAwait(true);
-                UpdateState("error", profileError);
+                UpdateState("error", accessRevokedMessage);
             }
             try { await Task.Delay(30000, lifetime.Token).ConfigureAwait(true); }
             catch (OperationCanceledException) { break; }
@@ -107,7 +107,7 @@ public sealed partial class MainForm : Form {
     /// instead. A busy session queues the update, a ready native view asks in a dialog, and
     /// otherwise the release goes to the web page.
     /// </summary>
-    private async Task UpdateLoopAsync() {
+    private async Task CheckForUpdateAsync() {
         if (downloading || previewMode) return;
         try {
             availableRelease = await ServerClient.Shared.CheckRelease(lifetime.Token).ConfigureAwait(true);
@@ -133,24 +133,22 @@ public sealed partial class MainForm : Form {
         // The release is copied to a local so a later change to availableRelease does not change
         // what gets installed.
         ReleaseInfo release = availableRelease;
-        Action<int> progress = ReportDownloadProgress;
         try {
-            await ServerClient.Shared.CacheRelease(release, progress, lifetime.Token).ConfigureAwait(true);
+            await ServerClient.Shared.CacheRelease(release, ReportDownloadProgress, lifetime.Token).ConfigureAwait(true);
             // Another path may have started installing while the cache awaited.
             if (downloading) return;
             // Busy is tested before and after the game check because the session can become busy
             // during the await.
-            bool blocked = UpdateSessionBusy || await ExitOnlyWork().ConfigureAwait(true);
+            bool blocked = UpdateSessionBusy || await AnyGameRunningAsync().ConfigureAwait(true);
             if (blocked || UpdateSessionBusy) { QueueUpdate(); return; }
         } catch (OperationCanceledException) { return; }
         catch { UpdateDownloadFailed(); return; }
         if (downloading || exiting) return;
         downloading = true;
         try {
-            Action<int> installProgress = ReportInstallProgress;
-            string installer = await UpdateInstaller.Prepare(release, false, installProgress, lifetime.Token).ConfigureAwait(true);
+            string installer = await UpdateInstaller.Prepare(release, false, ReportInstallProgress, lifetime.Token).ConfigureAwait(true);
             if (UpdateSessionBusy) { QueueUpdate(); return; }
-            bool blocked = await ExitOnlyWork().ConfigureAwait(true);
+            bool blocked = await AnyGameRunningAsync().ConfigureAwait(true);
             if (blocked || UpdateSessionBusy) { QueueUpdate(); return; }
             await UpdateInstaller.Launch(installer, lifetime.Token).ConfigureAwait(true);
             await Shutdown(true).ConfigureAwait(true);
@@ -166,7 +164,7 @@ public sealed partial class MainForm : Form {
     /// Exits only after two scans in a row find no running game. A scan error resets the count, and
     /// a result is dropped if exitRevision changed meanwhile.
     /// </summary>
-    private async Task ChecksLoopAsync() {
+    private async Task CheckDeferredExit() {
         if (!exitPending || exitChecking || exiting) return;
         exitChecking = true;
         int revision = exitRevision;

@@ -97,9 +97,8 @@ namespace VelsaFen {
                 LaunchStage(report, "preparing", "Проверяем доступ…");
                 if (!WebPreview && !await BotAccess.Shared.EnsureAccess(true, cycle.Token).ConfigureAwait(true))
                     throw new InvalidOperationException("Войдите в VELSAFEN, чтобы запустить игру с Boost.");
-                BoostConfiguration boost = WebPreview ? previewBoost
+                BoostConfiguration boostProfile = WebPreview ? previewBoost
                     : await BotAccess.Shared.BoostProfile(false, cycle.Token).ConfigureAwait(true);
-                BoostConfiguration boostProfile = boost;
                 // Endpoint may be null here when no manual route was sent; the automatic paths
                 // replace it with the selected endpoint before it is dereferenced.
                 BoostEndpoint endpoint = boostProfile.Endpoint(manualRoute);
@@ -163,7 +162,7 @@ namespace VelsaFen {
                     {
                         if (!pair.Matches(endpoint))
                             throw new InvalidOperationException("Выбранный маршрут недоступен. Обновите серверы.");
-                        selection = await ConfirmSuggestion(endpoint, boostProfile, report, cycle.Token)
+                        selection = await ConfirmChosenEndpoint(endpoint, boostProfile, report, cycle.Token)
                             .ConfigureAwait(true);
                     }
                     if (automatic) activeAutoRoute = selection;
@@ -178,7 +177,7 @@ namespace VelsaFen {
                     activeAutoRoute = selection; endpoint = selection.Endpoint; manualRoute = endpoint.Id;
                 }
                 else
-                    selection = await ConfirmSuggestion(endpoint, boostProfile, report, cycle.Token)
+                    selection = await ConfirmChosenEndpoint(endpoint, boostProfile, report, cycle.Token)
                         .ConfigureAwait(true);
                 // Wraps the selection so the same public view goes into the progress message and
                 // the final result.
@@ -217,7 +216,7 @@ namespace VelsaFen {
                     launched = true, id, lastPlayed = SteamState.LastLaunched[id], preferences,
                     selection = activeAutoRoute == null ? null : activeAutoRoute.PublicView(),
                     discovery = discovery.PublicView(),
-                    multipath = WebPreview ? (object)PreviewMultipathState() : vpn.BoostMultipathState,
+                    multipath = WebPreview ? PreviewMultipathState() : vpn.BoostMultipathState,
                     regionFix = boostGameSession.RegionFix == null ? null : boostGameSession.RegionFix.PublicView()
                 };
             }
@@ -228,7 +227,7 @@ namespace VelsaFen {
                     bool cleared = false;
                     try
                     {
-                        await ApplyBoostSuggestion().ConfigureAwait(true);
+                        await TurnBoostOff().ConfigureAwait(true);
                         cleared = true;
                     }
                     catch {}

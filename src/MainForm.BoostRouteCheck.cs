@@ -27,7 +27,7 @@ namespace VelsaFen
         /// Returns the result's public view. Refusals raise InvalidOperationException with a
         /// message for the user, and cancellation surfaces from the token checks.
         /// </summary>
-        private async Task<object> HandleWeb(object payload)
+        private async Task<object> CheckBoostRoute(object payload)
         {
             if (boostDiscoveryCycle != null || boostLaunchCycle != null || boostStopping
                 || stopping || changingPreferences || downloading)
@@ -41,11 +41,11 @@ namespace VelsaFen
             // The round trip through Json turns any payload object into a key map. Missing keys
             // are therefore tested with ContainsKey rather than read directly.
             var map = Json.Read(Json.Write(payload));
-            string entryPreference = Convert.ToString(map.ContainsKey("id") ? map["id"] : null);
+            string requestId = Convert.ToString(map.ContainsKey("id") ? map["id"] : null);
             // The id must be 1 to 80 letters, digits, underscores or hyphens. For example,
             // "route_7" passes, while "" or "a b" is rejected.
-            if (string.IsNullOrEmpty(entryPreference)
-                || !Regex.IsMatch(entryPreference, "^[a-zA-Z0-9_-]{1,80}$"))
+            if (string.IsNullOrEmpty(requestId)
+                || !Regex.IsMatch(requestId, "^[a-zA-Z0-9_-]{1,80}$"))
                 throw new InvalidOperationException("Повторите проверку маршрута.");
             // Equals against a boxed true enables the flag only for a real boolean true. A string
             // "true" or the number 1 leaves it false.
@@ -63,7 +63,7 @@ namespace VelsaFen
             // refused by the busy guard. Clearing verifiedBoostRoute means a failed run leaves no
             // earlier route marked as verified.
             boostDiscoveryCycle = cycle;
-            boostDiscoveryId = entryPreference;
+            boostDiscoveryId = requestId;
             verifiedBoostRoute = null;
             // Each status is serialized and passed to window.MeltenorUi.boostBest, but only if the
             // page defines that function.
@@ -75,10 +75,9 @@ namespace VelsaFen
                 // previewBoost instead.
                 if (!WebPreview && !await BotAccess.Shared.EnsureAccess(true, cycle.Token))
                     throw new InvalidOperationException("Войдите в VELSAFEN, чтобы проверить маршруты BOOST.");
-                BoostConfiguration remote = WebPreview
+                BoostConfiguration configuration = WebPreview
                     ? previewBoost
                     : await BotAccess.Shared.BoostProfile(false, cycle.Token);
-                var configuration = remote;
                 cycle.Token.ThrowIfCancellationRequested();
                 BoostDiscoveryResult result = null;
                 // When the page sends both preferences, only that fixed entry/exit pair is
@@ -134,7 +133,7 @@ namespace VelsaFen
                 }
                 cycle.Token.ThrowIfCancellationRequested();
                 // The verified route is the chosen endpoint, whose Id the page sends back.
-                verifiedBoostRoute = new VerifiedBoostRoute(entryPreference, result.Choice.Endpoint);
+                verifiedBoostRoute = new VerifiedBoostRoute(requestId, result.Choice.Endpoint);
                 return result.PublicView();
             }
             finally

@@ -26,7 +26,7 @@ namespace VelsaFen
 {
     public sealed partial class MainForm : Form
     {
-        private async Task<AutoRouteChoice> ConfirmSuggestion(
+        private async Task<AutoRouteChoice> ConfirmChosenEndpoint(
             BoostEndpoint endpoint, BoostConfiguration config,
             Action<object> report, CancellationToken token)
         {
@@ -70,7 +70,7 @@ namespace VelsaFen
             WebSend("state", WebState());
             try
             {
-                await ApplyBoostSuggestion();
+                await TurnBoostOff();
                 boostGameSession.Clear();
                 return new { stopped = true, preferences };
             }
@@ -88,7 +88,7 @@ namespace VelsaFen
             }
         }
 
-        private async Task ApplyBoostSuggestion()
+        private async Task TurnBoostOff()
         {
             await LearnBoostTargets();
             if (!previewMode && gameRouteMemory != null)

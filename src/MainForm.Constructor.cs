@@ -3,7 +3,7 @@
  * a left sidebar of navigation buttons and a scrolling content host holding the connection page.
  * The VPN controller is created once the labels it updates exist, and its Changed and PingMeasured
  * events feed the page. A tray icon with a context menu offers open, toggle, news and three exit
- * choices, one of which hands off to a two-second timer whose ticks run ChecksLoopAsync. In
+ * choices, one of which hands off to a two-second timer whose ticks run CheckDeferredExit. In
  * preview mode, default preferences are used and the tray, error-report context, splash, power
  * events and external links are all skipped, so the window can be shown without side effects.
  */
@@ -34,7 +34,7 @@ namespace VelsaFen
             subscriptionAttempts = new Dictionary<string, DateTime>();
             subscriptionResult = "";
             section = "connection";
-            // The tick handler wired further down calls CheckExitAfterGame every 2000 ms while the
+            // The tick handler wired further down calls CheckDeferredExit every 2000 ms while the
             // timer runs.
             exitTimer = new Timer { Interval = 2000 };
             exitGames = new GameDetector();
@@ -116,7 +116,7 @@ lastMonitorError = DateTime.MinValue;
             accessExpiry = AddLabel(accessCard, "", 46, 43, 134, 34, 8.5f, Theme.Muted, FontStyle.Regular);
 
             UiIcon updateIcon = new UiIcon("refresh") { Location = new Point(26, 679), Size = new Size(19, 19), BackColor = sidebar.BackColor, AccessibleName = "Обновления" }; sidebar.Controls.Add(updateIcon);
-            updateLink = new LinkLabel { Text = "Проверить обновления", Location = new Point(52, 677), Size = new Size(154, 23), Anchor = AnchorStyles.Bottom | AnchorStyles.Left, TextAlign = ContentAlignment.MiddleLeft, LinkColor = Theme.Mint, ActiveLinkColor = Theme.Text, LinkBehavior = LinkBehavior.HoverUnderline, Font = new Font("Segoe UI", 8.5f), TabIndex = 4 }; sidebar.Controls.Add(updateLink); updateLink.LinkClicked += async (_, __) => await (availableRelease == null ? UpdateLoopAsync() : DownloadUpdateFromButton());
+            updateLink = new LinkLabel { Text = "Проверить обновления", Location = new Point(52, 677), Size = new Size(154, 23), Anchor = AnchorStyles.Bottom | AnchorStyles.Left, TextAlign = ContentAlignment.MiddleLeft, LinkColor = Theme.Mint, ActiveLinkColor = Theme.Text, LinkBehavior = LinkBehavior.HoverUnderline, Font = new Font("Segoe UI", 8.5f), TabIndex = 4 }; sidebar.Controls.Add(updateLink); updateLink.LinkClicked += async (_, __) => await (availableRelease == null ? CheckForUpdateAsync() : DownloadUpdateFromButton());
             Label version = AddLabel(sidebar, "Версия 2.5.13", 26, 709, 170, 20, 8.5f, Theme.Muted, FontStyle.Regular);
             version.BackColor = sidebar.BackColor; version.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
             accessCard.Anchor = updateLink.Anchor = version.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
@@ -181,18 +181,18 @@ lastMonitorError = DateTime.MinValue;
             vpnCaption = AddLabel(routes, "Через VPN", 56, 14, 99, 24, 11f, Theme.Text, FontStyle.Bold); vpnBadge = new RouteBadge { Text = "Выключен", Location = new Point(157, 14), Size = new Size(98, 24) }; routes.Controls.Add(vpnBadge);
             AddLabel(routes, "Зарубежные сервисы", 56, 45, 204, 22, 9f, Theme.Muted, FontStyle.Regular);
             routes.Controls.Add(new Panel { BackColor = Theme.Border, Location = new Point(267, 14), Size = new Size(1, 54) });
-            string[] requested = { "Discord", "Telegram", "YouTube", "Twitch", "ChatGPT" };
+            string[] services = { "Discord", "Telegram", "YouTube", "Twitch", "ChatGPT" };
             // Each service takes an 80 px column from x = 280. The 30 px icon is offset 23 px,
             // which centres it over the 76 px label because (76 − 30) / 2 = 23. For ChatGPT, index
             // 4 gives x = 600, the icon at 623 and the label ending at 676, inside the 696 px
             // panel.
-            for (int index = 0; index < requested.Length; index++)
+            for (int index = 0; index < services.Length; index++)
             {
-                int x = 280 + index * 80; string service = requested[index];
+                int x = 280 + index * 80; string service = services[index];
                 ServiceIcon icon = new ServiceIcon(service) { Location = new Point(x + 23, 12), Size = new Size(30, 30), TabStop = false, AccessibleRole = AccessibleRole.Graphic };
                 routes.Controls.Add(icon);
                 Label title = AddLabel(routes, service, x, 48, 76, 22, 9f, Theme.Text, FontStyle.Bold); title.TextAlign = ContentAlignment.MiddleCenter;
-                // Dictionary.Add throws on a repeated key, so service names in the requested list
+                // Dictionary.Add throws on a repeated key, so service names in the services list
                 // must stay unique.
                 serviceIcons.Add(service, icon); serviceLabels.Add(service, title);
             }
@@ -227,7 +227,7 @@ lastMonitorError = DateTime.MinValue;
             cancelExitItem = new ToolStripMenuItem("Отменить отложенный выход", null, (_, __) => CancelDeferredExit()) { Visible = false };
             immediateExitItem = new ToolStripMenuItem("Выйти сейчас", null, async (_, __) => await Shutdown(true));
             menu.Items.Add(cancelExitItem); menu.Items.Add(immediateExitItem);
-            exitTimer.Tick += async (_, __) => await ChecksLoopAsync();
+            exitTimer.Tick += async (_, __) => await CheckDeferredExit();
             statusIcon = MakeIcon(Theme.Muted);
             // The tray icon starts with the muted status icon and the disconnected tooltip, and it
             // is only shown outside preview.

@@ -139,13 +139,13 @@ public sealed partial class MainForm : Form
   using NetworkSettingsForm form = new(preferences);
   if (form.ShowDialog(this) != DialogResult.OK)
    return;
-  // In preview mode the result is kept in memory without BoostSettingsSaveAsync.
+  // In preview mode the result is kept in memory without SavePreferencesAsync.
   if (previewMode)
   {
    preferences = form.Result;
    return;
   }
-  await BoostSettingsSaveAsync(form.Result, false, false);
+  await SavePreferencesAsync(form.Result, false, false);
  }
 
  private async void BoostSettingsClick(object? sender, EventArgs e)
@@ -192,7 +192,7 @@ public sealed partial class MainForm : Form
      using DpiSettingsForm form = new(owner.preferences);
      if (form.ShowDialog(owner) != DialogResult.OK)
       return;
-     await owner.BoostSettingsSaveAsync(form.Result, false, false);
+     await owner.SavePreferencesAsync(form.Result, false, false);
      return;
     }
     await owner.ChooseServer();
@@ -257,8 +257,8 @@ public sealed partial class MainForm : Form
  {
  measure.Enabled=false;
  // Each NodeResult is marshalled to the UI thread, and the handler is removed in finally.
- EventHandler snapshot=(a,b)=>NativeUi.Dispatch(owner,(object? _)=>ShowMeasurement(b));
- ServerClient.NodeResult+=snapshot;
+ EventHandler showResult=(a,b)=>NativeUi.Dispatch(owner,(object? _)=>ShowMeasurement(b));
+ ServerClient.NodeResult+=showResult;
  try
  {
  ServerClient.ClearMeasurements();
@@ -270,7 +270,7 @@ public sealed partial class MainForm : Form
  }
  finally
  {
- ServerClient.NodeResult-=snapshot;
+ ServerClient.NodeResult-=showResult;
  if(!holder.dialog.IsDisposed)
  measure.Enabled=!owner.UsingVpnReserve;
  }
@@ -329,11 +329,11 @@ public sealed partial class MainForm : Form
  generation++;
  // Example: index 3 selects nodes[2] and the name "Name (Host)"; index 0 uses RetryEndpoint and
  // BestSuffix.
- string endpoint2 = index==0 ? Preferences.RetryEndpoint : nodes[index-1].Ep;
+ string selectedEndpoint = index==0 ? Preferences.RetryEndpoint : nodes[index-1].Ep;
  string name = index==0 ? owner.text.BestSuffix : nodes[index-1].Name + " (" + nodes[index-1].Host + ")";
  try
  {
- await ServerClient.Shared.Select(index==0,endpoint2,name);
+ await ServerClient.Shared.Select(index==0,selectedEndpoint,name);
  if(!holder.dialog.IsDisposed)
  holder.dialog.DialogResult=DialogResult.OK;
  if(!holder.dialog.IsDisposed && generation==owner.serverLoadGeneration)

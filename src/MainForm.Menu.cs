@@ -28,7 +28,7 @@ namespace VelsaFen
 
         async void RunDeferredExitCheck()
         {
-            await ChecksLoopAsync();
+            await CheckDeferredExit();
         }
 
         protected override async void OnFormClosing(FormClosingEventArgs e)
@@ -78,7 +78,7 @@ namespace VelsaFen
                 using (ReportSettingsForm reportSettings = new ReportSettingsForm(preferences, true))
                 {
                     if (reportSettings.ShowDialog(this) == DialogResult.OK)
-                        await BoostSettingsSaveAsync(reportSettings.Result, true, false);
+                        await SavePreferencesAsync(reportSettings.Result, true, false);
                 }
             }
             finally
@@ -99,7 +99,7 @@ namespace VelsaFen
             settingsPage.Enabled = false;
             // ShowSaved gets true only when the stored preferences serialize the same as the
             // page's submitted result.
-            try { await BoostSettingsSaveAsync(settingsPage.Result, true, false); settingsPage.ShowSaved(preferences.Serialize() == settingsPage.Result.Serialize()); }
+            try { await SavePreferencesAsync(settingsPage.Result, true, false); settingsPage.ShowSaved(preferences.Serialize() == settingsPage.Result.Serialize()); }
             finally { if (settingsPage != null && !settingsPage.IsDisposed) settingsPage.Enabled = true; }
         }
     }

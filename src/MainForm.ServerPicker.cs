@@ -94,7 +94,7 @@ namespace VelsaFen {
                     refresh.Click += async (_, __) => await load(true);
                     // Errors other than cancellation only change the hint, and the button is
                     // re-enabled unless disposed.
-                    measure.Click += async (_, __) => { measure.Enabled = false; try { await KeepServerPingsFresh(); } catch (OperationCanceledException) { } catch { if (!dialog.IsDisposed) hint.Text = "Проверка не завершена. Повторите попытку."; } finally { if (!measure.IsDisposed) measure.Enabled = true; } };
+                    measure.Click += async (_, __) => { measure.Enabled = false; try { await MeasureServerPings(); } catch (OperationCanceledException) { } catch { if (!dialog.IsDisposed) hint.Text = "Проверка не завершена. Повторите попытку."; } finally { if (!measure.IsDisposed) measure.Enabled = true; } };
                     // The first load waits until the dialog is shown, and only Refresh forces a
                     // refresh.
                     dialog.Shown += async (_, __) => await load(false);
@@ -199,9 +199,9 @@ namespace VelsaFen {
             // kind.
             other.RemoveAll(v => v.Equals(target, StringComparison.OrdinalIgnoreCase));
             if (app) next.DirectGames.RemoveAll(v => v.Equals(target, StringComparison.OrdinalIgnoreCase));
-            // Preview mode assigns the preferences directly; otherwise BoostSettingsSaveAsync is expected
+            // Preview mode assigns the preferences directly; otherwise SavePreferencesAsync is expected
             // to update them.
-            if (previewMode) preferences = next; else await BoostSettingsSaveAsync(next, false, false);
+            if (previewMode) preferences = next; else await SavePreferencesAsync(next, false, false);
             // Comparing routing keys detects a save that did not take effect.
             if (preferences.RoutingKey() != next.RoutingKey()) throw new InvalidOperationException("Не удалось сохранить правило.");
             return preferences;

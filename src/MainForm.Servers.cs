@@ -371,7 +371,7 @@ namespace VelsaFen
             Preferences updated = preferences.Clone();
             updated.PreferredServer = id;
             updated.PreferredServerName = node == null ? "" : node.Name;
-            // Preview assigns the preferences directly; otherwise BoostSettingsSaveAsync decides whether
+            // Preview assigns the preferences directly; otherwise SavePreferencesAsync decides whether
             // the update is applied.
             if (previewMode)
             {
@@ -379,7 +379,7 @@ namespace VelsaFen
             }
             else
             {
-                await BoostSettingsSaveAsync(updated, false, false);
+                await SavePreferencesAsync(updated, false, false);
             }
 
             // Reading preferences again confirms the choice took effect. A null PreferredServer is

@@ -145,7 +145,7 @@ namespace VelsaFen
                 }
 
                 owner.vpn.AllowBoost();
-                await owner.BoostSettingsSaveAsync(next, false, true);
+                await owner.SavePreferencesAsync(next, false, true);
                 // The save is checked by comparing serialized forms. If the preferences differ
                 // from next, prepared stays false and the launch stops before boost preparation.
                 launch.prepared = owner.preferences.Serialize() == next.Serialize();

@@ -24,7 +24,7 @@ namespace VelsaFen {
   /// Failures inside the main try block are shown through WebNotice, but exceptions raised before
   /// it, such as the stop check, validation or route choice, reach the caller.
   /// </summary>
-  async Task BoostSettingsSaveAsync(Preferences next,bool applyStartup,bool boostOperation){
+  async Task SavePreferencesAsync(Preferences next,bool applyStartup,bool boostOperation){
    if(boostStopping&&!boostOperation)throw new InvalidOperationException("Дождитесь отключения BOOST.");
    ValidateBoostEdit(next,boostOperation);
    // A new route is chosen only for ordinary saves with BOOST games when auto-select is on or no
@@ -73,9 +73,9 @@ namespace VelsaFen {
     bool boostTurnedOff=preferences.HasBoostGames&&!next.HasBoostGames;
     // BOOST is stripped and the route cleared on both sides, so fastPathChanged is true only when
     // non-BOOST routing, server, network or DPI settings differ.
-    var oldBoost=WithoutBoost(preferences);oldBoost.BoostRoute="";
-    var newBoost=WithoutBoost(next);newBoost.BoostRoute="";
-    bool fastPathChanged=oldBoost.RoutingKey()!=newBoost.RoutingKey()||preferences.PreferredServer!=next.PreferredServer
+    var oldWithoutBoost=WithoutBoost(preferences);oldWithoutBoost.BoostRoute="";
+    var newWithoutBoost=WithoutBoost(next);newWithoutBoost.BoostRoute="";
+    bool fastPathChanged=oldWithoutBoost.RoutingKey()!=newWithoutBoost.RoutingKey()||preferences.PreferredServer!=next.PreferredServer
      ||preferences.NetworkKey()!=next.NetworkKey()||preferences.DpiKey()!=next.DpiKey();
     // BOOST may be opened for the first time while a BOOST tunnel is active.
     if(!preferences.HasBoostGames&&next.HasBoostGames)vpn.AllowBoost();next.Save();preferences=next;ErrorReports.Configure(preferences);if(next.HasBoostGames)StartBoostLearning();

@@ -67,7 +67,7 @@ namespace VelsaFen {
             if (new string[] { "boost", "refreshBoost", "checkBoost", "probeBoostRoute", "saveBoostRoute" }.Contains(action))
                 return await BoostRequest(action, payload);
             if (action == "discoverBoostRoute")
-                return await HandleWeb(payload);
+                return await CheckBoostRoute(payload);
             if (action == "cancelBoostDiscovery")
                 return CancelBoostDiscovery(payload);
             if (action == "applyBoostDiscovery")
@@ -151,7 +151,7 @@ namespace VelsaFen {
                 case "selectServer":
                     return await SelectServer(payload);
                 case "pingServers":
-                    await KeepServerPingsFresh();
+                    await MeasureServerPings();
                     return true;
                 case "checkVpnReserve":
                     return await CheckVpnReserve();
@@ -186,8 +186,8 @@ namespace VelsaFen {
                     // The payload is read twice: as a keyed object for the ClearPassword flag, and
                     // as a typed DeveloperProxy for everything else.
                     var developerValues = Json.Read(Json.Write(payload));
-                    var loadedDeveloper = new JavaScriptSerializer().Deserialize<DeveloperProxy>(Json.Write(payload));
-                    if (loadedDeveloper == null)
+                    var submittedDeveloper = new JavaScriptSerializer().Deserialize<DeveloperProxy>(Json.Write(payload));
+                    if (submittedDeveloper == null)
                         throw new InvalidOperationException("Проверьте настройки прокси.");
                     DeveloperProxy protectedDeveloper = null;
                     // Any failure while loading or remembering the stored settings is swallowed.
@@ -205,31 +205,30 @@ namespace VelsaFen {
                     {
                     }
                     // Endpoints always come from the stored settings, never from the page.
-                    loadedDeveloper.Endpoints = protectedDeveloper == null ? null : protectedDeveloper.Endpoints;
+                    submittedDeveloper.Endpoints = protectedDeveloper == null ? null : protectedDeveloper.Endpoints;
                     // An empty password keeps the stored one unless the page asks to clear it. For
                     // example, with Protocol "socks", an empty Password and no ClearPassword, the
                     // stored "socks" endpoint's password is copied in. With ClearPassword true,
                     // the password stays empty.
-                    if (string.IsNullOrEmpty(loadedDeveloper.Password)
+                    if (string.IsNullOrEmpty(submittedDeveloper.Password)
                         && (!developerValues.ContainsKey("ClearPassword") || !Convert.ToBoolean(developerValues["ClearPassword"]))
-                        && loadedDeveloper.Endpoints != null && loadedDeveloper.Protocol != null)
+                        && submittedDeveloper.Endpoints != null && submittedDeveloper.Protocol != null)
                     {
                         ProxyEndpoint existingEndpoint;
-                        if (loadedDeveloper.Endpoints.TryGetValue(loadedDeveloper.Protocol, out existingEndpoint))
-                            loadedDeveloper.Password = existingEndpoint.Password;
+                        if (submittedDeveloper.Endpoints.TryGetValue(submittedDeveloper.Protocol, out existingEndpoint))
+                            submittedDeveloper.Password = existingEndpoint.Password;
                     }
                     // Validation runs after the merge so that a kept password counts. If it
                     // throws, nothing is saved.
-                    loadedDeveloper.Validate();
+                    submittedDeveloper.Validate();
                     if (previewMode)
-                        previewDeveloper = loadedDeveloper;
+                        previewDeveloper = submittedDeveloper;
                     else
-                        loadedDeveloper.Save();
+                        submittedDeveloper.Save();
                     // The page receives the settings as they now stand, not the raw payload.
                     return WebDeveloper();
                 case "discordRepairInfo":
-                    string repairRequestText = Json.Write(payload);
-                    var repairRequest = Json.Read(repairRequestText);
+                    var repairRequest = Json.Read(Json.Write(payload));
                     // The channel from the payload chooses which installation Discover looks for.
                     // installed is true only when an executable path was found.
                     string repairChannel = Convert.ToString(repairRequest["channel"]);
@@ -238,8 +237,7 @@ namespace VelsaFen {
                     var repair = DiscordRecovery.Discover(repairChannel);
                     return new { title = repair.Title, installed = !string.IsNullOrEmpty(repair.Executable) };
                 case "discordRepair":
-                    string repairRunRequestText = Json.Write(payload);
-                    var repairRunRequest = Json.Read(repairRunRequestText);
+                    var repairRunRequest = Json.Read(Json.Write(payload));
                     string repairRunChannel = Convert.ToString(repairRunRequest["channel"]);
                     if (previewMode)
                         return new { title = "Discord", backup = "preview", restarted = true };
@@ -266,9 +264,9 @@ namespace VelsaFen {
                     }
                     else
                     {
-                        await BoostSettingsSaveAsync(next, true, false);
+                        await SavePreferencesAsync(next, true, false);
                         // The serialized forms are compared so that a save which did not adopt the
-                        // new values is reported as an error, even though BoostSettingsSaveAsync returned
+                        // new values is reported as an error, even though SavePreferencesAsync returned
                         // normally.
                         if (preferences.Serialize() != next.Serialize())
                             throw new InvalidOperationException("Настройки не сохранены.");
@@ -410,7 +408,7 @@ namespace VelsaFen {
                 case "checkUpdate":
                     // Preview shows a notice instead of checking for an update.
                     if (!previewMode)
-                        await UpdateLoopAsync();
+                        await CheckForUpdateAsync();
                     else
                         WebNotice("Это предварительный просмотр интерфейса.");
                     return true;

@@ -38,7 +38,7 @@ namespace VelsaFen
         /// cancelled too.
         /// </summary>
         static void NavStart(object sender, Microsoft.Web.WebView2.Core.CoreWebView2NavigationStartingEventArgs e)
-        { if (e.Uri != WebOrigin && e.Uri != "https://app.velsafen.local/index.html") e.Cancel = true; }
+        { if (e.Uri != WebOrigin && e.Uri != WebOrigin + "index.html") e.Cancel = true; }
         /// <summary>
         /// Marking the request handled without supplying a window suppresses every popup.
         /// </summary>
@@ -93,13 +93,13 @@ namespace VelsaFen
                 if (form.ShowDialog(this) == DialogResult.OK)
                 {
                     // In preview mode the dialog result only replaces the in-memory preferences;
-                    // otherwise it is persisted through BoostSettingsSaveAsync.
+                    // otherwise it is persisted through SavePreferencesAsync.
                     if (previewMode)
                     {
                         preferences = form.Result;
                         return;
                     }
-                    await BoostSettingsSaveAsync(form.Result, false, false);
+                    await SavePreferencesAsync(form.Result, false, false);
                 }
             }
         }
@@ -109,7 +109,7 @@ namespace VelsaFen
         /// edits cannot affect it. Any failure, including cancellation, counts as a running game,
         /// so callers lean toward not interrupting.
         /// </summary>
-        async Task<bool> ExitOnlyWork()
+        async Task<bool> AnyGameRunningAsync()
         {
             Preferences preferences = this.preferences.Clone();
             try
@@ -129,7 +129,7 @@ namespace VelsaFen
         /// </summary>
         async Task RefreshUpdates()
         {
-            bool suppressRetry = true;
+            bool firstSuccessPending = true;
             while (!lifetime.IsCancellationRequested)
             {
                 bool failed = false;
@@ -177,7 +177,7 @@ namespace VelsaFen
                                 tray.ShowBalloonTip(5000, "Доступно обновление VELSAFEN", "Откройте программу, чтобы установить новую версию.", ToolTipIcon.Info);
                         }
                     }
-                    suppressRetry = false;
+                    firstSuccessPending = false;
                 }
                 catch (OperationCanceledException)
                 {
@@ -194,7 +194,7 @@ namespace VelsaFen
                 }
                 try
                 {
-                    await Task.Delay(TimeSpan.FromMinutes(suppressRetry || failed ? 1 : 15), lifetime.Token);
+                    await Task.Delay(TimeSpan.FromMinutes(firstSuccessPending || failed ? 1 : 15), lifetime.Token);
                 }
                 catch (OperationCanceledException)
                 {
@@ -222,7 +222,7 @@ namespace VelsaFen
             // one awaits, and the finally clears it even if the check throws.
             probingUpdateIdle = true;
             bool gameBusy;
-            try { gameBusy = await ExitOnlyWork(); }
+            try { gameBusy = await AnyGameRunningAsync(); }
             finally { probingUpdateIdle = false; }
             // A running game postpones the offer by 12 seconds instead of dropping it;
             // startupUpdatePending stays set, so a later call retries.

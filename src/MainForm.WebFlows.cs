@@ -29,18 +29,18 @@ public sealed partial class MainForm:Form{
  private async void RunWebLogin(){
   // The cycle is kept in loginCycle so the ReferenceEquals checks below can tell whether a newer
   // attempt has replaced this one; only the current cycle reports errors or clears the field.
-  var cycle=CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);loginCycle=cycle;loginUrl=null;string generated=null;bool complete=false;string note="Ждём подтверждения в Telegram";WebSend("login",new{message="Готовим код входа…",computer=Environment.MachineName});
+  var cycle=CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);loginCycle=cycle;loginUrl=null;string loginCode=null;bool complete=false;string note="Ждём подтверждения в Telegram";WebSend("login",new{message="Готовим код входа…",computer=Environment.MachineName});
   try{
    var first=await BotAccess.Shared.Begin(cycle.Token);cycle.Token.ThrowIfCancellationRequested();
    // remaining is expires minus BotAccess.Now in the same units; for example, 1000 − 880 sends
    // 120.
-   generated=Convert.ToString(first["code"]);loginUrl=Convert.ToString(first["url"]);long exp=Convert.ToInt64(first["expires"]);WebSend("login",new{qr="data:image/png;base64,"+first["qr_png"],remaining=exp-BotAccess.Now,message=note,computer=Environment.MachineName});
+   loginCode=Convert.ToString(first["code"]);loginUrl=Convert.ToString(first["url"]);long exp=Convert.ToInt64(first["expires"]);WebSend("login",new{qr="data:image/png;base64,"+first["qr_png"],remaining=exp-BotAccess.Now,message=note,computer=Environment.MachineName});
    // Expiry is checked before each poll, and an expired code stops the loop; the finally block
    // then cancels it because complete is still false.
    while(!cycle.IsCancellationRequested){long left=exp-BotAccess.Now;if(left<=0){WebSend("loginTick",new{remaining=0,message="Код устарел. Получите новый QR-код."});break;}
     // Waiting 2000 ms between polls; cancellation makes the delay throw
     // OperationCanceledException, which is caught silently.
-    WebSend("loginTick",new{remaining=left,message=note});await Task.Delay(2000,cycle.Token);var p=await BotAccess.Shared.Poll(generated,cycle.Token);cycle.Token.ThrowIfCancellationRequested();
+    WebSend("loginTick",new{remaining=left,message=note});await Task.Delay(2000,cycle.Token);var p=await BotAccess.Shared.Poll(loginCode,cycle.Token);cycle.Token.ThrowIfCancellationRequested();
     // "unavailable" keeps polling with a reconnecting note, "complete" refreshes the session and
     // resolves the login, and any state other than "pending" ends with an error.
     if((string)p["state"]=="unavailable")note="Восстанавливаем связь с сервисом входа…";
@@ -54,7 +54,7 @@ public sealed partial class MainForm:Form{
   catch(Exception ex){if(ReferenceEquals(loginCycle,cycle))WebSend("loginTick",new{remaining=0,message=ex is InvalidOperationException ? ex.Message : "Не удалось подготовить вход. Попробуйте ещё раз."});}
   finally{
    // Closing always abandons an unfinished code.
-   if(generated!=null && !complete)CancelLoginCode(generated);if(ReferenceEquals(loginCycle,cycle))loginCycle=null;cycle.Dispose();}
+   if(loginCode!=null && !complete)CancelLoginCode(loginCode);if(ReferenceEquals(loginCycle,cycle))loginCycle=null;cycle.Dispose();}
  }
  /// <summary>
  /// Fire-and-forget; every exception is swallowed so a failed cancel never reaches the caller.
@@ -104,8 +104,7 @@ public sealed partial class MainForm:Form{
   try{
    if(WebPreview){diagnosticText="✓ Интернет отвечает.\n✓ VPN отвечает: 42 мс.\nДемонстрационные результаты.";WebSend("diagnosticLine",new{text=diagnosticText});return;}
    // A clone is used so settings changed during the run do not affect it.
-   Preferences p=preferences.Clone();
-   await Diagnostics.Run(p,AddDiagnostic,diagnosticCycle.Token);
+   await Diagnostics.Run(preferences.Clone(),AddDiagnostic,diagnosticCycle.Token);
   }catch(OperationCanceledException){WebSend("diagnosticLine",new{text="Проверка остановлена."});}
   catch(Exception ex){WebSend("diagnosticLine",new{text=(ex is InvalidOperationException ? ex.Message : "Не удалось завершить проверку.")});}
   finally{diagnosticCycle.Dispose();diagnosticCycle=null;WebSend("diagnosticDone",new{});}
@@ -122,7 +121,7 @@ public sealed partial class MainForm:Form{
    cycle.CancelAfter(180000);
    using(cycle.Token.Register(delegate(){pending.TrySetCanceled();})){
     // Null options stay as null entries, keeping page positions aligned with the options array.
-    report(new{phase="chooseRegion",regions=options.Select<AutoRouteChoice,object>(delegate(AutoRouteChoice c){return c!=null?(object)c.PublicView():null;}).ToArray(),message="Выберите регион для игры"});
+    report(new{phase="chooseRegion",regions=options.Select<AutoRouteChoice,object>(delegate(AutoRouteChoice c){return c!=null?c.PublicView():null;}).ToArray(),message="Выберите регион для игры"});
     return await pending.Task;
    }
   }finally{boostRegionChoice=null;boostRegionOptions=null;}

@@ -102,7 +102,7 @@ namespace VelsaFen
                 core.ProcessFailed += WebProcessFailed;
                 // Requests to this origin never reach the network. The handler below answers them
                 // from the bundled resources.
-                core.AddWebResourceRequestedFilter("https://app.velsafen.local/*", CoreWebView2WebResourceContext.All);
+                core.AddWebResourceRequestedFilter(WebOrigin + "*", CoreWebView2WebResourceContext.All);
                 core.WebResourceRequested += delegate(object s, CoreWebView2WebResourceRequestedEventArgs e) {
                     string path = new Uri(e.Request.Uri).AbsolutePath;
                     // Maps the root to index.html, and the trim turns "/app.js" into the resource

@@ -18,7 +18,7 @@ namespace VelsaFen
 {
     public sealed partial class MainForm : Form
     {
-        async Task KeepServerPingsFresh()
+        async Task MeasureServerPings()
         {
             if (serverCatalog == null)
                 throw new InvalidOperationException("Сначала загрузите список серверов.");
@@ -86,7 +86,7 @@ namespace VelsaFen
         async void WebCommandReceived(CoreWebView2WebMessageReceivedEventArgs e)
         {
             // Messages from any other source are dropped without a reply.
-            if (e.Source!=WebOrigin && e.Source!="https://app.velsafen.local/index.html") return;
+            if (e.Source!=WebOrigin && e.Source!=WebOrigin + "index.html") return;
             string id=null; string action=null;
             // Only InvalidOperationException messages reach the page; other failures get a generic
             // message, and id stays null if parsing fails before it is read.

@@ -515,7 +515,7 @@ namespace VelsaFen {
    return BotAccess.Shared.Profile(token, force, false);
   }
   /// <summary>
-  /// Reports the state and the fixed client version 2.5.13; Send re-enrols once if the server no
+  /// Reports the state and the client version (AppVersion.Current); Send re-enrols once if the server no
   /// longer knows the token.
   /// </summary>
   public async Task Heartbeat(string state, CancellationToken token) {
