@@ -68,13 +68,13 @@ namespace VelsaFen
                 c => c.Endpoint.Id, StringComparer.Ordinal).ToList();
             if (sorted.Count > 1)
             {
-                AutoRouteChoice p = sorted.FirstOrDefault(
+                AutoRouteChoice previousChoice = sorted.FirstOrDefault(
                     c => c.Endpoint.Id == previous && c.Score <=
                     sorted[0].Score + Math.Max(8.0, sorted[0].Score * 0.08));
-                if (p != null)
+                if (previousChoice != null)
                 {
-                    sorted.Remove(p);
-                    sorted.Insert(0, p);
+                    sorted.Remove(previousChoice);
+                    sorted.Insert(0, previousChoice);
                 }
             }
             return sorted.ToArray();

@@ -117,7 +117,7 @@ namespace VelsaFen {
    // coarse code is stored. The code is dns, timeout, refused, tls or network, checked in that
    // order, so "dns lookup timed out" gives dns. With consent, the capture's detail is stored
    // under the code "site".
-   ConnectionErrorCapture c;string detail;lock(sync){if(!queue.Enabled)return;c=queue.Sites?capture:new ConnectionErrorCapture();detail=c.Observe(source,raw,DateTime.UtcNow);if(detail==null)return;string r=raw.ToLowerInvariant();var proofCode=r.Contains("dns")||r.Contains("lookup")?"dns":r.Contains("timeout")||r.Contains("timed out")||r.Contains("deadline exceeded")?"timeout":r.Contains("refused")?"refused":r.Contains("tls")||r.Contains("certificate")?"tls":"network";if(queue.Add(queue.Sites?"site":proofCode,queue.Sites?detail:null,DateTime.UtcNow,c.LastScope,Context(),role))Save(false);}}
+   ConnectionErrorCapture c;string detail;lock(sync){if(!queue.Enabled)return;c=queue.Sites?capture:new ConnectionErrorCapture();detail=c.Observe(source,raw,DateTime.UtcNow);if(detail==null)return;string r=raw.ToLowerInvariant();var coarseCode=r.Contains("dns")||r.Contains("lookup")?"dns":r.Contains("timeout")||r.Contains("timed out")||r.Contains("deadline exceeded")?"timeout":r.Contains("refused")?"refused":r.Contains("tls")||r.Contains("certificate")?"tls":"network";if(queue.Add(queue.Sites?"site":coarseCode,queue.Sites?detail:null,DateTime.UtcNow,c.LastScope,Context(),role))Save(false);}}
   /// <summary>
   /// Fills in a missing last_at and non-positive counts, then serializes the report to JSON, gzips
   /// it and returns base64. The GZipStream leaves the MemoryStream open and is disposed before

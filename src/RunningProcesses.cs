@@ -345,9 +345,9 @@ namespace VelsaFen {
             select.Enabled = false;
             status.Text = "Загружаем список…";
             try {
-                var were = await Task.Run(() => RunningApplications.Read());
+                var loaded = await Task.Run(() => RunningApplications.Read());
                 if (IsDisposed) return;
-                items = were;
+                items = loaded;
                 Render();
             } catch {
                 if (!IsDisposed) {

@@ -84,11 +84,11 @@ namespace VelsaFen
             // RUS-FIN1 becomes FIN1, which the FI rule then matches.
             if (parts.Length == 1)
                 exit = Regex.Replace(exit, "^(?:[wx])?RUS[-_\\s]+", "", RegexOptions.IgnoreCase);
-            string code2 = exit.ToUpperInvariant();
+            string candidate = exit.ToUpperInvariant();
             // A bare two-letter name counts as the code itself only when BoostReserve.Foreign
             // accepts it or it is RU.
-            if (code2.Length == 2 && (BoostReserve.Foreign(code2) || code2 == "RU"))
-                return code2;
+            if (candidate.Length == 2 && (BoostReserve.Foreign(candidate) || candidate == "RU"))
+                return candidate;
             foreach (KeyValuePair<string, Regex> rule in countryRules)
                 if (rule.Value.IsMatch(exit))
                     return rule.Key;
@@ -138,9 +138,9 @@ namespace VelsaFen
             // Otherwise all other servers are offered. From three failures on, only manual
             // exclusions are dropped; below three the stricter IsExcluded applies. If no
             // candidates remain, the input is returned unchanged.
-            List<Node> nearest = all.Nodes.Where(n => Key(n) != preferred &&
+            List<Node> others = all.Nodes.Where(n => Key(n) != preferred &&
                 (failures >= 3 ? !Subscription.IsManualExcluded(n.Name) : !Subscription.IsExcluded(n.Name))).ToList();
-            return nearest.Count > 0 ? new Subscription { Nodes = nearest } : all;
+            return others.Count > 0 ? new Subscription { Nodes = others } : all;
         }
 
         internal static Subscription ForConnection(Subscription all, string selected)

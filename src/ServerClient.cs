@@ -120,7 +120,7 @@ namespace VelsaFen {
     BaseAddress = new Uri(origin), Timeout = TimeSpan.FromSeconds(25), MaxResponseContentBufferSize = 8 * 1024 * 1024
    };
    updates = new HttpClient(new HttpClientHandler { UseProxy = false, AllowAutoRedirect = false }, true) {
-    BaseAddress = new Uri("https://service.example"), Timeout = TimeSpan.FromSeconds(25), MaxResponseContentBufferSize = 8 * 1024 * 1024
+    BaseAddress = new Uri(UpdateOrigin), Timeout = TimeSpan.FromSeconds(25), MaxResponseContentBufferSize = 8 * 1024 * 1024
    };
    accountSite = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false }, true) {
     BaseAddress = new Uri(AccountOrigin), Timeout = TimeSpan.FromSeconds(15), MaxResponseContentBufferSize = 8 * 1024 * 1024
@@ -262,8 +262,7 @@ namespace VelsaFen {
    if (path == "/api/v1/enroll" || path == "/api/v2/auth/start") {
     if (primarySite) {
      // A failed health probe sends this request to the configured origin instead.
-     bool ready = await SiteReady(token);
-     primarySite = ready;
+     primarySite = await SiteReady(token);
     }
     try {
      return await PostJson(primarySite ? accountSite : http, primarySite ?
@@ -615,10 +614,10 @@ namespace VelsaFen {
     e.TryGetValue("notes", out n); e.TryGetValue("published", out p); long published;
     // A missing or non-numeric published value leaves 0.
     long.TryParse(Convert.ToString(p), out published);
-    string record = Convert.ToString(n);
+    string noteText = Convert.ToString(n);
     // Notes longer than 16000 characters are cut to 16000; missing notes become empty text,
     // because Convert.ToString of null returns an empty string.
-    history.Add(new ReleaseHistoryEntry { version = Convert.ToString(v), notes = record.Length <= 16000 ? record : record.Substring(0, 16000), published = published });
+    history.Add(new ReleaseHistoryEntry { version = Convert.ToString(v), notes = noteText.Length <= 16000 ? noteText : noteText.Substring(0, 16000), published = published });
     if (history.Count == 5) break;
    }
    return history;
@@ -627,7 +626,7 @@ namespace VelsaFen {
   // Try each update host through an available relay route.
   internal async Task<T> ThroughUpdateRelay<T>(string path, Func<HttpClient, Uri, CancellationToken, Task<T>> request, CancellationToken token, int timeout) {
    var boost = BotAccess.Shared.CachedBoost;
-   var roots = new[] {"https://service.example", ReserveOrigin }; 
+   var roots = new[] {UpdateOrigin, ReserveOrigin }; 
    // Hosts are tried in order and a host with no selected route is skipped; once all have been
    // tried, the generic error is thrown.
    foreach (var root in roots) {
@@ -653,9 +652,9 @@ namespace VelsaFen {
    // The signature is checked again here, so a ReleaseInfo that fails validation is never
    // downloaded.
    if (!ValidateRelease(release)) throw new CryptographicException("Подпись обновления недействительна.");
-   string part = Path.Combine(Storage.Folder, "updates", "downloads");
+   string downloads = Path.Combine(Storage.Folder, "updates", "downloads");
    // Whatever path ResumableUpdate.Cache returns is handed back to Download as the file to copy.
-   return await ResumableUpdate.Cache(part, release, progress, async (p, notify, ct) => {
+   return await ResumableUpdate.Cache(downloads, release, progress, async (p, notify, ct) => {
     // The update host is tried first, then the reserve host; any failure other than caller
     // cancellation moves on.
     foreach (var client in new[] { updates, reserve }) {

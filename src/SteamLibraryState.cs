@@ -82,16 +82,16 @@ internal sealed class SteamLibraryState {
     if (body.Length > 8 * 1024 * 1024) return result;
     // Tokens are line comments, quoted strings with backslash escapes, and single braces. Comments
     // are discarded, and unquoted text never becomes a token.
-    string[] tok = Regex.Matches(body, @"//[^\r\n]*|""(?:\\.|[^""\\])*""|[{}]").Cast<Match>().Select(m => m.Value).Where(t => !t.StartsWith("//")).ToArray();
+    string[] tokens = Regex.Matches(body, @"//[^\r\n]*|""(?:\\.|[^""\\])*""|[{}]").Cast<Match>().Select(m => m.Value).Where(t => !t.StartsWith("//")).ToArray();
     List<string> stack = new List<string>();
-    for (int i = 0; i < tok.Length; i++) { string t = tok[i];
+    for (int i = 0; i < tokens.Length; i++) { string t = tokens[i];
       // stack holds the names of the open sections; a closing brace with nothing open is ignored.
       if (t == "}") { if (stack.Count > 0) stack.RemoveAt(stack.Count - 1); continue; }
       if (t == "{") continue;
-      if (i + 1 >= tok.Length) continue;
+      if (i + 1 >= tokens.Length) continue;
       // A string is read as a key and the following token as its value. If that value is an
       // opening brace, the key names a new section.
-      string name = t.Trim('"'), val = tok[++i];
+      string name = t.Trim('"'), val = tokens[++i];
       // At most 33 sections can be open; trying to open another ends parsing and returns what was
       // found so far.
       if (val == "{") { if (stack.Count > 32) return result; stack.Add(name); continue; }
@@ -102,16 +102,16 @@ internal sealed class SteamLibraryState {
         !stack[stack.Count - 2].Equals("apps", StringComparison.OrdinalIgnoreCase)) continue;
       string id = stack[stack.Count - 1];
       if (!SteamLibrary.ValidId(id)) continue;
-      long t0; if (!long.TryParse(val.Trim('"'), out t0)) continue;
-      if (t0 > 0 && t0 <= Now + 86400) { long old; if (!result.TryGetValue(id, out old) || t0 > old) result[id] = t0; }
+      long lastPlayed; if (!long.TryParse(val.Trim('"'), out lastPlayed)) continue;
+      if (lastPlayed > 0 && lastPlayed <= Now + 86400) { long old; if (!result.TryGetValue(id, out old) || lastPlayed > old) result[id] = lastPlayed; }
     }
     return result; }
   internal static Dictionary<string, long> ReadRecent(IEnumerable<string> roots) {
     Dictionary<string, long> result = new Dictionary<string, long>();
-    foreach (string root in roots) { try { string ud = Path.Combine(root, "userdata"); if(!Directory.Exists(ud)) continue;
+    foreach (string root in roots) { try { string userdata = Path.Combine(root, "userdata"); if(!Directory.Exists(userdata)) continue;
       // Only the first 100 user folders of each root are read; a failure in one folder or root
       // skips it without stopping the others.
-      foreach (string dir in Directory.GetDirectories(ud).Take(100)) { try { string file = Path.Combine(dir, "config", "localconfig.vdf");
+      foreach (string dir in Directory.GetDirectories(userdata).Take(100)) { try { string file = Path.Combine(dir, "config", "localconfig.vdf");
       if(!File.Exists(file)||new FileInfo(file).Length>8*1024*1024) continue;
       foreach (KeyValuePair<string, long> e in ParseRecent(File.ReadAllText(file))) { long old; if(!result.TryGetValue(e.Key,out old)||e.Value>old) result[e.Key]=e.Value; }
       } catch { } } } catch { } }

@@ -95,13 +95,13 @@ namespace VelsaFen
             int port; if (!hostPort.Success || !int.TryParse(hostPort.Groups[3].Value, out port) || port < 1 || port > 65535) return null;
             string server = hostPort.Groups[1].Success ? hostPort.Groups[1].Value : hostPort.Groups[2].Value;
 
-            var p = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            var parameters = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (var pair in query.Split('&').Where(s => s.Length > 0))
             {
                 int eq = pair.IndexOf('=');
-                p[Unescape(eq < 0 ? pair : pair.Substring(0, eq))] = eq < 0 ? "" : Unescape(pair.Substring(eq + 1));
+                parameters[Unescape(eq < 0 ? pair : pair.Substring(0, eq))] = eq < 0 ? "" : Unescape(pair.Substring(eq + 1));
             }
-            Func<string, string> value = k => p.ContainsKey(k) ? p[k] : "";
+            Func<string, string> value = k => parameters.ContainsKey(k) ? parameters[k] : "";
             string type = value("type").ToLowerInvariant(), security = value("security").ToLowerInvariant(), encryption = value("encryption").ToLowerInvariant();
             if (type.Length == 0) type = "tcp";
             if (!transports.Contains(type) || (encryption.Length > 0 && encryption != "none") || (value("headerType").Length > 0 && value("headerType") != "none")) return null;
