@@ -381,7 +381,7 @@ namespace VelsaFen
 
             // These Network.* events arrive only after Network.enable is called below; the
             // handlers are attached first so that no early request is missed.
-            var requestBefore = core.GetDevToolsProtocolEventReceiver("Network.requestWillBeSent");
+            var requestWillBeSent = core.GetDevToolsProtocolEventReceiver("Network.requestWillBeSent");
             var responseReceived = core.GetDevToolsProtocolEventReceiver("Network.responseReceived");
             var loadingFailed = core.GetDevToolsProtocolEventReceiver("Network.loadingFailed");
             var loadingFinished = core.GetDevToolsProtocolEventReceiver("Network.loadingFinished");
@@ -443,7 +443,7 @@ namespace VelsaFen
                     if (resources[id].EndsWith(" / Script", StringComparison.Ordinal)) scripts.Add(id);
                 }
             };
-            requestBefore.DevToolsProtocolEventReceived += onRequest;
+            requestWillBeSent.DevToolsProtocolEventReceived += onRequest;
             responseReceived.DevToolsProtocolEventReceived += onResponse;
             loadingFailed.DevToolsProtocolEventReceived += onFailure;
             loadingFinished.DevToolsProtocolEventReceived += onFinish;
@@ -513,7 +513,7 @@ namespace VelsaFen
                 // Handlers are removed on every exit path so events from a later navigation in
                 // this view cannot touch this call's collections.
                 core.NavigationCompleted -= navigationHandler;
-                requestBefore.DevToolsProtocolEventReceived -= onRequest;
+                requestWillBeSent.DevToolsProtocolEventReceived -= onRequest;
                 responseReceived.DevToolsProtocolEventReceived -= onResponse;
                 loadingFailed.DevToolsProtocolEventReceived -= onFailure;
                 loadingFinished.DevToolsProtocolEventReceived -= onFinish;
@@ -545,12 +545,12 @@ namespace VelsaFen
         {
             // awaitPromise makes Runtime.evaluate wait for the promise, and returnByValue returns
             // the {success, detail} object as JSON instead of a remote object reference.
-            var script = Json.Write(new {
+            var parameters = Json.Write(new {
                 expression = DpiBrowserProbe.GatewayScript,
                 awaitPromise = true, returnByValue = true });
             // No per-site timeout is applied here; the script's own 12 s timer and the overall
             // budget bound the wait.
-            var raw = await Wait(core.CallDevToolsProtocolMethodAsync("Runtime.evaluate", script), token);
+            var raw = await Wait(core.CallDevToolsProtocolMethodAsync("Runtime.evaluate", parameters), token);
             var message = Json.Read(raw);
             var result = (Dictionary<string, object>)message["result"];
             // If the evaluation throws or returns nothing, result has no value field, and the host

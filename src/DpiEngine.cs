@@ -67,31 +67,31 @@ namespace VelsaFen {
         /// </summary>
         internal static string CaptureFilter(bool discord){return "--wf-tcp=80,443,2053,2083,2087,2096,8443 --wf-udp=443"+(discord?",19294-19344,50000-50100":"");}
         internal static string ProfileArguments(string strategy,string hosts,string excludes,string directory){
-            // Because of this check, the final fallback branch of baseCore is reached only for
+            // Because of this check, the final fallback branch of baseDesync is reached only for
             // "overlap".
             if(strategy=="auto" || !Strategies.Contains(strategy))throw new InvalidOperationException("Выберите конкретную стратегию DPI.");
             string common=" --hostlist="+Quote(hosts)+" --hostlist-exclude="+Quote(excludes);
             string pattern=Quote(Path.Combine(directory,"tls_clienthello_www_google_com.bin"));
-            // baseCore serves the Google and alternate-port sections; for "overlap" the port
+            // baseDesync serves the Google and alternate-port sections; for "overlap" the port
             // 80/443 section swaps in a different pattern below.
-            string baseCore=strategy=="split" ? "--dpi-desync=multisplit --dpi-desync-split-pos=1,midsld" : strategy=="fake-alt" ? "--dpi-desync=fake,fakedsplit --dpi-desync-split-pos=1 --dpi-desync-fooling=badseq --dpi-desync-badseq-increment=2 --dpi-desync-repeats=8 --dpi-desync-fake-tls-mod=rnd,dupsid,sni=www.google.com" : strategy=="hostsplit" ? "--dpi-desync=hostfakesplit --dpi-desync-fooling=badseq --dpi-desync-hostfakesplit-midhost=midsld --dpi-desync-hostfakesplit-mod=host=www.google.com" : strategy=="disorder" ? "--dpi-desync=multidisorder --dpi-desync-split-pos=1,midsld" : strategy=="fake" ? "--dpi-desync=fake,multisplit --dpi-desync-fooling=badseq --dpi-desync-split-pos=1,midsld --dpi-desync-repeats=6 --dpi-desync-fake-tls="+pattern : strategy=="fake-auto" ? "--dpi-desync=fake,multidisorder --dpi-desync-split-pos=1,midsld --dpi-desync-repeats=11 --dpi-desync-fooling=badseq --dpi-desync-fake-tls=0x00000000 --dpi-desync-fake-tls=! --dpi-desync-fake-tls-mod=rnd,dupsid,sni=www.google.com" : "--dpi-desync=multisplit --dpi-desync-split-pos=1 --dpi-desync-split-seqovl=681 --dpi-desync-split-seqovl-pattern="+pattern;
-            string r="";
+            string baseDesync=strategy=="split" ? "--dpi-desync=multisplit --dpi-desync-split-pos=1,midsld" : strategy=="fake-alt" ? "--dpi-desync=fake,fakedsplit --dpi-desync-split-pos=1 --dpi-desync-fooling=badseq --dpi-desync-badseq-increment=2 --dpi-desync-repeats=8 --dpi-desync-fake-tls-mod=rnd,dupsid,sni=www.google.com" : strategy=="hostsplit" ? "--dpi-desync=hostfakesplit --dpi-desync-fooling=badseq --dpi-desync-hostfakesplit-midhost=midsld --dpi-desync-hostfakesplit-mod=host=www.google.com" : strategy=="disorder" ? "--dpi-desync=multidisorder --dpi-desync-split-pos=1,midsld" : strategy=="fake" ? "--dpi-desync=fake,multisplit --dpi-desync-fooling=badseq --dpi-desync-split-pos=1,midsld --dpi-desync-repeats=6 --dpi-desync-fake-tls="+pattern : strategy=="fake-auto" ? "--dpi-desync=fake,multidisorder --dpi-desync-split-pos=1,midsld --dpi-desync-repeats=11 --dpi-desync-fooling=badseq --dpi-desync-fake-tls=0x00000000 --dpi-desync-fake-tls=! --dpi-desync-fake-tls-mod=rnd,dupsid,sni=www.google.com" : "--dpi-desync=multisplit --dpi-desync-split-pos=1 --dpi-desync-split-seqovl=681 --dpi-desync-split-seqovl-pattern="+pattern;
+            string arguments="";
             // Reads the hosts file that Start wrote, so the file must already exist. An exact
             // match is case-sensitive, but a dot-suffix match ignores case.
             string[] googleList=File.ReadAllLines(hosts).Where(h=>GoogleHosts.Any(g=>h==g || h.EndsWith("."+g,StringComparison.OrdinalIgnoreCase))).ToArray();
             // Google hosts get their own first section, with --ip-id=zero and an inline domain
             // list in place of the hosts file; exclusions still apply. Every section ends with
             // --new so the next one starts fresh.
-            if(googleList.Length>0)r+=" --filter-tcp=443 --hostlist-domains="+string.Join(",",googleList)+" --hostlist-exclude="+Quote(excludes)+" --ip-id=zero "+baseCore+" --new";
+            if(googleList.Length>0)arguments+=" --filter-tcp=443 --hostlist-domains="+string.Join(",",googleList)+" --hostlist-exclude="+Quote(excludes)+" --ip-id=zero "+baseDesync+" --new";
             // The section for alternate TLS ports is always emitted and uses the full hosts file.
-            r+=" --filter-tcp=2053,2083,2087,2096,8443"+common+" "+baseCore+" --new";
-            string core=strategy=="overlap" ? "--dpi-desync=multisplit --dpi-desync-split-pos=1 --dpi-desync-split-seqovl=568 --dpi-desync-split-seqovl-pattern="+Quote(Path.Combine(directory,"tls_clienthello_4pda_to.bin")) : baseCore;
+            arguments+=" --filter-tcp=2053,2083,2087,2096,8443"+common+" "+baseDesync+" --new";
+            string desync=strategy=="overlap" ? "--dpi-desync=multisplit --dpi-desync-split-pos=1 --dpi-desync-split-seqovl=568 --dpi-desync-split-seqovl-pattern="+Quote(Path.Combine(directory,"tls_clienthello_4pda_to.bin")) : baseDesync;
             // Only the two fake TLS strategies add a fake HTTP payload to the general section.
-            if(strategy=="fake-auto" || strategy=="fake-alt")core+=" --dpi-desync-fake-http="+Quote(Path.Combine(directory,"tls_clienthello_max_ru.bin"));
+            if(strategy=="fake-auto" || strategy=="fake-alt")desync+=" --dpi-desync-fake-http="+Quote(Path.Combine(directory,"tls_clienthello_max_ru.bin"));
             // The UDP 443 section always fakes QUIC, with 11 repeats for fake-auto and 6
             // otherwise. The result starts with a space so it joins directly after CaptureFilter.
-            r+=" --filter-tcp=80,443"+common+" "+core+" --new --filter-udp=443"+common+" --dpi-desync=fake --dpi-desync-repeats="+(strategy=="fake-auto"?"11":"6")+" --dpi-desync-fake-quic="+Quote(Path.Combine(directory,"quic_initial_www_google_com.bin"));
-            return r;
+            arguments+=" --filter-tcp=80,443"+common+" "+desync+" --new --filter-udp=443"+common+" --dpi-desync=fake --dpi-desync-repeats="+(strategy=="fake-auto"?"11":"6")+" --dpi-desync-fake-quic="+Quote(Path.Combine(directory,"quic_initial_www_google_com.bin"));
+            return arguments;
         }
         /// <summary>
         /// --filter-l7 limits the voice port ranges to discord and stun traffic, each with its own

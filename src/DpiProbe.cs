@@ -103,11 +103,11 @@ internal static class DpiProbe {
         var adapters = await Task.Run(() => DirectLatency.Adapters(), token);
         // When DpiDiscord is on, hosts handled by DpiBrowserProbe are removed from the native
         // list.
-        var hosts = DpiConfiguration.Targets(settings).Where(url => !settings.DpiDiscord || !DpiBrowserProbe.Hosts.Contains(new Uri(url).Host)).ToList();
+        var urls = DpiConfiguration.Targets(settings).Where(url => !settings.DpiDiscord || !DpiBrowserProbe.Hosts.Contains(new Uri(url).Host)).ToList();
         // When browser probing is off, a Discord gateway URL is checked natively instead, unless
         // discord.com is excluded.
-        if(settings.DpiDiscord && !browser && !DpiConfiguration.Excluded("discord.com", settings)) hosts.Add("https://discord.com/api/v10/gateway");
-        var native = Task.WhenAll(hosts.Select(url => Check(new Uri(url), adapters, token)));
+        if(settings.DpiDiscord && !browser && !DpiConfiguration.Excluded("discord.com", settings)) urls.Add("https://discord.com/api/v10/gateway");
+        var native = Task.WhenAll(urls.Select(url => Check(new Uri(url), adapters, token)));
         var browsers = settings.DpiDiscord && browser ? DpiBrowserProbe.Check(settings, token, false) : Task.FromResult(new DpiCheck[0]);
         // Native results come first, followed by the browser results.
         await Task.WhenAll(native, browsers); return native.Result.Concat(browsers.Result).ToArray();

@@ -109,8 +109,7 @@ namespace VelsaFen
             try
             {
                 AppLog.Write("Вход", "Запрашиваем код для подтверждения в Telegram.");
-                var response = await BotAccess.Shared.Begin(local.Token);
-                var grant = response;
+                var grant = await BotAccess.Shared.Begin(local.Token);
                 // Covers a cancellation that arrives just as Begin returns, so a replaced run
                 // never overwrites code and url.
                 local.Token.ThrowIfCancellationRequested();
@@ -141,8 +140,7 @@ namespace VelsaFen
                     }
                     status.Text = baseStatus + "\nКод действует ещё " + (remain / 60) + ":" + (remain % 60).ToString("D2");
                     await Task.Delay(2000, local.Token);
-                    var poll = await BotAccess.Shared.Poll(code, local.Token);
-                    var result = poll;
+                    var result = await BotAccess.Shared.Poll(code, local.Token);
                     local.Token.ThrowIfCancellationRequested();
                     // A temporary outage keeps polling and only changes the first status line,
                     // until the code expires.

@@ -41,8 +41,8 @@ namespace VelsaFen
             panel.Controls.Add(output);
             if (diagnose != null)
             {
-                ActionButton before = ButtonAt("Проверить соединение", 28, 132, 504, true);
-                before.Click += delegate { diagnose(); };
+                ActionButton checkConnection = ButtonAt("Проверить соединение", 28, 132, 504, true);
+                checkConnection.Click += delegate { diagnose(); };
                 // The check button takes the panel's old top at 132. The panel therefore moves
                 // down to 184 and shrinks to 422, so its bottom stays at 606, and the text box
                 // keeps its 30 px vertical margin at 392.

@@ -152,9 +152,9 @@ namespace VelsaFen {
             if (backdrop == null) {
                 backdrop = new Bitmap(Width, Height);
                 using (Graphics bg = Graphics.FromImage(backdrop)) {
-                    bg.Clear(Color.FromArgb(11, 17, 25));
-                    Glow(bg, new RectangleF(Width * 0.5f - 330, Height * 0.5f - 340, 470, 480), Color.FromArgb(44, 253, 103, 64));
-                    Glow(bg, new RectangleF(Width * 0.5f - 120, Height * 0.5f - 220, 450, 420), Color.FromArgb(28, 37, 237, 204));
+                    bg.Clear(Theme.Background);
+                    Glow(bg, new RectangleF(Width * 0.5f - 330, Height * 0.5f - 340, 470, 480), Color.FromArgb(44, BrandArtwork.Coral));
+                    Glow(bg, new RectangleF(Width * 0.5f - 120, Height * 0.5f - 220, 450, 420), Color.FromArgb(28, BrandArtwork.Turquoise));
                 }
             }
             Graphics g = e.Graphics;
@@ -170,7 +170,7 @@ namespace VelsaFen {
             g.ScaleTransform(scale, scale);
             BrandArtwork.DrawWordmark(g, new RectangleF(-230f, -70f, 460f, 96f));
             Center(g, "VPN там, где нужен. Игры через BOOST.", 52f, 13f, Color.FromArgb(172, 184, 203));
-            using (Pen rail = new Pen(Color.FromArgb(43, 57, 71), 3f)) {
+            using (Pen rail = new Pen(Theme.Border, 3f)) {
                 rail.StartCap = LineCap.Round; rail.EndCap = LineCap.Round;
                 g.DrawLine(rail, -84, 110, 84, 110);
             }
@@ -186,7 +186,7 @@ namespace VelsaFen {
                     g.DrawLine(pen, x, 110, x + 42, 110);
                 }
             }
-            Center(g, status, 135f, 12f, failed ? Color.FromArgb(243, 188, 130) : Color.FromArgb(147, 163, 185));
+            Center(g, status, 135f, 12f, failed ? Theme.Amber : Theme.Muted);
             // The version badge below is drawn after the restore, in unscaled pixels, 42 px above
             // the bottom edge.
             g.Restore(state);

@@ -176,7 +176,7 @@ namespace VelsaFen
         /// </summary>
         internal string Arguments(string folder, string excludes, string runtime, ICollection<string> ownedFiles)
         {
-            string capture = DpiConfiguration.CaptureFilter(settings.DpiDiscord);
+            string arguments = DpiConfiguration.CaptureFilter(settings.DpiDiscord);
             int index = 0;
             foreach (Group group in Groups())
             {
@@ -188,16 +188,16 @@ namespace VelsaFen
                 // files.
                 if (index++ > 0)
                 {
-                    capture += " --new";
+                    arguments += " --new";
                 }
-                capture += DpiConfiguration.ProfileArguments(group.Strategy, path, excludes, runtime);
+                arguments += DpiConfiguration.ProfileArguments(group.Strategy, path, excludes, runtime);
             }
             // The voice profile is always appended last as its own profile, after all host groups.
             if (settings.DpiDiscord)
             {
-                capture += " --new" + DpiConfiguration.VoiceArguments(runtime);
+                arguments += " --new" + DpiConfiguration.VoiceArguments(runtime);
             }
-            return capture;
+            return arguments;
         }
 
         internal sealed class Group { internal string Strategy; internal string[] Hosts; }
@@ -402,10 +402,9 @@ namespace VelsaFen
         private struct IoCounters
         {
             /// <summary>
-            /// Six unnamed counters occupy the native I/O counters block; only their size and
-            /// position matter here.
+            /// The native IO_COUNTERS block; only its size and position matter here.
             /// </summary>
-            public ulong R1, R2, R3, R4, R5, R6;
+            public ulong ReadOperationCount, WriteOperationCount, OtherOperationCount, ReadTransferCount, WriteTransferCount, OtherTransferCount;
         }
 
         [StructLayout(LayoutKind.Sequential)]
